@@ -1,0 +1,3 @@
+using System.Collections.Immutable;
+
+namespace TorvoTia.LegacyApi.Contracts;

@@ -1,0 +1,89 @@
+using System.Collections.Immutable;
+
+namespace TorvoTia.LegacyApi.Contracts;
+
+/// <summary>
+/// Closed spine-issue enum for refusing tenant-scoped ODataV4 financial
+/// settlement joins. Values mirror `ERPFinancialSettlement`.
+/// </summary>
+public enum ErpSettlementIssue : byte
+{
+    /// <summary>ODataV4+ is not trusted at all.</summary>
+    UntrustedVersion,
+
+    /// <summary>The request lacked the required explicit Company predicate.</summary>
+    CompanyPredicateMissing,
+
+    /// <summary>The request carried a Company predicate outside the grant.</summary>
+    CompanyPredicateViolation,
+
+    /// <summary>Net addition expansion was requested by the caller.</summary>
+    NetAdditionRequested,
+
+    /// <summary>Expanded settlement rows exceeded the server-enforced limit.</summary>
+    ExpansionLimitExceeded,
+
+    /// <summary>Allocation or receipt row exceeded OData page delivery.</summary>
+    PageLimitExceeded,
+
+    /// <summary>ODataV4+ row identity could not be preserved.</summary>
+    RowIdentityUncoverable,
+
+    /// <summary>Internal settlement evidence was internally malformed.</summary>
+    InvariantBroken,
+}
+
+/// <summary>Same-tenant immutable receipt authority coordinate.</summary>
+public sealed record ErpSettlementReceiptPin(
+    ErpPostingReceiptReference Reference,
+    string Revision);
+
+/// <summary>One immutable application edge to a same-tenant receipt authority.</summary>
+public sealed record ErpSettlementAllocationPin(
+    string Id,
+    string Revision,
+    long Order,
+    ErpSettlementReceiptPin Receipt,
+    string? ReversesAllocationId = null);
+
+/// <summary>
+/// Guarded same-tenant settlement cut that may authorize a priced
+/// ODataV4 `SalesInvoices/Allocations` deep expansion.
+/// </summary>
+public sealed record ErpSettlementCut(
+    ErpPostingDocumentPin Document,
+    string Revision,
+    long ThroughOrder,
+    string Currency,
+    LegacyValue AmountDue,
+    ErpSettlementCreditPolicy CreditPolicy,
+    bool IsComplete,
+    ImmutableArray<ErpSettlementAllocationPin> Allocations);
+
+/// <summary>Seller-owned numeric allocation amount bound to a stable pin.</summary>
+public sealed record ErpSettlementAllocation(
+    ErpSettlementAllocationPin Pin,
+    string Currency,
+    LegacyValue Amount);
+
+/// <summary>
+/// One immutable observation bound exactly to a cut, stable allocation
+/// pin, and a same-tenant receipt authority pin.
+/// </summary>
+public sealed record ErpSettlementReceiptEvidence(
+    ErpPostingDocumentPin Document,
+    string CutRevision,
+    long ThroughOrder,
+    ErpSettlementReceiptPin Pin,
+    ErpPostingReceiptOutcome Outcome,
+    string Currency,
+    ImmutableArray<ErpSettlementAllocation> Allocations);
+
+/// <summary>
+/// Bounded, non-secret diagnostic pointer. Values mirror
+/// `ERPFinancialSettlement.RefusedProjection.value`; no E.164,
+/// email localpart, tenant identifier, Company value, or RequestId.
+/// </summary>
+public sealed record ErpSettlementDiagnostic(
+    ErpSettlementIssue Issue,
+    string Pointer);

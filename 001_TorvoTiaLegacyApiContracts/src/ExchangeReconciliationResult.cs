@@ -1,0 +1,6 @@
+namespace TorvoTia.LegacyApi.Contracts;
+
+/// <summary>Immutable outcome of exchange reconciliation.</summary>
+public sealed record ExchangeReconciliationResult(
+    ExchangeReconciliationReport Report,
+    ExchangeReconciliationDiagnostic Diagnostic);

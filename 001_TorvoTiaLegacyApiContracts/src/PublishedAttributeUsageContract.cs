@@ -1,0 +1,38 @@
+namespace TorvoTia.LegacyApi.Contracts;
+
+/// <summary>
+/// Added is 0, the default change kind.
+/// </summary>
+public enum PublishedAttributeChangeKind
+{
+    Added,
+    Removed,
+    TypeChanged
+}
+
+/// <summary>
+/// SnapshotMissing is 0; reordering members renumbers every later code.
+/// </summary>
+public enum PublishedAttributeUsageIssueCode
+{
+    SnapshotMissing,
+    UnsupportedSnapshotVersion,
+    DependencyRevisionMismatch,
+    InvalidQueriedAttribute,
+    AttributeNotPublished,
+    ArtifactInventoryMissing,
+    ArtifactInventoryIncomplete,
+    InvalidArtifactId,
+    DuplicateArtifactId,
+    DependencyDeclarationsMissing,
+    InvalidArtifactDeclaration,
+    UnexpectedArtifactDeclaration,
+    DuplicateArtifactDeclaration,
+    MissingArtifactDeclaration,
+    IncompleteArtifactDeclaration,
+    InvalidAttributeReference,
+    UnknownAttributeReference,
+    InvalidArtifactReference,
+    UnknownArtifactReference,
+    AmbiguousArtifactReference
+}

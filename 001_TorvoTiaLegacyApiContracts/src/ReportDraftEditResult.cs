@@ -1,0 +1,10 @@
+using System.Text.Json.Serialization;
+namespace TorvoTia.LegacyApi.Contracts;
+
+/// <summary>
+/// Positional record, so equality compares both the draft and its diagnostic.
+/// </summary>
+public sealed record ReportDraftEditResult(
+    ReportDefinitionDraft Draft,
+    ReportDefinitionDiagnostic Diagnostic
+);

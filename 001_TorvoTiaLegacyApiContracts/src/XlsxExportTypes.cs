@@ -1,0 +1,19 @@
+namespace TorvoTia.LegacyApi.Contracts;
+
+public sealed record XlsxExportDiagnostic(
+    XlsxExportIssue Issue,
+    int? Row = null,
+    int? Column = null,
+    int? AttributeId = null)
+{
+    public string? SheetName { get; init; }
+
+    public string? NamedRangeName { get; init; }
+
+    public bool IsTotal { get; init; }
+}
+
+/// <summary>
+/// The diagnostic is non-nullable, so every result pairs its bytes with one.
+/// </summary>
+public sealed record XlsxExportResult(byte[] Xlsx, XlsxExportDiagnostic Diagnostic);
