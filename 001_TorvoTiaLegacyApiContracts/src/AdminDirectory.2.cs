@@ -18,5 +18,8 @@ public enum AdminDirectoryIssue
     LimitExceeded, InvalidEntry, DuplicateIdentity,
     ConflictingIdentity, InvalidMembership, MissingMember,
     DuplicateMembership, InvalidReference, NotVisible,
-    NotAGroup, InvalidFilter
+    NotAGroup, InvalidFilter,
+
+    DuplicateEntry
+
 }

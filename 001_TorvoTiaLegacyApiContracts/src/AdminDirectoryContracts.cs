@@ -15,16 +15,6 @@ public sealed record AdminDirectoryContext(string DatabaseAlias, LegacyDatabaseV
 /// <param name="Revision">The opaque revision token of the snapshot.</param>
 public sealed record AdminDirectoryPin(AdminDirectoryContext Context, string Revision);
 
-/// <summary>The category of an admin directory entry.</summary>
-public enum AdminDirectoryKind
-{
-    /// <summary>A security principal (user-like category).</summary>
-    Principal,
-
-    /// <summary>A security group.</summary>
-    Group
-}
-
 /// <summary>One admin principal or group in a directory snapshot, carrying its identity, display name, and declared validation status.</summary>
 /// <param name="Identity">The category and id of the principal or group.</param>
 /// <param name="DisplayName">The admin-facing name of the principal or group.</param>

@@ -9,7 +9,8 @@ public enum AreaDisplayOrder
 {
     Unspecified,
     FrontToBack,
-    BackToFront
+    BackToFront,
+    AmbiguousMicroStation
 }
 
 /// <summary>

@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 
-using TorvoTia.LegacyApi.Operations;
 
 namespace TorvoTia.LegacyApi.Contracts;
 

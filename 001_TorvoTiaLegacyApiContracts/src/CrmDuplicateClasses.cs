@@ -2,17 +2,41 @@ using System.Collections.Immutable;
 
 namespace TorvoTia.LegacyApi.Contracts;
 
-public enum CrmDuplicatePairStatus { Candidate, Ambiguous }
+public enum CrmDuplicatePairStatus { Candidate, Ambiguous,
+
+    Definite
+
+}
 /// <summary>
 /// The first two members share their numbers with CrmDuplicatePairStatus, while MissingEvidence and
 /// NoMatch have no pair counterpart.
 /// </summary>
-public enum CrmDuplicateRecordStatus { Candidate, Ambiguous, MissingEvidence, NoMatch }
+public enum CrmDuplicateRecordStatus { Candidate, Ambiguous, MissingEvidence, NoMatch,
+    Incomplete,
+    Matched
+}
 
 public enum CrmDuplicateSearchIssue
 {
     InvalidScope, PublicationMismatch, InvalidPublication, ClassNotPublished,
     PolicyMismatch, InvalidRules, InvalidMatchingField, MissingProjections,
     ProjectionScopeMismatch, InvalidRecord, AmbiguousRecordIdentity,
-    IncompatibleFieldValue, LimitExceeded
+    IncompatibleFieldValue, LimitExceeded,
+
+    AuthorityMismatch,
+
+    ContextMismatch,
+
+    DuplicateProjection,
+
+    InvalidProjection,
+
+    InvalidRule,
+
+    MissingProjection,
+
+    ModelUnavailable,
+
+    UnknownClass
+
 }

@@ -21,5 +21,9 @@ public enum CrmLeadConversionIssue
     MissingLead, MissingTargetReceipt, UnexpectedOmission,
     ExistingTargetNotAllowed, MissingExistingTarget,
     CreatedTargetAlreadyPresent, MissingAfterTarget,
-    MissingMappedValue, ContradictoryMappedValue, NoResultingEntity
+    MissingMappedValue, ContradictoryMappedValue, NoResultingEntity,
+    DuplicateRecord,
+    IncompleteSnapshot,
+    InvalidRecordBundle,
+    SnapshotScopeMismatch
 }

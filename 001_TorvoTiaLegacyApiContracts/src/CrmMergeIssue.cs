@@ -14,5 +14,8 @@ public enum CrmMergeIssue
     ContradictoryRecord, InvalidReference, ContradictoryReference,
     InvalidHistory, ContradictoryHistory, MissingBeforeRecord, MissingSurvivor,
     AbsorbedRecordStillPresent, MissingRetainedReference, ConflictingRetainedReference,
-    MissingRetainedHistory, ConflictingRetainedHistory
+    MissingRetainedHistory, ConflictingRetainedHistory,
+
+    ConflictingMergeEvidence
+
 }

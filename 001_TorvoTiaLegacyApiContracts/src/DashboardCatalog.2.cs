@@ -17,7 +17,8 @@ public enum DashboardCatalogIssue
     ClassNotPublished, FieldNotPublished, MeasureRevisionNotPublished, BindingTypeMismatch,
     InvalidElementFilter, InvalidInteractionEdge, DuplicateInteractionEdge, InvalidDrillDownHierarchy,
     UnsupportedSetting,
-    InvalidDraft, DraftPublicationMismatch, DraftRevisionMismatch, BasePanelRevisionMismatch
+    InvalidDraft, DraftPublicationMismatch, DraftRevisionMismatch, BasePanelRevisionMismatch,
+    MeasureInvalid
 }
 
 /// <summary>

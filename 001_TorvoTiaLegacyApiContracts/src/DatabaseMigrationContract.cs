@@ -32,20 +32,18 @@ public enum DatabaseMigrationIssueCode
     MissingReverseRoute,
     ReverseRouteMismatch,
     MissingSnapshotEvidence,
-    InvalidSnapshotEvidence
+    InvalidSnapshotEvidence,
+    AmbiguousIdentityMapping,
+    ExternalMappingMismatch,
+    MissingExternalMapping,
+    MissingIdentityMapping,
+    RecordClassMappingMismatch
 }
 
 public enum MigrationPendingCheck
 {
     ApprovedNativeRoute,
     InstalledRollback
-}
-
-public enum MigrationPublicIdKind
-{
-    Class,
-    Record,
-    File
 }
 
 /// <summary>

@@ -48,7 +48,8 @@ public enum DocumentTemplateIssue
     InvalidDetailRelationship,
     InvalidDetailRow,
     InvalidDetailValue,
-    DetailRowMasterMismatch
+    DetailRowMasterMismatch,
+    FilterRejected
 }
 
 public enum ErpDocumentReadIssue
@@ -74,7 +75,26 @@ public enum ErpDocumentReadIssue
     ParentMismatch,
     DuplicateLine,
     DuplicateLineKey,
-    TraversalComplete
+    TraversalComplete,
+
+    EmptyContinuation,
+
+    IncompletePage,
+
+    InvalidCompletion,
+
+    InvalidSnapshot,
+
+    PageTooLarge,
+
+    PlanMismatch,
+
+    ReaderComplete,
+
+    RepeatedCursor,
+
+    SnapshotMismatch
+
 }
 
 public enum ErpFulfilmentIssue
@@ -186,7 +206,9 @@ public enum ErpSettlementStatus
     Partial,
     Settled,
     Credit,
-    UnresolvedOverpayment
+    UnresolvedOverpayment,
+    Complete,
+    Unapplied
 }
 
 /// <summary>
@@ -285,7 +307,12 @@ public enum ErpPostingIssue
     InvalidDecimal,
     BalanceMismatch,
     ReversalEffectMismatch,
-    ContradictoryBalance
+    ContradictoryBalance,
+
+    DuplicateObservationCoverage,
+
+    InvalidDocumentReceiptChain
+
 }
 
 /// <summary>
@@ -305,5 +332,6 @@ public enum ErpPostingReceiptOutcome
     Unknown = 0,
     Completed = 1,
     Failed = 2,
-    RolledBack = 3
+    RolledBack = 3,
+    Reversed = 4
 }

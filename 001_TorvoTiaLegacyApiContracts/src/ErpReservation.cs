@@ -3,34 +3,6 @@ using System.Runtime.CompilerServices;
 
 namespace TorvoTia.LegacyApi.Contracts;
 
-/// <summary>
-/// Members start at 1, so a default or uninitialised value of 0 matches no named member.
-/// </summary>
-public enum ErpReservationScope
-{
-    General = 1,
-    Individual = 2
-}
-
-public enum ErpReservationPolicy
-{
-    AllOrNothingMultiple = 1,
-    SeparateIndividuals = 2
-}
-
-public enum ErpReservationAction
-{
-    Reserve = 1,
-    Continue = 2
-}
-
-public enum ErpReservationReason
-{
-    AcceptedZero = 1,
-    RejectedZero = 2,
-    ContinuedReservation = 3
-}
-
 public sealed record ErpReservationDemand(
     string DemandReference,
     ErpReservationScope Scope,

@@ -2,37 +2,6 @@ using System.Collections.Immutable;
 
 namespace TorvoTia.LegacyApi.Contracts;
 
-/// <summary>
-/// Closed spine-issue enum for refusing tenant-scoped ODataV4 financial
-/// settlement joins. Values mirror `ERPFinancialSettlement`.
-/// </summary>
-public enum ErpSettlementIssue : byte
-{
-    /// <summary>ODataV4+ is not trusted at all.</summary>
-    UntrustedVersion,
-
-    /// <summary>The request lacked the required explicit Company predicate.</summary>
-    CompanyPredicateMissing,
-
-    /// <summary>The request carried a Company predicate outside the grant.</summary>
-    CompanyPredicateViolation,
-
-    /// <summary>Net addition expansion was requested by the caller.</summary>
-    NetAdditionRequested,
-
-    /// <summary>Expanded settlement rows exceeded the server-enforced limit.</summary>
-    ExpansionLimitExceeded,
-
-    /// <summary>Allocation or receipt row exceeded OData page delivery.</summary>
-    PageLimitExceeded,
-
-    /// <summary>ODataV4+ row identity could not be preserved.</summary>
-    RowIdentityUncoverable,
-
-    /// <summary>Internal settlement evidence was internally malformed.</summary>
-    InvariantBroken,
-}
-
 /// <summary>Same-tenant immutable receipt authority coordinate.</summary>
 public sealed record ErpSettlementReceiptPin(
     ErpPostingReceiptReference Reference,

@@ -32,14 +32,3 @@ public enum ErpSettlementDiagnosticKind
     /// </summary>
     EvidenceMissing
 }
-
-/// <summary>
-/// Reports why the settlement boundary produced no promotable statement.
-/// </summary>
-/// <param name="Kind">The closed reason.</param>
-/// <param name="Payments">The affected posting payments.</param>
-/// <param name="Evidence">The opaque evidence bound across the callback.</param>
-public sealed record ErpSettlementDiagnostic(
-    ErpSettlementDiagnosticKind Kind,
-    ImmutableArray<ErpPostingDocumentPin> Payments,
-    BorrowedErpSettlementEvidence Evidence);

@@ -40,7 +40,9 @@ public enum ErpTransferLegStatus
     ReceiptNotCompleted,
     MissingStockSnapshot,
     MissingLine,
-    Reconciled
+    Reconciled,
+    Complete,
+    Incomplete
 }
 
 /// <summary>
@@ -52,5 +54,7 @@ public enum ErpTransferLineStatus
     ZeroMovement,
     Balanced,
     ShortReceipt,
-    ExcessReceipt
+    ExcessReceipt,
+    Received,
+    Sent
 }

@@ -12,7 +12,10 @@ public enum ExchangeBatchDisposition
     ExactDuplicate,
     Replay,
     OutOfOrder,
-    Conflict
+    Conflict,
+    FirstApplication,
+    Idempotent,
+    Repetition
 }
 
 [JsonConverter(typeof(JsonStringEnumConverter<ExchangeConflictDecisionChoice>))]
@@ -69,7 +72,9 @@ public enum ExchangeFieldOwner
 public enum ExchangeProfileKind
 {
     LegacyConnectionFormat,
-    PublishedRestOData
+    PublishedRestOData,
+    Export,
+    Import
 }
 
 public enum ExchangeProfileReviewStatus

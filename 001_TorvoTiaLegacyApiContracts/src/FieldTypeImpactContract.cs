@@ -21,7 +21,12 @@ public enum FieldTypeImpactIssue
     InvalidRecordId,
     DuplicateRecord,
     MissingValue,
-    InvalidSourceValue
+    InvalidSourceValue,
+
+    DependenciesMismatch,
+
+    ScopeMismatch
+
 }
 
 public enum FieldTypeValueFailure

@@ -46,5 +46,6 @@ public enum FormDraftReopenIssue
     IdentityMismatch,
     RegistryEvidenceMissing,
     RegistryEvidenceUnsupported,
-    ValidationFailed
+    ValidationFailed,
+    RegistryEvidenceLimitExceeded
 }

@@ -13,7 +13,8 @@ public enum JobState
     Succeeded,
     Partial,
     Failed,
-    Canceled
+    Canceled,
+    SucceededWithErrors
 }
 
 public enum JobChangeStatus
@@ -29,7 +30,10 @@ public enum JobChangeStatus
     LeaseLost,
     DuplicateOutcome,
     InvalidEvidence,
-    CapacityExceeded
+    CapacityExceeded,
+
+    Accepted
+
 }
 
 /// <summary>

@@ -17,5 +17,9 @@ public enum MasterDetailIssue
     DepthExceeded,
     RelationshipMetadataMissing,
     RelationshipNotPublished,
-    RelationshipMismatch
+    RelationshipMismatch,
+    Corrupt,
+    Cycle,
+    FormMismatch,
+    PathMismatch
 }

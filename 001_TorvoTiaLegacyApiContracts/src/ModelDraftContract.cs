@@ -54,7 +54,9 @@ public enum ModelDraftIssue
     UnsupportedReconciliation,
     ReconciliationReviewMismatch,
     InvalidReconciliationResolution,
-    IncompleteReconciliationResolution
+    IncompleteReconciliationResolution,
+    EmptyTransfer,
+    UnsupportedTransferMetadata
 }
 
 /// <summary>
@@ -74,5 +76,6 @@ public enum ModelDraftReconciliationProperty
 public enum ModelDraftReconciliationSide
 {
     Proposed,
-    Current
+    Current,
+    Draft
 }

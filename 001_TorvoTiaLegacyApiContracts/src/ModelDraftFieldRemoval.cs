@@ -50,19 +50,6 @@ public sealed class ModelDraftFieldRemovalPreflight
         && ModelDependencies.IsEmpty;
 }
 
-public enum ModelDraftFieldRemovalDependencyKind
-{
-    Class,
-    InheritedAttribute,
-    Enumeration,
-    Campaign,
-    MessageAssetVersion,
-    MessageAssetPublication,
-    MessageImportProfile,
-    ImportSemanticVersion,
-    DataApiProfile
-}
-
 /// <summary>
 /// Name is optional and defaults to null.
 /// </summary>

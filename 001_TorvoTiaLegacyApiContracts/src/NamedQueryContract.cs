@@ -10,7 +10,9 @@ public enum NamedQueryAttributeUseKind
     Ordering,
     Grouping,
     Aggregate,
-    ReverseLink
+    ReverseLink,
+    GroupCountKey,
+    Output
 }
 
 public enum NamedQueryIssue

@@ -1,16 +1,6 @@
 namespace TorvoTia.LegacyApi.Contracts;
 
 /// <summary>
-/// Added is 0, the default change kind.
-/// </summary>
-public enum PublishedAttributeChangeKind
-{
-    Added,
-    Removed,
-    TypeChanged
-}
-
-/// <summary>
 /// SnapshotMissing is 0; reordering members renumbers every later code.
 /// </summary>
 public enum PublishedAttributeUsageIssueCode

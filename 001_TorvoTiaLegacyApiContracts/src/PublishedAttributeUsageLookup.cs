@@ -13,7 +13,7 @@ public static class PublishedAttributeUsageLookup
                 attribute,
                 null,
                 Array.Empty<PublishedArtifactUsage>(),
-                [new(PublishedAttributeUsageIssueCode.MissingSnapshot)],
+                [new(PublishedAttributeUsageIssueCode.SnapshotMissing)],
                 Array.Empty<PublishedModelCompatibilityIssue>());
         }
 
@@ -27,7 +27,7 @@ public static class PublishedAttributeUsageLookup
 
         if (snapshot.SchemaVersion != 1)
         {
-            issues.Add(new(PublishedAttributeUsageIssueCode.UnsupportedSchemaVersion));
+            issues.Add(new(PublishedAttributeUsageIssueCode.UnsupportedSnapshotVersion));
         }
 
         // The ordinal comparison treats two null revisions as equal.
@@ -36,7 +36,7 @@ public static class PublishedAttributeUsageLookup
                 primaryModelRevision,
                 StringComparison.Ordinal))
         {
-            issues.Add(new(PublishedAttributeUsageIssueCode.ModelRevisionMismatch));
+            issues.Add(new(PublishedAttributeUsageIssueCode.DependencyRevisionMismatch));
         }
 
         // Zero in either part of the id is treated as no attribute, so the lookup is not
@@ -45,14 +45,14 @@ public static class PublishedAttributeUsageLookup
             || attribute.AttributeId == 0)
         {
             issues.Add(new(
-                PublishedAttributeUsageIssueCode.InvalidAttribute,
+                PublishedAttributeUsageIssueCode.InvalidQueriedAttribute,
                 ReferencedAttribute: attribute));
         }
         else if (index is not null
             && !index.Fields.ContainsKey(attribute))
         {
             issues.Add(new(
-                PublishedAttributeUsageIssueCode.UnknownAttribute,
+                PublishedAttributeUsageIssueCode.AttributeNotPublished,
                 ReferencedAttribute: attribute));
         }
 
@@ -65,19 +65,19 @@ public static class PublishedAttributeUsageLookup
             if (!snapshot.IsInventoryComplete)
             {
                 issues.Add(new(
-                    PublishedAttributeUsageIssueCode.IncompleteInventory));
+                    PublishedAttributeUsageIssueCode.ArtifactInventoryIncomplete));
             }
 
             if (snapshot.PublishedArtifacts is null)
             {
                 issues.Add(new(
-                    PublishedAttributeUsageIssueCode.MissingInventory));
+                    PublishedAttributeUsageIssueCode.ArtifactInventoryMissing));
             }
 
             if (snapshot.Dependencies is null)
             {
                 issues.Add(new(
-                    PublishedAttributeUsageIssueCode.MissingDependencies));
+                    PublishedAttributeUsageIssueCode.DependencyDeclarationsMissing));
             }
 
             var inventory = snapshot.PublishedArtifacts;
@@ -133,7 +133,7 @@ public static class PublishedAttributeUsageLookup
             if (!IsValid(artifact))
             {
                 issues.Add(new(
-                    PublishedAttributeUsageIssueCode.InvalidArtifact,
+                    PublishedAttributeUsageIssueCode.InvalidArtifactId,
                     artifact));
             }
             else if (!artifacts.Add(artifact))
@@ -142,7 +142,7 @@ public static class PublishedAttributeUsageLookup
                 // sets and still counts as known for declarations and references.
                 duplicateArtifacts.Add(artifact);
                 issues.Add(new(
-                    PublishedAttributeUsageIssueCode.DuplicateArtifact,
+                    PublishedAttributeUsageIssueCode.DuplicateArtifactId,
                     artifact));
             }
         }
@@ -155,13 +155,13 @@ public static class PublishedAttributeUsageLookup
             if (declaration is null || !IsValid(declaration.Artifact))
             {
                 issues.Add(new(
-                    PublishedAttributeUsageIssueCode.InvalidDependencySource,
+                    PublishedAttributeUsageIssueCode.InvalidArtifactDeclaration,
                     declaration?.Artifact));
             }
             else if (!artifacts.Contains(declaration.Artifact))
             {
                 issues.Add(new(
-                    PublishedAttributeUsageIssueCode.UnknownDependencySource,
+                    PublishedAttributeUsageIssueCode.UnexpectedArtifactDeclaration,
                     declaration.Artifact));
             }
             else if (!byArtifact.TryAdd(declaration.Artifact, declaration))
@@ -171,7 +171,7 @@ public static class PublishedAttributeUsageLookup
                 // arbitrarily.
                 byArtifact[declaration.Artifact] = null!;
                 issues.Add(new(
-                    PublishedAttributeUsageIssueCode.DuplicateDependencyDeclaration,
+                    PublishedAttributeUsageIssueCode.DuplicateArtifactDeclaration,
                     declaration.Artifact));
             }
         }
@@ -192,7 +192,7 @@ public static class PublishedAttributeUsageLookup
             if (!byArtifact.TryGetValue(owner, out var declaration))
             {
                 issues.Add(new(
-                    PublishedAttributeUsageIssueCode.MissingDependencyDeclaration,
+                    PublishedAttributeUsageIssueCode.MissingArtifactDeclaration,
                     owner));
                 continue;
             }
@@ -209,7 +209,7 @@ public static class PublishedAttributeUsageLookup
                 || declaration.Artifacts is null)
             {
                 issues.Add(new(
-                    PublishedAttributeUsageIssueCode.IncompleteDependencyDeclaration,
+                    PublishedAttributeUsageIssueCode.IncompleteArtifactDeclaration,
                     owner));
             }
 
@@ -219,14 +219,14 @@ public static class PublishedAttributeUsageLookup
                     || declared.AttributeId == 0)
                 {
                     issues.Add(new(
-                        PublishedAttributeUsageIssueCode.InvalidDependencyAttribute,
+                        PublishedAttributeUsageIssueCode.InvalidAttributeReference,
                         owner,
                         ReferencedAttribute: declared));
                 }
                 else if (!fields.ContainsKey(declared))
                 {
                     issues.Add(new(
-                        PublishedAttributeUsageIssueCode.UnknownDependencyAttribute,
+                        PublishedAttributeUsageIssueCode.UnknownAttributeReference,
                         owner,
                         ReferencedAttribute: declared));
                 }
@@ -243,7 +243,7 @@ public static class PublishedAttributeUsageLookup
                 {
                     issues.Add(new(
                         PublishedAttributeUsageIssueCode
-                            .InvalidDependencyReference,
+                            .InvalidArtifactReference,
                         owner,
                         dependency));
                     continue;
@@ -253,7 +253,7 @@ public static class PublishedAttributeUsageLookup
                 {
                     issues.Add(new(
                         PublishedAttributeUsageIssueCode
-                            .UnknownDependencyReference,
+                            .UnknownArtifactReference,
                         owner,
                         dependency));
                     continue;
@@ -262,7 +262,7 @@ public static class PublishedAttributeUsageLookup
                 {
                     issues.Add(new(
                         PublishedAttributeUsageIssueCode
-                            .DuplicateDependencyReference,
+                            .AmbiguousArtifactReference,
                         owner,
                         dependency));
                     continue;

@@ -36,5 +36,12 @@ public enum PublishedFormIssue
     ComponentTypeNotInstalled,
     ComponentContainerMismatch,
     InvalidLabel,
-    InvalidInitialFilter
+    InvalidInitialFilter,
+    ComponentNotInstalled,
+    DuplicateBindingSlot,
+    DuplicateComponentProperty,
+    InvalidComponentProperty,
+    InvalidFormPlacement,
+    InvalidIdentity,
+    InvalidType
 }

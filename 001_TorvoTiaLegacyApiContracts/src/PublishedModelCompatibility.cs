@@ -2,11 +2,6 @@ using System.Runtime.CompilerServices;
 
 namespace TorvoTia.LegacyApi.Contracts;
 
-public enum PublishedClassChangeKind
-{
-    NameChanged,
-}
-
 public sealed record PublishedClassChange(
     int ClassId,
     PublishedClassChangeKind Kind,
@@ -25,6 +20,13 @@ public enum PublishedOperationImpact
 {
     Candidate,
     NotReferenced,
+
+    Affected,
+
+    None,
+
+    UnavailableBecauseModelOrDependencyInvalid
+
 }
 
 public sealed record PublishedAttributeChange(
@@ -46,6 +48,57 @@ public enum PublishedModelCompatibilityIssueCode
     PreviousRevisionIncomplete,
     CurrentRevisionIncomplete,
     OperationDependenciesIncomplete,
+
+    ClassInventoryMissing,
+
+    ClassRevisionMismatch,
+
+    ContractVersionMissing,
+
+    DependencyContractVersionMismatch,
+
+    DependencyDeclarationsMissing,
+
+    DependencyMapMissing,
+
+    DependencyRevisionMismatch,
+
+    DuplicateAttributeId,
+
+    DuplicateClassId,
+
+    DuplicateDependencyAttribute,
+
+    DuplicateOperationDeclaration,
+
+    DuplicateOperationId,
+
+    FieldInventoryMissing,
+
+    IncompleteOperationDeclaration,
+
+    InvalidAttributeId,
+
+    InvalidAttributeType,
+
+    InvalidClassId,
+
+    InvalidDependencyAttribute,
+
+    InvalidOperationId,
+
+    MissingOperationDeclaration,
+
+    OperationInventoryMissing,
+
+    SnapshotMissing,
+
+    UnexpectedOperationDeclaration,
+
+    UnknownDependencyAttribute,
+
+    UnsupportedDependencyMapVersion
+
 }
 
 public sealed record PublishedModelCompatibilityIssue(

@@ -21,7 +21,8 @@ public enum PublishedModelOverlapStatus
     NotApplicable = 1,
     DeclaredAndProven = 4,
     Unproven = 3,
-    PublicationScopeMissing = 2
+    PublicationScopeMissing = 2,
+    DeclaredCoverageComplete = 5
 }
 
 /// <summary>

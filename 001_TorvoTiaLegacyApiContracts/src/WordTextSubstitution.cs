@@ -14,7 +14,6 @@ public static partial class WordTextSubstitution
 {
     private const string RelationshipContentType = "application/vnd.openxmlformats-package.relationships+xml";
     private const string DocxMainContentType = "application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml";
-    private static readonly XNamespace W = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
 
     private static WordTextDiagnostic? CollectBookmarkEdits(
         XElement story,

@@ -1,5 +1,3 @@
-using TorvoTia.LegacyApi.Contracts.Publications;
-using TorvoTia.LegacyApi.Contracts.Values;
 
 namespace TorvoTia.LegacyApi.Contracts;
 

@@ -33,7 +33,10 @@ public enum ParityStatus
     /// <summary>
     /// Veikimas selected versijoje nepatvirtintas / dar nepadengtas testais.
     /// </summary>
-    Unknown
+    Unknown,
+    Accepted,
+    ExcludedByOwner,
+    NotApplicable
 }
 
 /// <summary>

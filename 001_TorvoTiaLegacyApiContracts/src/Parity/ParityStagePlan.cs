@@ -1,5 +1,3 @@
-using TorvoTia.LegacyApi.Contracts.Capabilities;
-using TorvoTia.LegacyApi.Contracts.Functions;
 
 namespace TorvoTia.LegacyApi.Contracts.Parity;
 

@@ -1,0 +1,8 @@
+namespace TorvoTia.LegacyApi.Contracts;
+
+public enum RecordMutationFieldState
+{
+    Applied,
+    Diverged,
+    Unchanged
+}

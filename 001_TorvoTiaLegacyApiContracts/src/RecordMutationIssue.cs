@@ -1,0 +1,37 @@
+namespace TorvoTia.LegacyApi.Contracts;
+
+public enum RecordMutationIssue
+{
+    DeclarationRevisionMismatch,
+    DeclarationScopeMismatch,
+    DuplicateField,
+    ExternalKeyMismatch,
+    FieldNotPublished,
+    InvalidClass,
+    InvalidDeclaration,
+    InvalidFieldSelection,
+    InvalidFieldValue,
+    InvalidIntent,
+    InvalidObservation,
+    InvalidPrecondition,
+    InvalidRead,
+    MissingExternalKey,
+    MissingFields,
+    MissingRecordId,
+    ModelRevisionMismatch,
+    ObservationMissing,
+    ObservationTargetMismatch,
+    OperationUnavailable,
+    OriginalRevisionMismatch,
+    PublicationMismatch,
+    ReadOnlyField,
+    ReadScopeMismatch,
+    ReadTargetMismatch,
+    RecordRevisionUnchanged,
+    RequiredFieldMissing,
+    StaleRecord,
+    UnexpectedFields,
+    UnexpectedObservation,
+    UnexpectedPrecondition,
+    UnexpectedTarget
+}

@@ -1,0 +1,10 @@
+namespace TorvoTia.LegacyApi.Contracts;
+
+public enum RecordMutationKind
+{
+    Create,
+    Delete,
+    ModifyAll,
+    Patch,
+    Upsert
+}

@@ -1,0 +1,8 @@
+namespace TorvoTia.LegacyApi.Contracts;
+
+public enum RecordMutationMatch
+{
+    Absent,
+    ExactRevision,
+    ModelRevision
+}

@@ -1,0 +1,10 @@
+namespace TorvoTia.LegacyApi.Contracts;
+
+public enum RelationDeletePolicy
+{
+    Cascade,
+    Require,
+    Restrict,
+    Unknown,
+    Unlink
+}

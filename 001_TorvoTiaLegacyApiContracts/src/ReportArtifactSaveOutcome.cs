@@ -1,0 +1,14 @@
+namespace TorvoTia.LegacyApi.Contracts;
+
+public enum ReportArtifactSaveOutcome
+{
+    AlreadySaved,
+    AlreadyStoredEquivalent,
+    Conflict,
+    Expired,
+    InvalidContract,
+    InvalidRetentionDeadline,
+    MismatchedReplay,
+    Saved,
+    Unavailable
+}

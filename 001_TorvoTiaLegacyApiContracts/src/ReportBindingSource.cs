@@ -1,0 +1,8 @@
+namespace TorvoTia.LegacyApi.Contracts;
+
+public enum ReportBindingSource
+{
+    CalculatedField,
+    Field,
+    Parameter
+}

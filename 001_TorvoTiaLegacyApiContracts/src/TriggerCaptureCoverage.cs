@@ -1,0 +1,7 @@
+namespace TorvoTia.LegacyApi.Contracts;
+
+public enum TriggerCaptureCoverage
+{
+    Complete,
+    Partial
+}

@@ -1,0 +1,6 @@
+namespace TorvoTia.LegacyApi.Contracts;
+
+public enum WordTableRowEmptyPolicy
+{
+    PreservePrototype
+}

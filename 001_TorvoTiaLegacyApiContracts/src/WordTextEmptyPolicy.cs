@@ -1,0 +1,8 @@
+namespace TorvoTia.LegacyApi.Contracts;
+
+public enum WordTextEmptyPolicy
+{
+    Clear,
+    PreserveTemplate,
+    UseFallback
+}

@@ -1,0 +1,37 @@
+namespace TorvoTia.LegacyApi.Contracts;
+
+public enum WordTextIssue
+{
+    AmbiguousBookmark,
+    AmbiguousMergeField,
+    AmbiguousOptionalBlock,
+    AmbiguousPictureControl,
+    DuplicateBinding,
+    InvalidBinding,
+    InvalidOptionalBlockProfile,
+    InvalidPackage,
+    InvalidPictureBinding,
+    InvalidPictureRelationship,
+    InvalidRepeatProfile,
+    InvalidValue,
+    MissingBookmark,
+    MissingControl,
+    MissingItemKey,
+    MissingMergeField,
+    MissingTextTag,
+    MultilineNotAllowed,
+    OptionalBlockNotFound,
+    PictureControlNotFound,
+    PreparedSelectionMismatch,
+    RequiredValueMissing,
+    TemplateDigestMismatch,
+    UnsupportedBookmarkRange,
+    UnsupportedControl,
+    UnsupportedMergeField,
+    UnsupportedNestedOptionalBlock,
+    UnsupportedOptionalBlock,
+    UnsupportedPackage,
+    UnsupportedPictureControl,
+    UnsupportedPictureFormat,
+    UnsupportedPrototype
+}

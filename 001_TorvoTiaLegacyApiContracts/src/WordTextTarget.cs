@@ -1,0 +1,8 @@
+namespace TorvoTia.LegacyApi.Contracts;
+
+public enum WordTextTarget
+{
+    Bookmark,
+    ContentControl,
+    MergeField
+}

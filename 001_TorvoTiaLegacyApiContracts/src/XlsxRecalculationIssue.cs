@@ -1,0 +1,14 @@
+namespace TorvoTia.LegacyApi.Contracts;
+
+public enum XlsxRecalculationIssue
+{
+    ArtifactLimitExceeded,
+    InputIdentityMismatch,
+    InvalidEvidence,
+    InvalidPdf,
+    InvalidRequest,
+    OutputIdentityMismatch,
+    PdfEvidenceRequired,
+    PdfIdentityMismatch,
+    PdfRequired
+}
