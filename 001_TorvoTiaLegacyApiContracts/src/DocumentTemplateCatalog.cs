@@ -434,7 +434,7 @@ public sealed partial class DocumentTemplateCatalog
                 if (fieldName == masterField && value.GetInteger() != link.TargetRecordId)
                     return new DocumentTemplateDiagnostic(DocumentTemplateIssue.DetailRowMasterMismatch,
                         rowPath + "/values", fieldName);
-                if (!IsPublishedValue(field, value) || !values.TryAdd(fieldName, value))
+                if (!ExchangeFieldProjection.MatchesField(field, value) || !values.TryAdd(fieldName, value))
                     return new DocumentTemplateDiagnostic(DocumentTemplateIssue.InvalidDetailValue,
                         rowPath + "/values", fieldName);
             }

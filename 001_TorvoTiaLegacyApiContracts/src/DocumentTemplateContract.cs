@@ -49,7 +49,8 @@ public enum DocumentTemplateIssue
     InvalidDetailRow,
     InvalidDetailValue,
     DetailRowMasterMismatch,
-    FilterRejected
+    FilterRejected,
+    DetailRefreshRevisionMismatch
 }
 
 public enum ErpDocumentReadIssue

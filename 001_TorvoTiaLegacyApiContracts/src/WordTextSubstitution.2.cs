@@ -279,7 +279,7 @@ public static partial class WordTextSubstitution
             if (detail.EmptyPolicy == WordTableRowEmptyPolicy.PreservePrototype)
                 return null;
             var error = RemoveEmptyPrototype(marker);
-            return error is null ? null : error.Value with { ItemIndex = parentIndex };
+            return error is null ? null : error with { ItemIndex = parentIndex };
         }
 
         var rows = new List<XElement>(items.Length);
@@ -296,7 +296,7 @@ public static partial class WordTextSubstitution
                     pictureEdits, warnings, parentIndex, itemIndex);
             if (error is not null)
             {
-                return error.Value
+                return error
                     with { ItemIndex = parentIndex, ChildItemIndex = itemIndex };
             }
             rows.Add(row);
@@ -590,7 +590,7 @@ public static partial class WordTextSubstitution
         IReadOnlyDictionary<string, LegacyValue> values) =>
         SubstituteCore(
             template.ToArray(), bindings, values, repeat: null, optionalBlock: null,
-            warnings: null, textWarnings: null);
+            warnings: null);
 
     public static WordTextSubstitutionResult Substitute(
         ReadOnlyMemory<byte> template,
@@ -603,7 +603,7 @@ public static partial class WordTextSubstitution
             ? Fail(WordTextIssue.InvalidRepeatProfile)
             : SubstituteCore(
             template.ToArray(), bindings, values, repeat, optionalBlock: null,
-            warnings: null, textWarnings: null);
+            warnings: null);
     }
 
     public static WordTextSubstitutionResult Substitute(
@@ -617,7 +617,7 @@ public static partial class WordTextSubstitution
             ? Fail(WordTextIssue.InvalidOptionalBlockProfile)
             : SubstituteCore(
             template.ToArray(), bindings, values, repeat, optionalBlock,
-            warnings: null, textWarnings: null);
+            warnings: null);
     }
 
     public static WordTemplateRunResult Run(

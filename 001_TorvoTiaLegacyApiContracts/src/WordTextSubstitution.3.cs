@@ -405,9 +405,9 @@ public static partial class WordTextSubstitution
     {
         replacement = null;
         emptyAction = null;
-        // An empty string counts as empty only for String fields. For other types it goes to
+        // An empty string counts as empty only for Text fields. For other types it goes to
         // formatting.
-        if (value.IsNull || (binding.Type == LegacyFieldType.String && value.GetString() == string.Empty))
+        if (value.IsNull || (binding.Type == LegacyFieldType.Text && value.GetString() == string.Empty))
         {
             if (binding.Required)
             {

@@ -16,8 +16,8 @@ public static partial class WordTextSubstitution
         private SimpleMergeFieldEdit(SimpleMergeFieldEdit original)
             : base(original)
         {
-            ili = original.ili;
-            ilj = original.ilj;
+            Field = original.Field;
+            Runs = original.Runs;
         }
 
         public void Deconstruct(out XElement Field, out XElement[] Runs, out string Value)

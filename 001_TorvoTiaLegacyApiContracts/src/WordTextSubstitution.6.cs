@@ -93,7 +93,7 @@ public static partial class WordTextSubstitution
     /// <summary>
     /// This is an iterator, so its errors surface only while it is being enumerated.
     /// </summary>
-    static IEnumerable<(ZipArchiveEntry Entry, XDocument Document, XElement Root)> ReadSectionParts(
+    static IEnumerable<(ZipArchiveEntry Part, XDocument Document, XElement Root)> ReadSectionParts(
         ZipArchiveEntry mainEntry,
         XElement body,
         Dictionary<string, ZipArchiveEntry> entries,
