@@ -700,7 +700,7 @@ public sealed partial class BulkExportJob
         // terminal need nothing more.
         if (!bytes.IsEmpty || receipt.Result != null)
             return false;
-        if (receipt.State is not (JobState.Failed or JobState.Cancelled))
+        if (receipt.State is not (JobState.Failed or JobState.Canceled))
             return true;
         if (!receipt.RowErrors.IsEmpty)
             _publicationDiagnostic = new(
@@ -733,7 +733,7 @@ public sealed partial class BulkExportJob
                 code = "MISSING_PROJECTED_VALUE";
             else if (value.IsNull && !field.Nullable)
                 code = "NULL_NOT_ALLOWED";
-            else if (!value.IsNull && !MatchesType(field.Type, value))
+            else if (!value.IsNull && !ExchangeFieldProjection.MatchesField(field, value))
                 code = "INVALID_PROJECTED_VALUE";
             else
             {

@@ -11,7 +11,7 @@ public sealed record ReportBindingSchema(string Slot, ImmutableArray<ReportBindi
 public sealed record ReportPropertySchema(string Name, [property: JsonRequired] LegacyFieldType Type, bool Required = false);
 
 public sealed record ResolvedReportBinding(string BandId, string ElementId, ReportElementBinding Binding,
-    PublishedAttributeId? Attribute, ClassField? Field, ReportParameter? Parameter)
+    PublishedAttributeId? Attribute = null, ClassField? Field = null, ReportParameter? Parameter = null)
 {
     /// <summary>
     /// Omitted from JSON when null; set by initializer, not constructor.

@@ -400,7 +400,7 @@ public sealed class ReportDefinitionCatalog
             return PublishedSessionFields.Reject(
                 PublishedSessionFieldIssue.OpeningArtifactNotPublished,
                 "/revision/reportRevision",
-                modelOwned: true);
+                requiresRefresh: true);
         }
         return PublishedSessionFields.Validate(
             model,
@@ -408,7 +408,7 @@ public sealed class ReportDefinitionCatalog
             usage.Dependencies.Attributes,
             current,
             intent,
-            includeInactive: true);
+            readOnly: true);
     }
 
     /// <summary>

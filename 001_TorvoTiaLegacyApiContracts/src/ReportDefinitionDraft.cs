@@ -350,7 +350,7 @@ public sealed class ReportDefinitionDraft
     {
         var bands=Report.Definition.Bands;var band=bands[bandIndex];
         var bindings=ImmutableArray.CreateBuilder<ResolvedReportBinding>();
-        var diagnostic=layout.ValidateElement(band.Id,candidate,"/element",replacesExisting:false,bindings,out var validated);
+        var diagnostic=layout.ValidateElement(band.Id,candidate,"/element",duplicateId:false,bindings,out var validated);
         if(diagnostic!=null)return new(null,diagnostic);
         var definitionBands=bands.SetItem(bandIndex,band with{Elements=band.Elements.SetItem(elementIndex,validated)});
         // The element's previous resolved bindings are dropped and replaced by the ones just

@@ -439,14 +439,14 @@ public static partial class XlsxExport
                     return new(
                         XlsxExportIssue.UnsupportedNumberFormat,
                         Column: index + 1,
-                        field.AttributeId);
+                        AttributeId: field.AttributeId);
                 }
 
                 // "General" in any letter case keeps style 0 and adds no custom format.
                 if (!string.Equals(format, "General", StringComparison.OrdinalIgnoreCase))
                 {
                     if (!NumericFormatCode().IsMatch(format))
-                        return new(XlsxExportIssue.InvalidNumberFormat, Column: index + 1, field.AttributeId);
+                        return new(XlsxExportIssue.InvalidNumberFormat, Column: index + 1, AttributeId: field.AttributeId);
 
                     // Each distinct format code gets one cell style, numbered from
                     // FirstNumericStyle in order of first use. CreateStyles emits the codes in the

@@ -14,6 +14,6 @@ public sealed record XlsxExportDiagnostic(
 }
 
 /// <summary>
-/// The diagnostic is non-nullable, so every result pairs its bytes with one.
+/// Bytes on success, a diagnostic alone on failure.
 /// </summary>
-public sealed record XlsxExportResult(byte[] Xlsx, XlsxExportDiagnostic Diagnostic);
+public sealed record XlsxExportResult(byte[]? Xlsx, XlsxExportDiagnostic? Diagnostic = null);

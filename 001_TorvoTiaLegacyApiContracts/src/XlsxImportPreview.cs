@@ -196,6 +196,71 @@ public static partial class XlsxImportPreview
         XlsxImportRequest request,
         SavedFilterPublication publication)
         => Read(workbook, request, publication, out _, out _);
+    /// <summary>
+    /// Binds the mapping, opens the package and reads the requested sheet, named range or table.
+    /// fields (sheet column to published field) and selection are null exactly when the read
+    /// failed as a whole; the result then holds that one diagnostic. Row issues leave both set.
+    /// </summary>
+    internal static XlsxImportResult Read(
+        byte[] workbook,
+        XlsxImportRequest request,
+        SavedFilterPublication publication,
+        out Dictionary<int, ClassField>? fields,
+        out Selection? selection)
+    {
+        fields = null;
+        selection = null;
+        // A named range and a table cannot both narrow the same read.
+        if (request is null || workbook is null || string.IsNullOrWhiteSpace(request.SheetName)
+            || request.FirstDataRow is < 1 or > MaxRows
+            || request.NamedRangeName is not null && request.TableName is not null)
+            return Failure(new(XlsxImportIssue.InvalidRequest, request?.SheetName ?? ""));
+        if (BindColumns(request, publication, out var columns) is { } binding)
+            return Failure(binding);
+        try
+        {
+            if (workbook.Length > MaxPackageBytes)
+                throw new PreviewException(XlsxImportIssue.WorkbookLimitExceeded);
+            using var zip = new ZipArchive(new MemoryStream(workbook, writable: false), ZipArchiveMode.Read);
+            var package = new WorkbookPackage(zip);
+            Worksheet sheet;
+            WorksheetBounds? bounds = null;
+            if (request.NamedRangeName is { } rangeName)
+            {
+                var range = package.ReadNamedRange(rangeName);
+                // The range must lie on the requested sheet.
+                if (!range.SheetName.Equals(request.SheetName, StringComparison.OrdinalIgnoreCase))
+                    throw new PreviewException(XlsxImportIssue.NamedRangeNotFound);
+                sheet = package.ReadSheet(range.SheetName, XlsxImportIssue.InvalidWorkbook);
+                bounds = range.Bounds;
+            }
+            else
+            {
+                sheet = package.ReadSheet(request.SheetName, XlsxImportIssue.InvalidWorksheet);
+                if (request.TableName is { } tableName)
+                    bounds = package.ReadNamedTable(sheet, tableName);
+            }
+            // Every mapped column must lie inside the range or table it reads from.
+            if (bounds is { } area && columns!.Keys.FirstOrDefault(
+                    column => column < area.FirstColumn || column > area.LastColumn) is var outside and > 0)
+                throw new PreviewException(XlsxImportIssue.InvalidColumnMapping, null, outside);
+            var result = ReadRows(request.FirstDataRow, sheet, columns!, bounds);
+            fields = columns;
+            selection = new(sheet.Name, Math.Max(request.FirstDataRow, bounds?.FirstRow ?? 1),
+                bounds?.LastRow ?? MaxRows, bounds?.FirstColumn ?? 1, bounds?.LastColumn ?? MaxColumns);
+            return result;
+        }
+        catch (PreviewException failure)
+        {
+            return Failure(new(failure.Issue, request.SheetName, failure.Row, failure.Column));
+        }
+        catch (Exception failure) when (failure is InvalidDataException or XmlException)
+        {
+            return Failure(new(XlsxImportIssue.InvalidWorkbook, request.SheetName));
+        }
+        XlsxImportResult Failure(XlsxImportDiagnostic diagnostic) =>
+            new([], [diagnostic with { NamedRangeName = request?.NamedRangeName, TableName = request?.TableName }]);
+    }
     private static XlsxImportDiagnostic? BindColumns(
         XlsxImportRequest request,
         SavedFilterPublication publication,
@@ -436,7 +501,7 @@ public static partial class XlsxImportPreview
     {
         value = default;
         if (text is null) return XlsxImportIssue.InvalidCell;
-        if (field.Type != LegacyFieldType.String)
+        if (field.Type != LegacyFieldType.Text)
             return XlsxImportIssue.IncompatibleValue;
         // The limit is the smaller of the field's own limit and 32,767 characters.
         if (text.Length > Math.Min(field.MaxTextLength ?? MaxTextLength, MaxTextLength))

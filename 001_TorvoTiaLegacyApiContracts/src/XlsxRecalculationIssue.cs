@@ -10,5 +10,11 @@ public enum XlsxRecalculationIssue
     OutputIdentityMismatch,
     PdfEvidenceRequired,
     PdfIdentityMismatch,
-    PdfRequired
+    PdfRequired,
+    InvalidWorkbook,
+    SheetNotFound,
+    FormulaNotFound,
+    FormulaChanged,
+    SheetsChanged,
+    ValueMismatch
 }

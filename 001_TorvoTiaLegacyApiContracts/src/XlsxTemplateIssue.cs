@@ -3,5 +3,11 @@ namespace TorvoTia.LegacyApi.Contracts;
 public enum XlsxTemplateIssue
 {
     InvalidRequest,
-    InvalidTemplate
+    InvalidTemplate,
+    InvalidPublication,
+    InvalidValue,
+    RowCountMismatch,
+    RegionOverflow,
+    CellFormatMismatch,
+    RecalculationRequired
 }
