@@ -9,7 +9,13 @@ namespace TorvoTia.LegacyApi.Contracts;
 public readonly record struct ModelDraftReconciliationLocation(
     int ClassId,
     int? AttributeId,
-    ModelDraftReconciliationProperty Property);
+    ModelDraftReconciliationProperty Property)
+{
+    public ModelDraftReconciliationLocation(int ClassId, ModelDraftReconciliationProperty Property)
+        : this(ClassId, null, Property)
+    {
+    }
+}
 
 /// <summary>
 /// Each JsonElement stays readable only while its parent JsonDocument is not disposed.
@@ -40,11 +46,11 @@ public sealed record ModelDraftReconciliationDiagnostic(
 
 public sealed record ModelDraftReconciliationReviewResult(
     ModelDraftReconciliationReview Review,
-    ModelDraftReconciliationDiagnostic Diagnostic);
+    ModelDraftReconciliationDiagnostic Diagnostic = null);
 
 public sealed record ModelDraftReconciliationResult(
     PublishedModelDraft Draft,
-    ModelDraftReconciliationDiagnostic Diagnostic);
+    ModelDraftReconciliationDiagnostic Diagnostic = null);
 
 public sealed class ModelDraftReconciliationReview
 {

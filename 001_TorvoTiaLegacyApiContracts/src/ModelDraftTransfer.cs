@@ -19,4 +19,4 @@ public sealed record ModelDraftTransferIssue(
 public sealed record ModelDraftTransferResult(
     PublishedModelDraft Draft,
     ModelDraftTransferMapping Mapping,
-    ModelDraftTransferIssue Issue);
+    ModelDraftTransferIssue Issue = null);

@@ -71,7 +71,8 @@ public enum ModelPackageMemberEvidenceKind
 {
     UntrustedDigest,
     SuppliedContent,
-    CallerAttestedDigest
+    CallerAttestedDigest,
+    SignedDigest
 }
 
 /// <summary>

@@ -127,6 +127,54 @@ public static partial class ModelPackagePlanner
         return BinaryPrimitives.ReadInt32LittleEndian(value);
     }
 
+    /// <summary>
+    /// Reads the layout WritePackage writes: the magic, the manifest length, the manifest, its
+    /// SHA-256, then one length-prefixed payload per declared member in declaration order. The
+    /// same size caps apply, and nothing may follow the last payload.
+    /// </summary>
+    private static ModelPackageImport ReadPackageCore(Stream source)
+    {
+        Span<byte> magic = stackalloc byte[8];
+        source.ReadExactly(magic);
+        if (!magic.SequenceEqual(PackageMagic))
+            return new(null, new(ModelPackageIssueCode.InvalidPackageArtifact));
+        var manifestLength = ReadPackageLength(source);
+        if (manifestLength < 0)
+            return new(null, new(ModelPackageIssueCode.InvalidPackageArtifact));
+        if (manifestLength > MaxPackageManifestBytes)
+            return new(null, new(ModelPackageIssueCode.PackageArtifactLimitExceeded));
+        var manifestBytes = new byte[manifestLength];
+        source.ReadExactly(manifestBytes);
+        var digest = new byte[SHA256.HashSizeInBytes];
+        source.ReadExactly(digest);
+        if (!CryptographicOperations.FixedTimeEquals(SHA256.HashData(manifestBytes), digest))
+            return new(null, new(ModelPackageIssueCode.PackageManifestDigestMismatch));
+
+        var imported = ImportManifest(StrictUtf8.GetString(manifestBytes));
+        if (imported.Manifest is not { } manifest) return new(null, imported.Issue);
+        var releaseId = manifest.Release.Id;
+        if (manifest.Members.Count > MaxPackageDeclarations)
+            return new(null, new(ModelPackageIssueCode.PackageArtifactLimitExceeded, releaseId));
+        var evidence = new ModelPackageMemberEvidence[manifest.Members.Count];
+        var remaining = MaxPackagePayloadBytes;
+        for (var index = 0; index < evidence.Length; index++)
+        {
+            var length = ReadPackageLength(source);
+            if (length < 0)
+                return new(null, new(ModelPackageIssueCode.InvalidPackageArtifact, releaseId));
+            if (length > MaxPackageMemberBytes || length > remaining)
+                return new(null, new(ModelPackageIssueCode.PackageArtifactLimitExceeded, releaseId));
+            remaining -= length;
+            var payload = new byte[length];
+            source.ReadExactly(payload);
+            evidence[index] = new(
+                manifest.Members[index].Id, ModelPackageMemberEvidenceKind.SuppliedContent, payload);
+        }
+        if (source.ReadByte() != -1)
+            return new(null, new(ModelPackageIssueCode.InvalidPackageArtifact, releaseId));
+        return new(new ModelPackageInput(manifest, Array.AsReadOnly(evidence)), null);
+    }
+
     public static ModelPackageExport ExportPackage(ModelPackageInput? input)
     {
         var manifest = input?.Manifest;

@@ -96,8 +96,8 @@ public sealed class NamedQueryAttributeUsageEvidence
         string queryId = revision.QueryVersion.ToString(CultureInfo.InvariantCulture) + ":" + revision.QueryId;
         Dependencies = new PublishedArtifactDependencies(
             new PublishedArtifactId(PublishedArtifactKind.NamedQuery, queryId),
-            complete: true,
-            attributes: attributes,
+            IsComplete: true,
+            Attributes: attributes,
             []);
     }
 
@@ -117,7 +117,7 @@ public sealed class NamedQueryAttributeUsageEvidence
                 1,
                 model,
                 Revision.ModelRevision,
-                complete: true,
+                IsInventoryComplete: true,
                 [Dependencies.Artifact],
                 [Dependencies]),
             attribute);

@@ -210,7 +210,8 @@ public sealed class PublishedFormCatalog
                     ReplaceForm(form),
                     ComponentRegistry,
                     RegistryIssue),
-                form.Revision);
+                form.Revision,
+                null);
         }
         catch (Exception ex) when (ex is JsonException or InvalidOperationException or ArgumentException)
         {
@@ -338,7 +339,7 @@ public sealed class PublishedFormCatalog
             .ToArray();
         return new PublishedArtifactDependencies(
             new PublishedArtifactId(PublishedArtifactKind.Form, formId),
-            BindsEveryAttribute: false,
+            IsComplete: true,
             Attributes: Array.AsReadOnly(attributes),
             Artifacts: Array.Empty<PublishedArtifactId>());
     }
@@ -355,7 +356,7 @@ public sealed class PublishedFormCatalog
             return PublishedSessionFields.Reject(
                 PublishedSessionFieldIssue.OpeningPinMissing,
                 "/revision",
-                disableButton: true);
+                requiresRefresh: true);
         }
         var opening = CheckOpeningPin(revision);
         if (opening is not null)
@@ -371,14 +372,15 @@ public sealed class PublishedFormCatalog
             return PublishedSessionFields.Reject(
                 PublishedSessionFieldIssue.OpeningArtifactNotPublished,
                 "/revision/formRevision",
-                disableButton: true);
+                requiresRefresh: true);
         }
         return PublishedSessionFields.Validate(
             model,
             revision.ModelContext,
             context.Attributes,
             current,
-            intent);
+            intent,
+            readOnly: false);
     }
 
     internal PublishedSessionFieldValidation? CheckOpeningPin(PublishedFormSessionRevision revision) =>

@@ -95,11 +95,11 @@ public static class PublishedFormStateReview
             return new PublishedFormStateRead(null, PublishedFormStateIssue.CapabilityUnavailable);
 
         var binding = component.Bindings?.FirstOrDefault(item => item?.Slot == declaration.Binding.Slot);
-        // IsContainer must be present and agree with the installed definition, and the slot must
+        // IsContainer must agree with the installed definition, and the slot must
         // accept the bound field type.
-        if (!component.IsContainer.HasValue || binding is null ||
+        if (binding is null ||
             !binding.AttributeId.HasValue ||
-            component.IsContainer.Value != definition.IsContainer ||
+            component.IsContainer != definition.IsContainer ||
             !slot.Accepts(binding.FieldType))
             return new PublishedFormStateRead(null, PublishedFormStateIssue.InvalidStateBinding);
 
@@ -134,7 +134,7 @@ public static class PublishedFormStateReview
             scope.DbVersion != exchange.DbVersion)
             return new PublishedFormStateRead(null, PublishedFormStateIssue.PublicationMismatch);
         var values = ExchangeFieldProjection.ReadRecordValues(read.Record, "/record/values");
-        if (values.Value is null || !values.Value.TryGetValue(field.Name, out var value) ||
+        if (values.Values is null || !values.Values.TryGetValue(field.Name, out var value) ||
             !ExchangeFieldProjection.MatchesField(field, value))
             return new PublishedFormStateRead(null, PublishedFormStateIssue.InvalidObservedState);
 

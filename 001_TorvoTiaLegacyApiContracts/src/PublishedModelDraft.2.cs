@@ -197,7 +197,7 @@ public sealed class PublishedModelDraft
         // next check.
         if (classId == 0 || declaration?.AttributeId == 0)
             return new ModelDraftResult(null, ModelDraftIssue.InvalidIdentity);
-        if (declaration is null || !QueryProjection.IsValid(new TorvoTia.Api.Filters.Query.Projection.Field<string>(declaration.Name)) ||
+        if (declaration is null || !QueryProjection.IsValid([declaration.Name]) ||
             !Enum.IsDefined(declaration.Type))
         {
             return new ModelDraftResult(null, ModelDraftIssue.InvalidFieldDeclaration);
@@ -260,7 +260,7 @@ public sealed class PublishedModelDraft
             return new ModelDraftResult(null, ModelDraftIssue.DraftRevisionMismatch);
         if (classId == 0 || attributeId == 0)
             return new ModelDraftResult(null, ModelDraftIssue.InvalidIdentity);
-        if (name is null || !QueryProjection.IsValid(new TorvoTia.Api.Filters.Query.Projection.Field<string>(name)))
+        if (name is null || !QueryProjection.IsValid([name]))
             return new ModelDraftResult(null, ModelDraftIssue.InvalidFieldName);
 
         var classIndex = 0;
@@ -1110,14 +1110,14 @@ public sealed class PublishedModelDraft
                 new KeyValuePair<PublishedAttributeId, int>(new PublishedAttributeId(model.Id, link.AttributeId), link.TargetClassId)))
             .ToDictionary(entry => entry.Key, entry => entry.Value);
         var builder = ImmutableArray.CreateBuilder<ClassModel>(sourceClassIds.Count);
-        foreach (var source in sourceDraft.Classes.OrderBy(model => model.Id))
+        foreach (var sourceClass in sourceDraft.Classes.OrderBy(model => model.Id))
         {
             // This set also catches two source classes with the same name, which Open does not
             // check.
-            if (!localNames.Add(source.Name))
-                return RejectTransfer(ModelDraftIssue.ClassNameCollision, source.Id);
+            if (!localNames.Add(sourceClass.Name))
+                return RejectTransfer(ModelDraftIssue.ClassNameCollision, sourceClass.Id);
             var transferred = TransferClass(
-                source, classIds, attributeIds, availableTypes, links);
+                sourceClass, classIds, attributeIds, availableTypes, links);
             if (transferred.Model is null)
                 return new ModelDraftTransferResult(null, null, transferred.Issue);
             builder.Add(transferred.Model);
@@ -1242,7 +1242,7 @@ public sealed class PublishedModelDraft
                 return Reject(ModelDraftIssue.UnsupportedTransferFieldOrigin, attributeId);
             if (field.IsCalculatedAttribute == true)
                 return Reject(ModelDraftIssue.UnsupportedTransferCalculation, attributeId);
-            if (!QueryProjection.IsValid(new TorvoTia.Api.Filters.Query.Projection.Field<string>(field.Name)) ||
+            if (!QueryProjection.IsValid([field.Name]) ||
                 (field.DefaultValue is { } def && def.GetString() is { } str && !OpaqueQueryToken.IsValid(str, 1073741823, true)))
                 return Reject(ModelDraftIssue.InvalidFieldDeclaration, attributeId);
             if (!availableTypes.Contains(field.Type))

@@ -12,7 +12,7 @@ public sealed record ModelDraftFieldDeclaration(
     bool Nullable,
     int? ReferenceTargetClassId = null);
 
-public sealed record ModelDraftResult(PublishedModelDraft? Draft, ModelDraftIssue? Issue)
+public sealed record ModelDraftResult(PublishedModelDraft? Draft, ModelDraftIssue? Issue = null)
 {
     public PublishedModelCompatibility? Compatibility { get; init; }
 }
@@ -23,7 +23,7 @@ public sealed record ModelDraftResult(PublishedModelDraft? Draft, ModelDraftIssu
 /// </summary>
 public sealed record ModelDraftPublishResult(
     SavedFilterPublication? Publication,
-    ModelDraftIssue? Issue)
+    ModelDraftIssue? Issue = null)
 {
     public SavedFilterPublication? PreviousPublication { get; init; }
 

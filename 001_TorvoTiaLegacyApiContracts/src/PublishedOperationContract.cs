@@ -17,4 +17,4 @@ public sealed record PublishedOperationContract(
 
 public sealed record PublishedOperationContractResolution(
     PublishedOperationContract? Contract,
-    PublishedOperationContractIssue? Issue);
+    PublishedOperationContractIssue? Issue = null);

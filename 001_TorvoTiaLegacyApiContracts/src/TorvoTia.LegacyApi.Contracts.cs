@@ -139,9 +139,9 @@ namespace TorvoTia.LegacyApi.Contracts
                     1,
                     model,
                     Revision.ModelRevision,
-                    exact: true,
-                    references: [Dependencies.Artifact],
-                    usages: [Dependencies]),
+                    IsInventoryComplete: true,
+                    PublishedArtifacts: [Dependencies.Artifact],
+                    Dependencies: [Dependencies]),
                 attribute);
 
         private SavedFilterPredicateUsage DescribePredicate(
