@@ -639,4 +639,38 @@ public static class AnalyticalQueryEvaluator
     {
         public AnalyticalQueryDiagnostic Diagnostic { get; } = new(issue, subject);
     }
+
+    /// <summary>
+    /// Reads a value into a cell, with its exact number for integer and decimal fields. A value of
+    /// another kind than the field's type is unreadable. With validate, the value must also have
+    /// the form a record read gives the field (nullability, text length, decimal and temporal
+    /// formats).
+    /// </summary>
+    private static bool TryReadCell(
+        ClassField field, LegacyValue value, out Cell cell, bool validate)
+    {
+        cell = new(value, default);
+        if (validate && !ExchangeFieldProjection.MatchesField(field, value))
+            return false;
+        if (value.IsNull)
+            return true;
+        switch (field.Type)
+        {
+            case LegacyFieldType.Integer:
+                if (value.GetInteger() is not { } integer) return false;
+                cell = new(value, new AnalyticalNumber(integer, 0));
+                return true;
+            case LegacyFieldType.Decimal:
+                if (value.GetString() is not { } text ||
+                    !AnalyticalNumber.TryParse(text, out AnalyticalNumber number)) return false;
+                cell = new(value, number);
+                return true;
+            case LegacyFieldType.Reference:
+                return value.GetInteger() is not null;
+            case LegacyFieldType.Boolean:
+                return value.GetBoolean() is not null;
+            default:
+                return value.GetString() is not null;
+        }
+    }
 }

@@ -186,7 +186,7 @@ public sealed class NamedQueryResult
         var append = state.AppendPage(suppliedPlan, page);
         // This result is never changed. Success returns a new result that shares the earlier rows,
         // and failure returns only the diagnostic.
-        return append.State is { } nextState
+        return append.NextState is { } nextState
             ? new(new(nextState, rows.AddRange(append.Rows)), Diagnostic: null)
             : new(Result: null, append.Diagnostic);
     }

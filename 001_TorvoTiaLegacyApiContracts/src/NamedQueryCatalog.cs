@@ -417,7 +417,7 @@ public sealed partial class NamedQueryCatalog
             stored,
             directAttributes,
             expressions,
-            parameters);
+            slots);
         return (new(stored, filter, slots, fields, usage), null);
     }
 

@@ -93,7 +93,7 @@ internal sealed partial class NamedQueryResultState
         if (rows is null || rows.Count > expected.Request.PageSize)
         {
             return (null, null, new NamedQueryResultDiagnostic(
-                NamedQueryPageIssue.IncompatibleResult, field: "Rows"));
+                NamedQueryPageIssue.IncompatibleResult, Member: "Rows"));
         }
 
         if (page!.NextCursor is { } nextCursor && cursors.Contains(nextCursor))
@@ -114,19 +114,19 @@ internal sealed partial class NamedQueryResultState
                 || (transition.IsComplete ? reportedTotal != accepted : reportedTotal < accepted)))
         {
             return (null, null, new NamedQueryResultDiagnostic(
-                NamedQueryPageIssue.IncompatibleResult, field: "TotalCount"));
+                NamedQueryPageIssue.IncompatibleResult, Member: "TotalCount"));
         }
 
         if (!page.HasExpectedRecordIds(expected.Request.IncludeRecordIds))
         {
             return (null, null, new NamedQueryResultDiagnostic(
-                NamedQueryPageIssue.IncompatibleResult, field: "Id"));
+                NamedQueryPageIssue.IncompatibleResult, Member: "Id"));
         }
 
         if (!page.HasExpectedGroupCounts(expected.Request))
         {
             return (null, null, new NamedQueryResultDiagnostic(
-                NamedQueryPageIssue.IncompatibleResult, field: "GroupCount/Aggregates"));
+                NamedQueryPageIssue.IncompatibleResult, Member: "GroupCount/Aggregates"));
         }
 
         var acceptedRows = new QueryRow[rows.Count];
@@ -140,8 +140,8 @@ internal sealed partial class NamedQueryResultState
             {
                 return (null, null, new NamedQueryResultDiagnostic(
                     NamedQueryPageIssue.IncompatibleResult,
-                    field: "Values",
-                    rowIndex: index));
+                    Member: "Values",
+                    RowIndex: index));
             }
 
             var points = new Dictionary<string, LegacyValue>(fields.Count, StringComparer.Ordinal);
@@ -152,9 +152,9 @@ internal sealed partial class NamedQueryResultState
                 {
                     return (null, null, new NamedQueryResultDiagnostic(
                         NamedQueryPageIssue.IncompatibleResult,
-                        field: "Values",
-                        rowIndex: index,
-                        memberName: field));
+                        Member: "Values",
+                        RowIndex: index,
+                        Field: field));
                 }
 
                 points.Add(field, point);

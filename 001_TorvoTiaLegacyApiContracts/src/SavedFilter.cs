@@ -80,12 +80,12 @@ public sealed class SavedFilter
     {
         var placeholderExists = operandSlots == null ? null :
             new Func<string, bool>(operandSlots.ContainsKey);
-        // Without a reverse link a leaf may have one operand and no reference operand. With one it
-        // may have up to two of each.
+        // With a reverse link the tree starts one level down and two nodes are reserved, as
+        // QueryRequest.HasValidReverseLink checks it.
         if (condition == null || !condition.IsValid(
-            maximumOperands: hasReverseLink ? 2 : 1,
-            maximumReferenceOperands: hasReverseLink ? 2 : 0,
-            placeholderExists: placeholderExists))
+            rootDepth: hasReverseLink ? 2 : 1,
+            reservedNodes: hasReverseLink ? 2 : 0,
+            hasOperandSlot: placeholderExists))
         {
             return new SavedFilterCapture(null,
                 new SavedFilterValidation(null, null,

@@ -4,5 +4,10 @@ public enum SavedFilterCheckpointIssue
 {
     InvalidLength,
     InvalidPublication,
-    LimitExceeded
+    LimitExceeded,
+    InvalidHeader,
+    DigestMismatch,
+    InvalidJson,
+    InvalidDocument,
+    InvalidFilter
 }
