@@ -370,7 +370,7 @@ public sealed class AdminDirectoryView
 
     /// <summary>Bounded opaque-token text without control characters.</summary>
     private static bool ValidText(string? value, int maxCharacters) =>
-        OpaqueQueryToken.IsValid(value, maxCharacters, requireTrimmed: false) &&
+        OpaqueQueryToken.IsValid(value, maxCharacters) &&
         !value!.Any(char.IsControl);
 
     /// <summary>

@@ -315,7 +315,7 @@ public static class CommandGraphReview
                 !OpaqueQueryToken.IsValid(
                   text,
                   MaxLiteralCharacters,
-                  allowWhitespace: true))
+                  allowBlank: true))
             {
               return Reject(
                 CommandGraphIssue.InvalidLiteral,
