@@ -287,7 +287,7 @@ public static class ErpDocumentSettlement {
 
         // Can be negative when payments exceed the amount due.
         var remainder = amountDue.Subtract(credited);
-        var status = ErpSettlementStatus.Incomplete;
+        var settlementStatus = ErpSettlementStatus.Incomplete;
         LegacyValue? remainderAmount = null;
         LegacyValue? creditAmount = null;
         // An incomplete cut reports the credited total but leaves both remainder and credit null.
@@ -299,10 +299,10 @@ public static class ErpDocumentSettlement {
             // 0 with a credit of 30.
             if (remainder.Coefficient.Sign < 0) {
                 if (cut.CreditPolicy == ErpSettlementCreditPolicy.AllowCreditBalance) {
-                    status = ErpSettlementStatus.Credit;
+                    settlementStatus = ErpSettlementStatus.Credit;
                 }
                 else {
-                    status = ErpSettlementStatus.UnresolvedOverpayment;
+                    settlementStatus = ErpSettlementStatus.UnresolvedOverpayment;
                     remainderAmount = Text(default);
                     creditAmount = Text(credited.Subtract(amountDue));
                 }
@@ -310,13 +310,13 @@ public static class ErpDocumentSettlement {
             else {
                 // A zero remainder settles the document, nothing credited means unapplied, and
                 // anything in between is partial.
-                status = remainder.Coefficient.IsZero ? ErpSettlementStatus.Complete
+                settlementStatus = remainder.Coefficient.IsZero ? ErpSettlementStatus.Complete
                     : credited.Coefficient.IsZero ? ErpSettlementStatus.Unapplied
                     : ErpSettlementStatus.Partial;
             }
         }
         return new ErpSettlementResult(new ErpSettlementStatement(
-            cut, status, paymentsBuilder.MoveToImmutable(),
+            cut, settlementStatus, paymentsBuilder.MoveToImmutable(),
             Text(credited), remainderAmount, creditAmount), null);
     }
 

@@ -253,6 +253,14 @@ public static partial class ErpFulfilmentReport
     }
 
     /// <summary>
+    /// The unit is the line's non-null value of the bound unit field, typed as that field; a
+    /// reference unit carries its target class.
+    /// </summary>
+    private static ErpFulfilmentUnit? ReadUnit(LegacyRecord record, QuantityBinding binding) =>
+        record.Values.TryGetValue(binding.Unit.Name, out LegacyValue value) && !value.IsNull && ExchangeFieldProjection.MatchesField(binding.Unit, value)
+            ? new ErpFulfilmentUnit(binding.Unit.Type, value, binding.UnitReferenceClass) : null;
+
+    /// <summary>
     /// Lines are matched by id, so a replay with the same lines in another order still counts as
     /// the same snapshot.
     /// </summary>
