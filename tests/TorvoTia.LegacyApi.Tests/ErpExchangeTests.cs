@@ -1,0 +1,102 @@
+using System.Collections.Immutable;
+using TorvoTia.LegacyApi.Contracts;
+
+namespace TorvoTia.LegacyApi.Tests;
+
+/// <summary>ERP, exchange and change-feed jobs of the Contracts library (issue 11).</summary>
+public sealed class ErpExchangeTests
+{
+    // An order header class 10 (attr 1 "Number" text key) and a line class 11 (attr 3 "Order"
+    // reference to 10, attr 4 "Sku" text, attr 5 "Qty" integer; key Order+Sku), published in one
+    // model context under two revisions: r1 is the source, r2 the destination.
+    private static SavedFilterPublication Publication(string revision) => new("ctx", new PublishedModelRevision(revision,
+    [
+        new ClassModel(10, "Order", revision, [Field("Number", LegacyFieldType.Text, 1)])
+        {
+            UniqueConstraints = [new ClassUniqueConstraint("OrderNumber", [1])],
+        },
+        new ClassModel(11, "OrderLine", revision,
+            [Field("Order", LegacyFieldType.Reference, 3), Field("Sku", LegacyFieldType.Text, 4), Field("Qty", LegacyFieldType.Integer, 5)])
+        {
+            References = [new ClassReference(3, "Order", 10)],
+            UniqueConstraints = [new ClassUniqueConstraint("OrderSku", [3, 4])],
+        },
+    ])) { Database = "db" };
+
+    private static ClassField Field(string name, LegacyFieldType type, int attribute) => new(name, type, false) { AttributeId = attribute };
+
+    private static readonly ExchangePublicationPin SourcePin = new("ctx", "r1");
+    private static readonly ExchangePublicationPin DestinationPin = new("ctx", "r2");
+
+    private static ExchangeMapping Mapping() => new(SourcePin, DestinationPin,
+        new ExchangeObjectMapping(10, 10, "OrderNumber", "OrderNumber", [new(new(10, 1), new(10, 1))]),
+        [new ExchangeLineMapping(new ExchangeObjectMapping(11, 11, "OrderSku", "OrderSku",
+            [new(new(11, 4), new(11, 4)), new(new(11, 5), new(11, 5))]), 3, 3)]);
+
+    private static LegacyRecord Record(int id, params (string Name, LegacyValue Value)[] values) =>
+        new(id, values.ToDictionary(static pair => pair.Name, static pair => pair.Value));
+
+    private static ExchangeSourceDocument Order(ExchangePublicationPin pin, int id, string number, params (string Sku, long Qty)[] lines) =>
+        new(pin, 10, Record(id, ("Number", LegacyValue.FromText(number))),
+            [new ExchangeSourceLines(new(11, 3), [.. lines.Select((line, index) => Record(id * 100 + index,
+                ("Order", LegacyValue.FromInteger(id)), ("Sku", LegacyValue.FromText(line.Sku)), ("Qty", LegacyValue.FromInteger(line.Qty))))])]);
+
+    private static ExchangeReconciliationSnapshot Snapshot(ExchangePublicationPin pin, params ExchangeSourceDocument[] documents) =>
+        new(new ExchangeSnapshotPin(pin, "snap-" + pin.ModelRevision), true, [.. documents]);
+
+    [Fact] // C-PROJECT
+    public void ProjectionMapsOrderHeaderAndLinesToDestination()
+    {
+        var result = ExchangeFieldProjection.Project(Publication("r1"), Publication("r2"), Mapping(), Order(SourcePin, 7, "SO-7", ("A", 2), ("B", 5)));
+
+        Assert.Null(result.Diagnostic);
+        Assert.Equal("SO-7", result.Document!.Header.Fields.Single().Value.GetString());
+        Assert.Equal([2L, 5L], result.Document.Lines.Single().Rows.Select(row => row.Fields[1].Value.GetInteger()!.Value));
+    }
+
+    [Fact]
+    public void ProjectionRejectsLineOfAnotherOrderAndRepeatedLineKey()
+    {
+        var foreign = Order(SourcePin, 7, "SO-7", ("A", 2));
+        foreign = foreign with { Lines = [new ExchangeSourceLines(new(11, 3), [Record(1, ("Order", LegacyValue.FromInteger(8)), ("Sku", LegacyValue.FromText("A")), ("Qty", LegacyValue.FromInteger(1)))])] };
+        Assert.Equal("LINE_PARENT_MISMATCH", ExchangeFieldProjection.Project(Publication("r1"), Publication("r2"), Mapping(), foreign).Diagnostic!.Code);
+        Assert.Equal("AMBIGUOUS_LINE_IDENTITY", ExchangeFieldProjection.Project(Publication("r1"), Publication("r2"), Mapping(), Order(SourcePin, 7, "SO-7", ("A", 2), ("A", 3))).Diagnostic!.Code);
+    }
+
+    [Fact] // C-RECONCILE
+    public void ReconciliationCountsMissingDocumentsLinesAndDifferingValues()
+    {
+        var result = ExchangeReconciliation.Compare("run-1", Publication("r1"), Publication("r2"), new ExchangeMappingRevision("m1", null, Mapping()),
+            Snapshot(SourcePin, Order(SourcePin, 7, "SO-7", ("A", 2), ("B", 5)), Order(SourcePin, 8, "SO-8")),
+            Snapshot(DestinationPin, Order(DestinationPin, 70, "SO-7", ("A", 3))));
+
+        Assert.Null(result.Diagnostic);
+        Assert.Equal(new ExchangeReconciliationSummary(1, 0, 1, 0, 1), result.Report!.Summary);
+    }
+
+    [Fact]
+    public void ReconciliationRefusesIncompleteSnapshot()
+    {
+        var result = ExchangeReconciliation.Compare("run-1", Publication("r1"), Publication("r2"), new ExchangeMappingRevision("m1", null, Mapping()),
+            Snapshot(SourcePin) with { IsComplete = false }, Snapshot(DestinationPin));
+        Assert.Equal("INCOMPLETE_SNAPSHOT", result.Diagnostic!.Code);
+    }
+
+    [Fact] // C-MAPPING
+    public void MappingHistoryPublishesRevisionAndReplaysIdenticalRetry()
+    {
+        var history = ExchangeMappingHistory.Open("m1", Publication("r1"), Publication("r2"), Mapping()).History!;
+        var next = Mapping() with { Destination = new ExchangePublicationPin("ctx", "r3") };
+        var preview = history.Preview("m1", "m2", Publication("r1"), Publication("r3"), next);
+
+        var published = history.Publish(preview);
+        var retried = history.Publish(preview);
+        var stale = history.Publish(history.Preview("m1", "m3", Publication("r1"), Publication("r3"), next));
+
+        Assert.Equal(("m2", "m1", false), (published.Definition!.Revision, published.Definition.BaseRevision, published.Replayed));
+        Assert.True(retried.Replayed);
+        Assert.Equal("STALE_MAPPING_REVISION", stale.Diagnostic!.Code);
+        Assert.Equal(["m1", "m2"], history.ReadHistory().Select(revision => revision.Revision));
+        Assert.Same(history.Current, history.Find("m2"));
+    }
+}
