@@ -99,4 +99,52 @@ public sealed class ErpExchangeTests
         Assert.Equal(["m1", "m2"], history.ReadHistory().Select(revision => revision.Revision));
         Assert.Same(history.Current, history.Find("m2"));
     }
+    private static readonly ExchangeConflictProfile ConflictProfile = new("profile", "p1", "m1", SourcePin, DestinationPin);
+    private static readonly ExchangeConflictFieldAddress QtyAddress = new(new(new(11, 3), new(11, 3)), new(11, 5), new(11, 5));
+
+    // Baseline qty 2; local changed it to 3 and external to 4, so both sides moved.
+    private static ExchangeConflictResult ReviewQtyConflict(ExchangeFieldOwner owner) => ExchangeReconciliation.ReviewConflicts(
+        "run-1", ConflictProfile, new ExchangeOwnershipPolicy(ConflictProfile, "policy-1", [new(QtyAddress, owner)]),
+        Publication("r1"), Publication("r2"), new ExchangeMappingRevision("m1", null, Mapping()),
+        Snapshot(SourcePin, Order(SourcePin, 7, "SO-7", ("A", 2))) with { Pin = new(SourcePin, "baseline") },
+        Snapshot(SourcePin, Order(SourcePin, 7, "SO-7", ("A", 3))),
+        Snapshot(DestinationPin, Order(DestinationPin, 70, "SO-7", ("A", 4))));
+
+    [Fact] // C-CONFLICTS
+    public void ConflictReviewReportsFieldChangedOnBothSidesWithItsOwner()
+    {
+        var conflict = Assert.Single(ReviewQtyConflict(ExchangeFieldOwner.External).Report!.Conflicts);
+
+        Assert.Equal((2L, 3L, 4L), (conflict.BaselineValue!.Value.GetInteger(), conflict.LocalValue.GetInteger(), conflict.ExternalValue.GetInteger()));
+        Assert.Equal(ExchangeConflictDisposition.ReviewProposedExternalValue, conflict.Disposition);
+        Assert.Equal(4L, conflict.SuggestedValue!.Value.GetInteger());
+        Assert.Equal(ExchangeConflictDisposition.SharedOwnership, ReviewQtyConflict(ExchangeFieldOwner.Shared).Report!.Conflicts[0].Disposition);
+    }
+
+    [Fact] // C-CONFLICTJ
+    public void ConflictJournalRecordsDecisionAndReopensFromCapture()
+    {
+        var report = ReviewQtyConflict(ExchangeFieldOwner.Shared).Report!;
+        var reportPin = ExchangeConflictDecisionJournal.PinReport(report);
+        ExchangeConflictSourceReceipt Receipt(ExchangeConflictReceiptSide side, ExchangeSnapshotPin snapshot, byte[] content) =>
+            new(new(side + "-receipt", side, ConflictProfile, snapshot, Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(content))), content);
+        var local = Receipt(ExchangeConflictReceiptSide.Local, report.Local, [1, 2]);
+        var external = Receipt(ExchangeConflictReceiptSide.External, report.External, [3]);
+        var evidence = new ExchangeConflictJournalEvidence(reportPin, local.Pin, external.Pin);
+        var journalId = Guid.NewGuid();
+        var journal = ExchangeConflictDecisionJournal.Open(journalId, report, evidence, local, external).Journal!;
+        var target = journal.ReviewableConflicts.Single().Target;
+        var decision = new ExchangeConflictDecision(journalId, "d1", 0, target, "reviewer", ExchangeConflictDecisionChoice.External, "agreed", null);
+
+        var appended = journal.Append(decision).Next!;
+        var stale = appended.Append(decision with { DecisionId = "d2" });
+        var capture = appended.Capture();
+        var reopened = ExchangeConflictDecisionJournal.Reopen(capture.Head, capture.Bytes, report, evidence, local, external);
+
+        Assert.Equal("STALE_CONFLICT_JOURNAL_REVISION", stale.Diagnostic!.Code);
+        Assert.Equal(1, reopened.Journal!.Revision);
+        Assert.Equal(ExchangeConflictDecisionChoice.External, reopened.Journal.FindCurrent(target)!.Decision.Choice);
+        Assert.Equal("CONFLICT_JOURNAL_DIGEST_MISMATCH",
+            ExchangeConflictDecisionJournal.Reopen(capture.Head, [.. capture.Bytes, 32], report, evidence, local, external).Diagnostic!.Code);
+    }
 }
