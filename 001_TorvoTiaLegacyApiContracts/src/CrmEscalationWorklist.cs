@@ -97,7 +97,7 @@ public static class CrmEscalationWorklist
         var unavailable = (CrmSlaTiming? sla, CrmTimingDiagnostic? issue)
             => new CrmEscalationCaseDecision(item.Input, item.AcknowledgementRevision,
                 CrmEscalationCaseDisposition.Unavailable, sla, issue);
-        var previewRequest = new CrmTimingPreviewRequest(item.Input, request.TimingPolicyRevision, request.EvaluatedAt);
+        var previewRequest = new CrmTimingPreviewRequest(item.Input, request.TimingPolicyRevision, request.EvaluatedAt, null);
         var preview = CrmTimingPreview.Evaluate(previewRequest, policy, item.Case, null);
         if (preview.Report is not { } report)
             return unavailable(null, preview.Diagnostic);

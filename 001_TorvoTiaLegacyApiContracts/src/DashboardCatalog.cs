@@ -1186,12 +1186,14 @@ public sealed class DashboardCatalog
             }
 
             resolved = new ResolvedDashboardBinding(binding.Slot, field.Type,
-                attribute, field);
+                attribute, field, null)
+            {
             // The "is ... or ..." pattern binds tighter than &&, so this reads as (Date or
             // DateTime) and the slot declares "dateRange".
-            resolved.SupportsDateRange = field.Type is LegacyFieldType.Date or
+            SupportsDateRange = field.Type is LegacyFieldType.Date or
                 LegacyFieldType.DateTime &&
-                rule.Interactions.Contains("dateRange");
+                rule.Interactions.Contains("dateRange")
+            };
         }
         else if (binding is { ClassId: null, AttributeId: null } &&
             binding.MeasureId is string measureId &&

@@ -209,7 +209,7 @@ internal static class DashboardDrillDownPlanner
                     || observed.Attribute != binding.Attribute
                     || observed.Aggregate is not null
                     || observed.FieldValue is not { } value
-                    || !DashboardResultAssembler.MatchesField(
+                    || !ExchangeFieldProjection.MatchesField(
                         binding.Field,
                         value))
                 {

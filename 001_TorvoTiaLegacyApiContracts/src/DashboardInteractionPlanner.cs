@@ -26,7 +26,7 @@ public sealed class DashboardInteractionPlanner
         Panel = panel;
         filters = ImmutableDictionary<string, ImmutableArray<DashboardCrossFilter>>.Empty;
         drillPaths = ImmutableDictionary<string, ImmutableStack<DrillFrame>>.Empty;
-        var initial = new DashboardInteractionScope(catalog.ModelContext, catalog.ModelRevision, panel.Id, panel.Revision, selectionId);
+        var initial = new DashboardInteractionScope(catalog.ModelContext, catalog.ModelRevision, panel.Id, panel.Revision, selectionId, null);
         // A draft revision is folded into the hash, so a draft session never shares a selection
         // revision with a published session over the same scope. With no draft, only the scope is
         // hashed.

@@ -328,7 +328,7 @@ public sealed class DashboardMeasure
             }
 
             // Captures against the same model index used for the rest of binding.
-            var capture = SavedFilter.CaptureTemplate(publication, definition.ClassId, condition, model: model);
+            var capture = SavedFilter.CaptureTemplate(publication, definition.ClassId, condition, ImmutableDictionary<string, LegacyFieldType>.Empty, false, model);
             if (capture.Filter is { } filter)
             {
                 return filter.OriginalCondition;

@@ -57,7 +57,7 @@ internal static class DashboardPivotXlsxExport
             ReadRows(table));
         return new DashboardPivotXlsxResult(
             raw.Xlsx,
-            Diagnostic: null,
+            PivotDiagnostic: null,
             raw.Diagnostic);
     }
 
@@ -128,7 +128,7 @@ internal static class DashboardPivotXlsxExport
                     bodyColumn + measureIndex,
                     table.MeasureSlots[measureIndex].Type,
                     value,
-                    NumericFormat: formats[measureIndex]);
+                    NumberFormat: formats[measureIndex]);
             }
         }
     }

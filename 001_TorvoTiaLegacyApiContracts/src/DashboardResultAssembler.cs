@@ -143,7 +143,7 @@ internal static partial class DashboardResultAssembler
         }
         if (observation.Attribute != binding.Attribute || observation.Aggregate is not null)
             return new(DashboardResultIssue.FieldBindingMismatch, path, binding.Slot);
-        if (observation.FieldValue is not { } value || !MatchesField(binding.Field, value))
+        if (observation.FieldValue is not { } value || !ExchangeFieldProjection.MatchesField(binding.Field, value))
             return new(DashboardResultIssue.InvalidFieldValue, path + "/fieldValue", binding.Slot);
         return null;
     }
