@@ -40,31 +40,31 @@ public static class CrmDuplicateSearch
         }
         if (ExchangeFieldProjection.PublicationPin(publication) != export)
         {
-            return Reject(CrmDuplicateSearchIssue.ContextMismatch);
+            return Reject(CrmDuplicateSearchIssue.PublicationMismatch);
         }
 
         if (policy is null || policy.Publication != export || policy.ClassId != scope.ClassId || policy.Revision != scope.RulesRevision)
         {
             return Reject(CrmDuplicateSearchIssue.PolicyMismatch);
         }
-        if (projections.IsDefault) { return Reject(CrmDuplicateSearchIssue.MissingProjection); }
-        if (policy.Rules.IsDefaultOrEmpty) { return Reject(CrmDuplicateSearchIssue.InvalidRule); }
+        if (projections.IsDefault) { return Reject(CrmDuplicateSearchIssue.MissingProjections); }
+        if (policy.Rules.IsDefaultOrEmpty) { return Reject(CrmDuplicateSearchIssue.InvalidRules); }
         if (projections.Length > MaxRecords || policy.Rules.Length > MaxRules) { return Reject(CrmDuplicateSearchIssue.LimitExceeded); }
 
         // Duplicate searches must bind to the caller's current published model
         // snapshot.
-        if (policy.Rules.Any(rule => rule is null)) { return Reject(CrmDuplicateSearchIssue.InvalidRule); }
+        if (policy.Rules.Any(rule => rule is null)) { return Reject(CrmDuplicateSearchIssue.InvalidRules); }
         var index = PublishedModelCompatibilityAnalyzer.IndexModel(
             publication?.Model,
             PublishedModelEvidenceSource.CurrentModel,
             []);
         if (index is null)
         {
-            return Reject(CrmDuplicateSearchIssue.ModelUnavailable);
+            return Reject(CrmDuplicateSearchIssue.InvalidPublication);
         }
         if (!index.Classes.ContainsKey(scope.ClassId))
         {
-            return Reject(CrmDuplicateSearchIssue.UnknownClass);
+            return Reject(CrmDuplicateSearchIssue.ClassNotPublished);
         }
 
         // Ordinal ordering by id lets the loop detect duplicate ids by comparing neighbours, and
@@ -75,9 +75,9 @@ public static class CrmDuplicateSearch
         {
             var rule = rules[ruleIndex];
             if (!OpaqueQueryToken.IsValid(rule.Id) || ruleIndex + 1 < rules.Length && rule.Id == rules[ruleIndex + 1].Id
-                || rule.Fields.IsDefaultOrEmpty) { return Reject(CrmDuplicateSearchIssue.InvalidRule); }
+                || rule.Fields.IsDefaultOrEmpty) { return Reject(CrmDuplicateSearchIssue.InvalidRules); }
             if (rule.Fields.Length > MaxFieldsPerRule) { return Reject(CrmDuplicateSearchIssue.LimitExceeded); }
-            if (rule.Fields.Any(field => field is null)) { return Reject(CrmDuplicateSearchIssue.InvalidRule); }
+            if (rule.Fields.Any(field => field is null)) { return Reject(CrmDuplicateSearchIssue.InvalidRules); }
             // Policy equality is order-insensitive, but every retained rule,
             // projection, counter, and pair set must be byte-for-byte equal
             // independent of the caller's incidental field order.
@@ -97,7 +97,7 @@ public static class CrmDuplicateSearch
             rules[ruleIndex] = rule with { Fields = fields };
         }
 
-        if (projections.Any(row => row is null)) { return Reject(CrmDuplicateSearchIssue.InvalidProjection); }
+        if (projections.Any(row => row is null)) { return Reject(CrmDuplicateSearchIssue.InvalidRecord); }
         var records = new SortedDictionary<int, RecordEvidence>();
         // Sorting by record id lets the loop detect duplicate ids by comparing neighbours.
         CrmDuplicateProjection[] ordered = [.. projections.OrderBy(row => row.RecordId)];
@@ -106,10 +106,10 @@ public static class CrmDuplicateSearch
             var projection = ordered[index2];
             if (index2 + 1 < ordered.Length && projection.RecordId == ordered[index2 + 1].RecordId)
             {
-                return Reject(CrmDuplicateSearchIssue.DuplicateProjection, projection.RecordId);
+                return Reject(CrmDuplicateSearchIssue.AmbiguousRecordIdentity, projection.RecordId);
             }
-            if (projection.Scope != scope) { return Reject(CrmDuplicateSearchIssue.AuthorityMismatch, projection.RecordId); }
-            if (projection.RecordId == 0 || projection.Values is null) { return Reject(CrmDuplicateSearchIssue.InvalidProjection, projection.RecordId); }
+            if (projection.Scope != scope) { return Reject(CrmDuplicateSearchIssue.ProjectionScopeMismatch, projection.RecordId); }
+            if (projection.RecordId == 0 || projection.Values is null) { return Reject(CrmDuplicateSearchIssue.InvalidRecord, projection.RecordId); }
             var evidence = new RecordEvidence();
             foreach (var (attributeId, field) in referencedFields)
             {
@@ -186,7 +186,7 @@ public static class CrmDuplicateSearch
                 records[right].HasAmbiguousPair = true;
             }
             pairs.Add(new CrmDuplicatePair(left, right,
-                ambiguous ? CrmDuplicatePairStatus.Ambiguous : CrmDuplicatePairStatus.Definite,
+                ambiguous ? CrmDuplicatePairStatus.Ambiguous : CrmDuplicatePairStatus.Candidate,
                 [.. matchedRules]));
         }
 
@@ -205,11 +205,11 @@ public static class CrmDuplicateSearch
         public bool HasAmbiguousPair { get; set; }
         public CrmDuplicateRecordReview Review(int recordId)
         {
-            // Statuses rank Ambiguous, then Matched, then Incomplete, then NoMatch.
+            // Statuses rank Ambiguous, then Candidate, then MissingEvidence, then NoMatch.
             CrmDuplicateRecordStatus status =
                 HasAmbiguousPair ? CrmDuplicateRecordStatus.Ambiguous :
-                PeerCount > 0 ? CrmDuplicateRecordStatus.Matched :
-                IncompleteRuleIds.Count > 0 ? CrmDuplicateRecordStatus.Incomplete :
+                PeerCount > 0 ? CrmDuplicateRecordStatus.Candidate :
+                IncompleteRuleIds.Count > 0 ? CrmDuplicateRecordStatus.MissingEvidence :
                 CrmDuplicateRecordStatus.NoMatch;
             return new(recordId, status, [.. IncompleteRuleIds]);
         }
@@ -226,7 +226,7 @@ public static class CrmDuplicateSearch
                 evidence.Values.TryGetValue(rule.Fields[index].AttributeId, out key[index]);
             }
             // A record missing any field of the rule takes no part in that rule's groups and lists
-            // the rule as incomplete. Its review shows Incomplete only if no pair matched it.
+            // the rule as incomplete. Its review shows MissingEvidence only if no pair matched it.
             if (key.Any(value => value.IsNull)) { evidence.IncompleteRuleIds.Add(rule.Id); continue; }
             if (!groups.TryGetValue(key, out var recordIds)) { groups.Add(key, recordIds = []); }
             recordIds.Add(recordId);

@@ -7,14 +7,6 @@ namespace TorvoTia.LegacyApi.Contracts;
 /// These enums have no converter attribute, so their JSON form follows the serializer options in
 /// use.
 /// </summary>
-public enum CrmEscalationCaseDisposition { NotDue, DueLevels, Closed, Cancelled, Unavailable,
-    ActionDue,
-    NoActionDue
-}
-public enum CrmEscalationReason { SlaDeadlineReached, SlaOverdueThresholdReached,
-    SlaDeadline,
-    SlaOverdue
-}
-public enum CrmEscalationAcknowledgementState { Outstanding, Acknowledged,
-    Pending
-}
+public enum CrmEscalationCaseDisposition { NotDue, DueLevels, Closed, Cancelled, Unavailable }
+public enum CrmEscalationReason { SlaDeadlineReached, SlaOverdueThresholdReached }
+public enum CrmEscalationAcknowledgementState { Outstanding, Acknowledged }

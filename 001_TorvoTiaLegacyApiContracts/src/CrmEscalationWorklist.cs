@@ -145,7 +145,7 @@ public static class CrmEscalationWorklist
             var hasAcknowledgement = acknowledged.TryGetValue(level.LevelKey, out var earlierAcknowledgedAt);
             // A level is due only once the case is overdue by at least that level's delay. An
             // acknowledgement for a level that is not yet due makes the whole case unavailable.
-            if (sla.State == CrmSlaDeadlineState.Met || sla.OverdueBy < delay)
+            if (sla.State == CrmSlaDeadlineState.Pending || sla.OverdueBy < delay)
             {
                 if (hasAcknowledgement)
                     return unavailable(sla, new("ACKNOWLEDGEMENT_BEFORE_TRIGGER", "/acknowledgements/entries"));
@@ -168,16 +168,16 @@ public static class CrmEscalationWorklist
                 item.Input,
                 level.LevelKey,
                 value,
-                delay == TimeSpan.Zero ? CrmEscalationReason.SlaDeadline : CrmEscalationReason.SlaOverdue,
+                delay == TimeSpan.Zero ? CrmEscalationReason.SlaDeadlineReached : CrmEscalationReason.SlaOverdueThresholdReached,
                 delay,
                 level.Destination,
-                hasAcknowledgement ? CrmEscalationAcknowledgementState.Acknowledged : CrmEscalationAcknowledgementState.Pending,
+                hasAcknowledgement ? CrmEscalationAcknowledgementState.Acknowledged : CrmEscalationAcknowledgementState.Outstanding,
                 hasAcknowledgement ? earlierAcknowledgedAt : null));
         }
         // Work items are published only after every level has passed. A case that turns
         // unavailable partway through leaves nothing in the worklist.
         worklist.AddRange(items);
         return new CrmEscalationCaseDecision(item.Input, item.AcknowledgementRevision,
-            items.Count == 0 ? CrmEscalationCaseDisposition.NoActionDue : CrmEscalationCaseDisposition.ActionDue, sla, null);
+            items.Count == 0 ? CrmEscalationCaseDisposition.NotDue : CrmEscalationCaseDisposition.DueLevels, sla, null);
     }
 }

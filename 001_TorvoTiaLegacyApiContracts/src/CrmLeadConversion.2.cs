@@ -21,9 +21,5 @@ public enum CrmLeadConversionIssue
     MissingLead, MissingTargetReceipt, UnexpectedOmission,
     ExistingTargetNotAllowed, MissingExistingTarget,
     CreatedTargetAlreadyPresent, MissingAfterTarget,
-    MissingMappedValue, ContradictoryMappedValue, NoResultingEntity,
-    DuplicateRecord,
-    IncompleteSnapshot,
-    InvalidRecordBundle,
-    SnapshotScopeMismatch
+    MissingMappedValue, ContradictoryMappedValue, NoResultingEntity
 }

@@ -23,11 +23,11 @@ public static class CrmLeadConversionOutcome
         // scope reports a mismatch even when it is also incomplete.
         if (snapshot is not null && (snapshot.Scope != scope || snapshot.Revision != revision))
             return (null, new CrmConversionDiagnostic(
-                CrmLeadConversionIssue.SnapshotScopeMismatch, path));
+                CrmLeadConversionIssue.SnapshotMismatch, path));
         // A default ImmutableArray would throw on Length below, so it counts as incomplete.
         if (snapshot is null || !snapshot.IsComplete || snapshot.Records.IsDefault)
             return (null, new CrmConversionDiagnostic(
-                CrmLeadConversionIssue.IncompleteSnapshot, path));
+                CrmLeadConversionIssue.MissingSnapshot, path));
 
         var rows = new Dictionary<CrmConversionRecordRef, CrmConversionRecord>();
         for (var index = 0; index < snapshot.Records!.Length; index++)
@@ -42,12 +42,12 @@ public static class CrmLeadConversionOutcome
                     new PublishedAttributeId(row.Record.ClassId, pair.Key), out var field) ||
                     !ExchangeFieldProjection.MatchesField(field, pair.Value)))
                 return (null, new CrmConversionDiagnostic(
-                    CrmLeadConversionIssue.InvalidRecordBundle, entryPath));
+                    CrmLeadConversionIssue.InvalidRecord, entryPath));
             // The first repeated record ref fails the snapshot instead of replacing the earlier
             // row.
             if (!rows.TryAdd(row.Record, row))
                 return (null, new CrmConversionDiagnostic(
-                    CrmLeadConversionIssue.DuplicateRecord, entryPath, Record: row.Record));
+                    CrmLeadConversionIssue.AmbiguousRecord, entryPath, Record: row.Record));
         }
         return (rows, null);
     }

@@ -16,8 +16,4 @@ public enum CrmCaseTimingState { Running = 1, Closed, Cancelled }
 /// Pending is zero, so an unset state reads as Pending.
 /// </summary>
 [JsonConverter(typeof(JsonStringEnumConverter<CrmSlaDeadlineState>))]
-public enum CrmSlaDeadlineState { Pending, Due, Overdue,
-    DueNow,
-    Met,
-    WithinTarget
-}
+public enum CrmSlaDeadlineState { Pending, Due, Overdue }

@@ -97,10 +97,10 @@ public static class CrmTimingPreview
         // Measure walks the intervals up to endAt, so endAt must lie inside the calendar coverage.
         if (basis == CrmTimingBasis.WorkingCalendar && !Covers(policy.Calendar, endAt))
             return new CrmSlaTimingPreview(null, new CrmTimingDiagnostic("CALENDAR_COVERAGE_INSUFFICIENT", "/policy/calendar"));
-        var outcome = endAt < deadline ? CrmSlaDeadlineState.WithinTarget
-            : endAt == deadline ? CrmSlaDeadlineState.DueNow
+        var outcome = endAt < deadline ? CrmSlaDeadlineState.Pending
+            : endAt == deadline ? CrmSlaDeadlineState.Due
                 : CrmSlaDeadlineState.Overdue;
-        // Remaining and overdue never both hold a value; at DueNow both are zero.
+        // Remaining and overdue never both hold a value; at Due both are zero.
         var remaining = endAt < deadline ? Measure(endAt, deadline, basis, policy.Calendar) : TimeSpan.Zero;
         var overdue = endAt > deadline ? Measure(deadline, endAt, basis, policy.Calendar) : TimeSpan.Zero;
         return new CrmSlaTimingPreview(

@@ -17,8 +17,7 @@ public enum DashboardCatalogIssue
     ClassNotPublished, FieldNotPublished, MeasureRevisionNotPublished, BindingTypeMismatch,
     InvalidElementFilter, InvalidInteractionEdge, DuplicateInteractionEdge, InvalidDrillDownHierarchy,
     UnsupportedSetting,
-    InvalidDraft, DraftPublicationMismatch, DraftRevisionMismatch, BasePanelRevisionMismatch,
-    MeasureInvalid
+    InvalidDraft, DraftPublicationMismatch, DraftRevisionMismatch, BasePanelRevisionMismatch
 }
 
 /// <summary>

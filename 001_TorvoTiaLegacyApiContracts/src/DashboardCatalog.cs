@@ -448,7 +448,7 @@ public sealed class DashboardCatalog
             if (bound.Measure is not { } measure)
             {
                 var diagnostic = bound.Diagnostic!;
-                return new(null, new(DashboardCatalogIssue.MeasureInvalid,
+                return new(null, new(DashboardCatalogIssue.InvalidMeasure,
                     path + diagnostic.Pointer, snapshot.Measures[index]?.Id,
                     diagnostic));
             }
