@@ -33,7 +33,7 @@ internal static partial class ReportWorkbookCommand
 				ownedDirectory(),
 				"ENGINE_CLEANUP_FAILED");
 		}
-		if (outcome != LocalCalcOutcome.Success)
+		if (outcome != LocalCalcOutcome.Completed)
 		{
 			var code = outcome switch
 			{

@@ -89,7 +89,7 @@ internal static partial class ReportWorkbookCommand
 					"ENGINE_NOT_CONFIGURED");
 			}
 			// A SHA-256 digest in hex is exactly 64 characters. The executable must be an absolute
-			// path whose file name is soffice.com.
+			// path whose file name is soffice.com (soffice outside Windows).
 			if (profile.EngineName !=
 				"LibreOffice Calc" ||
 				profile.EngineVersion != configuration.Version ||
@@ -98,7 +98,7 @@ internal static partial class ReportWorkbookCommand
 				!Path.IsPathFullyQualified(configuration.Executable) ||
 				!string.Equals(
 					Path.GetFileName(configuration.Executable),
-					"soffice.com",
+					OperatingSystem.IsWindows() ? "soffice.com" : "soffice",
 					StringComparison.OrdinalIgnoreCase))
 			{
 				throw new CommandFileError(
