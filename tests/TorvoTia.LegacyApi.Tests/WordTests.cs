@@ -1,0 +1,198 @@
+using System.Collections.Immutable;
+using System.IO.Compression;
+using System.Security.Cryptography;
+using System.Text;
+using TorvoTia.LegacyApi.Contracts;
+
+namespace TorvoTia.LegacyApi.Tests;
+
+public sealed class WordTests
+{
+    private static readonly byte[] Png = [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 7, 7];
+
+    private static readonly ImmutableArray<WordTextBinding> TextBindings =
+    [
+        new("CustomerName", "name", LegacyFieldType.Text, true) { Target = WordTextTarget.Bookmark },
+        new("OrderNo", "number", LegacyFieldType.Integer, true) { Target = WordTextTarget.ContentControl },
+        new("Total", "total", LegacyFieldType.Decimal, true) { Target = WordTextTarget.MergeField }
+    ];
+
+    private static readonly Dictionary<string, LegacyValue> Values = new()
+    {
+        ["name"] = LegacyValue.FromText("Acme Ltd"),
+        ["number"] = LegacyValue.FromInteger(1042),
+        ["total"] = LegacyValue.FromDecimal(99.5m)
+    };
+
+    [Fact]
+    public void SubstituteFillsTextTargetsAndRepeatsRows()
+    {
+        var repeat = new WordTableRowRepeat("LineRow",
+            [new("Product", "product", LegacyFieldType.Text, true) { Target = WordTextTarget.ContentControl }],
+            [Item("Bolt"), Item("Nut")],
+            WordTableRowEmptyPolicy.PreservePrototype);
+
+        var result = WordTextSubstitution.Substitute(BuildDocx(), TextBindings, Values, repeat);
+
+        Assert.Null(result.Diagnostic);
+        var document = ReadPart(result.Docx, "word/document.xml");
+        Assert.Contains(">Acme Ltd<", document);
+        Assert.Contains(">1042<", document);
+        Assert.Contains(">99.5<", document);
+        Assert.Contains(">Bolt<", document);
+        Assert.Contains(">Nut<", document);
+        Assert.DoesNotContain("LineRow", document);
+    }
+
+    [Fact]
+    public void SubstituteReportsBindingWithoutSiteAndAppliesEmptyPolicy()
+    {
+        ImmutableArray<WordTextBinding> missing = [.. TextBindings, new WordTextBinding("Nowhere", "name", LegacyFieldType.Text, true) { Target = WordTextTarget.Bookmark }];
+        var failed = WordTextSubstitution.Substitute(BuildDocx(), missing, Values);
+        Assert.Null(failed.Docx);
+        Assert.Equal(new WordTextDiagnostic(WordTextIssue.MissingBookmark, 3), failed.Diagnostic);
+
+        ImmutableArray<WordTextBinding> fallback =
+            [TextBindings[0] with { Required = false, EmptyPolicy = WordTextEmptyPolicy.UseFallback, FallbackText = "(no name)" }];
+        var filled = WordTextSubstitution.Substitute(BuildDocx(), fallback,
+            new Dictionary<string, LegacyValue> { ["name"] = LegacyValue.FromText("") });
+        Assert.Contains(">(no name)<", ReadPart(filled.Docx, "word/document.xml"));
+    }
+
+    [Fact]
+    public void SubstitutePictureReplacesImageAndRefusesOtherBytes()
+    {
+        var binding = new WordPictureBinding("Logo");
+
+        var replaced = WordTextSubstitution.SubstitutePicture(BuildDocx(), binding, new ReadOnlyMemory<byte>(Png));
+        var refused = WordTextSubstitution.SubstitutePicture(BuildDocx(), binding, new ReadOnlyMemory<byte>("GIF89a"u8.ToArray()));
+
+        Assert.Null(replaced.Diagnostic);
+        using (var archive = new ZipArchive(new MemoryStream(replaced.Docx)))
+            Assert.Single(archive.Entries, entry => entry.FullName.StartsWith("word/media/legacy-api-picture-") && entry.Length == Png.Length);
+        Assert.Equal(WordTextIssue.UnsupportedPictureFormat, refused.Diagnostic.Issue);
+    }
+
+    [Fact]
+    public void CatalogPreparesPlanThatRunsTheTemplate()
+    {
+        var template = BuildDocx();
+        var load = DocumentTemplateCatalog.Load(Snapshot(template), Publication, Adapter);
+        Assert.Null(load.Diagnostic);
+
+        var preparation = load.Catalog.Prepare(Source, Selector(), new DocumentTemplateRunContext(5, [5]));
+        Assert.Null(preparation.Diagnostic);
+        var run = WordTextSubstitution.Run(preparation.Plan, template, TextBindings, Values);
+
+        Assert.Null(run.Diagnostic);
+        Assert.Equal(preparation.Plan.Template.Sha256, run.ActualTemplateSha256);
+        Assert.Contains(">Acme Ltd<", ReadPart(run.Docx, "word/document.xml"));
+        var tampered = WordTextSubstitution.Run(preparation.Plan, template.Append((byte)0).ToArray(), TextBindings, Values);
+        Assert.Equal(WordTextIssue.TemplateDigestMismatch, tampered.Diagnostic.Issue);
+    }
+
+    [Fact]
+    public void CatalogRejectsUnknownUnavailableAndForeignInputs()
+    {
+        var template = BuildDocx();
+        var catalog = DocumentTemplateCatalog.Load(Snapshot(template), Publication, Adapter).Catalog;
+
+        Assert.Equal(DocumentTemplateIssue.TemplateNotFound,
+            catalog.Lookup(Source, Selector() with { DocumentType = "invoice" }).Diagnostic.Issue);
+        Assert.Equal(DocumentTemplateIssue.TemplateUnavailable, catalog.Prepare(Source,
+            Selector() with { TemplateId = "retired" }, new DocumentTemplateRunContext(5, [5])).Diagnostic.Issue);
+        Assert.Equal(DocumentTemplateIssue.InvalidSelection, catalog.Prepare(Source, Selector(),
+            new DocumentTemplateRunContext(5, [5, 5])).Diagnostic.Issue);
+        Assert.Equal(DocumentTemplateIssue.IncompatibleAdapter, DocumentTemplateCatalog.Load(Snapshot(template),
+            Publication, Adapter with { AdapterVersion = "2.0" }).Diagnostic.Issue);
+    }
+
+    private static IReadOnlyDictionary<string, LegacyValue> Item(string product) =>
+        new Dictionary<string, LegacyValue> { ["product"] = LegacyValue.FromText(product) };
+
+    private static readonly DocumentTemplateSource Source = new("ctx", "m1", "templates", "r1", 1, "1.0", LegacyDatabaseVersion.V11);
+
+    private static readonly AdapterDescriptor Adapter = new(1, "1.0", LegacyDatabaseVersion.V11, LegacyCapabilityStatus.Declared);
+
+    private static readonly SavedFilterPublication Publication = new("ctx", new PublishedModelRevision("m1",
+    [
+        new ClassModel(10, "Order", "m1",
+        [
+            new ClassField("Name", LegacyFieldType.Text, true) { AttributeId = 1 },
+            new ClassField("Number", LegacyFieldType.Integer, false) { AttributeId = 2 }
+        ])
+    ]));
+
+    private static DocumentTemplateSelector Selector() => new(10, "sales", "letter", "word", "order-letter", "1");
+
+    private static DocumentTemplateSnapshot Snapshot(byte[] template)
+    {
+        var sha = Convert.ToHexStringLower(SHA256.HashData(template));
+        return new DocumentTemplateSnapshot(Source,
+        [
+            new DocumentTemplateDescriptor("order-letter", "1", 10, "sales", "letter", "word", sha,
+                LegacyCapabilityStatus.Verified, DocumentTemplateContextSupport.None),
+            new DocumentTemplateDescriptor("retired", "1", 10, "sales", "letter", "word", sha,
+                LegacyCapabilityStatus.Unavailable, DocumentTemplateContextSupport.None)
+        ]);
+    }
+
+    private static string ReadPart(byte[] docx, string name)
+    {
+        using var archive = new ZipArchive(new MemoryStream(docx));
+        using var reader = new StreamReader(archive.GetEntry(name)!.Open());
+        return reader.ReadToEnd();
+    }
+
+    /// <summary>
+    /// A bookmark, a text control, a MERGEFIELD, a picture control and a table with a tagged
+    /// prototype row.
+    /// </summary>
+    private static byte[] BuildDocx()
+    {
+        const string body = """
+            <w:document xmlns:w="http://schemas.openxmlformats.org/wordprocessingml/2006/main"
+              xmlns:r="http://schemas.openxmlformats.org/officeDocument/2006/relationships"
+              xmlns:wp="http://schemas.openxmlformats.org/drawingml/2006/wordprocessingDrawing"
+              xmlns:a="http://schemas.openxmlformats.org/drawingml/2006/main"
+              xmlns:pic="http://schemas.openxmlformats.org/drawingml/2006/picture"><w:body>
+            <w:p><w:bookmarkStart w:id="0" w:name="CustomerName"/><w:r><w:t>name</w:t></w:r><w:bookmarkEnd w:id="0"/></w:p>
+            <w:p><w:sdt><w:sdtPr><w:tag w:val="OrderNo"/><w:text/></w:sdtPr><w:sdtContent><w:r><w:t>number</w:t></w:r></w:sdtContent></w:sdt></w:p>
+            <w:p><w:fldSimple w:instr=" MERGEFIELD Total \* MERGEFORMAT "><w:r><w:t>«Total»</w:t></w:r></w:fldSimple></w:p>
+            <w:sdt><w:sdtPr><w:tag w:val="Logo"/><w:picture/></w:sdtPr><w:sdtContent><w:p><w:r><w:drawing><wp:inline>
+            <wp:docPr id="1" name="Logo"/><a:graphic><a:graphicData uri="http://schemas.openxmlformats.org/drawingml/2006/picture">
+            <pic:pic><pic:blipFill><a:blip r:embed="rIdLogo"/></pic:blipFill></pic:pic>
+            </a:graphicData></a:graphic></wp:inline></w:drawing></w:r></w:p></w:sdtContent></w:sdt>
+            <w:tbl><w:tblPr/><w:tblGrid><w:gridCol/></w:tblGrid>
+            <w:sdt><w:sdtPr><w:tag w:val="LineRow"/></w:sdtPr><w:sdtContent><w:tr><w:tc><w:p>
+            <w:sdt><w:sdtPr><w:tag w:val="Product"/><w:text/></w:sdtPr><w:sdtContent><w:r><w:t>p</w:t></w:r></w:sdtContent></w:sdt>
+            </w:p></w:tc></w:tr></w:sdtContent></w:sdt></w:tbl><w:p/></w:body></w:document>
+            """;
+        using var stream = new MemoryStream();
+        using (var archive = new ZipArchive(stream, ZipArchiveMode.Create, true))
+        {
+            void Add(string name, byte[] bytes)
+            {
+                using var entry = archive.CreateEntry(name).Open();
+                entry.Write(bytes);
+            }
+            Add("[Content_Types].xml", Encoding.UTF8.GetBytes("""
+                <Types xmlns="http://schemas.openxmlformats.org/package/2006/content-types">
+                <Default Extension="rels" ContentType="application/vnd.openxmlformats-package.relationships+xml"/>
+                <Default Extension="png" ContentType="image/png"/>
+                <Override PartName="/word/document.xml" ContentType="application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml"/></Types>
+                """));
+            Add("_rels/.rels", Encoding.UTF8.GetBytes("""
+                <Relationships xmlns="http://schemas.openxmlformats.org/package/2006/relationships">
+                <Relationship Id="rId1" Type="http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument" Target="/word/document.xml"/></Relationships>
+                """));
+            Add("word/_rels/document.xml.rels", Encoding.UTF8.GetBytes("""
+                <Relationships xmlns="http://schemas.openxmlformats.org/package/2006/relationships">
+                <Relationship Id="rIdLogo" Type="http://schemas.openxmlformats.org/officeDocument/2006/relationships/image" Target="media/image1.png"/></Relationships>
+                """));
+            Add("word/document.xml", Encoding.UTF8.GetBytes(body));
+            Add("word/media/image1.png", Png);
+        }
+        return stream.ToArray();
+    }
+}
