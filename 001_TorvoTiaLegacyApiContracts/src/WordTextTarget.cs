@@ -2,7 +2,7 @@ namespace TorvoTia.LegacyApi.Contracts;
 
 public enum WordTextTarget
 {
-    Bookmark,
     ContentControl,
+    Bookmark,
     MergeField
 }
