@@ -168,8 +168,8 @@ internal static class JobJournalInspection
         var lastTransitionAtUtc = journal.Entries[^1].EvaluatedAtUtc;
         var leaseExpiresAtUtc = receipt.Lease?.ExpiresAtUtc;
         // The later-transition arm must stay first, because the replayed state is then newer than
-        // the observation. A lease counts as expired at its exact expiry instant. Failed,
-        // cancelled and discarded jobs all report Completed.
+        // the observation. A lease counts as expired at its exact expiry instant. Every terminal
+        // state (succeeded, succeeded with errors, failed, canceled) reports Completed.
         var (status, reason) = (receipt.State, observedAtUtc, lastTransitionAtUtc) switch
         {
             ({ } state, { } observed, { } lastTransition) when observed < lastTransition
@@ -179,10 +179,10 @@ internal static class JobJournalInspection
                 "The journal records admission and the job is queued."),
             (JobState.Paused, _, _) => (JobInspectionStatus.Paused,
                 "The journal records an intentional pause."),
-            (JobState.Completed or JobState.Failed or JobState.Cancelled or JobState.Discarded,
+            (JobState.Succeeded or JobState.Failed or JobState.Canceled or JobState.SucceededWithErrors,
                 _, _) => (JobInspectionStatus.Completed,
                     "The journal records a terminal job state."),
-            (JobState.Active, _, _) when leaseExpiresAtUtc is { } expiresAt
+            (JobState.Running, _, _) when leaseExpiresAtUtc is { } expiresAt
                 => observedAtUtc >= expiresAt
                     ? (JobInspectionStatus.Stalled,
                         "The running lease has expired at the observation instant.")
