@@ -38,7 +38,8 @@ public enum NamedQueryIssue
     NullOperand,
     InvalidOperand,
     StaleBaseVersion,
-    VersionNotIncreasing
+    VersionNotIncreasing,
+    DatabaseMismatch
 }
 
 /// <summary>
@@ -53,5 +54,6 @@ public enum NamedQueryPageIssue
     InvalidCursor,
     ContinuationMismatch,
     IncompatibleResult,
-    ExecutionComplete
+    ExecutionComplete,
+    InvalidResponse
 }

@@ -105,10 +105,12 @@ internal sealed partial class NamedQueryResultState
         // checked makes an overflowing row total throw OverflowException instead of wrapping to a
         // smaller count.
         var accepted = checked(rowCount + rows.Count);
-        // Once a total is reported it must not change. On the final page it must equal the
-        // accepted rows, and before that it must be at least that many. For example, 40 earlier
-        // rows plus 10 new rows give 50, so a final page must report exactly 50.
-        if (page.HasExpectedTotalCount(expected.Request)
+        // A total comes exactly when it was requested. Once a total is reported it must not
+        // change. On the final page it must equal the accepted rows, and before that it must be at
+        // least that many. For example, 40 earlier rows plus 10 new rows give 50, so a final page
+        // must report exactly 50.
+        if (!page.HasExpectedTotalCount(expected.Request)
+            || expected.Request.IncludeTotalCount
             && (page.TotalCount is not { } reportedTotal
                 || (TotalCount is { } previousTotal && previousTotal != reportedTotal)
                 || (transition.IsComplete ? reportedTotal != accepted : reportedTotal < accepted)))

@@ -2,5 +2,6 @@ namespace TorvoTia.LegacyApi.Contracts;
 
 public enum RelationChangeDirection
 {
-    Reverse
+    Reverse,
+    Forward
 }
