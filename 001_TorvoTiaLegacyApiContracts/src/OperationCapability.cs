@@ -31,8 +31,9 @@ public sealed record OperationCapability(
 
     /// <summary>
     /// Builds the canonical capability for an advertised status, where a null status means the
-    /// operation is not advertised. Every canonical result has Retryable false, and an undefined
-    /// enum value throws.
+    /// operation is not advertised. Any other defined status pairs with its own name in upper snake
+    /// case (DataDependent: DATA_DEPENDENT). Every canonical result has Retryable false, and an
+    /// undefined enum value throws.
     /// </summary>
     internal static OperationCapability FromStatus(LegacyCapabilityStatus? status) => status switch
     {
@@ -48,6 +49,7 @@ public sealed record OperationCapability(
             LegacyCapabilityStatus.Unavailable,
             "OPERATION_NOT_ADVERTISED",
             false),
+        { } other when Enum.IsDefined(other) => new(other, System.Text.Json.JsonNamingPolicy.SnakeCaseUpper.ConvertName(other.ToString()), false),
         _ => throw new ArgumentOutOfRangeException(nameof(status)),
     };
 

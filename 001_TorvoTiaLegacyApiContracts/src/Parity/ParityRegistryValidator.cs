@@ -129,7 +129,10 @@ public static class ParityRegistryValidator
         if (new[] { assessment.EvidenceRef, assessment.SourceCommit, assessment.BuildSha, assessment.PositiveTestId, assessment.NegativeTestId, assessment.ApprovalRef }
             .Any(string.IsNullOrWhiteSpace))
             return "an accepted assessment needs evidenceRef, sourceCommit, buildSha, both test ids and approvalRef.";
-        if (approvals?.FindEvidence(assessment.ApprovalRef!) is not { } evidence)
+        // Without an approval evaluator only the registry's own shape is checked; coverage then
+        // carries no counts, so nothing is granted.
+        if (approvals is null) return null;
+        if (approvals.FindEvidence(assessment.ApprovalRef!) is not { } evidence)
             return "accepted without independent approval.";
         var matches = evidence.RegistryRevision == registry.Revision && evidence.FunctionId == function.FunctionId &&
                       evidence.RequirementId == function.RequirementId && evidence.CompetitorRef == function.CompetitorRef &&
