@@ -382,6 +382,113 @@ public class MessagesCatalogsTests
         Assert.Equal(AdminDirectoryIssue.NotAGroup, view.MembersOf(new(DirectoryPin, User)).Issue);
     }
 
+    // Areas: a Site master (class 1) with Room details (class 2) linked by Room.Site (attribute 21).
+    static readonly PublishedModelRevision AreaModel = new("m1",
+    [
+        new ClassModel(1, "Site", "m1", [new ClassField("Name", LegacyFieldType.Text, false) { AttributeId = 1 }])
+            { References = [], ReverseReferences = [new ClassReverseReference(21, 2)] },
+        new ClassModel(2, "Room", "m1", [new ClassField("Name", LegacyFieldType.Text, false) { AttributeId = 20 },
+            new ClassField("Site", LegacyFieldType.Reference, false) { AttributeId = 21 }])
+            { References = [new ClassReference(21, "Site", 1)], ReverseReferences = [] }
+    ]);
+    static readonly FormBindingSlot Sites = new("sites", "rows"), Rooms = new("rooms", "rows");
+    static readonly PublishedMasterDetailBindings AreaBindings = new("scope", "m1", "plan", "f1", [new(Sites, Rooms, 21)]);
+    static readonly MasterDetailKey SiteKey = new(Sites, 1, 100);
+    static readonly AreaSetScope AreaScope = new("scope", "m1", "plan", "f1", SiteKey, Rooms, 2, 21);
+    static readonly AreaSetKey Floor1 = new(AreaScope, "floor-1");
+    static readonly MasterDetailSelection SiteSelection = new("scope", "m1", "plan", "f1", 1, SiteKey, []);
+
+    static PublishedFormCatalog AreaForms()
+    {
+        var load = PublishedFormCatalog.Load(AreaModel, new PublishedFormCatalogSnapshot(1, "m1",
+        [
+            new PublishedFormSchema("plan", "f1",
+            [
+                new PublishedFormComponent("sites", "grid", null, 0) { Bindings = [new("rows", 1)] },
+                new PublishedFormComponent("rooms", "grid", null, 1) { Bindings = [new("rows", 2)] }
+            ])
+        ]));
+        Assert.Empty(load.Diagnostics);
+        return load.Catalog;
+    }
+
+    static AreaGeometry Square(double x, double y, double size = 10) =>
+        new([new(x, y), new(x + size, y), new(x + size, y + size), new(x, y + size)], "#00aa00");
+
+    static AreaSet Floor(AreaSetKey key, params AreaShape[] areas) => new(key, [.. areas]) { BackgroundId = "bg-1" };
+
+    [Fact] // C-AREASEL
+    public void AreaIsSelectedByAPointInsideItsPolygon()
+    {
+        var forms = AreaForms();
+        var set = Floor(Floor1, new(201, Square(0, 0)), new(202, Square(20, 0)));
+
+        var picked = AreaSetEditor.SelectAtPoint(forms, AreaBindings, AreaModel, set, SiteSelection,
+            new(set, 1, AreaDisplayOrder.FrontToBack), new(25, 5), new(1, 0, 0), 2);
+        Assert.Null(picked.Diagnostic);
+        Assert.Equal((2, 202, 2L), (picked.Selection.Master.ClassId, picked.Selection.Master.RecordId, picked.Selection.SelectionRevision));
+        Assert.Equal([SiteKey], picked.Selection.ParentKeys.ToArray());
+
+        Assert.Equal(201, AreaSetEditor.Select(forms, AreaBindings, AreaModel, set, SiteSelection, new(Floor1, "bg-1", 201), 2).Selection.Master.RecordId);
+        Assert.Null(AreaSetEditor.Validate(forms, AreaBindings, AreaModel, Floor1, set));
+
+        var floor2 = Floor(Floor1 with { Id = "floor-2" }, new AreaShape(201, Square(0, 0)));
+        var switched = AreaSetEditor.SwitchSet(forms, AreaBindings, AreaModel, [set, floor2], set, floor2.Key, new(Floor1, "bg-1", 201));
+        Assert.Equal((floor2, null), (switched.ActiveSet, switched.Selection));
+
+        var filtered = AreaSetEditor.ApplyFilter(forms, AreaBindings, AreaModel, set, SiteSelection,
+            new(Floor1, "bg-1", 1, ImmutableArray.Create(202)), new(Floor1, "bg-1", 201));
+        Assert.Equal([202], filtered.DisplayedSet.Areas.Select(area => area.RecordId));
+        Assert.Null(filtered.Selection);
+    }
+
+    [Fact]
+    public void AreaPickRefusesMissesOverlapsAndStaleDisplays()
+    {
+        var forms = AreaForms();
+        var set = Floor(Floor1, new(201, Square(0, 0)), new(202, Square(5, 5)));
+        AreaSetIssue? Pick(AreaDisplayOrder order, double x, AreaDisplayContext? context = null) => AreaSetEditor.SelectAtPoint(forms, AreaBindings,
+            AreaModel, set, SiteSelection, context ?? new(set, 1, order), new(x, 7), new(1, 0, 0), 2).Diagnostic?.Issue;
+
+        Assert.Equal(AreaSetIssue.AmbiguousAreaHit, Pick(AreaDisplayOrder.AmbiguousMicroStation, 7));
+        Assert.Null(Pick(AreaDisplayOrder.BackToFront, 7));
+        Assert.Equal(AreaSetIssue.AreaNotHit, Pick(AreaDisplayOrder.FrontToBack, 50));
+        Assert.Equal(AreaSetIssue.StaleDisplay, Pick(AreaDisplayOrder.FrontToBack, 7, new(set with { }, 1, AreaDisplayOrder.FrontToBack)));
+        Assert.Equal(AreaSetIssue.PublicationMismatch, AreaSetEditor.Validate(forms, AreaBindings with { FormRevision = "f0" }, AreaModel, Floor1, set)?.Issue);
+    }
+
+    [Fact] // C-AREAEDIT
+    public void AreaShapesAreAddedMovedReplacedAndRemoved()
+    {
+        var forms = AreaForms();
+        ImmutableArray<AreaSet> sets = [Floor(Floor1, new(201, Square(0, 0)), new(202, Square(20, 0)))];
+        var room = new AreaDetailRow(AreaScope, new QueryRow(new Dictionary<string, LegacyValue> { ["Site"] = LegacyValue.FromInteger(100) }) { Id = 203 });
+
+        sets = AreaSetEditor.AddShape(forms, AreaBindings, AreaModel, sets, Floor1, room, Square(40, 0)).Sets;
+        sets = AreaSetEditor.MoveShape(forms, AreaBindings, AreaModel, sets, Floor1, 203, 0).Sets;
+        sets = AreaSetEditor.ReplaceGeometry(forms, AreaBindings, AreaModel, sets, Floor1, 202, Square(60, 0)).Sets;
+        var edit = AreaSetEditor.RemoveShape(forms, AreaBindings, AreaModel, sets, Floor1, 201);
+
+        Assert.Null(edit.Diagnostic);
+        Assert.Equal([203, 202], edit.Sets[0].Areas.Select(area => area.RecordId));
+        Assert.Equal(60, edit.Sets[0].Areas[1].Geometry.Vertices[0].X);
+    }
+
+    [Fact]
+    public void AreaEditsRefuseForeignRowsAndBadPositions()
+    {
+        var forms = AreaForms();
+        ImmutableArray<AreaSet> sets = [Floor(Floor1, new AreaShape(201, Square(0, 0)))];
+        var foreign = new AreaDetailRow(AreaScope, new QueryRow(new Dictionary<string, LegacyValue> { ["Site"] = LegacyValue.FromInteger(999) }) { Id = 203 });
+
+        var added = AreaSetEditor.AddShape(forms, AreaBindings, AreaModel, sets, Floor1, foreign, Square(40, 0));
+        Assert.Equal((AreaSetIssue.DetailMasterMismatch, 203), (added.Diagnostic.Issue, added.Diagnostic.RecordId));
+        Assert.Equal(sets, added.Sets);
+        Assert.Equal(AreaSetIssue.InvalidAreaPosition, AreaSetEditor.MoveShape(forms, AreaBindings, AreaModel, sets, Floor1, 201, 1).Diagnostic.Issue);
+        Assert.Equal(AreaSetIssue.DuplicateAreaIdentity, AreaSetEditor.AddShape(forms, AreaBindings, AreaModel, sets, Floor1,
+            foreign with { Row = foreign.Row with { Id = 201, Values = new Dictionary<string, LegacyValue>() } }, Square(40, 0)).Diagnostic.Issue);
+    }
+
     // Command graphs and transactions
     static readonly CommandGraphScope GraphScope = new("pub", new("c1", "m1"), LegacyDatabaseVersion.V12, 1, "a1");
     static readonly OperationCapability Confirmed = new(LegacyCapabilityStatus.Confirmed, "CONFIRMED", false);
