@@ -32,12 +32,7 @@ public enum DatabaseMigrationIssueCode
     MissingReverseRoute,
     ReverseRouteMismatch,
     MissingSnapshotEvidence,
-    InvalidSnapshotEvidence,
-    AmbiguousIdentityMapping,
-    ExternalMappingMismatch,
-    MissingExternalMapping,
-    MissingIdentityMapping,
-    RecordClassMappingMismatch
+    InvalidSnapshotEvidence
 }
 
 public enum MigrationPendingCheck

@@ -189,13 +189,13 @@ public static class DatabaseMigrationPlanner
             // Old identities without a declared correspondence map to themselves, so only renamed
             // or moved identities need declaring.
             var expected = declared.GetValueOrDefault(oldIdentity, oldIdentity);
-            if (!after.Ids.Contains(expected)) issues.Add(new(DatabaseMigrationIssueCode.MissingIdentityMapping, Identity: oldIdentity, TargetIdentity: expected));
+            if (!after.Ids.Contains(expected)) issues.Add(new(DatabaseMigrationIssueCode.MissingTargetIdentity, Identity: oldIdentity, TargetIdentity: expected));
             else
             {
                 resolved.Add(oldIdentity, expected);
                 // Two old identities must not land on one new identity. For example, old A
                 // declared as B while old B is undeclared both resolve to B.
-                if (!usedTargets.Add(expected)) issues.Add(new(DatabaseMigrationIssueCode.AmbiguousIdentityMapping, TargetIdentity: expected));
+                if (!usedTargets.Add(expected)) issues.Add(new(DatabaseMigrationIssueCode.TargetIdentityCollision, TargetIdentity: expected));
             }
         }
 
@@ -206,16 +206,16 @@ public static class DatabaseMigrationPlanner
             // fails here.
             if (oldIdentity.Kind == MigrationPublicIdKind.Record &&
                 (!resolved.TryGetValue(new(MigrationPublicIdKind.Class, oldIdentity.ClassId), out var mappedClass) || mappedClass.ClassId != newIdentity.ClassId))
-                issues.Add(new(DatabaseMigrationIssueCode.RecordClassMappingMismatch, Identity: oldIdentity, TargetIdentity: newIdentity));
+                issues.Add(new(DatabaseMigrationIssueCode.RecordClassMismatch, Identity: oldIdentity, TargetIdentity: newIdentity));
         }
 
         // Every old external key must survive and point at the resolved image of its old target.
         // Keys that appear only in the new publication are not checked.
         foreach ((MigrationExternalKey oldKey, MigrationPublicId oldTarget) in before.Links)
         {
-            if (!after.Links.TryGetValue(oldKey, out MigrationPublicId newTarget)) issues.Add(new(DatabaseMigrationIssueCode.MissingExternalMapping, Identity: oldTarget, ExternalKey: oldKey));
+            if (!after.Links.TryGetValue(oldKey, out MigrationPublicId newTarget)) issues.Add(new(DatabaseMigrationIssueCode.MissingExternalKey, Identity: oldTarget, ExternalKey: oldKey));
             else if (!resolved.TryGetValue(oldTarget, out MigrationPublicId expectedTarget) || newTarget != expectedTarget)
-                issues.Add(new(DatabaseMigrationIssueCode.ExternalMappingMismatch, Identity: oldTarget, TargetIdentity: newTarget, ExternalKey: oldKey));
+                issues.Add(new(DatabaseMigrationIssueCode.ExternalKeyTargetMismatch, Identity: oldTarget, TargetIdentity: newTarget, ExternalKey: oldKey));
         }
     }
 

@@ -21,12 +21,7 @@ public enum FieldTypeImpactIssue
     InvalidRecordId,
     DuplicateRecord,
     MissingValue,
-    InvalidSourceValue,
-
-    DependenciesMismatch,
-
-    ScopeMismatch
-
+    InvalidSourceValue
 }
 
 public enum FieldTypeValueFailure

@@ -17,9 +17,5 @@ public enum MasterDetailIssue
     DepthExceeded,
     RelationshipMetadataMissing,
     RelationshipNotPublished,
-    RelationshipMismatch,
-    Corrupt,
-    Cycle,
-    FormMismatch,
-    PathMismatch
+    RelationshipMismatch
 }

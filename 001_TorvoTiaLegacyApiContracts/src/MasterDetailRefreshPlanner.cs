@@ -19,7 +19,7 @@ public static class MasterDetailRefreshPlanner
         MasterDetailSelection selection)
     {
         if (forms is null || publication?.Bindings is null || model is null)
-            return Failed(new MasterDetailDiagnostic(MasterDetailIssue.Corrupt));
+            return Failed(new MasterDetailDiagnostic(MasterDetailIssue.PublicationMissing));
         // Default ParentKeys is rejected here, before Length or Any run on it, because both throw
         // on a default ImmutableArray.
         if (selection is null
@@ -47,7 +47,7 @@ public static class MasterDetailRefreshPlanner
             || selection.FormId != publication.FormId
             || selection.FormRevision != publication.FormRevision)
         {
-            return Failed(new MasterDetailDiagnostic(MasterDetailIssue.FormMismatch));
+            return Failed(new MasterDetailDiagnostic(MasterDetailIssue.PublicationMismatch));
         }
         var components = forms.ReadForm(selection.FormId, selection.FormRevision)?.Components;
         if (components is null)
@@ -76,9 +76,9 @@ public static class MasterDetailRefreshPlanner
             if (edge is null || !IsSlot(edge.Master) || !IsSlot(edge.Detail) || edge.LinkAttributeId == 0)
                 return Failed(new MasterDetailDiagnostic(MasterDetailIssue.InvalidBinding, edge?.Detail, edge?.LinkAttributeId));
             // A detail slot may have only one master. A second edge for the same detail is
-            // reported as a cycle.
+            // reported as an ambiguous binding.
             if (!edges.TryAdd(edge.Detail, edge))
-                return Failed(new MasterDetailDiagnostic(MasterDetailIssue.Cycle, edge.Detail));
+                return Failed(new MasterDetailDiagnostic(MasterDetailIssue.AmbiguousBinding, edge.Detail));
         }
         // The chain runs root first and ends at the selected master.
         var chain = selection.ParentKeys.Add(selection.Master);
@@ -94,13 +94,13 @@ public static class MasterDetailRefreshPlanner
             {
                 // The root of the chain must not itself be the detail of any published edge.
                 if (edge is not null)
-                    return Failed(new MasterDetailDiagnostic(MasterDetailIssue.PathMismatch, key.Binding));
+                    return Failed(new MasterDetailDiagnostic(MasterDetailIssue.ParentChainMismatch, key.Binding));
                 continue;
             }
             // Each later key must be the detail of an edge whose master is the previous key's
             // binding.
             if (edge is null || edge.Master != chain[i - 1].Binding)
-                return Failed(new MasterDetailDiagnostic(MasterDetailIssue.PathMismatch, key.Binding));
+                return Failed(new MasterDetailDiagnostic(MasterDetailIssue.ParentChainMismatch, key.Binding));
             if (ValidateRelationship(index, edge, out _) is { } failed)
                 return Failed(failed);
         }

@@ -54,9 +54,7 @@ public enum ModelDraftIssue
     UnsupportedReconciliation,
     ReconciliationReviewMismatch,
     InvalidReconciliationResolution,
-    IncompleteReconciliationResolution,
-    EmptyTransfer,
-    UnsupportedTransferMetadata
+    IncompleteReconciliationResolution
 }
 
 /// <summary>
@@ -76,6 +74,5 @@ public enum ModelDraftReconciliationProperty
 public enum ModelDraftReconciliationSide
 {
     Proposed,
-    Current,
-    Draft
+    Current
 }

@@ -68,7 +68,7 @@ public static class PublishedFieldTypeImpact
                 || dependencies.Model?.Classes is not { } dependencyClasses
                 || dependencies.Model.ModelRevision != pin.ModelRevision
                 || !PublishedModelCompatibilityAnalyzer.MatchesProjection(modelClasses, dependencyClasses)))
-            return Reject(FieldTypeImpactIssue.DependenciesMismatch);
+            return Reject(FieldTypeImpactIssue.DependencyScopeMismatch);
 
         var usage = PublishedAttributeUsageLookup.Find(dependencies, scope.Attribute);
         // The partial usage is returned so the caller can see which dependencies were found.
@@ -83,7 +83,7 @@ public static class PublishedFieldTypeImpact
             return Reject(FieldTypeImpactIssue.UnsupportedPolicy);
 
         if (projection is null || projection.Scope != scope)
-            return Reject(FieldTypeImpactIssue.ScopeMismatch);
+            return Reject(FieldTypeImpactIssue.ProjectionScopeMismatch);
 
         var values = projection.Values;
         if (values.IsDefault)

@@ -675,7 +675,7 @@ public sealed class PublishedFormCatalog
                 Blank(placement.MenuItemId) ||
                 (placement.MenuItemId is not null && placement.MenuId is null))
             {
-                diagnostics.Add(new(PublishedFormIssue.InvalidFormPlacement, id, null, null, null, null));
+                diagnostics.Add(new(PublishedFormIssue.InvalidPlacement, id, null, null, null, null));
             }
         }
         if (form.ClassId is { } formClass &&
@@ -815,7 +815,7 @@ public sealed class PublishedFormCatalog
                 !HasJsonValue(property.Value))
             {
                 diagnostics.Add(new(
-                    PublishedFormIssue.InvalidComponentProperty,
+                    PublishedFormIssue.InvalidProperty,
                     formId,
                     id,
                     property?.Name,
@@ -825,7 +825,7 @@ public sealed class PublishedFormCatalog
             else if (!names.Add(property.Name))
             {
                 diagnostics.Add(new(
-                    PublishedFormIssue.DuplicateComponentProperty,
+                    PublishedFormIssue.DuplicateProperty,
                     formId,
                     id,
                     property.Name,
@@ -850,7 +850,7 @@ public sealed class PublishedFormCatalog
             if (!slots.Add(binding.Slot))
             {
                 diagnostics.Add(new(
-                    PublishedFormIssue.DuplicateBindingSlot,
+                    PublishedFormIssue.AmbiguousBinding,
                     formId,
                     id,
                     binding.Slot,

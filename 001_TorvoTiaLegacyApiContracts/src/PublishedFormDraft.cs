@@ -117,10 +117,10 @@ public sealed class PublishedFormDraft
             // may use any installed kind.
             if (originalKinds.TryGetValue(component.Id, out var originalKind) && originalKind != component.Kind) return new(null, FormDraftReopenIssue.IdentityMismatch);
             if (!AreValidLabels(component.Labels)) return Invalid(new PublishedFormDiagnostic(PublishedFormIssue.InvalidProperty, formId, component.Id));
-            if (registry.Find(component.Kind) is not { } definition) return Invalid(new PublishedFormDiagnostic(PublishedFormIssue.ComponentNotInstalled, formId, component.Id, component.Kind));
+            if (registry.Find(component.Kind) is not { } definition) return Invalid(new PublishedFormDiagnostic(PublishedFormIssue.ComponentTypeNotInstalled, formId, component.Id, component.Kind));
             // The reopened container flag must agree with the registry. AddComponent instead
             // overwrites the flag from the definition.
-            if (definition.IsContainer != component.IsContainer) return Invalid(new PublishedFormDiagnostic(PublishedFormIssue.InvalidType, formId, component.Id, component.Kind));
+            if (definition.IsContainer != component.IsContainer) return Invalid(new PublishedFormDiagnostic(PublishedFormIssue.ComponentContainerMismatch, formId, component.Id, component.Kind));
             if (registry.Validate(formId, component, definition) is { } registryIssue) return Invalid(registryIssue);
         }
         // A changed initial filter must still be accepted by the catalog for the form's class.

@@ -37,11 +37,5 @@ public enum PublishedFormIssue
     ComponentContainerMismatch,
     InvalidLabel,
     InvalidInitialFilter,
-    ComponentNotInstalled,
-    DuplicateBindingSlot,
-    DuplicateComponentProperty,
-    InvalidComponentProperty,
-    InvalidFormPlacement,
-    InvalidIdentity,
-    InvalidType
+    InvalidIdentity
 }

@@ -924,7 +924,7 @@ public sealed class PublishedModelDraft
                     location);
                 return published;
             }
-            return side == ModelDraftReconciliationSide.Draft ? local : published;
+            return side == ModelDraftReconciliationSide.Proposed ? local : published;
         }
 
         /// <summary>
@@ -1079,7 +1079,7 @@ public sealed class PublishedModelDraft
             return RejectTransfer(opened.Issue.GetValueOrDefault());
         var sourceClasses = sourceDraft.Classes;
         if (sourceClasses.IsEmpty)
-            return RejectTransfer(ModelDraftIssue.EmptyTransfer);
+            return RejectTransfer(ModelDraftIssue.InvalidTransferSource);
         var sourceClassIds = sourceClasses.Select(model => model.Id).ToHashSet();
         var sourceFieldKeys = new HashSet<PublishedAttributeId>();
         foreach (var model in sourceClasses)
@@ -1225,7 +1225,7 @@ public sealed class PublishedModelDraft
         (ClassModel? Model, ModelDraftTransferIssue Issue) Reject(ModelDraftIssue code, int? attributeId = null) =>
             (null, new ModelDraftTransferIssue(code, source.Id, attributeId));
         if (source.Extensions is { Count: > 0 })
-            return Reject(ModelDraftIssue.UnsupportedTransferMetadata);
+            return Reject(ModelDraftIssue.UnsupportedTransferExtension);
         if (!OpaqueQueryToken.IsValid(source.Name, 1073741823, false))
             return Reject(ModelDraftIssue.InvalidClassName);
         var classId = classIds[source.Id];
