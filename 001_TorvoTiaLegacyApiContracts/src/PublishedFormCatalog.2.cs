@@ -40,7 +40,7 @@ public sealed record PublishedFormSchema(
     public int? ClassId { get; init; }
 
     /// <summary>Menu/folder placements of the form.</summary>
-    public IReadOnlyList<PublishedFormPlacement> Placements { get; init; }
+    public IReadOnlyList<PublishedFormPlacement>? Placements { get; init; }
 
     /// <summary>Display texts of the form.</summary>
     public IReadOnlyDictionary<string, string>? Labels { get; init; }

@@ -14,7 +14,7 @@ public sealed record PublishedFormComponentNode(
 public sealed record PublishedFormComponent(
     string Id,
     string Kind,
-    [property: JsonRequired] string ParentId,
+    [property: JsonRequired] string? ParentId,
     int? Order,
     bool IsContainer = false)
 {
@@ -24,9 +24,9 @@ public sealed record PublishedFormComponent(
     /// The constructor does not set Properties or Bindings, so they stay null when the JSON omits
     /// them.
     /// </summary>
-    public IReadOnlyList<PublishedFormProperty> Properties { get; init; }
+    public IReadOnlyList<PublishedFormProperty>? Properties { get; init; }
 
-    public IReadOnlyList<PublishedFormBinding> Bindings { get; init; }
+    public IReadOnlyList<PublishedFormBinding>? Bindings { get; init; }
 
     /// <summary>
     /// Unknown JSON members are kept here and written back on serialization.

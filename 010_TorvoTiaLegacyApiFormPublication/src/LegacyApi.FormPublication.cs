@@ -50,7 +50,7 @@ internal static class FormPublicationCommand
                 || string.IsNullOrWhiteSpace(adapter.AdapterVersion)
                 || !adapter.HasValidCapabilities()
                 || adapter.EffectiveMetadataStatus is not
-                    (LegacyCapabilityStatus.Adapted or LegacyCapabilityStatus.Pending))
+                    (LegacyCapabilityStatus.Exact or LegacyCapabilityStatus.Experimental))
                 return Fail(errors, "publication", new { code = "ADAPTER_DECLARATION_UNSUPPORTED" });
             var catalogText = ReadFile(catalogPath, "catalog");
             // Checked before the catalog is parsed. The checksum covers the raw text with CRLF
