@@ -102,5 +102,4 @@ public sealed class FormPublicationCommandTests : IDisposable
         Assert.Equal("BASE_PUBLICATION_MISMATCH", (string?)JsonNode.Parse(errors)!["diagnostic"]!["code"]);
         Assert.False(File.Exists(newCatalog));
     }
-
 }
