@@ -21,8 +21,7 @@ public enum PublishedModelOverlapStatus
     NotApplicable = 1,
     DeclaredAndProven = 4,
     Unproven = 3,
-    PublicationScopeMissing = 2,
-    DeclaredCoverageComplete = 5
+    PublicationScopeMissing = 2
 }
 
 /// <summary>

@@ -76,7 +76,7 @@ public sealed class PublishedOperationContractCatalog
         if (resolution.Contract is not { } contract)
             return resolution;
         if (PublishedModelContractOverlap.Evaluate(release, declarations, evaluatedAt).Status !=
-            PublishedModelOverlapStatus.DeclaredCoverageComplete)
+            PublishedModelOverlapStatus.DeclaredAndProven)
             return new PublishedOperationContractResolution(null,
                 PublishedOperationContractIssue.OverlapNotEstablished);
 

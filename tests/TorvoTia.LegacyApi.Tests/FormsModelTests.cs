@@ -192,4 +192,152 @@ public sealed class FormsModelTests
         Assert.Equal(PublishedSessionFieldIssue.OpeningArtifactNotPublished,
             catalog.ValidateSessionFields(Session with { FormRevision = "r0" }, Publication("m2"), intent).Conflict!.Diagnostics.Single().Issue);
     }
+
+    // Operation "orders.read" uses Order.Customer (20, 1); "customers.read" uses Customer.Name (10, 1).
+    private static PublishedOperationDependencyMap Dependencies(string revision = "m1") => new(1, "1.0", revision, ["orders.read", "customers.read"],
+        new Dictionary<string, PublishedOperationDependencies>
+        {
+            ["orders.read"] = new(true, [new PublishedAttributeId(20, 1)]),
+            ["customers.read"] = new(true, [new PublishedAttributeId(10, 1)]),
+        });
+
+    [Fact] // C-COMPAT
+    public void Compatibility_reports_a_removed_field_with_its_operation_as_breaking()
+    {
+        var compatibility = PublishedModelCompatibilityAnalyzer.Analyze(Model(), Model("m2") with
+        {
+            Classes = [Model("m2").Classes[0] with { Fields = [Field("Status", LegacyFieldType.Text, 2)] }, Model("m2").Classes[1]],
+        }, Dependencies());
+
+        Assert.Equal(PublishedModelCompatibilityStatus.Breaking, compatibility.Status);
+        var change = Assert.Single(compatibility.AttributeChanges);
+        Assert.Equal((new PublishedAttributeId(10, 1), PublishedAttributeChangeKind.Removed, PublishedOperationImpact.Affected),
+            (change.Attribute, change.Kind, change.Impact));
+        Assert.Equal(["customers.read"], compatibility.AffectedOperationIds);
+
+        Assert.Equal(PublishedModelCompatibilityStatus.Compatible, PublishedModelCompatibilityAnalyzer.Analyze(Model(), Model("m2"), Dependencies()).Status);
+        var unmapped = PublishedModelCompatibilityAnalyzer.Analyze(Model(), Model("m2", withStatus: false), null);
+        Assert.Equal(PublishedModelCompatibilityStatus.Indeterminate, unmapped.Status);
+        Assert.Equal(PublishedOperationImpact.UnavailableBecauseModelOrDependencyInvalid, unmapped.AttributeChanges.Single().Impact);
+    }
+
+    [Fact] // C-RELEASE
+    public void A_breaking_release_needs_a_major_transition_and_its_declared_contracts_resolve_inside_the_overlap()
+    {
+        var candidate = Model("m2") with { Classes = [Model("m2").Classes[0] with { Fields = [Field("Status", LegacyFieldType.Text, 2)] }, Model("m2").Classes[1]] };
+        Assert.Equal([PublishedModelReleaseIssue.BreakingChangeRequiresMajorVersion],
+            PublishedModelContractRelease.Decide(Model(), candidate, Dependencies(), "1.0", "1.1", null).Issues.Where(issue => issue != PublishedModelReleaseIssue.PolicyMissing));
+
+        var previous = new PublishedModelContractRevision("1.0", "m1");
+        var next = new PublishedModelContractRevision("2.0", "m2");
+        var start = new DateTimeOffset(2026, 1, 1, 0, 0, 0, TimeSpan.Zero);
+        var policy = new PublishedModelReleasePolicy(new PublishedModelMajorTransition(previous, next, "drop name", start, start.AddMonths(12), "journal/7"))
+        { PublicationScope = "public" };
+        var release = PublishedModelContractRelease.Decide(Model(), candidate, Dependencies(), "1.0", "2.0", policy);
+        Assert.Equal(PublishedModelReleaseStatus.MajorVersionTransition, release.Status);
+
+        PublishedOperationContract Contract(PublishedModelContractRevision revision) => new(
+            new PublishedOperationRevisionDeclaration("public", "customers.read", revision, start, start.AddMonths(12)),
+            JsonDocument.Parse("{\"type\":\"object\"}").RootElement);
+        var contracts = new PublishedOperationContractCatalog("public", [Contract(previous), Contract(next)]);
+        var overlap = PublishedModelContractOverlap.Evaluate(release, [.. new[] { previous, next }.Select(revision => Contract(revision).Declaration)], start.AddDays(1));
+        Assert.Equal(PublishedModelOverlapStatus.DeclaredAndProven, overlap.Status);
+
+        var resolved = contracts.Resolve(release, "customers.read", previous, start.AddDays(1));
+        Assert.Null(resolved.Issue);
+        Assert.Equal(previous, resolved.Contract!.Declaration.Revision);
+        Assert.Equal(PublishedOperationContractIssue.Expired, contracts.Resolve(release, "customers.read", previous, start.AddMonths(13)).Issue);
+        Assert.Equal(PublishedOperationContractIssue.RevisionNotPublished, contracts.Resolve(release, "orders.read", previous, start.AddDays(1)).Issue);
+    }
+
+    [Fact] // C-MODELDRAFT
+    public void Model_draft_with_a_class_and_a_field_added_publishes_a_new_revision()
+    {
+        var draft = PublishedModelDraft.Open(Publication(), "m1").Draft!;
+        draft = draft.AddClass(draft.DraftRevision, new ModelDraftClassDeclaration(30, "Invoice", "Invoices")).Draft!;
+        draft = draft.AddField(draft.DraftRevision, 30, new ModelDraftFieldDeclaration(1, "Order", LegacyFieldType.Reference, false, 20)).Draft!;
+        draft = draft.RenameField(draft.DraftRevision, 20, 2, "OrderNumber").Draft!;
+
+        var published = draft.Publish(draft.DraftRevision, Publication(), Dependencies());
+
+        Assert.Null(published.Issue);
+        var model = published.Publication!.Model;
+        Assert.NotEqual("m1", model.ModelRevision);
+        var invoice = model.Classes.Single(item => item.Id == 30);
+        Assert.Equal(("Order", LegacyFieldType.Reference), (invoice.Fields.Single().Name, invoice.Fields.Single().Type));
+        Assert.Equal(20, invoice.References!.Single().TargetClassId);
+        Assert.All(model.Classes, item => Assert.Equal(model.ModelRevision, item.ModelRevision));
+        Assert.Equal("m1", published.PreviousPublication!.Model.ModelRevision);
+    }
+
+    [Fact]
+    public void Model_draft_refuses_colliding_names_stale_revisions_and_the_removal_of_a_used_field()
+    {
+        var draft = PublishedModelDraft.Open(Publication(), "m1").Draft!;
+        Assert.Equal(ModelDraftIssue.BaseRevisionMismatch, PublishedModelDraft.Open(Publication(), "m0").Issue);
+        Assert.Equal(ModelDraftIssue.ClassNameCollision, draft.AddClass(draft.DraftRevision, new ModelDraftClassDeclaration(30, "Order")).Issue);
+        Assert.Equal(ModelDraftIssue.FieldNameCollision, draft.AddField(draft.DraftRevision, 10, new ModelDraftFieldDeclaration(3, "Name", LegacyFieldType.Text, true)).Issue);
+        Assert.Equal(ModelDraftIssue.DraftRevisionMismatch, draft.RenameClass("old", 10, "Client").Issue);
+
+        var preflight = draft.PreflightFieldRemoval(draft.DraftRevision, 10, 1, Usage());
+        Assert.False(preflight.CanRemoveFromDraft);
+        Assert.Equal(ModelDraftIssue.FieldRemovalBlocked, draft.RemoveField(preflight, Dependencies()).Issue);
+    }
+
+    // The form "card" binds Customer.Name; the report "daily" is built on the form.
+    private static PublishedArtifactDependencySnapshot Usage() => new(1, Model(), "m1", true,
+        [new PublishedArtifactId(PublishedArtifactKind.Form, "card"), new PublishedArtifactId(PublishedArtifactKind.Report, "daily")],
+        [
+            new PublishedArtifactDependencies(new PublishedArtifactId(PublishedArtifactKind.Form, "card"), true, [new PublishedAttributeId(10, 1)], []),
+            new PublishedArtifactDependencies(new PublishedArtifactId(PublishedArtifactKind.Report, "daily"), true, [],
+                [new PublishedArtifactId(PublishedArtifactKind.Form, "card")]),
+        ])
+    { ModelContext = "crm" };
+
+    [Fact] // C-USAGE
+    public void Attribute_usage_finds_the_form_that_binds_it_and_the_report_built_on_that_form()
+    {
+        var usage = PublishedAttributeUsageLookup.Find(Usage(), new PublishedAttributeId(10, 1));
+
+        Assert.True(usage.IsComplete);
+        Assert.Equal([new PublishedArtifactId(PublishedArtifactKind.Form, "card")], usage.DirectArtifactIds);
+        Assert.Equal([new PublishedArtifactId(PublishedArtifactKind.Report, "daily")], usage.TransitiveArtifactIds);
+        Assert.Empty(PublishedAttributeUsageLookup.Find(Usage(), new PublishedAttributeId(10, 2)).Matches);
+
+        var broken = PublishedAttributeUsageLookup.Find(Usage() with { DependencyModelRevision = "m0" }, new PublishedAttributeId(10, 9));
+        Assert.Equal([PublishedAttributeUsageIssueCode.DependencyRevisionMismatch, PublishedAttributeUsageIssueCode.AttributeNotPublished],
+            broken.Issues.Select(issue => issue.Code));
+        Assert.Empty(broken.Matches);
+        var partial = PublishedAttributeUsageLookup.Find(Usage() with { IsInventoryComplete = false }, new PublishedAttributeId(10, 1));
+        Assert.Equal(PublishedAttributeUsageIssueCode.ArtifactInventoryIncomplete, Assert.Single(partial.Issues).Code);
+        Assert.Equal(2, partial.Matches.Count);
+    }
+
+    private static FieldTypeImpactScope TypeScope => new(new ExchangePublicationPin("crm", "m1"), new PublishedAttributeId(20, 3), "snap-1");
+
+    [Fact] // C-FIELDTYPE
+    public void Field_type_impact_counts_the_values_that_would_not_fit_the_new_decimal()
+    {
+        var publication = new SavedFilterPublication("crm", Model() with
+        {
+            Classes = [Model().Classes[0], Model().Classes[1] with { Fields = [.. Model().Classes[1].Fields, Field("Quantity", LegacyFieldType.Integer, 3)] }],
+        });
+        var request = new FieldTypeImpactRequest(TypeScope, LegacyFieldType.Decimal, false,
+            new FieldTypeConversionPolicy(1, FieldTypeConversionRule.IntegerToFixedDecimal, 5, 2));
+        var projection = new FieldTypeValueProjection(TypeScope, FieldValueCoverage.CompleteSnapshot, 3,
+            [new(1, LegacyValue.FromInteger(999)), new(2, LegacyValue.FromInteger(1234)), new(3, LegacyValue.FromInteger(-5))]);
+        var dependencies = Usage() with { Model = publication.Model };
+
+        var result = PublishedFieldTypeImpact.Evaluate(publication, request, projection, dependencies);
+
+        Assert.Null(result.Diagnostic);
+        Assert.True(result.Report!.IsComplete);
+        Assert.Equal((3, 2, 1), (result.Report.ExaminedCount, result.Report.ConvertibleCount, result.Report.NonrepresentableCount));
+        Assert.Equal(new FieldTypeImpactExample(2, LegacyValue.FromInteger(1234), FieldTypeValueFailure.DecimalPrecisionExceeded, false),
+            Assert.Single(result.Report.OffendingExamples));
+        Assert.Equal(FieldTypeImpactIssue.ProjectionScopeMismatch,
+            PublishedFieldTypeImpact.Evaluate(publication, request, projection with { Scope = TypeScope with { DataSnapshotRevision = "snap-2" } }, dependencies).Diagnostic!.Issue);
+        Assert.Equal(FieldTypeImpactIssue.DependencyScopeMismatch,
+            PublishedFieldTypeImpact.Evaluate(publication, request, projection, Usage()).Diagnostic!.Issue);
+    }
 }
