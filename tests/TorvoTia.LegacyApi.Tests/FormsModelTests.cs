@@ -1,4 +1,5 @@
 using System.Collections.Immutable;
+using System.Security.Cryptography;
 using System.Text.Json;
 using TorvoTia.LegacyApi.Contracts;
 
@@ -339,5 +340,146 @@ public sealed class FormsModelTests
             PublishedFieldTypeImpact.Evaluate(publication, request, projection with { Scope = TypeScope with { DataSnapshotRevision = "snap-2" } }, dependencies).Diagnostic!.Issue);
         Assert.Equal(FieldTypeImpactIssue.DependencyScopeMismatch,
             PublishedFieldTypeImpact.Evaluate(publication, request, projection, Usage()).Diagnostic!.Issue);
+    }
+
+    // A package holds a schema script and its undo script; rollback is a reverse migration with no data loss.
+    private static ModelPackageInput Package(string id, string version, params ModelPackageRelease[] dependencies)
+    {
+        byte[] schema = [.. "create table invoice"u8], undo = [.. "drop table invoice"u8];
+        var manifest = new ModelPackageManifest(1, new ModelPackageRelease(id, Version.Parse(version)), new Version(1, 0, 0), dependencies,
+            [new ModelPackageMember(id + "/schema.sql", Convert.ToHexStringLower(SHA256.HashData(schema))),
+             new ModelPackageMember(id + "/undo.sql", Convert.ToHexStringLower(SHA256.HashData(undo)))],
+            new ModelPackageRollback(ModelPackageDataImpact.NoDataLoss, ModelPackageRollbackMethod.ReverseMigration, id + "/undo.sql"));
+        return new ModelPackageInput(manifest,
+            [new ModelPackageMemberEvidence(id + "/schema.sql", ModelPackageMemberEvidenceKind.SuppliedContent, schema),
+             new ModelPackageMemberEvidence(id + "/undo.sql", ModelPackageMemberEvidenceKind.SuppliedContent, undo)]);
+    }
+
+    [Fact] // C-PKG
+    public void Package_written_to_a_stream_reads_back_with_the_same_manifest_and_members()
+    {
+        using var stream = new MemoryStream();
+        Assert.Null(ModelPackagePlanner.WritePackage(stream, Package("billing", "1.0.0")));
+        var bytes = stream.ToArray();
+
+        var read = ModelPackagePlanner.ReadPackage(new MemoryStream(bytes));
+
+        Assert.Null(read.Issue);
+        var original = ModelPackagePlanner.ExportPackage(Package("billing", "1.0.0"));
+        var again = ModelPackagePlanner.ExportPackage(read.Input);
+        Assert.Equal(original.ManifestJson, again.ManifestJson);
+        Assert.Equal(original.Members.Select(member => (member.MemberId, Convert.ToHexString(member.Content.Span))),
+            again.Members.Select(member => (member.MemberId, Convert.ToHexString(member.Content.Span))));
+    }
+
+    [Fact]
+    public void Package_reader_rejects_a_changed_manifest_a_truncated_stream_and_trailing_bytes()
+    {
+        using var stream = new MemoryStream();
+        ModelPackagePlanner.WritePackage(stream, Package("billing", "1.0.0"));
+        var bytes = stream.ToArray();
+        var tampered = bytes.ToArray();
+        tampered[20] ^= 1;
+
+        Assert.Equal(ModelPackageIssueCode.PackageManifestDigestMismatch, ModelPackagePlanner.ReadPackage(new MemoryStream(tampered)).Issue!.Code);
+        Assert.Equal(ModelPackageIssueCode.InvalidPackageArtifact, ModelPackagePlanner.ReadPackage(new MemoryStream(bytes[..^3])).Issue!.Code);
+        Assert.Equal(ModelPackageIssueCode.InvalidPackageArtifact, ModelPackagePlanner.ReadPackage(new MemoryStream([.. bytes, 0])).Issue!.Code);
+    }
+
+    private static readonly ModelPackageTarget Target = new("m1", new Version(1, 2, 0));
+    private static readonly ModelPackageRelease CoreV1 = new("core", new Version(1, 0, 0));
+
+    private static ModelPackagePreflightResult Preflight() => ModelPackagePlanner.Preflight(Target,
+        [Package("billing", "1.0.0", new ModelPackageRelease("core", new Version(2, 0, 0))), Package("core", "2.0.0")], [CoreV1]);
+
+    [Fact] // C-PKGPLAN
+    public void Package_plan_installs_dependencies_first_and_its_rollback_restores_the_installed_inventory()
+    {
+        var preflight = Preflight();
+        Assert.Equal(["core", "billing"], preflight.InstallationOrder.Select(step => step.Release.Id));
+
+        var prediction = ModelPackagePlanner.PredictInventory(preflight, Target, [CoreV1]);
+        Assert.Equal(["billing 1.0.0", "core 2.0.0"], prediction.After.Select(release => $"{release.Id} {release.Version}"));
+
+        var rehearsal = ModelPackagePlanner.RehearseRollback(preflight, prediction);
+        Assert.Equal(ModelPackageRollbackRehearsalStatus.BaselineRestored, rehearsal.Status);
+        Assert.Equal([CoreV1], rehearsal.RestoredInventory);
+
+        var missing = ModelPackagePlanner.Preflight(Target, [Package("billing", "1.0.0", new ModelPackageRelease("core", new Version(2, 0, 0)))], [CoreV1]);
+        Assert.Equal(ModelPackageIssueCode.DependencyVersionMismatch, Assert.Single(missing.PreflightIssues).Code);
+        Assert.Equal(ModelPackageIssueCode.InstalledInventoryMismatch,
+            ModelPackagePlanner.PredictInventory(preflight, Target, []).Issues.Single().Code);
+    }
+
+    [Fact] // C-ADMPLAN
+    public void Administrative_plan_matches_when_confirmed_with_its_digest_and_the_state_is_unchanged()
+    {
+        var start = new DateTimeOffset(2026, 1, 1, 0, 0, 0, TimeSpan.Zero);
+        var state = new AdministrativePlanState("public", Target, "snap-1");
+        var operation = new PublishedOperationRevisionDeclaration("public", "packages.install", new PublishedModelContractRevision("1.0", "m1"), start, start.AddDays(30));
+        var plan = new AdministrativePackagePlan(Preflight(), state, operation, "admin-1");
+        var digest = AdministrativePackagePlanReview.ComputeDigest(plan)!;
+        var current = new AdministrativePlanSnapshot(state, operation, [CoreV1], start.AddDays(1));
+
+        var review = AdministrativePackagePlanReview.Review(plan, digest, new AdministrativePlanConfirmation("admin-1", digest), current);
+
+        Assert.Null(review.Conflict);
+        Assert.Equal(digest, review.Match!.ConfirmedSha256);
+        Assert.Equal(AdministrativePlanConflictCode.SnapshotChanged, AdministrativePackagePlanReview.Review(plan, digest,
+            new AdministrativePlanConfirmation("admin-1", digest), current with { State = state with { SnapshotRevision = "snap-2" } }).Conflict!.Code);
+        Assert.Equal(AdministrativePlanConflictCode.ActorReferenceMismatch, AdministrativePackagePlanReview.Review(plan, digest,
+            new AdministrativePlanConfirmation("admin-2", digest), current).Conflict!.Code);
+    }
+
+    private static readonly MigrationPublicId CustomerRecord = new(MigrationPublicIdKind.Record, 10, 5);
+
+    private static DatabaseMigrationPlanReview Migrate(MigrationPublicId targetRecord)
+    {
+        var route = new MigrationRoutePin("v11-to-v12", "r1");
+        var source = new MigrationPublicationPin("db", "snap-1", LegacyDatabaseVersion.V11, "a1", new ModelPackageTarget("m1", new Version(1, 0, 0)));
+        var target = new MigrationPublicationPin("db", "snap-2", LegacyDatabaseVersion.V12, "a2", new ModelPackageTarget("m2", new Version(1, 0, 0)));
+        var plan = new DatabaseMigrationPlanPin(route, source, target);
+        var key = new MigrationExternalKey("crm", "customer-5");
+        return DatabaseMigrationPlanner.Review(plan,
+            new MigrationRouteDeclaration(route, LegacyDatabaseVersion.V11, "a1", LegacyDatabaseVersion.V12, "a2"),
+            new MigrationPublication(source, Model("m1"), true, [CustomerRecord], [new MigrationExternalLink(key, CustomerRecord)]),
+            new MigrationPublication(target, Model("m2"), true, [targetRecord], [new MigrationExternalLink(key, targetRecord)]),
+            [],
+            new MigrationRollbackEvidence(plan, source, Package("undo", "1.0.0"),
+                new MigrationRouteDeclaration(new MigrationRoutePin("v12-to-v11", "r1"), LegacyDatabaseVersion.V12, "a2", LegacyDatabaseVersion.V11, "a1")));
+    }
+
+    [Fact] // C-MIGRATE
+    public void Migration_plan_keeps_every_record_and_external_key_and_has_a_reverse_route()
+    {
+        var review = Migrate(CustomerRecord);
+
+        Assert.True(review.HasValidDeclarations, string.Join(", ", review.Blockers));
+        Assert.Contains(new MigrationIdCorrespondence(CustomerRecord, CustomerRecord), review.Identities);
+        Assert.Equal(["undo/schema.sql", "undo/undo.sql"], review.RollbackMembers.Select(member => member.Id));
+
+        var moved = Migrate(CustomerRecord with { RecordId = 6 });
+        Assert.Equal([DatabaseMigrationIssueCode.MissingTargetIdentity, DatabaseMigrationIssueCode.ExternalKeyTargetMismatch],
+            moved.Blockers.Select(issue => issue.Code));
+    }
+
+    [Fact] // C-FORMULA
+    public void Formula_plan_lists_dependencies_before_their_dependents_and_reports_a_cycle()
+    {
+        var scope = new FormulaPublicationScope(new ExchangePublicationPin("crm", "m1"), LegacyDatabaseVersion.V11, 1, "a1", "formulas-1");
+        var signature = new PublishedFormulaSignature([], new PublishedFormulaValueType(LegacyFieldType.Decimal));
+        PublishedFormulaDeclaration Item(string id, params string[] dependencies) =>
+            new(id, PublishedFormulaKind.Value, signature, null, [.. dependencies], [new PublishedAttributeId(20, 2)]);
+        var catalog = PublishedFormulaCatalog.Open(Publication(), new FormulaCatalogPublication(scope,
+            [Item("total", "tax", "net"), Item("tax", "net"), Item("net"), Item("loop", "back"), Item("back", "loop")])).Catalog;
+
+        Assert.Equal(["back", "loop", "net", "tax", "total"], catalog.ListIds(scope).ItemIds.ToArray());
+        Assert.Equal("tax", catalog.Read(scope, "tax").Declaration!.Id);
+        Assert.Equal(["net", "tax", "total"], catalog.PlanRecalculation(scope, "total").Plan.Order.ToArray());
+
+        var cycle = catalog.PlanRecalculation(scope, "loop");
+        Assert.Equal(FormulaCatalogIssue.DependencyCycle, cycle.Diagnostic.Issue);
+        Assert.Equal(["loop", "back", "loop"], cycle.CyclePath.ToArray());
+        Assert.Equal(FormulaCatalogIssue.PublicationMismatch, catalog.ListIds(scope with { CatalogRevision = "formulas-2" }).Diagnostic.Issue);
     }
 }
