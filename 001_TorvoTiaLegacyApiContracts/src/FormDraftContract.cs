@@ -46,6 +46,5 @@ public enum FormDraftReopenIssue
     IdentityMismatch,
     RegistryEvidenceMissing,
     RegistryEvidenceUnsupported,
-    ValidationFailed,
-    RegistryEvidenceLimitExceeded
+    ValidationFailed
 }

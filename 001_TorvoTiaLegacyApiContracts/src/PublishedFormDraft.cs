@@ -102,9 +102,9 @@ public sealed class PublishedFormDraft
         // first failure and return only that one.
         catalog.CheckDraftSchema(form, diagnostics);
         if (diagnostics.Count > 0) return new FormDraftReopenResult(null, FormDraftReopenIssue.ValidationFailed) { Diagnostics = diagnostics.AsReadOnly() };
-        // Any registry issue the catalog reports is returned as an evidence-limit failure. Only a
+        // Any registry issue the catalog reports is returned as unsupported evidence. Only a
         // null issue means the evidence is missing.
-        if (catalog.ComponentRegistry is not { } registry) return new(null, catalog.RegistryIssue is { } issue ? FormDraftReopenIssue.RegistryEvidenceLimitExceeded : FormDraftReopenIssue.RegistryEvidenceMissing);
+        if (catalog.ComponentRegistry is not { } registry) return new(null, catalog.RegistryIssue is { } issue ? FormDraftReopenIssue.RegistryEvidenceUnsupported : FormDraftReopenIssue.RegistryEvidenceMissing);
         var originalKinds = original.Components.ToDictionary(component => component.Id, component => component.Kind, StringComparer.Ordinal);
         FormDraftReopenResult Invalid(PublishedFormDiagnostic diagnostic) => new(null, FormDraftReopenIssue.ValidationFailed) { Diagnostics = [diagnostic] };
         var formId = form.Id;
