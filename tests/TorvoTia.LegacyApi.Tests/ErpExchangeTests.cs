@@ -147,4 +147,45 @@ public sealed class ErpExchangeTests
         Assert.Equal("CONFLICT_JOURNAL_DIGEST_MISMATCH",
             ExchangeConflictDecisionJournal.Reopen(capture.Head, [.. capture.Bytes, 32], report, evidence, local, external).Diagnostic!.Code);
     }
+    // A ticket class 30 ("Status" text attr 1, "Priority" integer attr 2) published as ctx/r1.
+    private static SavedFilterPublication TicketPublication() => new("ctx", new PublishedModelRevision("r1",
+        [new ClassModel(30, "Ticket", "r1", [Field("Status", LegacyFieldType.Text, 1), Field("Priority", LegacyFieldType.Integer, 2)])])) { Database = "db" };
+
+    private static readonly ChangeFeedScope TicketScope = new(SourcePin, 30);
+
+    private static CommittedEventObservation TicketEvent(string from, string position, string eventId, int ticket, string status) =>
+        new(TicketScope, new ChangeFeedObservation(position, eventId, "content-" + eventId), "rev-1", ticket, from,
+            ImmutableDictionary<string, LegacyValue>.Empty.Add("Status", LegacyValue.FromText(status)).Add("Priority", LegacyValue.FromInteger(1)));
+
+    [Fact] // C-EVENTREPLAY
+    public void EventReplaySelectsEventsMatchingTheSubscriptionFilter()
+    {
+        var subscription = new EventSubscriptionRevision(TicketScope, "open-tickets", "s1");
+        var filterRevision = new SavedFilterRevision("ctx", "r1", "open", "f1");
+        CommittedEventReplayPage page = new(TicketScope, "p0", "p2", true,
+            [TicketEvent("p0", "p1", "e1", 5, "open"), TicketEvent("p1", "p2", "e2", 6, "closed")]);
+        CommittedEventReplayPage gap = new(TicketScope, "p9", "p10", true, []);
+
+        var result = EventSubscriptionReplay.Review(TicketPublication(), new EventReplayRequest(subscription, "p0"),
+            new PublishedEventSubscription(subscription, filterRevision), new PublishedSavedFilter(filterRevision, 30, new QueryCondition("eq", "1", "open")),
+            [page, gap]);
+
+        Assert.Equal([("e1", true), ("e2", false)], result.Report!.Decisions.Select(decision => (decision.Event.EventId, decision.Selected)));
+        // The second page does not start where the first ended: the report keeps the first page only.
+        Assert.Equal(("p2", "EVENT_REPLAY_POSITION_MISMATCH", "/pages/1"), (result.Report.LastSafePosition, result.Diagnostic!.Code, result.Diagnostic.Pointer));
+    }
+
+    [Fact] // C-CHANGEFEED
+    public void ChangeFeedComparisonFindsMatchedConflictingAndConfirmedGap()
+    {
+        ChangeFeedBatch Batch(params ChangeFeedObservation[] observations) => new(TicketScope, "w1", "p0", "p9", true, [.. observations]);
+
+        var result = ChangeFeedReconciliation.Compare(TicketPublication(),
+            Batch(new("p1", "e1", "k1"), new("p2", "e2", "k2"), new("p3", "e3", "k3")),
+            Batch(new("p1", "e1", "k1"), new("p2", "e2", "other")));
+
+        Assert.Equal([(ChangeFeedFindingKind.Matched, false), (ChangeFeedFindingKind.Conflicting, false), (ChangeFeedFindingKind.Unmatched, true)],
+            result.Report!.Findings.Select(finding => (finding.Kind, finding.IsConfirmedGap)));
+        Assert.Equal("CHANGE_FEED_SCOPE_MISMATCH", ChangeFeedReconciliation.Compare(TicketPublication(), Batch(), Batch() with { Scope = TicketScope with { ClassId = 31 } }).Diagnostic!.Code);
+    }
 }
