@@ -188,4 +188,61 @@ public sealed class ErpExchangeTests
             result.Report!.Findings.Select(finding => (finding.Kind, finding.IsConfirmedGap)));
         Assert.Equal("CHANGE_FEED_SCOPE_MISMATCH", ChangeFeedReconciliation.Compare(TicketPublication(), Batch(), Batch() with { Scope = TicketScope with { ClassId = 31 } }).Diagnostic!.Code);
     }
+    private static readonly CommittedChangeScope TicketChanges = new(SourcePin, 30, "snap-1", "c0", ["Status", "Priority"]);
+
+    private static LegacyRecord Ticket(int id, string status) => Record(id, ("Status", LegacyValue.FromText(status)), ("Priority", LegacyValue.FromInteger(1)));
+
+    // c0 -> c1 closes ticket 1, c1 -> c2 adds ticket 2, c2 -> c3 deletes ticket 1.
+    private static CommittedChangePage TicketPage() => new(TicketChanges, "c0", "c3", true,
+    [
+        new("c0", "c1", CommittedRecordChangeKind.Upsert, Record(1, ("Status", LegacyValue.FromText("closed")))),
+        new("c1", "c2", CommittedRecordChangeKind.Upsert, Ticket(2, "open")),
+        new("c2", "c3", CommittedRecordChangeKind.Delete, Record(1)),
+    ]);
+
+    [Fact] // C-COMMITTED
+    public void CommittedChangeReaderAppliesPageAndServesItAsWindow()
+    {
+        var reader = CommittedChangeReader.Open(TicketPublication(), new CommittedChangeSnapshot(TicketChanges, true, [Ticket(1, "open")])).Reader!;
+
+        var applied = reader.Apply(TicketPage());
+        var replay = applied.Reader!.Apply(TicketPage());
+        var window = applied.Reader.ReadWindow(TicketChanges, "c0", 10).Window!;
+
+        Assert.Equal(("c3", "2", "c3"), (applied.Reader.View.Position, string.Join(",", applied.Reader.View.Records.Keys), applied.Reader.View.Deletions[1]));
+        Assert.True(replay.IsReplay);
+        Assert.Equal(("c3", true, 1), (window.NextPosition, window.IsCaughtUp, window.Pages.Length));
+        Assert.Equal("CHANGE_POSITION_INSIDE_PAGE", applied.Reader.ReadWindow(TicketChanges, "c1", 10).Diagnostic.Code);
+    }
+
+    [Fact]
+    public void CommittedChangeReaderRejectsPageNotAtViewAndNewRowMissingFields()
+    {
+        var reader = CommittedChangeReader.Open(TicketPublication(), new CommittedChangeSnapshot(TicketChanges, true, [Ticket(1, "open")])).Reader!;
+
+        Assert.Equal("CHANGE_POSITION_MISMATCH", reader.Apply(TicketPage() with { FromPosition = "c9" }).Diagnostic!.Code);
+        Assert.Equal("INCOMPLETE_COMMITTED_RECORD", reader.Apply(new CommittedChangePage(TicketChanges, "c0", "c1", true,
+            [new("c0", "c1", CommittedRecordChangeKind.Upsert, Record(3, ("Status", LegacyValue.FromText("open"))))])).Diagnostic!.Code);
+    }
+
+    [Fact] // C-REPLICA
+    public void ReplicaPersistsAppliedPageAndFencesStaleInstance()
+    {
+        var directory = Directory.CreateTempSubdirectory("replica-").FullName;
+        try
+        {
+            var created = CommittedChangeReplica.Create(directory, TicketPublication(), new CommittedChangeSnapshot(TicketChanges, true, [Ticket(1, "open")])).Replica!;
+            var applied = created.Apply(TicketPage()).Replica!;
+            var reopened = CommittedChangeReplica.Open(directory, TicketPublication(), TicketChanges).Replica!;
+
+            Assert.Equal(("c3", "2"), (reopened.View.Position, string.Join(",", reopened.View.Records.Keys)));
+            Assert.Single(reopened.ReadWindow(TicketChanges, "c0", 5).Window!.Pages);
+            Assert.Equal("STALE_CHANGE_REPLICA", created.Apply(TicketPage()).Diagnostic!.Code);
+            Assert.Equal("CHANGE_REPLICA_ALREADY_EXISTS", CommittedChangeReplica.Create(directory, TicketPublication(), new CommittedChangeSnapshot(TicketChanges, true, [])).Diagnostic!.Code);
+        }
+        finally
+        {
+            Directory.Delete(directory, true);
+        }
+    }
 }
