@@ -245,4 +245,22 @@ public sealed class ErpExchangeTests
             Directory.Delete(directory, true);
         }
     }
+    [Fact] // C-CALLBACK
+    public void CallbackReviewLinksRepeatsAndFlagsOutOfOrderAndConflictingDuplicates()
+    {
+        var scope = new CommunicationCallbackScope("ctx", "r1", "sms", "p1");
+        CommunicationCallbackRecord Callback(string eventKey, string content, long sequence) =>
+            new(scope, new CommunicationCallbackIdentity("provider", eventKey, "delivered"), content, ["call-1"], sequence);
+
+        var evidence = CommunicationCallbackReconciliation.Review(
+            [Callback("e1", "c1", 1), Callback("e2", "c2", 3), Callback("e1", "c1", 1), Callback("e3", "c3", 2), Callback("e4", "c4", 4), Callback("e4", "other", 4)]);
+
+        Assert.Equal(
+            [CallbackIdentityDisposition.FirstOccurrence, CallbackIdentityDisposition.FirstOccurrence, CallbackIdentityDisposition.IdenticalRepeat,
+             CallbackIdentityDisposition.FirstOccurrence, CallbackIdentityDisposition.ConflictingDuplicate, CallbackIdentityDisposition.ConflictingDuplicate],
+            evidence.Select(item => item.Disposition));
+        Assert.Equal(0, evidence[2].FirstArrivalIndex);
+        Assert.Equal((CallbackReviewIssue.OutOfOrder, 1), (evidence[3].Issues, evidence[3].OrderEvidenceIndex));
+        Assert.Equal([false, false, false, true, true, true], evidence.Select(item => item.RequiresReview));
+    }
 }
