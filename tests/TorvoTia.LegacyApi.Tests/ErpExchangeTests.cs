@@ -263,4 +263,61 @@ public sealed class ErpExchangeTests
         Assert.Equal((CallbackReviewIssue.OutOfOrder, 1), (evidence[3].Issues, evidence[3].OrderEvidenceIndex));
         Assert.Equal([false, false, false, true, true, true], evidence.Select(item => item.RequiresReview));
     }
+    // An item class 40 with "Price" decimal (attr 1), "Unit" text (attr 2) and "Currency" text (attr 3).
+    private static SavedFilterPublication ItemPublication() => new("ctx", new PublishedModelRevision("r1",
+        [new ClassModel(40, "Item", "r1", [Field("Price", LegacyFieldType.Decimal, 1), Field("Unit", LegacyFieldType.Text, 2), Field("Currency", LegacyFieldType.Text, 3)])])) { Database = "db" };
+
+    private static readonly ErpQuotationPolicyRevision LinePolicyId = new("line-price", "1");
+    private static readonly ErpQuotationPolicy LinePolicy = new(LinePolicyId, "ctx", "r1", 40, 1, 2, 3, ErpQuotationPricing.UnitPriceTimesQuantity,
+        ErpQuotationUnitRule.ExactMatch, ErpQuotationCurrencyRule.ExactMatch, ErpQuotationAvailabilityRule.NonnegativeOnHandLessReservations, 2, MidpointRounding.ToEven);
+
+    private static ErpQuotationScope ItemScope(int item) => new("ctx", "r1", "snap-1", 40, item, "warehouse-1", LinePolicyId);
+
+    private static ErpQuotationItemEvidence Item(int id, string price) => new(ItemScope(id),
+        Record(id, ("Price", LegacyValue.FromText(price)), ("Unit", LegacyValue.FromText("pcs")), ("Currency", LegacyValue.FromText("EUR"))));
+
+    private static ErpQuotationStockEvidence Stock(int item, ErpQuotationQuantityKind kind, string quantity) =>
+        new(ItemScope(item), kind + "-source", "pcs", kind, true, LegacyValue.FromText(quantity));
+
+    private static ErpQuotationCalculationResult Quote(int item, string price, string quantity, string onHand, string reserved) =>
+        ErpQuotationCalculation.Calculate(ItemPublication(), ItemScope(item), new ErpQuotationLine(LegacyValue.FromText(quantity), "pcs", "EUR"), [LinePolicy],
+            Item(item, price), Stock(item, ErpQuotationQuantityKind.GrossOnHand, onHand), Stock(item, ErpQuotationQuantityKind.Reserved, reserved));
+
+    [Fact] // C-QUOTELINE
+    public void QuotationLineRoundsExactSubtotalAndReportsShortage()
+    {
+        var quote = Quote(1, "12.345", "3", "10", "8").Quote!;
+
+        Assert.Equal(("37.035", "37.04"), (quote.Price.ExactSubtotal.GetString(), quote.Price.RoundedTotal.GetString()));
+        Assert.Equal(("2", "1", false), (quote.Availability.Available.GetString(), quote.Availability.Shortfall.GetString(), quote.Availability.CanFulfil));
+    }
+
+    [Fact]
+    public void QuotationLineRejectsUnitMismatchAndNonPositiveQuantity()
+    {
+        var line = ErpQuotationCalculation.Calculate(ItemPublication(), ItemScope(1), new ErpQuotationLine(LegacyValue.FromText("1"), "kg", "EUR"), [LinePolicy],
+            Item(1, "1.00"), Stock(1, ErpQuotationQuantityKind.GrossOnHand, "5"), Stock(1, ErpQuotationQuantityKind.Reserved, "0"));
+        Assert.Equal((ErpQuotationIssue.UnitMismatch, "/line/unit"), (line.Diagnostic!.Issue, line.Diagnostic.Pointer));
+        Assert.Equal(ErpQuotationIssue.InvalidQuantity, Quote(1, "1.00", "0", "5", "0").Diagnostic!.Issue);
+    }
+
+    [Fact] // C-QUOTEDOC
+    public void QuotationDocumentTotalsLinesAndRoundsTheExactTotal()
+    {
+        var policyId = new ErpQuotationPolicyRevision("doc-total", "1");
+        var scope = new ErpQuotationDocumentScope("Q-1", "ctx", "r1", "snap-1", "EUR", policyId);
+        ErpQuotationDocumentLineEvidence Line(string id, int item, string price, string quantity) => new(id, scope, ItemScope(item),
+            new ErpQuotationLine(LegacyValue.FromText(quantity), "pcs", "EUR"), [LinePolicy], Item(item, price),
+            Stock(item, ErpQuotationQuantityKind.GrossOnHand, "100"), Stock(item, ErpQuotationQuantityKind.Reserved, "0"));
+        var document = new ErpQuotationDocumentEvidence(scope, 2, [Line("l1", 1, "12.345", "3"), Line("l2", 2, "0.333", "1")]);
+
+        var result = ErpQuotationDocumentCalculation.Calculate(ItemPublication(), document,
+            [new ErpQuotationDocumentPolicy(policyId, "ctx", "r1", "EUR", ErpQuotationDocumentRounding.RoundExactTotal, 1, MidpointRounding.ToEven)]);
+
+        var totals = result.Quote!.Reconciliation;
+        Assert.Equal(("37.368", "37.37", "37.4", "0.03"),
+            (totals.ExactLineSum.GetString(), totals.RoundedLineSum.GetString(), totals.DocumentAmount.GetString(), totals.DifferenceFromRoundedLineSum.GetString()));
+        Assert.Equal(ErpQuotationDocumentIssue.MissingEvidence, ErpQuotationDocumentCalculation.Calculate(ItemPublication(), document with { ExpectedLineCount = 3 },
+            [new ErpQuotationDocumentPolicy(policyId, "ctx", "r1", "EUR", ErpQuotationDocumentRounding.SumRoundedLines, 2, null)]).Diagnostic!.Issue);
+    }
 }
