@@ -160,7 +160,7 @@ public static partial class ErpFulfilmentReport
             // Zero is padded to the same scale so both outputs keep the same decimals, e.g. a
             // scale-2 difference gives "0.00".
             AnalyticalNumber zero = default(AnalyticalNumber).PadToScale(uncovered.Scale);
-            var (over, open) = uncovered.Coefficient.Sign < 0 ? (zero, zero.Subtract(uncovered)) : (uncovered, zero);
+            var (open, over) = uncovered.Coefficient.Sign < 0 ? (zero, zero.Subtract(uncovered)) : (uncovered, zero);
             outputLines.Add(new ErpFulfilmentLine(line.Id, totals.Unit, ToValue(totals.Ordered), ToValue(totals.Fulfilled), ToValue(open), ToValue(over), [.. totals.Contributions]));
         }
         return new ErpFulfilmentResult(new ErpFulfilmentReportData(coverage, ToEvidence(order, orderLineClassId), evidence.MoveToImmutable(), outputLines.MoveToImmutable()), null);

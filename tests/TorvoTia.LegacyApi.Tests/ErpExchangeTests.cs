@@ -320,4 +320,96 @@ public sealed class ErpExchangeTests
         Assert.Equal(ErpQuotationDocumentIssue.MissingEvidence, ErpQuotationDocumentCalculation.Calculate(ItemPublication(), document with { ExpectedLineCount = 3 },
             [new ErpQuotationDocumentPolicy(policyId, "ctx", "r1", "EUR", ErpQuotationDocumentRounding.SumRoundedLines, 2, null)]).Diagnostic!.Issue);
     }
+    // ERP model r1: organization 50; sales order 51 ("Number", "Org" -> 50) with lines 52 ("Order" -> 51,
+    // "LineNo", "Qty" integer, "Unit" text); delivery 53 ("Number", "Org" -> 50) with lines 54
+    // ("Delivery" -> 53, "LineNo", "Qty", "Unit", "OrderRef" -> 51, "OrderLineRef" -> 52).
+    private static SavedFilterPublication ErpPublication() => new("ctx", new PublishedModelRevision("r1",
+    [
+        new ClassModel(50, "Organization", "r1", [Field("Name", LegacyFieldType.Text, 1)]) { UniqueConstraints = [new("OrgName", [1])] },
+        Header(51, "SalesOrder"), Lines(52, "SalesOrderLine", 51), Header(53, "Delivery"),
+        Lines(54, "DeliveryLine", 53, Field("OrderRef", LegacyFieldType.Reference, 5), Field("OrderLineRef", LegacyFieldType.Reference, 6)) with
+        {
+            References = [new ClassReference(1, "Parent", 53), new ClassReference(5, "OrderRef", 51), new ClassReference(6, "OrderLineRef", 52)],
+        },
+    ])) { Database = "db" };
+
+    private static ClassModel Header(int id, string name) =>
+        new(id, name, "r1", [Field("Number", LegacyFieldType.Text, 1), Field("Org", LegacyFieldType.Reference, 2)])
+        {
+            References = [new ClassReference(2, "Org", 50)],
+            UniqueConstraints = [new("Number", [1])],
+        };
+
+    private static ClassModel Lines(int id, string name, int header, params ClassField[] extra) =>
+        new(id, name, "r1", [Field("Parent", LegacyFieldType.Reference, 1), Field("LineNo", LegacyFieldType.Integer, 2),
+            Field("Qty", LegacyFieldType.Integer, 3), Field("Unit", LegacyFieldType.Text, 4), .. extra])
+        {
+            References = [new ClassReference(1, "Parent", header)],
+            UniqueConstraints = [new("LineKey", [1, 2])],
+        };
+
+    private static ErpDocumentProfile DocumentProfile(string id, int header) =>
+        new(id, "1", header, header + 1, "Number", "LineKey", 50, 2, 1, null, [new ErpDocumentOrder(2, "asc")]);
+
+    private static ErpDocumentScope DocumentScope(string profile, int header, int record) => new("ctx", "r1", profile, "1", header, record, 9, "snap-1");
+
+    private static ErpDocumentReader OpenDocument(string profile, int header, int record, string number) => ErpDocumentReader.Open(
+        new ErpDocumentPublication(ErpPublication(), DocumentProfile(profile, header)), DocumentScope(profile, header, record),
+        new ErpDocumentHeaderEvidence(DocumentScope(profile, header, record), Record(record, ("Number", LegacyValue.FromText(number)), ("Org", LegacyValue.FromInteger(9)))),
+        pageSize: 2).Reader!;
+
+    private static QueryRow Row(int id, params (string Name, LegacyValue Value)[] values) => new(Record(id, values).Values) { Id = id };
+
+    private static QueryRow OrderLine(int id, int order, long lineNo, long qty) => Row(id, ("Parent", LegacyValue.FromInteger(order)),
+        ("LineNo", LegacyValue.FromInteger(lineNo)), ("Qty", LegacyValue.FromInteger(qty)), ("Unit", LegacyValue.FromText("pcs")));
+
+    private static ErpDocumentReadResult Page(ErpDocumentReader reader, string? next, long total, params QueryRow[] rows) =>
+        reader.AppendPage(new ErpDocumentPageEvidence(reader.NextPage, reader.Scope, new QueryPage("q-1", next, rows) { TotalCount = total }));
+
+    [Fact] // C-ERPDOC
+    public void DocumentReaderAssemblesOrderFromPagedLines()
+    {
+        var reader = OpenDocument("orders", 51, 1, "SO-1");
+
+        var first = Page(reader, "cursor-1", 3, OrderLine(11, 1, 1, 10), OrderLine(12, 1, 2, 4)).Reader!;
+        var done = Page(first, null, 3, OrderLine(13, 1, 3, 1)).Reader!;
+
+        Assert.Equal("1", reader.NextPage.Request.Where!.Attribute);
+        Assert.False(first.IsComplete);
+        Assert.Equal([11, 12, 13], done.Document!.Lines.Select(line => line.Id));
+        Assert.Equal("q-1", done.Document.QuerySnapshotRevision);
+    }
+
+    [Fact]
+    public void DocumentReaderRejectsForeignLineRepeatedKeyAndShortLastPage()
+    {
+        var reader = OpenDocument("orders", 51, 1, "SO-1");
+
+        Assert.Equal(new ErpDocumentDiagnostic(ErpDocumentReadIssue.ParentMismatch, 1), Page(reader, null, 2, OrderLine(11, 1, 1, 10), OrderLine(12, 2, 2, 4)).Diagnostic);
+        Assert.Equal(new ErpDocumentDiagnostic(ErpDocumentReadIssue.DuplicateLineKey, 1), Page(reader, null, 2, OrderLine(11, 1, 1, 10), OrderLine(12, 1, 1, 4)).Diagnostic);
+        Assert.Equal(ErpDocumentReadIssue.IncompletePage, Page(reader, null, 3, OrderLine(11, 1, 1, 10)).Diagnostic.Issue);
+    }
+
+    private static QueryRow DeliveryLine(int id, int delivery, long lineNo, long qty, int orderLine) => Row(id, ("Parent", LegacyValue.FromInteger(delivery)),
+        ("LineNo", LegacyValue.FromInteger(lineNo)), ("Qty", LegacyValue.FromInteger(qty)), ("Unit", LegacyValue.FromText("pcs")),
+        ("OrderRef", LegacyValue.FromInteger(1)), ("OrderLineRef", LegacyValue.FromInteger(orderLine)));
+
+    [Fact] // C-FULFIL
+    public void FulfilmentReportSumsDeliveriesPerOrderLine()
+    {
+        var order = Page(OpenDocument("orders", 51, 1, "SO-1"), null, 2, OrderLine(11, 1, 1, 10), OrderLine(12, 1, 2, 4)).Reader!;
+        var delivery1 = Page(OpenDocument("deliveries", 53, 7, "D-7"), null, 2, DeliveryLine(71, 7, 1, 6, 11), DeliveryLine(72, 7, 2, 5, 12)).Reader!;
+        var delivery2 = Page(OpenDocument("deliveries", 53, 8, "D-8"), null, 1, DeliveryLine(81, 8, 1, 3, 11)).Reader!;
+        var orderProfile = new ErpFulfilmentDocumentProfile("orders", "1", 51, 52);
+        var deliveryRoles = new ErpFulfilmentDocumentRoles(new ErpFulfilmentQuantityRoles(new("deliveries", "1", 53, 54), 3, 4), 5, 6);
+        var profile = new ErpFulfilmentProfile(SourcePin, "fulfilment", "1", new ErpFulfilmentQuantityRoles(orderProfile, 3, 4), [deliveryRoles]);
+        var coverage = new ErpFulfilmentCoverage(order.Document!.Scope, "fulfilment", "1", [new(53, 7), new(53, 8)]);
+
+        var report = ErpFulfilmentReport.Calculate(profile, order, coverage, [delivery1, delivery2]).Report!;
+        var partial = ErpFulfilmentReport.Calculate(profile, order, coverage, [delivery1]);
+
+        Assert.Equal([("9", "1", "0"), ("5", "0", "1")],
+            report.Lines.Select(line => (line.Fulfilled.GetString(), line.Remaining.GetString(), line.Excess.GetString())));
+        Assert.Equal(ErpFulfilmentIssue.IncompleteEvidence, partial.Diagnostic.Issue);
+    }
 }
