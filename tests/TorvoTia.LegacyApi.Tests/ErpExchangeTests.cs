@@ -412,4 +412,32 @@ public sealed class ErpExchangeTests
             report.Lines.Select(line => (line.Fulfilled.GetString(), line.Remaining.GetString(), line.Excess.GetString())));
         Assert.Equal(ErpFulfilmentIssue.IncompleteEvidence, partial.Diagnostic.Issue);
     }
+    private static readonly ErpPostingDocumentPin InvoicePin = new(DocumentScope("orders", 51, 1), "doc-1", LegacyDatabaseVersion.V12, 1, "1.0");
+    private static readonly ErpPostingBalanceKey Receivable = new("receivable", Currency: "EUR");
+
+    private static ErpPostingObservation Posting(ErpPostingReceiptPin pin, ErpPostingReceiptKind kind, string effect, string before, string after, ErpPostingReceiptReference? reverses = null) =>
+        new(new ErpPostingReceipt(pin.Receipt, kind, ErpPostingReceiptOutcome.Completed, [new(Receivable, LegacyValue.FromText(effect))], reverses),
+            new ErpPostingBalanceSnapshot(pin.Receipt, pin.BeforeRevision, true, [new(Receivable, LegacyValue.FromText(before))]),
+            new ErpPostingBalanceSnapshot(pin.Receipt, pin.AfterRevision, true, [new(Receivable, LegacyValue.FromText(after))]));
+
+    [Fact] // C-POSTING
+    public void PostingReconciliationMatchesPostingAndItsReversal()
+    {
+        var posting = new ErpPostingReceiptPin(new ErpPostingReceiptReference(InvoicePin, "post-1", 1), "b0", "b1");
+        var reversal = new ErpPostingReceiptPin(new ErpPostingReceiptReference(InvoicePin, "rev-1", 2), "b1", "b2");
+        var publication = new ErpDocumentPublication(ErpPublication(), DocumentProfile("orders", 51));
+        var declaration = new ErpPostingDeclaration(InvoicePin, [Receivable]);
+
+        var result = ErpPostingReconciliation.Reconcile(publication, declaration, new ErpPostingSelection(posting, reversal),
+            [Posting(posting, ErpPostingReceiptKind.Posting, "100.00", "0", "100.00"), Posting(reversal, ErpPostingReceiptKind.Reversal, "-100.00", "100.00", "0", posting.Receipt)]);
+        var partialReversal = ErpPostingReconciliation.Reconcile(publication, declaration, new ErpPostingSelection(posting, reversal),
+            [Posting(posting, ErpPostingReceiptKind.Posting, "100.00", "0", "100.00"), Posting(reversal, ErpPostingReceiptKind.Reversal, "-90.00", "100.00", "10.00", posting.Receipt)]);
+        var wrongDelta = ErpPostingReconciliation.Reconcile(publication, declaration, new ErpPostingSelection(posting),
+            [Posting(posting, ErpPostingReceiptKind.Posting, "100.00", "0", "99.00")]);
+
+        Assert.Null(result.Diagnostic);
+        Assert.Equal([ErpPostingReceiptKind.Posting, ErpPostingReceiptKind.Reversal], result.Confirmed.Select(receipt => receipt.Kind));
+        Assert.Equal(ErpPostingIssue.ReversalEffectMismatch, partialReversal.Diagnostic!.Issue);
+        Assert.Equal(ErpPostingIssue.BalanceMismatch, wrongDelta.Diagnostic!.Issue);
+    }
 }
