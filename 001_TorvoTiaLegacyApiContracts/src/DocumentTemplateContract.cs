@@ -206,9 +206,7 @@ public enum ErpSettlementStatus
     Partial,
     Settled,
     Credit,
-    UnresolvedOverpayment,
-    Complete,
-    Unapplied
+    UnresolvedOverpayment
 }
 
 /// <summary>
@@ -332,6 +330,5 @@ public enum ErpPostingReceiptOutcome
     Unknown = 0,
     Completed = 1,
     Failed = 2,
-    RolledBack = 3,
-    Reversed = 4
+    RolledBack = 3
 }

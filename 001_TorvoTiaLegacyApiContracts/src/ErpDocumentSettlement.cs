@@ -229,10 +229,10 @@ public static class ErpDocumentSettlement {
             if (observations.TryGetValue(key, out var observation)) {
                 amount = observation.Amount;
                 wireAmount = observation.WireAmount;
-                // Failed or reversed receipts resolve the allocation as not applied, which still
+                // Failed or rolled-back receipts resolve the allocation as not applied, which still
                 // counts as confirmed. Any other outcome, or a row with no observation, leaves it
                 // unconfirmed.
-                if (outcome is ErpPostingReceiptOutcome.Failed or ErpPostingReceiptOutcome.Reversed) {
+                if (outcome is ErpPostingReceiptOutcome.Failed or ErpPostingReceiptOutcome.RolledBack) {
                     status = ErpSettlementAllocationStatus.NotApplied;
                 }
                 else if (outcome == ErpPostingReceiptOutcome.Completed) {
@@ -310,8 +310,8 @@ public static class ErpDocumentSettlement {
             else {
                 // A zero remainder settles the document, nothing credited means unapplied, and
                 // anything in between is partial.
-                settlementStatus = remainder.Coefficient.IsZero ? ErpSettlementStatus.Complete
-                    : credited.Coefficient.IsZero ? ErpSettlementStatus.Unapplied
+                settlementStatus = remainder.Coefficient.IsZero ? ErpSettlementStatus.Settled
+                    : credited.Coefficient.IsZero ? ErpSettlementStatus.Unpaid
                     : ErpSettlementStatus.Partial;
             }
         }

@@ -440,4 +440,25 @@ public sealed class ErpExchangeTests
         Assert.Equal(ErpPostingIssue.ReversalEffectMismatch, partialReversal.Diagnostic!.Issue);
         Assert.Equal(ErpPostingIssue.BalanceMismatch, wrongDelta.Diagnostic!.Issue);
     }
+    [Fact] // C-SETTLE
+    public void SettlementStatementShowsPartialPaymentAndIgnoresRolledBackReceipt()
+    {
+        var payment = InvoicePin with { Scope = DocumentScope("orders", 53, 20) };
+        ErpSettlementReceiptPin Receipt(string id, long order) => new(new ErpPostingReceiptReference(payment, id, order), "rv-" + id);
+        ErpSettlementAllocationPin[] allocations = [new("a1", "1", 1, Receipt("rc1", 1)), new("a2", "1", 2, Receipt("rc2", 2))];
+        var cut = new ErpSettlementCut(InvoicePin, "cut-1", 5, "EUR", LegacyValue.FromText("100.00"), ErpSettlementCreditPolicy.LeaveExcessUnresolved, true, [.. allocations]);
+        ErpSettlementReceiptEvidence Evidence(ErpSettlementAllocationPin allocation, ErpPostingReceiptOutcome outcome, string amount) =>
+            new(InvoicePin, "cut-1", 5, allocation.Receipt, outcome, "EUR", [new(allocation, "EUR", LegacyValue.FromText(amount))]);
+        var publication = new ErpDocumentPublication(ErpPublication(), DocumentProfile("orders", 51));
+
+        var statement = ErpDocumentSettlement.Read(publication, cut,
+            [Evidence(allocations[0], ErpPostingReceiptOutcome.Completed, "30.00"), Evidence(allocations[1], ErpPostingReceiptOutcome.RolledBack, "20.00")]).Statement!;
+        var unconfirmed = ErpDocumentSettlement.Read(publication, cut, [Evidence(allocations[0], ErpPostingReceiptOutcome.Completed, "30.00")]).Statement!;
+
+        Assert.Equal((ErpSettlementStatus.Partial, "30.00", "70.00"), (statement.Status, statement.ConfirmedApplied.GetString(), statement.RemainingBalance!.Value.GetString()));
+        Assert.Equal([ErpSettlementAllocationStatus.Applied, ErpSettlementAllocationStatus.NotApplied], statement.Payments.Single().Allocations.Select(item => item.Status));
+        Assert.Equal((ErpSettlementStatus.Incomplete, null), (unconfirmed.Status, unconfirmed.RemainingBalance));
+        Assert.Equal(ErpSettlementIssue.CurrencyMismatch, ErpDocumentSettlement.Read(publication, cut,
+            [Evidence(allocations[0], ErpPostingReceiptOutcome.Completed, "30.00") with { Currency = "USD" }]).Diagnostic!.Issue);
+    }
 }
