@@ -461,4 +461,26 @@ public sealed class ErpExchangeTests
         Assert.Equal(ErpSettlementIssue.CurrencyMismatch, ErpDocumentSettlement.Read(publication, cut,
             [Evidence(allocations[0], ErpPostingReceiptOutcome.Completed, "30.00") with { Currency = "USD" }]).Diagnostic!.Issue);
     }
+    [Fact] // C-RESERVE
+    public void ReservationProposalIsShortOfStockThenFullAfterARelease()
+    {
+        var scope = new ErpReservationScope("ctx", "r1", "snap-1", 40, 1, "warehouse-1");
+        ErpReservationDemand Demand(string reference, ErpReservationAction action, string quantity, string? reservation = null) =>
+            new(reference, scope, "pcs", action, LegacyValue.FromText(quantity), reservation);
+        ErpReservationPlanningResult Propose(ErpReservationAllocation allocation, params ErpReservationDemand[] demands) => ErpReservationPlanner.Propose(ItemPublication(),
+            new ErpReservationRequest("req-1", scope, "pcs", new ErpReservationPolicy("reserve", "1", "ctx", "r1", 40, allocation), [.. demands]),
+            new ErpReservationStockEvidence(scope, "stock", "pcs", true, LegacyValue.FromText("10")),
+            new ErpCurrentReservationEvidence(scope, "reservations", "pcs", true, [new ErpCurrentReservation("R1", scope, "pcs", LegacyValue.FromText("8"))]));
+
+        var plan = Propose(ErpReservationAllocation.AllowPartial, Demand("d1", ErpReservationAction.Reserve, "5"),
+            Demand("d2", ErpReservationAction.Release, "3", "R1"), Demand("d3", ErpReservationAction.Reserve, "3")).Plan!;
+        var fullOnly = Propose(ErpReservationAllocation.FullOnly, Demand("d1", ErpReservationAction.Reserve, "5")).Plan!;
+
+        Assert.Equal([("2", ErpReservationReason.PartialAllocation), ("3", ErpReservationReason.FullRelease), ("3", ErpReservationReason.FullAllocation)],
+            plan.Decisions.Select(decision => (decision.ProposedQuantity.GetString(), decision.Reason)));
+        Assert.Equal(("2", "10", "0"), (plan.AvailableBefore.GetString(), plan.ReservedAfter.GetString(), plan.AvailableAfter.GetString()));
+        Assert.Equal(ErpReservationReason.InsufficientStock, fullOnly.Decisions.Single().Reason);
+        Assert.Equal(ErpReservationIssue.ContradictoryDemand, Propose(ErpReservationAllocation.FullOnly,
+            Demand("d1", ErpReservationAction.Reserve, "5"), Demand("d1", ErpReservationAction.Reserve, "4")).Diagnostic!.Issue);
+    }
 }
