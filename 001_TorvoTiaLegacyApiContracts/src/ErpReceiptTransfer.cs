@@ -38,8 +38,8 @@ public sealed record ErpTransferReport(
     /// </summary>
     public bool IsBalanced => !Lines.IsDefaultOrEmpty
         && Lines.All(line => line.Status
-            is ErpTransferLineStatus.Sent
-            or ErpTransferLineStatus.Received);
+            is ErpTransferLineStatus.Balanced
+            or ErpTransferLineStatus.ZeroMovement);
 }
 
 public sealed record ErpTransferDiagnostic(

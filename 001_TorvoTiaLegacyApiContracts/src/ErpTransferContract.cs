@@ -40,9 +40,7 @@ public enum ErpTransferLegStatus
     ReceiptNotCompleted,
     MissingStockSnapshot,
     MissingLine,
-    Reconciled,
-    Complete,
-    Incomplete
+    Reconciled
 }
 
 /// <summary>
@@ -54,7 +52,5 @@ public enum ErpTransferLineStatus
     ZeroMovement,
     Balanced,
     ShortReceipt,
-    ExcessReceipt,
-    Received,
-    Sent
+    ExcessReceipt
 }

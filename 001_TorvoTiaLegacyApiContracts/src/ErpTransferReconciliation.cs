@@ -266,7 +266,7 @@ namespace TorvoTia.LegacyApi.Contracts
 
             // Complete only when every selected line still has a quantity after unexplained
             // surpluses are removed.
-            result = new Leg(delivered.Count == lines.Count ? ErpTransferLegStatus.Complete : ErpTransferLegStatus.Incomplete, delivered);
+            result = new Leg(delivered.Count == lines.Count ? ErpTransferLegStatus.Reconciled : ErpTransferLegStatus.MissingLine, delivered);
             return null;
         }
 

@@ -483,4 +483,31 @@ public sealed class ErpExchangeTests
         Assert.Equal(ErpReservationIssue.ContradictoryDemand, Propose(ErpReservationAllocation.FullOnly,
             Demand("d1", ErpReservationAction.Reserve, "5"), Demand("d1", ErpReservationAction.Reserve, "4")).Diagnostic!.Issue);
     }
+    [Fact] // C-TRANSFER
+    public void TransferReconciliationReportsShortReceiptPerLine()
+    {
+        ErpTransferRecord source = new(50, 1), destination = new(50, 2);
+        ErpTransferItem bolts = new(new(53, 100), "pcs"), nuts = new(new(53, 101), "pcs");
+        var issuePin = new ErpPostingReceiptPin(new ErpPostingReceiptReference(InvoicePin, "issue-1", 1), "s0", "s1");
+        var receiptPin = new ErpPostingReceiptPin(new ErpPostingReceiptReference(InvoicePin, "receipt-1", 2), "s1", "s2");
+        var movement = new ErpTransferMovement(InvoicePin, source, destination, [new(1, bolts), new(2, nuts)], issuePin, receiptPin);
+        ErpTransferStockSnapshot Snapshot(ErpPostingReceiptPin pin, string revision, ErpTransferRecord warehouse, string boltsOnHand, string nutsOnHand) =>
+            new(pin.Receipt, revision, true, [new(new(warehouse, bolts), LegacyValue.FromText(boltsOnHand)), new(new(warehouse, nuts), LegacyValue.FromText(nutsOnHand))]);
+        ErpTransferLegEvidence Leg(ErpPostingReceiptPin pin, ErpTransferDirection direction, ErpTransferRecord warehouse, string sentBolts, string sentNuts,
+            ErpTransferStockSnapshot before, ErpTransferStockSnapshot after) =>
+            new(new ErpTransferReceipt(pin.Receipt, InvoicePin, direction, ErpPostingReceiptOutcome.Completed,
+                [new(1, new(warehouse, bolts), LegacyValue.FromText(sentBolts)), new(2, new(warehouse, nuts), LegacyValue.FromText(sentNuts))]), before, after);
+        var publication = new ErpDocumentPublication(ErpPublication(), DocumentProfile("orders", 51));
+        var issue = Leg(issuePin, ErpTransferDirection.Issue, source, "5", "3", Snapshot(issuePin, "s0", source, "10", "3"), Snapshot(issuePin, "s1", source, "5", "0"));
+
+        var report = ErpTransferReconciliation.Reconcile(publication, movement, issue,
+            Leg(receiptPin, ErpTransferDirection.Receive, destination, "3", "3", Snapshot(receiptPin, "s1", destination, "0", "0"), Snapshot(receiptPin, "s2", destination, "3", "3"))).Report!;
+        var unexplained = ErpTransferReconciliation.Reconcile(publication, movement, issue,
+            Leg(receiptPin, ErpTransferDirection.Receive, destination, "3", "3", Snapshot(receiptPin, "s1", destination, "0", "0"), Snapshot(receiptPin, "s2", destination, "2", "3")));
+
+        Assert.Equal((ErpTransferLegStatus.Reconciled, ErpTransferLegStatus.Reconciled, false), (report.IssueStatus, report.ReceiptStatus, report.IsBalanced));
+        Assert.Equal([(ErpTransferLineStatus.ShortReceipt, "2"), (ErpTransferLineStatus.Balanced, "0")],
+            report.Lines.Select(line => (line.Status, line.Remaining!.Value.GetString())));
+        Assert.Equal(ErpTransferIssue.BalanceMismatch, unexplained.Diagnostic!.Issue);
+    }
 }
