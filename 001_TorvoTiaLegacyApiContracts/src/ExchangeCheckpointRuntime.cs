@@ -83,11 +83,11 @@ public sealed class ExchangeBatchCheckpoint
                 return new(ExchangeBatchDisposition.Conflict,this,null,merged);
         }
         var receipt=new ExchangeBatchReceipt(identity,ImmutableArray.CreateRange(rows.Values));
-        // Unchanged evidence returns the earlier receipt. It counts as Repetition only when the
+        // Unchanged evidence returns the earlier receipt. It counts as Replay only when the
         // checkpoint has already moved past that batch.
         if(prior is not null&&prior.Items.SequenceEqual(receipt.Items))
             return new(prior.IsComplete&&Position!=prior.Batch.ToPosition?
-                ExchangeBatchDisposition.Repetition:ExchangeBatchDisposition.Idempotent,
+                ExchangeBatchDisposition.Replay:ExchangeBatchDisposition.ExactDuplicate,
                 this,prior,null);
         // An incomplete receipt keeps the position and is held as the interrupted batch until a
         // resubmission completes it.
@@ -95,8 +95,8 @@ public sealed class ExchangeBatchCheckpoint
             ?new ExchangeBatchCheckpoint(Scope,mapping,identity.ToPosition,
                 completed.Add(identity.BatchId,receipt),visited.Add(identity.ToPosition),null)
             :new ExchangeBatchCheckpoint(Scope,mapping,Position,completed,visited,receipt);
-        return new(prior is null?ExchangeBatchDisposition.FirstApplication:
-            ExchangeBatchDisposition.Repetition,advanced,receipt,null);
+        return new(prior is null?ExchangeBatchDisposition.New:
+            ExchangeBatchDisposition.Replay,advanced,receipt,null);
     }
     public ExchangeInterruptedReconciliation ReconcileInterrupted(ExchangeBatchIdentity batch,
         SavedFilterPublication sourcePublication,SavedFilterPublication destinationPublication,

@@ -12,10 +12,7 @@ public enum ExchangeBatchDisposition
     ExactDuplicate,
     Replay,
     OutOfOrder,
-    Conflict,
-    FirstApplication,
-    Idempotent,
-    Repetition
+    Conflict
 }
 
 [JsonConverter(typeof(JsonStringEnumConverter<ExchangeConflictDecisionChoice>))]

@@ -510,4 +510,43 @@ public sealed class ErpExchangeTests
             report.Lines.Select(line => (line.Status, line.Remaining!.Value.GetString())));
         Assert.Equal(ErpTransferIssue.BalanceMismatch, unexplained.Diagnostic!.Issue);
     }
+    [Fact] // C-BATCH
+    public void BatchCheckpointShowsABatchAppliedTwiceAsAReplay()
+    {
+        var history = ExchangeMappingHistory.Open("m1", Publication("r1"), Publication("r2"), Mapping()).History!;
+        var scope = new ExchangeBatchScope("node-1", "orders", "1", SourcePin, DestinationPin, "m1", null);
+        var checkpoint = ExchangeBatchCheckpoint.Open(scope, "p0", history).Checkpoint!;
+        ExchangeBatchItem item = new("SO-7", new ExchangeBatchSource(SourcePin, "rev-1", "cause-1"));
+        ExchangeBatchIdentity Batch(string id, string from, string to) => new(scope, id, from, to);
+        ExchangeCheckpointResult Apply(ExchangeBatchCheckpoint at, ExchangeBatchIdentity batch) => at.Apply(new ExchangeSuppliedBatch(batch, true, [item]),
+            new ExchangeBatchObservation(batch, [new ExchangeItemObservation(item, ExchangeTransferOutcome.Transferred, "ack-" + batch.BatchId)], []));
+
+        var first = Apply(checkpoint, Batch("b1", "p0", "p1"));
+        var again = Apply(first.Next, Batch("b1", "p0", "p1"));
+        var second = Apply(first.Next, Batch("b2", "p1", "p2"));
+        var replay = Apply(second.Next, Batch("b1", "p0", "p1"));
+        var gap = Apply(second.Next, Batch("b9", "p5", "p6"));
+
+        Assert.Equal([ExchangeBatchDisposition.New, ExchangeBatchDisposition.ExactDuplicate, ExchangeBatchDisposition.New, ExchangeBatchDisposition.Replay, ExchangeBatchDisposition.OutOfOrder],
+            new[] { first, again, second, replay, gap }.Select(result => result.Disposition));
+        Assert.Equal("p2", second.Next.Position);
+        Assert.Same(first.Receipt, replay.Receipt);
+    }
+
+    [Fact]
+    public void InterruptedBatchHoldsPositionAndIsReconciledAgainstSnapshots()
+    {
+        var history = ExchangeMappingHistory.Open("m1", Publication("r1"), Publication("r2"), Mapping()).History!;
+        var scope = new ExchangeBatchScope("node-1", "orders", "1", SourcePin, DestinationPin, "m1", null);
+        var batch = new ExchangeBatchIdentity(scope, "b1", "p0", "p1");
+        var interrupted = ExchangeBatchCheckpoint.Open(scope, "p0", history).Checkpoint!
+            .Apply(new ExchangeSuppliedBatch(batch, true, [new("SO-7", new ExchangeBatchSource(SourcePin, "rev-1", "cause-1"))])).Next;
+
+        var next = interrupted.Apply(new ExchangeSuppliedBatch(new ExchangeBatchIdentity(scope, "b2", "p0", "p2"), true, []));
+        var reconciled = interrupted.ReconcileInterrupted(batch, Publication("r1"), Publication("r2"),
+            Snapshot(SourcePin, Order(SourcePin, 7, "SO-7", ("A", 2))), Snapshot(DestinationPin));
+
+        Assert.Equal(("p0", "INTERRUPTED_BATCH_PENDING"), (interrupted.Position, next.Diagnostic!.Code));
+        Assert.Equal(1, reconciled.Comparison.Report!.Summary.MissingDocuments);
+    }
 }
