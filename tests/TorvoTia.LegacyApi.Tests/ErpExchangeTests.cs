@@ -502,6 +502,8 @@ public sealed class ErpExchangeTests
 
         var report = ErpTransferReconciliation.Reconcile(publication, movement, issue,
             Leg(receiptPin, ErpTransferDirection.Receive, destination, "3", "3", Snapshot(receiptPin, "s1", destination, "0", "0"), Snapshot(receiptPin, "s2", destination, "3", "3"))).Report!;
+        var balanced = ErpTransferReconciliation.Reconcile(publication, movement, issue,
+            Leg(receiptPin, ErpTransferDirection.Receive, destination, "5", "3", Snapshot(receiptPin, "s1", destination, "0", "0"), Snapshot(receiptPin, "s2", destination, "5", "3"))).Report!;
         var unexplained = ErpTransferReconciliation.Reconcile(publication, movement, issue,
             Leg(receiptPin, ErpTransferDirection.Receive, destination, "3", "3", Snapshot(receiptPin, "s1", destination, "0", "0"), Snapshot(receiptPin, "s2", destination, "2", "3")));
 
@@ -509,6 +511,7 @@ public sealed class ErpExchangeTests
         Assert.Equal([(ErpTransferLineStatus.ShortReceipt, "2"), (ErpTransferLineStatus.Balanced, "0")],
             report.Lines.Select(line => (line.Status, line.Remaining!.Value.GetString())));
         Assert.Equal(ErpTransferIssue.BalanceMismatch, unexplained.Diagnostic!.Issue);
+        Assert.True(balanced.IsBalanced);
     }
     [Fact] // C-BATCH
     public void BatchCheckpointShowsABatchAppliedTwiceAsAReplay()
@@ -548,5 +551,21 @@ public sealed class ErpExchangeTests
 
         Assert.Equal(("p0", "INTERRUPTED_BATCH_PENDING"), (interrupted.Position, next.Diagnostic!.Code));
         Assert.Equal(1, reconciled.Comparison.Report!.Summary.MissingDocuments);
+    }
+    [Fact] // C-PROFILE
+    public void ProfileReviewIsReadyWhenSupportCoversCapabilitiesAndDocumentLines()
+    {
+        var history = ExchangeMappingHistory.Open("m1", Publication("r1"), Publication("r2"), Mapping()).History!;
+        var pin = new ExchangeProfilePin(new ExchangeBatchScope("node-1", "orders", "1", SourcePin, DestinationPin, "m1", null),
+            ExchangeProfileKind.Export, ExchangeProfileSide.Destination, "erp", "8.3", "trade", "11.5", "enterprise-data", "1.10");
+        var support = new ExchangeProfileSupport(pin, [10], [new(10, new(11, 3))], ["create", "update"], "format-doc", "licence-doc", true);
+
+        var ready = ExchangeProfileReview.Review(pin, ["create"], support, history);
+        var missingCapability = ExchangeProfileReview.Review(pin, ["create", "delete"], support, history);
+        var missingLines = ExchangeProfileReview.Review(pin, ["create"], support with { DocumentLines = [] }, history);
+
+        Assert.Equal((ExchangeProfileReviewStatus.ReadyForReview, null), (ready.Status, ready.Diagnostic));
+        Assert.Equal((ExchangeProfileReviewStatus.Unsupported, "CAPABILITY_NOT_SUPPORTED"), (missingCapability.Status, missingCapability.Diagnostic!.Code));
+        Assert.Equal("DOCUMENT_LINE_NOT_SUPPORTED", missingLines.Diagnostic!.Code);
     }
 }
