@@ -6,9 +6,7 @@ namespace TorvoTia.LegacyApi.Contracts;
 /// Serialized by member name, so renaming a member changes the JSON value.
 /// </summary>
 [JsonConverter(typeof(JsonStringEnumConverter<CallbackIdentityDisposition>))]
-public enum CallbackIdentityDisposition { Unresolved, FirstOccurrence, IdenticalRepeat, ConflictingDuplicate,
-    Pending
-}
+public enum CallbackIdentityDisposition { Unresolved, FirstOccurrence, IdenticalRepeat, ConflictingDuplicate }
 
 /// <summary>
 /// Flags: one value can carry several issues, None (0) means no issue, and a new member needs the

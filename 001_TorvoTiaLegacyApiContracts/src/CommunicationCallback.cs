@@ -25,7 +25,7 @@ public sealed record CommunicationCallbackEvidence(
     int? OrderEvidenceIndex)
 {
     public bool RequiresReview =>
-        Disposition is CallbackIdentityDisposition.Pending
+        Disposition is CallbackIdentityDisposition.Unresolved
             or CallbackIdentityDisposition.ConflictingDuplicate ||
         Issues != CallbackReviewIssue.None;
 }

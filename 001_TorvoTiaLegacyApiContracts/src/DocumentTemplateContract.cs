@@ -307,8 +307,6 @@ public enum ErpPostingIssue
     ReversalEffectMismatch,
     ContradictoryBalance,
 
-    DuplicateObservationCoverage,
-
     InvalidDocumentReceiptChain
 
 }

@@ -95,7 +95,7 @@ public static class ErpPostingReconciliation
                 var same = previous.Receipt.Reference == reference && previous.Receipt.Kind == receipt.Kind &&
                     previous.Receipt.Reverses == receipt.Reverses && observed_effects.All(pair =>
                         pair.Value.Number.CompareTo(previous.Values[pair.Key].Number) == 0);
-                return Reject(same ? ErpPostingIssue.DuplicateObservationCoverage
+                return Reject(same ? ErpPostingIssue.DuplicateReceipt
                         : ErpPostingIssue.ContradictoryReceipt,
                     path + "/receipt/reference");
             }

@@ -439,6 +439,8 @@ public sealed class ErpExchangeTests
         Assert.Equal([ErpPostingReceiptKind.Posting, ErpPostingReceiptKind.Reversal], result.Confirmed.Select(receipt => receipt.Kind));
         Assert.Equal(ErpPostingIssue.ReversalEffectMismatch, partialReversal.Diagnostic!.Issue);
         Assert.Equal(ErpPostingIssue.BalanceMismatch, wrongDelta.Diagnostic!.Issue);
+        Assert.Equal(ErpPostingIssue.DuplicateReceipt, ErpPostingReconciliation.Reconcile(publication, declaration, new ErpPostingSelection(posting),
+            [Posting(posting, ErpPostingReceiptKind.Posting, "100.00", "0", "100.00"), Posting(posting, ErpPostingReceiptKind.Posting, "100.00", "0", "100.00")]).Diagnostic!.Issue);
     }
     [Fact] // C-SETTLE
     public void SettlementStatementShowsPartialPaymentAndIgnoresRolledBackReceipt()
