@@ -75,26 +75,7 @@ public enum ErpDocumentReadIssue
     ParentMismatch,
     DuplicateLine,
     DuplicateLineKey,
-    TraversalComplete,
-
-    EmptyContinuation,
-
-    IncompletePage,
-
-    InvalidCompletion,
-
-    InvalidSnapshot,
-
-    PageTooLarge,
-
-    PlanMismatch,
-
-    ReaderComplete,
-
-    RepeatedCursor,
-
-    SnapshotMismatch
-
+    TraversalComplete
 }
 
 public enum ErpFulfilmentIssue

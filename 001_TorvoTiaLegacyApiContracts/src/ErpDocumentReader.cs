@@ -158,7 +158,7 @@ public sealed class ErpDocumentReader
 	{
 		// A complete reader never assigns NextPage, so any further page is rejected here.
 		if (NextPage is not { } plan)
-			return Reject(ErpDocumentReadIssue.ReaderComplete);
+			return Reject(ErpDocumentReadIssue.TraversalComplete);
 		if (evidence?.Page is not { } page)
 			return Reject(ErpDocumentReadIssue.MissingPage);
 		if (evidence.Scope != Scope)
@@ -166,37 +166,37 @@ public sealed class ErpDocumentReader
 		// Only the plan instance issued by this reader is accepted, so a page answering an earlier
 		// reader's plan fails.
 		if (!ReferenceEquals(evidence.Plan, plan))
-			return Reject(ErpDocumentReadIssue.PlanMismatch);
+			return Reject(ErpDocumentReadIssue.ContinuationMismatch);
 		if (!OpaqueQueryToken.IsValid(page.SnapshotRevision))
-			return Reject(ErpDocumentReadIssue.InvalidSnapshot);
+			return Reject(ErpDocumentReadIssue.InvalidQuerySnapshot);
 		// The opening plan carries no snapshot; the first page's revision is copied into the next
 		// plan, pinning all later pages to it.
 		var initiallyKnown = plan.Request.SnapshotRevision;
 		if (initiallyKnown != null && page.SnapshotRevision != initiallyKnown)
-			return Reject(ErpDocumentReadIssue.SnapshotMismatch);
+			return Reject(ErpDocumentReadIssue.QuerySnapshotMismatch);
 		// A cursor seen on an earlier page would loop the read.
 		if (page.NextCursor is { } cursor &&
 			(!OpaqueQueryToken.IsValid(cursor) ||
 				cursors.Contains(cursor)))
-			return Reject(ErpDocumentReadIssue.RepeatedCursor);
+			return Reject(ErpDocumentReadIssue.InvalidCursor);
 		if (page.Rows is not { Count: var count } rows || count > plan.Request.PageSize)
-			return Reject(ErpDocumentReadIssue.PageTooLarge);
+			return Reject(ErpDocumentReadIssue.InvalidPage);
 		// An empty page is valid only as the sole page of a document with no lines.
 		if (count == 0 && (plan.Request.Cursor != null || page.NextCursor != null))
-			return Reject(ErpDocumentReadIssue.EmptyContinuation);
+			return Reject(ErpDocumentReadIssue.NonProgressingPage);
 		// Widened to long so the count plus the page size cannot overflow.
 		var cumulative = (long)this.lines.Count + count;
 		if (page.TotalCount is not { } reported || reported is < 0 or > int.MaxValue
 			|| TotalLineCount is { } expected && expected != reported
 			|| cumulative > reported)
-			return Reject(ErpDocumentReadIssue.InvalidCompletion);
+			return Reject(ErpDocumentReadIssue.InvalidTotalCount);
 		// The last page must bring the count exactly to the total, e.g. 100 + 37 accepted lines
 		// for a total of 137.
 		if (page.NextCursor == null && cumulative != reported)
-			return Reject(ErpDocumentReadIssue.IncompletePage);
+			return Reject(ErpDocumentReadIssue.MissingContinuation);
 		// A page that reaches the total but still offers a cursor has nothing left to continue to.
 		if (page.NextCursor != null && cumulative == reported)
-			return Reject(ErpDocumentReadIssue.RepeatedCursor);
+			return Reject(ErpDocumentReadIssue.InvalidCursor);
 		var next = new LegacyRecord[count];
 		// The builders start from every accepted id and key, so duplicates are caught across
 		// pages, not only within one.

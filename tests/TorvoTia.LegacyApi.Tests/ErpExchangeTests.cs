@@ -387,7 +387,7 @@ public sealed class ErpExchangeTests
 
         Assert.Equal(new ErpDocumentDiagnostic(ErpDocumentReadIssue.ParentMismatch, 1), Page(reader, null, 2, OrderLine(11, 1, 1, 10), OrderLine(12, 2, 2, 4)).Diagnostic);
         Assert.Equal(new ErpDocumentDiagnostic(ErpDocumentReadIssue.DuplicateLineKey, 1), Page(reader, null, 2, OrderLine(11, 1, 1, 10), OrderLine(12, 1, 1, 4)).Diagnostic);
-        Assert.Equal(ErpDocumentReadIssue.IncompletePage, Page(reader, null, 3, OrderLine(11, 1, 1, 10)).Diagnostic.Issue);
+        Assert.Equal(ErpDocumentReadIssue.MissingContinuation, Page(reader, null, 3, OrderLine(11, 1, 1, 10)).Diagnostic.Issue);
     }
 
     private static QueryRow DeliveryLine(int id, int delivery, long lineNo, long qty, int orderLine) => Row(id, ("Parent", LegacyValue.FromInteger(delivery)),
