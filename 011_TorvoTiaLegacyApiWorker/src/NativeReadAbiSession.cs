@@ -678,7 +678,7 @@ public sealed partial class NativeReadAbiSession : INativeReadSession
                 generation),
             publication,
             null,
-            exactTotal: true);
+            includeRecordIds: true);
         // A single-record read must carry a valid snapshot revision and must not continue onto
         // another page.
         if (!OpaqueQueryToken.IsValid(page.SnapshotRevision) || page.NextCursor is not null)
@@ -874,7 +874,7 @@ public sealed partial class NativeReadAbiSession : INativeReadSession
                 // The relative day is resolved to a date and sent as "eq" with an invariant
                 // yyyy-MM-dd string, e.g. "2024-03-05".
                 DateOnly date = default;
-                if (!relativeDay.TryResolve(ref date))
+                if (!relativeDay.TryResolve(out date))
                     throw new LegacyAdapterException(LegacyAdapterFailure.InvalidQuery);
                 return new object[] { "eq", attributeId, field.Type, date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) };
             }

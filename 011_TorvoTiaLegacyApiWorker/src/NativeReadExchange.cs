@@ -617,10 +617,10 @@ public sealed class NativeReadExchange(INativeWorkerSessions sessions)
                 return new(NativeWorkerProtocol.Reply.Success(
                     request,
                     descriptor,
-                    record: null,
-                    dbRevision: revision,
+                    value: null,
+                    revision: revision,
                     targetFingerprint: targetFingerprint,
-                    expiresAt: expiresAt), native);
+                    registrationExpiresAt: expiresAt), native);
             }
             // readClass depends on metadata status alone, while queries need the overall status.
             // Both Available and Degraded serve data.

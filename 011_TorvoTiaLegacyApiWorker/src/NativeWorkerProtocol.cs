@@ -208,8 +208,8 @@ internal static class NativeWorkerProtocol
         /// Clients below RetirementVersion never receive SESSION_RETIRED. A retired session is
         /// reported to them as IDENTITY_NOT_ESTABLISHED.
         /// </summary>
-        public static Reply SessionUnavailable(Request request, bool retired = false) =>
-            Error(request, retired && request.ProtocolVersion >= RetirementVersion ? "SESSION_RETIRED" : "IDENTITY_NOT_ESTABLISHED");
+        public static Reply SessionUnavailable(Request request, bool replyCanAdvanceFence = false) =>
+            Error(request, replyCanAdvanceFence && request.ProtocolVersion >= RetirementVersion ? "SESSION_RETIRED" : "IDENTITY_NOT_ESTABLISHED");
     }
 
     public static Request? ParseRequest(byte[] bytes)
