@@ -623,7 +623,7 @@ public sealed class NativeReadExchange(INativeWorkerSessions sessions)
                     registrationExpiresAt: expiresAt), native);
             }
             // readClass depends on metadata status alone, while queries need the overall status.
-            // Both Available and Degraded serve data.
+            // Both Available and EvaluatedQueryOnly serve data.
             if (!IsUsableForData(descriptor))
             {
                 return new(NativeWorkerProtocol.Reply.Error(
@@ -655,6 +655,7 @@ public sealed class NativeReadExchange(INativeWorkerSessions sessions)
         }
         catch (LegacyAdapterException exception)
         {
+            Console.Error.WriteLine("DEBUG " + exception.Failure + exception.StackTrace);
             // Only SessionUnavailable may advance the fence. Failures with no wire code produce no
             // reply, and other exception types propagate.
             if (exception.Failure is LegacyAdapterFailure.SessionUnavailable)
@@ -690,7 +691,7 @@ public sealed class NativeReadExchange(INativeWorkerSessions sessions)
             var status = request.Operation == "readClass"
                 ? descriptor.EffectiveMetadataStatus
                 : descriptor.Status;
-            return status is LegacyCapabilityStatus.Available or LegacyCapabilityStatus.Degraded;
+            return status is LegacyCapabilityStatus.Available or LegacyCapabilityStatus.EvaluatedQueryOnly;
         }
     }
 

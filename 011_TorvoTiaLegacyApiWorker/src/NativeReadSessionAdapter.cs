@@ -257,7 +257,7 @@ internal sealed class NativeReadSessionAdapter : ILegasyAdapter
     /// null result) and any other caller gets UnknownObservedState.
     /// </summary>
     private static bool CanRead(LegacyCapabilityStatus status, bool reportBlocked) =>
-        status is LegacyCapabilityStatus.ByteIdentical or LegacyCapabilityStatus.Compatible ? true :
+        status is LegacyCapabilityStatus.Available or LegacyCapabilityStatus.EvaluatedQueryOnly ? true :
         reportBlocked ? false : throw new LegacyAdapterException(LegacyAdapterFailure.UnknownObservedState);
 
     private void VerifyLifetime()
