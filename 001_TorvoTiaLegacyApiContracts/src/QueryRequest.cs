@@ -75,7 +75,7 @@ public sealed record QueryRequest(int PageSize = 100, string? Cursor = null, str
         // either capability, and the group capability is consulted only when grouping and ordering
         // are both present.
         return OrderBy is null || (UsesGroupOrdering ? groupOrdering : recordOrdering) is
-            LegacyCapabilityStatus.Supported or LegacyCapabilityStatus.PartialVendorApi;
+            LegacyCapabilityStatus.Available or LegacyCapabilityStatus.EvaluatedQueryOnly;
     }
 
     /// <summary>True only when grouped-count aggregate choices are unambiguous.</summary>

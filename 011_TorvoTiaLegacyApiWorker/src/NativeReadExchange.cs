@@ -655,7 +655,6 @@ public sealed class NativeReadExchange(INativeWorkerSessions sessions)
         }
         catch (LegacyAdapterException exception)
         {
-            Console.Error.WriteLine("DEBUG " + exception.Failure + exception.StackTrace);
             // Only SessionUnavailable may advance the fence. Failures with no wire code produce no
             // reply, and other exception types propagate.
             if (exception.Failure is LegacyAdapterFailure.SessionUnavailable)

@@ -52,10 +52,9 @@ internal static unsafe class LegacyApplication
         Console.WriteLine(Encoding.ASCII.GetString(handle));
         Console.Out.Flush();
 
-        using var stop = new CancellationTokenSource();
-        Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Cancel(); };
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => stop.Cancel();
-        _ = Task.Run(() => { while (Console.In.ReadLine() is not null) { } stop.Cancel(); });
+        var stop = new CancellationTokenSource();
+        using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, context => { context.Cancel = true; stop.Cancel(); });
+        using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context => { context.Cancel = true; stop.Cancel(); });
         var owner = WindowsNativeOwnerContext.ForCurrentThread!;
         owner.Pump(stop.Token);
 
