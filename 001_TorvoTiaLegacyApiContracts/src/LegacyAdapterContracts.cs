@@ -57,6 +57,13 @@ public enum LegacyAdapterFailure
     ProviderFailed,
     PublicationLimitExceeded,
     RemoteUnavailable,
+    // Rejections that ReadMetrics.ExchangeFailure labels (Host).
+    UnsupportedParameter,
+    TooManyGetItems,
+    RemoteThrottled,
+    RowLimitExceeded,
+    RequestedCountTooLarge,
+    IncompatibleTargetSchema,
     SchemaChanged,
     SchemaResetRequired,
     SessionExpired,

@@ -59,6 +59,9 @@ public enum ReportPreviewIssue
 
     /// <summary>Applied filter evidence does not match the frozen filter fingerprint.</summary>
     DatasetFilterMismatch,
+
+    /// <summary>The preview storage is unavailable (the Host's LocalReportArtifactStore).</summary>
+    Unavailable,
 }
 
 /// <summary>Scoped page identity and digest clients may fetch through a capability route.</summary>

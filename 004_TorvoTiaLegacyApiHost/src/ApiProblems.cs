@@ -68,8 +68,15 @@ internal static class ApiProblems
 
     public static IResult AdapterIncompatible(
         HttpContext context,
-        IReadOnlyList<FieldViolation> violations = null)
+        params IReadOnlyList<FieldViolation> violations)
         => Create(context, 503, "ADAPTER_INCOMPATIBLE", "The Legasy adapter contract is incompatible.", violations: violations);
+
+    /// <summary>
+    /// An operation that the adapter's descriptor or protocol cannot serve for this request.
+    /// </summary>
+    public static IResult UnsupportedCapability(HttpContext context, string operation)
+        => Create(context, 503, "UNSUPPORTED_CAPABILITY", "The Legasy adapter does not support this operation.",
+            violations: [new FieldViolation("/operations/" + operation, "The current adapter cannot serve this operation.")]);
 
     public static IResult InvalidAdapterResponse(HttpContext context)
         => Create(context, 502, "INVALID_ADAPTER_RESPONSE", "The Legasy adapter returned an invalid response.");
@@ -96,7 +103,7 @@ internal static class ApiProblems
     public static IResult ForHttpStatus(
         HttpContext context,
         int status,
-        IReadOnlyList<FieldViolation> violations = null)
+        params IReadOnlyList<FieldViolation> violations)
         => status switch
         {
             400 => Create(context, status, "INVALID_REQUEST", "The request is invalid.", violations: violations),

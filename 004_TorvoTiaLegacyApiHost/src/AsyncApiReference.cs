@@ -149,7 +149,7 @@ internal static class AsyncApiReference
         var deletion = new CommittedRecordChange(
             "position-b",
             "position-c",
-            CommittedRecordChangeKind.Deletion,
+            CommittedRecordChangeKind.Delete,
             new LegacyRecord(base32.Id, ImmutableDictionary<string, LegacyValue>.Empty));
         var observation = new ChangeFeedObservation("position-b", "event-a", "content-a");
         var replayed = new CommittedEventObservation(

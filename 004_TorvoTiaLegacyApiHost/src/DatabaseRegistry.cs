@@ -65,7 +65,7 @@ internal static class DatabaseRegistry
                     NamedPipeAdapterProvider.DeliverySession(adapter) is { } sessionReference)
                 {
                     entries.Add((
-                        ReadEndpoints.ReadCapabilities(alias, adapter, deliveryRetention: true),
+                        ReadEndpoints.ReadCapabilities(alias, adapter, includeOperations: true),
                         sessionReference));
                 }
             }

@@ -43,8 +43,8 @@ internal sealed record FileRetentionStatus(
 /// The message is only the failure's ToString text, so callers should branch on Failure rather than
 /// parse the message.
 /// </summary>
-internal sealed class FileContentException(FileContentFailure failure)
-    : InvalidOperationException(failure.ToString())
+internal sealed class FileContentException(FileContentFailure failure, Exception? innerException = null)
+    : InvalidOperationException(failure.ToString(), innerException)
 {
     internal FileContentFailure Failure { get; } = failure;
 }

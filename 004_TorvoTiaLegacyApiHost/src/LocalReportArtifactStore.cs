@@ -371,7 +371,7 @@ internal sealed partial class LocalReportArtifactStore : IDisposable
             if (dataset is null
                 || dataset.Scope != preview.Scope
                 || dataset.ClassId == 0
-                || !OpaqueQueryToken.IsValid(dataset.DatasetId, MaxPreviewManifestBytes, allowDots: false)
+                || !OpaqueQueryToken.IsValid(dataset.DatasetId, MaxPreviewManifestBytes)
                 || !datasetIds.Add(dataset.DatasetId)
                 || !IsPreviewDigest(dataset.AppliedFilterFingerprint))
             {

@@ -96,9 +96,8 @@ internal static class ODataEndpoints
         return ReadEndpoints.WithAdapterAsync(database, context, provider, async (adapter, capabilities) =>
         {
             CancellationToken requestAborted = context.RequestAborted;
-            // The adapter protocol is capped at the stable version. Math.Min returns a value, so
-            // protocol.Value below never throws.
-            int? protocol = Math.Min(capabilities.Protocol, NativeWireStructured.StableProtocolVersion);
+            // The protocol negotiated with the adapter's binding, 0 for an adapter without one.
+            int? protocol = Native.NamedPipeAdapterProvider.ReadProtocolVersion(adapter) ?? 0;
             async ValueTask<ODataModel> ReadModelAsync()
             {
                 var model = await adapter.ReadClassAsync(classId, requestAborted);
@@ -108,9 +107,8 @@ internal static class ODataEndpoints
             // advertise it as supported from this protocol.
             if (resource is Resource.Records or Resource.Capabilities
                 && options.Order != null
-                && !(capabilities.TryGetOperation(OperationCapabilityCatalog.ODataRecordsOrdering,
-                        out OperationCapability ordering)
-                    && ordering.Supported && (ordering.ProtocolFrom ?? 0) <= protocol))
+                && !(capabilities.QueryOrderingStatus is not null
+                    && protocol >= Native.NativePipeProtocol.QueryOrderingVersion))
             {
                 return UnavailableOption(context, OrderBy);
             }
@@ -118,13 +116,27 @@ internal static class ODataEndpoints
             if (resource is Resource.Service or Resource.Metadata)
             {
                 return resource == Resource.Service
-                    ? Json(ODataModel.Service(published))
-                    : Results.Text(ODataModel.Metadata(published), XmlType, Encoding.UTF8);
+                    ? Json(ODataModel.Service(published, Links.ODataMetadata(context, database, classId)))
+                    : Results.Bytes(published.Metadata(), XmlType);
             }
             // A missing $select means every published property. The result keeps published order,
             // not request order.
-            string[] select = options.Select ?? published.Select(property => property.Name).ToArray();
-            var fields = published.Where(property => select.Contains(property.Name, StringComparer.Ordinal)).ToArray();
+            // A $skiptoken stands alone and carries the request it continues: the selected and
+            // ordered properties, the filter, the adapter's cursor and snapshot, and what is left of
+            // $top. It is bound to the database, class, session and publication.
+            var scope = continuation.For(database, classId,
+                Native.NamedPipeAdapterProvider.DeliverySession(adapter)?.Handle ?? string.Empty);
+            var resumed = options.SkipToken is null ? null : ODataContinuation.Unprotect(scope, options.SkipToken);
+            if (options.SkipToken != null && (resumed is null || resumed.Publication != published.Fingerprint))
+            {
+                return InvalidOption(context, SkipToken, "Use the unmodified next link from this collection.", "INVALID_CURSOR");
+            }
+            if (resumed != null)
+            {
+                options = options with { Select = resumed.Select, Order = resumed.OrderBy, IncludeCount = resumed.TotalCount != null };
+            }
+            string[] select = options.Select ?? published.Properties.Select(property => property.Name).ToArray();
+            var fields = published.Properties.Where(property => select.Contains(property.Name, StringComparer.Ordinal)).ToArray();
             // Duplicates were rejected while parsing. Any length difference therefore means a name
             // that is not published. For example, "A,B,Zed" against A and B gives 2 fields for 3
             // names.
@@ -134,7 +146,7 @@ internal static class ODataEndpoints
             }
             // Build returns null when the parsed filter cannot be mapped onto the published
             // properties.
-            QueryCondition? filter = options.Filter?.Build(published);
+            QueryCondition? filter = resumed?.Where ?? options.Filter?.Bind(published);
             if (options.Filter != null && filter == null)
             {
                 return InvalidOption(context, "$filter",
@@ -153,7 +165,7 @@ internal static class ODataEndpoints
                 QueryOrder term = requested[index];
                 // Each term must name a published property that allows ordering. It is then
                 // translated to the underlying field name.
-                if (published.FirstOrDefault(property => property.Name == term.Field)
+                if (published.Properties.FirstOrDefault(property => property.Name == term.Field)
                     is not { CanOrder: true } orderProperty)
                 {
                     return InvalidOption(context, OrderBy,
@@ -164,21 +176,23 @@ internal static class ODataEndpoints
             // The last published property is always appended as an ascending final sort key. It
             // breaks ties between requested terms, so each row has a definite position to resume
             // from.
-            string base64Name = published[^1].Field.Name;
+            string base64Name = published.Properties[^1].Field.Name;
             order[^1] = new QueryOrder(base64Name, "asc");
             // The page size never exceeds PageSize even though $top accepts up to 1000. For
             // example, $top=200 yields 50 rows and $top=10 yields 10.
-            var request = new QueryRequest(Math.Min(options.Top ?? PageSize, PageSize), order,
-                Where: filter, Fields: fields.Select(property => property.Field.Name).ToArray());
-            // The fingerprint is taken with Limit zeroed. A token is then bound to the order,
-            // filter and field list, but not to the page size.
-            string fingerprint = continuation.Fingerprint(request with {Limit = 0});
-            long position = 0;
-            if (options.SkipToken != null
-                && !continuation.TryUnprotect(options.SkipToken, database, classId, fingerprint, out position))
+            // A count is produced only when asked for, or when probing, and only when the
+            // capability is advertised at this protocol. Only the first page carries it.
+            bool countRequested = probe || options.IncludeCount;
+            bool countSupported = capabilities.QueryTotalCountStatus is not null
+                && protocol >= Native.NativePipeProtocol.QueryTotalCountVersion;
+            int? top = resumed != null ? resumed.Remaining : options.Top;
+            var request = new QueryRequest(Math.Min(top ?? PageSize, PageSize), resumed?.Cursor, resumed?.SnapshotRevision)
             {
-                return InvalidOption(context, SkipToken, "Use the unmodified next link from this collection.", "INVALID_CURSOR");
-            }
+                OrderBy = order,
+                Where = filter,
+                Fields = fields.Select(property => property.Field.Name).ToArray(),
+                IncludeTotalCount = countRequested && countSupported && resumed is null,
+            };
             async ValueTask<QueryPage> QueryAsync(QueryRequest request)
             {
                 var page = await adapter.QueryAsync(classId, request, requestAborted);
@@ -223,26 +237,12 @@ internal static class ODataEndpoints
                     return false;
                 }
             }
-            // Position 0 means the first page. Otherwise the cursor is rebuilt from the token's
-            // position, and the request's own Cursor is cleared.
-            var page = position == 0
-                ? await QueryAsync(request)
-                : await adapter.ResumeAsync(classId, request with {Cursor = null}, new OpaqueCursor(
-                    continuation.ContinuationToken(position),
-                        continuation.ValuesFor(request.Order!, position),
-                        CanonicalContinuationField.Name, base64Name,
-                        fingerprint),
-                    requestAborted);
-            // A count is produced only when asked for, or when probing, and only when the
-            // capability is advertised at this protocol. If the adapter omits TotalCount, only an
+            // The request carries the adapter's cursor and snapshot when it continues a $skiptoken.
+            var page = await QueryAsync(request);
+            // A later page repeats the first page's count. If the adapter omits TotalCount, only an
             // empty final page implies zero. Anything else is an invalid response.
-            bool countRequested = probe || options.IncludeCount;
-            long? count = countRequested
-                && capabilities.TryGetOperation(OperationCapabilityCatalog.ODataRecordsTotalCount,
-                    out var countCapability)
-                && countCapability.Supported
-                && (countCapability.ProtocolFrom ?? 0) <= protocol
-                ? page.TotalCount ?? (page.Rows.Count == 0 && page.NextCursor == null ? 0
+            long? count = countRequested && countSupported
+                ? resumed?.TotalCount ?? page.TotalCount ?? (page.Rows.Count == 0 && page.NextCursor == null ? 0
                     : throw NativeReadPayload.InvalidResponse())
                 : null;
             if (probe)
@@ -256,39 +256,26 @@ internal static class ODataEndpoints
                     }
                 }
                 // Ordering also needs at least one orderable property to count as verified.
-                bool orderingVerified = capabilities.TryGetOperation(OperationCapabilityCatalog.ODataRecordsOrdering,
-                        out var orderCapability)
-                    && orderCapability.Supported
-                    && (orderCapability.ProtocolFrom ?? 0) <= protocol
-                    && published.Any(property => property.CanOrder);
+                bool orderingVerified = capabilities.QueryOrderingStatus is not null
+                    && protocol >= Native.NativePipeProtocol.QueryOrderingVersion
+                    && published.Properties.Any(property => property.CanOrder);
                 return DescribeProfile(capabilities, classId, LegacyCapabilityStatus.Supported,
                     probes, orderingVerified, count != null, filtersVerified);
             }
-            // The token content depends on the clamped protocol. The older protocol stores the
-            // numeric position, and the checked cast throws OverflowException above int.MaxValue.
-            // The stable protocol must return a continuation token, which is registered and
-            // referenced. Any other protocol is rejected.
-            string? next = page.NextCursor == null ? null
-                : continuation.Protect(database, classId,
-                    protocol.Value switch
-                    {
-                        NativeWireStructured.ProtocolVersion => checked((int)page.NextCursor.Position),
-                        NativeWireStructured.StableProtocolVersion
-                            when page.NextCursor.ContinuationToken != null =>
-                            continuation.RegisterContinuation(
-                                page.NextCursor.ContinuationToken),
-                        NativeWireStructured.StableProtocolVersion =>
-                            throw NativeReadPayload.InvalidResponse(),
-                        _ => throw NativeReadPayload.UnsupportedProtocol(),
-                    },
-                    fingerprint);
+            // The next link continues only while rows of $top remain.
+            int? remaining = top - page.Rows.Count;
+            string? next = page.NextCursor == null || remaining <= 0 ? null
+                : ODataContinuation.Protect(scope, new ODataContinuation.State(
+                    page.NextCursor, page.SnapshotRevision, published.Fingerprint, remaining,
+                    fields.Select(property => property.Name).ToArray(), options.Order, count,
+                    (resumed?.RowsRead ?? 0) + page.Rows.Count, filter));
             var records = new List<Dictionary<string, object?>>(page.Rows.Count);
             foreach (var row in page.Rows)
             {
                 var record = new Dictionary<string, object?>(StringComparer.Ordinal);
                 foreach (var property in fields)
                 {
-                    record[property.Name] = property.Field.Value(property.Encode(row.Values[property.Field.Name]));
+                    record[property.Name] = property.Encode(row.Values[property.Field.Name]);
                 }
                 records.Add(record);
             }
@@ -490,9 +477,9 @@ internal static class ODataEndpoints
     private static IResult InvalidOption(HttpContext context, string? name, string message,
         string code = "INVALID_ODATA_OPTION") =>
         ApiProblems.Create(context, 400, code, "The OData query option is invalid.",
-            false, fields: new FieldViolation(
+            false, violations: [new FieldViolation(
                 name is { Length: > 0 and <= 64 } && name.All(c => char.IsAsciiLetterOrDigit(c)
-                    || c is '$' or '-' or '.' or '@' or '_') ? "/query/" + name : "/query", message));
+                    || c is '$' or '-' or '.' or '@' or '_') ? "/query/" + name : "/query", message)]);
 
     private static IResult? CheckFormat(HttpContext context, string contentType)
     {

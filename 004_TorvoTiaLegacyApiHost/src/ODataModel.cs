@@ -71,6 +71,15 @@ internal sealed record ODataModel(
         return new ODataModel(classId, properties, fingerprint, publication.ModelRevision);
     }
 
+    /// <summary>
+    /// The service document: its metadata link and the one entity set.
+    /// </summary>
+    internal static Dictionary<string, object?> Service(ODataModel model, string metadata) => new()
+    {
+        ["odata.metadata"] = metadata,
+        ["value"] = new[] { new Dictionary<string, object?> { ["name"] = EntitySet, ["kind"] = "EntitySet", ["url"] = EntitySet } },
+    };
+
     internal byte[] Metadata()
     {
         XNamespace edmx = "http://docs.oasis-open.org/odata/ns/edmx";

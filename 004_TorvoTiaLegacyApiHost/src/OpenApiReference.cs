@@ -175,7 +175,7 @@ internal static class OpenApiReference
                     provider,
                     (_, capabilities) => Task.FromResult<IResult>(
                         RenderCompatibility(context, links, capabilities)),
-                    requireExportCapability: true);
+                    includeOperations: true);
         }
 
         // With no alias the page searches operations. With an alias it searches that database's

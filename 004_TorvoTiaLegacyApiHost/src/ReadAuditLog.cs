@@ -106,6 +106,10 @@ internal sealed class ReadAuditDirectory : IDisposable
     private const int RenameInformation = 10;
     private const FileShare DirectoryShare = FileShare.ReadWrite;
     private readonly List<SafeFileHandle> directories = [];
+    /// <summary>
+    /// Set only on the non-Windows branch: the absolute directory that names are opened in.
+    /// </summary>
+    private string? unix;
 
     private ReadAuditDirectory()
     {
@@ -126,6 +130,14 @@ internal sealed class ReadAuditDirectory : IDisposable
 
     internal static ReadAuditDirectory Open(string path)
     {
+        // Non-Windows branch: an existing absolute local directory, its entries opened by name.
+        if (!OperatingSystem.IsWindows())
+        {
+            if (!ReadAuditRetentionOptions.IsUnixDirectory(path) || !System.IO.Directory.Exists(path)
+                || new DirectoryInfo(path).LinkTarget is not null)
+                throw new IOException("Read audit storage requires an absolute local directory.");
+            return new ReadAuditDirectory { unix = path };
+        }
         // The path must be a drive-rooted directory, so path[..3] is the root, e.g. "C:\".
         if (!OperatingSystem.IsWindows() || !ReadAuditRetentionOptions.IsDriveDirectory(path))
         {
@@ -214,6 +226,9 @@ internal sealed class ReadAuditDirectory : IDisposable
     {
         get
         {
+            // Non-Windows branch: the directory's full path identifies it within this process.
+            if (unix is not null)
+                return (0, 0, (uint)StringComparer.Ordinal.GetHashCode(Path.GetFullPath(unix)));
             FileInformation information = GetInformation(Handle);
             return (information.VolumeSerialNumber, information.IndexHigh, information.IndexLow);
         }
@@ -278,6 +293,13 @@ internal sealed class ReadAuditDirectory : IDisposable
 
     internal static void PublishPackage(SafeFileHandle file, string name, bool replaceExisting = false)
     {
+        // Non-Windows branch: the open file is renamed within its directory.
+        if (!OperatingSystem.IsWindows())
+        {
+            string current = UnixPath(file);
+            File.Move(current, Path.Combine(Path.GetDirectoryName(current)!, name), replaceExisting);
+            return;
+        }
         byte[] encoded = System.Text.Encoding.Unicode.GetBytes(name);
         // FILE_RENAME_INFORMATION layout: the ReplaceIfExists byte at 0, a zero RootDirectory
         // handle at nint.Size, FileNameLength at 2 * nint.Size and the name right after. On 64-bit
@@ -307,6 +329,9 @@ internal sealed class ReadAuditDirectory : IDisposable
     private static FileStream? OpenOrdinaryFile(SafeFileHandle file,
         FileAccess access = FileAccess.Read, int bufferSize = 4096)
     {
+        // Non-Windows branch: OpenUnix has already refused links.
+        if (!OperatingSystem.IsWindows())
+            return Stream(file, access, bufferSize);
         try
         {
             FileInformation info = GetInformation(file);
@@ -330,6 +355,14 @@ internal sealed class ReadAuditDirectory : IDisposable
 
     internal IEnumerable<string> Names()
     {
+        // Non-Windows branch: regular entries, links left out.
+        if (unix is not null)
+        {
+            foreach (FileInfo file in new DirectoryInfo(unix).EnumerateFiles())
+                if (file.LinkTarget is null)
+                    yield return file.Name;
+            yield break;
+        }
         byte[] buffer = new byte[16 * 1024];
         // Each call returns the next batch. The loop ends when the call fails, and only
         // ERROR_NO_MORE_FILES counts as normal completion.
@@ -370,6 +403,11 @@ internal sealed class ReadAuditDirectory : IDisposable
 
     internal static void Delete(SafeFileHandle file)
     {
+        if (!OperatingSystem.IsWindows())
+        {
+            File.Delete(UnixPath(file));
+            return;
+        }
         byte value = 1;
         // Marks the file for deletion; it goes away when its last handle closes. The handle needs
         // DELETE access.
@@ -382,6 +420,8 @@ internal sealed class ReadAuditDirectory : IDisposable
     private SafeFileHandle OpenRelative(string name, uint access, FileShare share,
         uint disposition, uint kind, bool allowBusyOrMissing = false, bool allowMissing = false)
     {
+        if (unix is not null)
+            return OpenUnix(name, access, share, disposition, allowBusyOrMissing, allowMissing);
         nint text = Marshal.StringToHGlobalUni(name);
         nint unicode = nint.Zero;
         try
@@ -427,6 +467,43 @@ internal sealed class ReadAuditDirectory : IDisposable
             Marshal.FreeHGlobal(text);
         }
     }
+
+    /// <summary>
+    /// The non-Windows branch of OpenRelative: a plain name in the directory, never a link. Null
+    /// when the file is missing and that is allowed, or busy and allowBusyOrMissing is set.
+    /// </summary>
+    private SafeFileHandle? OpenUnix(string name, uint access, FileShare share, uint disposition,
+        bool allowBusyOrMissing, bool allowMissing)
+    {
+        if (name.Length == 0 || name.Contains('/') || name is "." or "..")
+            throw new IOException("Invalid read audit storage name.");
+        string path = Path.Combine(unix!, name);
+        try
+        {
+            if (new FileInfo(path).LinkTarget is not null)
+                throw new IOException("Read audit storage refuses links.");
+            return File.OpenHandle(path,
+                disposition switch { FileCreate => FileMode.CreateNew, FileOpenIf => FileMode.OpenOrCreate, _ => FileMode.Open },
+                (access & GenericWrite) == 0 ? FileAccess.Read
+                    : (access & GenericRead) == 0 ? FileAccess.Write : FileAccess.ReadWrite,
+                share);
+        }
+        catch (FileNotFoundException) when (allowMissing || allowBusyOrMissing)
+        {
+            return null;
+        }
+        catch (IOException) when (allowBusyOrMissing && File.Exists(path))
+        {
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// The path an open file has now, read from /proc on Linux.
+    /// </summary>
+    private static string UnixPath(SafeFileHandle file) =>
+        new FileInfo("/proc/self/fd/" + file.DangerousGetHandle()).LinkTarget
+            ?? throw new IOException("The open file's path is unavailable.");
 
     internal static void HandleOpenFailure(int status, int error, bool allowBusyOrMissing)
     {

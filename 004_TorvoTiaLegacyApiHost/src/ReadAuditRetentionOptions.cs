@@ -20,11 +20,9 @@ internal sealed record ReadAuditRetentionOptions(string Directory, TimeSpan Rete
             throw Invalid("Enabled must be true or false.");
         if (!value)
             return null;
-        if (!OperatingSystem.IsWindows())
-            throw Invalid("Enabled storage requires Windows.");
         var directory = section["Directory"];
-        if (directory is null || !IsDriveDirectory(directory))
-            throw Invalid("Directory must be a dedicated directory on a local Windows drive.");
+        if (directory is null || !IsLocalDirectory(directory))
+            throw Invalid("Directory must be a dedicated directory on a local Windows drive, or an absolute local directory elsewhere.");
         // NumberStyles.None rejects signs, whitespace and separators, so "30" passes and " 30" or
         // "+30" fail. The upper bound keeps TimeSpan.FromDays within range.
         if (!int.TryParse(section["RetentionDays"], NumberStyles.None,
@@ -36,6 +34,17 @@ internal sealed record ReadAuditRetentionOptions(string Directory, TimeSpan Rete
 
     private static InvalidOperationException Invalid(string reason) =>
         new($"{Section}. {reason}");
+
+    internal static bool IsLocalDirectory(string path) =>
+        OperatingSystem.IsWindows() ? IsDriveDirectory(path) : IsUnixDirectory(path);
+
+    /// <summary>
+    /// The non-Windows branch: an absolute path such as /var/audit. It rejects the root, empty
+    /// segments from doubled or trailing slashes, and "." or ".." segments.
+    /// </summary>
+    internal static bool IsUnixDirectory(string path) =>
+        path.Length >= 2 && path[0] == '/'
+        && path[1..].Split('/').All(part => part.Length is > 0 and <= 255 && part is not ("." or ".."));
 
     /// <summary>
     /// Accepts absolute drive paths such as C:\audit. It rejects a drive root, UNC and relative

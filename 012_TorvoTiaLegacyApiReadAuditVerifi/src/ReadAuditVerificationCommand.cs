@@ -90,10 +90,10 @@ internal static class ReadAuditVerificationCommand
 
     private static FileStream OpenLocalInput(string path)
     {
-        var parent = ReadAuditRetentionOptions.IsDriveDirectory(path)
+        var parent = ReadAuditRetentionOptions.IsLocalDirectory(path)
             ? Path.GetDirectoryName(path)
             : null;
-        // Paths rejected by IsDriveDirectory, or with no parent directory, surface as
+        // Paths rejected by IsLocalDirectory, or with no parent directory, surface as
         // EXPORT_INPUT_UNREADABLE.
         if (parent is null)
         {

@@ -51,7 +51,7 @@ namespace TorvoTia.LegacyApi.Host.Native
             // Related-record reads need protocol 41 or higher.
             if (binding is null || binding.ProtocolVersion < 41) throw new LegacyAdapterException(LegacyAdapterFailure.Unsupported);
             var connection = await ResolveConnectionAsync(binding, database, caller, cancellationToken);
-            return await connection.ExchangeAsync("readRelatedRecord", classId, queryRequest: null, cancellationToken, reply =>
+            return await connection.ExchangeAsync("readRelatedRecord", classId, query: null, cancellationToken, reply =>
             {
                 connection.VerifyDescriptor(reply.Descriptor);
                 if (!reply.Descriptor.ReadRecordStatus.HasValue
@@ -71,7 +71,7 @@ namespace TorvoTia.LegacyApi.Host.Native
             // Class-tree reads need protocol 12 or higher.
             if (binding is null || binding.ProtocolVersion < 12) throw new LegacyAdapterException(LegacyAdapterFailure.Unsupported);
             var connection = await ResolveConnectionAsync(binding, database, caller, cancellationToken);
-            return await connection.ExchangeAsync("readClassTree", classId: null, queryRequest: null, cancellationToken, reply =>
+            return await connection.ExchangeAsync("readClassTree", classId: null, query: null, cancellationToken, reply =>
             {
                 if (!reply.Descriptor.ClassTreeStatus.HasValue) throw NativeReadPayload.InvalidResponse();
                 var tree = NativeReadPayload.ReadClassTree(reply.Value);
@@ -222,7 +222,7 @@ namespace TorvoTia.LegacyApi.Host.Native
                 }
             }
 
-            public ValueTask<ClassModel> ReadClassAsync(int classId, CancellationToken cancellationToken) => connection.ExchangeAsync("readClass", classId, queryRequest: null, cancellationToken, reply =>
+            public ValueTask<ClassModel> ReadClassAsync(int classId, CancellationToken cancellationToken) => connection.ExchangeAsync("readClass", classId, query: null, cancellationToken, reply =>
             {
                 VerifyDescriptor(reply.Descriptor);
                 var result = NativeReadPayload.ReadClass(reply.Value, classId);
@@ -244,7 +244,7 @@ namespace TorvoTia.LegacyApi.Host.Native
                 // This goes through the Descriptor property, so the lifetime check also runs
                 // before the request is sent.
                 if (!Descriptor.ReadRecordStatus.HasValue) throw new LegacyAdapterException(LegacyAdapterFailure.Unsupported);
-                return await connection.ExchangeAsync("readRecord", classId, queryRequest: null, cancellationToken, reply =>
+                return await connection.ExchangeAsync("readRecord", classId, query: null, cancellationToken, reply =>
                 {
                     VerifyDescriptor(reply.Descriptor);
                     var result = NativeReadPayload.ReadRecord(reply.Value, recordId);

@@ -183,7 +183,9 @@ internal sealed class NativePipeConnection(
             var pipe = await ConnectPipeAsync();
             await using var guard = pipe.ConfigureAwait(false);
             await pipe.WriteAsync(message, token);
-            var reply = await NativePipeProtocol.ReadReplyAsync(pipe, token);
+            var reply = await NativePipeProtocol.ReadReplyAsync(pipe, requestId, database, version,
+                operation != "describe" || identityAware ? expectedRevision : null, targetFingerprint,
+                operation == "describe", token);
             // A reply whose protocol version or request id differs from what was sent is rejected.
             // This keeps a stale or foreign reply on the pipe from being read as this request's
             // answer.

@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using TorvoTia.LegacyApi.Contracts;
@@ -68,7 +69,31 @@ internal static class NativePipeProtocol
             version, requestId, traceId, operation, database, sessionHandle,
             classId, query, expectedDbRevision, expectedTargetFingerprint,
             expectedAdapterVersion, recordId, linkAttributeIds);
-        return JsonSerializer.SerializeToUtf8Bytes(request, Json);
+        // The frame the Worker reads: a 4-byte little-endian payload length, then the JSON.
+        var json = JsonSerializer.SerializeToUtf8Bytes(request, Json);
+        var frame = new byte[4 + json.Length];
+        BinaryPrimitives.WriteInt32LittleEndian(frame, json.Length);
+        json.CopyTo(frame, 4);
+        return frame;
+    }
+
+    /// <summary>
+    /// Reads the Worker's framed reply (a 4-byte little-endian length of 1 to MaxReplyBytes, then
+    /// the JSON) and checks it as ReadReply does.
+    /// </summary>
+    public static async ValueTask<Reply> ReadReplyAsync(
+        Stream pipe, string requestId, string database, int version,
+        uint? expectedRevision, string? expectedTargetFingerprint, bool isDescribe,
+        CancellationToken cancellationToken)
+    {
+        var prefix = new byte[4];
+        await pipe.ReadExactlyAsync(prefix, cancellationToken);
+        var size = BinaryPrimitives.ReadInt32LittleEndian(prefix);
+        if (size <= 0 || size > MaxReplyBytes) throw NativeReadPayload.InvalidResponse();
+        var payload = new byte[size];
+        await pipe.ReadExactlyAsync(payload, cancellationToken);
+        return ReadReply(payload, requestId, database, version, expectedRevision,
+            expectedTargetFingerprint, isDescribe);
     }
 
     public static void VerifyClassProjection(ClassModel model, int version)
@@ -79,7 +104,7 @@ internal static class NativePipeProtocol
             (version < ClassFieldTextLengthVersion &&
                 model.Fields.Any(static field => field.Type == LegacyFieldType.Text)) ||
             (version < ClassFieldReadOnlyVersion &&
-                model.Fields.Any(static field => field.System)) ||
+                model.Fields.Any(static field => field.ReadOnlyInSchema.HasValue)) ||
             (version < ReferenceValuesVersion &&
                 model.Fields.Any(static field => field.Type == LegacyFieldType.Reference)))
         {
@@ -234,7 +259,7 @@ internal static class NativePipeProtocol
         {
             throw NativeReadPayload.InvalidResponse();
         }
-        return new Reply(descriptor, response.Value, registrationExpiresAt);
+        return new Reply(descriptor, response.Value, registrationExpiresAt, response.ProtocolVersion, response.RequestId);
     }
 
     /// <summary>
@@ -284,7 +309,9 @@ internal static class NativePipeProtocol
     public sealed record Reply(
         AdapterDescriptor Descriptor,
         JsonElement? Value,
-        DateTimeOffset? RegistrationExpiresAt);
+        DateTimeOffset? RegistrationExpiresAt,
+        int ProtocolVersion,
+        string RequestId);
 
     /// <summary>
     /// Retirement uses its own exception type rather than a LegacyAdapterFailure value, so callers
