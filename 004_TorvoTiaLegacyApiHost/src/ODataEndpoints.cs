@@ -144,7 +144,7 @@ internal static class ODataEndpoints
             {
                 return InvalidOption(context, Select, "Choose distinct public properties supported by the declared NativeWire protocol.");
             }
-            // Build returns null when the parsed filter cannot be mapped onto the published
+            // Bind returns null when the parsed filter cannot be mapped onto the published
             // properties.
             QueryCondition? filter = resumed?.Where ?? options.Filter?.Bind(published);
             if (options.Filter != null && filter == null)
