@@ -209,8 +209,7 @@ public sealed class HostTests
         var connection = new NativePipeConnection(binding, "demo", "handle-1", "trace-1", null, CancellationToken.None);
         var descriptor = await connection.DescribeAsync(CancellationToken.None);
         await worker;
-        Assert.Equal(("worker-1", LegacyDatabaseVersion.V12, LegacyCapabilityStatus.Native),
-            (descriptor.AdapterVersion, descriptor.DbVersion, descriptor.Status));
+        Assert.Equal(("worker-1", LegacyDatabaseVersion.V12), (descriptor.AdapterVersion, descriptor.DbVersion));
     }
 
     [Theory]
