@@ -25,7 +25,10 @@ internal static class ReadAuditExportCommand
             return 2;
         }
 
-        using var app = ApiHost.Create(configuration);
+        // Logs go to standard error, so standard output carries the receipt alone.
+        using var app = ApiHost.Create(configuration, builder =>
+            builder.Services.Configure<Microsoft.Extensions.Logging.Console.ConsoleLoggerOptions>(
+                options => options.LogToStandardErrorThreshold = LogLevel.Trace));
         if (app.Services.GetService<ReadAuditExport>() is not { } export
             || ReadAuditRetentionOptions.Read(app.Configuration) is not { } retention)
         {
