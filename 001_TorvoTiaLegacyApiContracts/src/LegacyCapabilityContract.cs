@@ -25,7 +25,6 @@ public enum LegacyCapabilityStatus
     [JsonStringEnumMemberName("migration-required")] MigrationRequired = 3,
     [JsonStringEnumMemberName("adapted")] Adapted = 4,
     [JsonStringEnumMemberName("advisory")] Advisory = 5,
-    [JsonStringEnumMemberName("available")] Available = 6,
     [JsonStringEnumMemberName("byte-identical")] ByteIdentical = 7,
     [JsonStringEnumMemberName("compatible")] Compatible = 8,
     [JsonStringEnumMemberName("confirmed")] Confirmed = 9,
@@ -34,7 +33,6 @@ public enum LegacyCapabilityStatus
     [JsonStringEnumMemberName("declared")] Declared = 12,
     [JsonStringEnumMemberName("degraded")] Degraded = 13,
     [JsonStringEnumMemberName("emulated")] Emulated = 14,
-    [JsonStringEnumMemberName("evaluated-query-only")] EvaluatedQueryOnly = 15,
     [JsonStringEnumMemberName("exact")] Exact = 16,
     [JsonStringEnumMemberName("experimental")] Experimental = 17,
     [JsonStringEnumMemberName("implemented-unconfigured")] ImplementedUnconfigured = 18,
@@ -50,5 +48,9 @@ public enum LegacyCapabilityStatus
     [JsonStringEnumMemberName("unknown")] Unknown = 28,
     [JsonStringEnumMemberName("unsupported")] Unsupported = 29,
     [JsonStringEnumMemberName("verified")] Verified = 30,
-    [JsonStringEnumMemberName("write-only")] WriteOnly = 31
+    [JsonStringEnumMemberName("write-only")] WriteOnly = 31,
+    // A native status is available as the database serves it; an adapter status is evaluated by the
+    // adapter. The descriptor carries them as "native" and "adapter".
+    Available = Native,
+    EvaluatedQueryOnly = Adapter
 }

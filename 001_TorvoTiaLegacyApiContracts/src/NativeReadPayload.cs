@@ -190,8 +190,8 @@ public static partial class NativeReadPayload
         string? value) =>
         value switch
         {
-            "native" => LegacyCapabilityStatus.Available,
-            "adapter" => LegacyCapabilityStatus.EvaluatedQueryOnly,
+            "native" => LegacyCapabilityStatus.Native,
+            "adapter" => LegacyCapabilityStatus.Adapter,
             "migration-required" =>
                 LegacyCapabilityStatus.MigrationRequired,
             "unavailable" => LegacyCapabilityStatus.Unavailable,

@@ -37,7 +37,7 @@ public sealed record OperationCapability(
     /// </summary>
     internal static OperationCapability FromStatus(LegacyCapabilityStatus? status) => status switch
     {
-        LegacyCapabilityStatus.Available or LegacyCapabilityStatus.EvaluatedQueryOnly =>
+        LegacyCapabilityStatus.Native or LegacyCapabilityStatus.Adapter =>
             new(status.Value, "AVAILABLE", false),
         LegacyCapabilityStatus.MigrationRequired =>
             new(status.Value, "MIGRATION_REQUIRED", false),
@@ -124,10 +124,10 @@ internal static class OperationCapabilityCatalog
         // operations get null.
         var legacyMetadata = descriptor.EffectiveMetadataStatus switch
         {
-            LegacyCapabilityStatus.Available => descriptor.ReadRecordStatus,
-            LegacyCapabilityStatus.EvaluatedQueryOnly
+            LegacyCapabilityStatus.Native => descriptor.ReadRecordStatus,
+            LegacyCapabilityStatus.Adapter
                 when descriptor.ReadRecordStatus is not null =>
-                LegacyCapabilityStatus.EvaluatedQueryOnly,
+                LegacyCapabilityStatus.Adapter,
             _ => null,
         };
         // Both reverse-link operations share this status and stay null unless the descriptor can
@@ -138,9 +138,9 @@ internal static class OperationCapabilityCatalog
         return new(StringComparer.Ordinal)
         {
             [RelatedRecord] = legacyMetadata,
-            [Projection] = descriptor.Status is LegacyCapabilityStatus.Available or
-                LegacyCapabilityStatus.EvaluatedQueryOnly ?
-                descriptor.QueryNativeProjectionStatus ?? LegacyCapabilityStatus.EvaluatedQueryOnly : null,
+            [Projection] = descriptor.Status is LegacyCapabilityStatus.Native or
+                LegacyCapabilityStatus.Adapter ?
+                descriptor.QueryNativeProjectionStatus ?? LegacyCapabilityStatus.Adapter : null,
             [RelativeDay] = descriptor.QueryTemporalComparisonStatus,
             [ReverseLink] = readableReverseLink,
             [FilteredReverseLink] = readableReverseLink,

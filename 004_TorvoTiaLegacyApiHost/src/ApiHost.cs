@@ -110,6 +110,7 @@ public static class ApiHost
             options.SerializerOptions.PropertyNameCaseInsensitive = false;
         });
         builder.Services.AddHttpContextAccessor();
+        SignInStandIn.AddServices(builder.Services);
         builder.Services.AddMetrics();
         // One ReadAuditLog instance serves as both the audit sink and the hosted service.
         builder.Services.AddSingleton<ReadAuditLog>();
@@ -159,6 +160,7 @@ public static class ApiHost
         // Resolving the singleton here constructs it at startup instead of on first use.
         _ = app.Services.GetRequiredService<ReadAuditMetrics>();
         app.UseRouting();
+        app.UseAuthentication();
         // Metrics wrap drain rejections, converted exceptions and status-page replies.
         app.Use(app.Services.GetRequiredService<ReadMetrics>().MeasureAsync);
         if (app.Services.GetService<ReadServiceDrain>() is { } drain)
@@ -170,6 +172,7 @@ public static class ApiHost
                 status.HttpContext, status.HttpContext.Response.StatusCode)
             .ExecuteAsync(status.HttpContext));
         ReadEndpoints.Map(app);
+        SignInStandIn.Map(app);
         return app;
     }
 }
