@@ -43,7 +43,7 @@ public static class AdminDirectorySnapshotFile
         {
             return Reject(AdminDirectoryFileIssue.InvalidDigest);
         }
-        if (!OperatingSystem.IsWindows())
+        if (!OperatingSystem.IsWindows() && !OperatingSystem.IsLinux())
         {
             return Reject(AdminDirectoryFileIssue.UnsupportedPlatform);
         }
@@ -185,9 +185,9 @@ public static class AdminDirectorySnapshotFile
         // A null or empty path throws ArgumentException, which Open reports as InvalidPath.
         var full = Path.GetFullPath(path);
         var root = Path.GetPathRoot(full)!;
-        // Only a root like "C:\" passes. A colon after the root would name an alternate data
-        // stream.
-        if (root.Length != 3 || root[1] != ':' || root[2] != Path.DirectorySeparatorChar ||
+        // Only a root like "C:\" passes (on Linux, "/"). A colon after the root would name an
+        // alternate data stream.
+        if (!OperatingSystem.IsWindows() ? root != "/" : root.Length != 3 || root[1] != ':' || root[2] != Path.DirectorySeparatorChar ||
             !char.IsAsciiLetter(root[0]) || full.AsSpan(root.Length).Contains(':'))
         {
             return null;
@@ -196,7 +196,7 @@ public static class AdminDirectorySnapshotFile
         var items = full[root.Length..].Split(Path.DirectorySeparatorChar, StringSplitOptions.RemoveEmptyEntries);
         if (items.Length == 0 || Path.EndsInDirectorySeparator(full) ||
             items.Any(ReservedComponent) ||
-            new DriveInfo(root).DriveType is not (DriveType.Fixed or DriveType.Removable or DriveType.CDRom or DriveType.Ram) ||
+            OperatingSystem.IsWindows() && new DriveInfo(root).DriveType is not (DriveType.Fixed or DriveType.Removable or DriveType.CDRom or DriveType.Ram) ||
             (File.GetAttributes(root) & (FileAttributes.Directory | FileAttributes.Device |
                 FileAttributes.ReparsePoint | FileAttributes.Offline)) != FileAttributes.Directory)
         {

@@ -325,7 +325,7 @@ public sealed class LegacyApiClient
         var jobId = Guid.NewGuid();
         var preparation = BulkExportJob.Prepare(
             jobId, pin, publication, ids, format, snapshot,
-            cancellationToken: cancellationToken);
+            cancellation: cancellationToken);
         var job = preparation.Job ?? throw new BulkExportQueryException(
             preparation.Diagnostic!);
         // Start is sent against the revision just read from the job; each later call passes the
@@ -638,8 +638,8 @@ public sealed class LegacyApiClient
                     null, response.StatusCode);
             // If the server does not resend an ETag, the caller's tag stays current.
             return new LegacyApiConditionalReadResult<T>(
-                LegacyApiConditionalReadStatus.NotModified, null,
-                response.Headers.ETag?.ToString() ?? etag, ReadTraceId(response));
+                HttpStatusCode.NotModified, null,
+                ReadTraceId(response), response.Headers.ETag?.ToString() ?? etag);
         }
         if (response.StatusCode != HttpStatusCode.OK)
             throw await ReadFailureAsync(response, cancellationToken).ConfigureAwait(false);
@@ -650,8 +650,8 @@ public sealed class LegacyApiClient
             var traceId = ReadTraceId(response);
             cancellationToken.ThrowIfCancellationRequested();
             return new LegacyApiConditionalReadResult<T>(
-                LegacyApiConditionalReadStatus.Modified, value,
-                response.Headers.ETag?.ToString(), traceId);
+                HttpStatusCode.OK, value,
+                traceId, response.Headers.ETag?.ToString());
         }
         catch (Exception exception) when (
             exception is JsonException or LegacyAdapterException or InvalidOperationException)
@@ -821,7 +821,7 @@ public sealed class LegacyApiClient
             var supportsODataReads = recordsOperation?.Status == LegacyCapabilityStatus.Portable;
             if (supportsODataReads &&
                 (descriptor.QueryRecordIdsStatus is null ||
-                 descriptor.Status is not (AdapterStatus.Active or AdapterStatus.Idle) ||
+                 descriptor.Status is not (LegacyCapabilityStatus.Native or LegacyCapabilityStatus.Adapter) ||
                  descriptor.EffectiveMetadataStatus is not (LegacyCapabilityStatus.Portable or LegacyCapabilityStatus.Partial)))
                 throw NativeReadPayload.InvalidResponse();
             // With reads supported, every base OData operation must be Portable; otherwise each
@@ -1041,7 +1041,7 @@ public sealed class LegacyApiClient
         ArgumentNullException.ThrowIfNull(publication);
         if (catalog.Database != database)
             throw new NamedQueryBindingException(new NamedQueryDiagnostic(
-                NamedQueryIssue.DatabaseMismatch));
+                NamedQueryIssue.ModelContextMismatch));
         var binding = catalog.Bind(queryId, version, publication, arguments);
         if (binding.Diagnostic is { } diagnostic)
             throw new NamedQueryBindingException(diagnostic);
@@ -1060,7 +1060,7 @@ public sealed class LegacyApiClient
         // A cursor on an empty page is rejected, since following it would make no progress.
         if (read.Value.NextCursor is not null && read.Value.Rows.Count == 0)
             throw new NamedQueryResultException(new NamedQueryResultDiagnostic(
-                NamedQueryPageIssue.InvalidResponse, "Rows"), read.TraceId);
+                NamedQueryPageIssue.IncompatibleResult, "Rows"), read.TraceId);
         return read;
     }
 

@@ -26,6 +26,3 @@ public sealed record ODataBiColumn(string Property, ClassField Field);
 
 /// <summary>One bounded private-BI page plus correlation and freshness evidence.</summary>
 public sealed record ODataBiPageEvidence(string TraceId, string ETag);
-
-/// <summary>Outcome while reading the named-query capability.</summary>
-public abstract record ODataBiReadResult(LegacyApiReadResult<DatabaseCapabilities> Capabilities);

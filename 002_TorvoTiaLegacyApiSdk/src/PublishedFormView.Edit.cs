@@ -30,7 +30,7 @@ public sealed partial class PublishedFormView
             {
                 return new(null, new(
                     activeDraft.Conflict is null
-                        ? PublishedFormEditIssue.DraftActive
+                        ? PublishedFormEditIssue.DraftAlreadyOpen
                         : PublishedFormEditIssue.DraftStale,
                     activeDraft.Binding,
                     null,

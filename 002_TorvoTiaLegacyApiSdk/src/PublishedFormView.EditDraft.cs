@@ -316,7 +316,7 @@ public sealed partial class PublishedFormView
             return new(PublishedFormEditIssue.EvidenceMismatch, draft.Binding, null, null);
         }
 
-        var values = ExchangeFieldProjection.ReadRecordValues(read.Record, "/record/values").Fields;
+        var values = ExchangeFieldProjection.ReadRecordValues(read.Record, "/record/values").Values;
         if (values is null)
             return new(PublishedFormEditIssue.EvidenceMismatch, draft.Binding, null, null);
         foreach (var field in draft.Changes.Values)

@@ -50,7 +50,7 @@ public sealed partial class PublishedFormView
             bindings.FormId != revision.FormId ||
             bindings.FormRevision != revision.FormRevision)
         {
-            return new(null, BindingError(new(MasterDetailIssue.RevisionMismatch, null)));
+            return new(null, BindingError(new(MasterDetailIssue.FormMismatch, null)));
         }
         var index = PublishedModelCompatibilityAnalyzer.IndexModel(
             model,
@@ -77,20 +77,20 @@ public sealed partial class PublishedFormView
                 edge.LinkAttributeId == 0)
             {
                 return new(null, BindingError(new(
-                    MasterDetailIssue.InvalidKey,
+                    MasterDetailIssue.InvalidBinding,
                     edge?.Detail,
                     edge?.LinkAttributeId)));
             }
             // Each detail may have only one master, which keeps the links a forest.
             if (!incoming.TryAdd(edge.Detail, edge))
                 return new(null, BindingError(new(
-                    MasterDetailIssue.DuplicateDetail,
+                    MasterDetailIssue.Cycle,
                     edge.Detail)));
             if (!slots.TryGetValue(edge.Master, out var masterClass) ||
                 !index.Classes.TryGetValue(masterClass, out var masterSchema))
             {
                 return new(null, BindingError(new(
-                    MasterDetailIssue.BindingNotFound,
+                    MasterDetailIssue.BindingNotPublished,
                     edge.Master,
                     edge.LinkAttributeId)));
             }
@@ -98,7 +98,7 @@ public sealed partial class PublishedFormView
                 !index.Classes.TryGetValue(detailClass, out var detailSchema))
             {
                 return new(null, BindingError(new(
-                    MasterDetailIssue.BindingNotFound,
+                    MasterDetailIssue.BindingNotPublished,
                     edge.Detail,
                     edge.LinkAttributeId)));
             }
@@ -124,7 +124,7 @@ public sealed partial class PublishedFormView
             {
                 if (++visited > 4)
                     return new(null, BindingError(new(
-                        MasterDetailIssue.CycleExceeded,
+                        MasterDetailIssue.DepthExceeded,
                         slot)));
             }
         }
@@ -293,7 +293,7 @@ public sealed partial class PublishedFormView
                 FieldConflict = PublishedSessionFields.Reject(
                     PublishedSessionFieldIssue.MissingIdentity,
                     "/currentPublication",
-                    required: true).Conflict,
+                    requiresRefresh: true).Conflict,
             };
         }
         if (current.ModelContext != Revision.ModelContext ||
@@ -303,7 +303,7 @@ public sealed partial class PublishedFormView
                 FieldConflict = PublishedSessionFields.Reject(
                     PublishedSessionFieldIssue.ContextMismatch,
                     "/currentPublication/modelContext",
-                    required: true).Conflict,
+                    requiresRefresh: true).Conflict,
             };
 
         // Field access is validated in batches of 256; for example, 600 fields make calls of 256,
@@ -343,7 +343,7 @@ public sealed partial class PublishedFormView
                 FieldConflict = PublishedSessionFields.Reject(
                     PublishedSessionFieldIssue.AccessDeclarationMissing,
                     "/currentPublication/model",
-                    required: true).Conflict,
+                    requiresRefresh: true).Conflict,
             };
         return null;
     }
@@ -609,7 +609,7 @@ public sealed partial class PublishedFormView
             {
                 // Every returned value must name a known field of the class and match its type.
                 if (!binding.Fields.TryGetValue(name, out var field) ||
-                    !MatchesField(field, value)) return null;
+                    !ExchangeFieldProjection.MatchesField(field, value)) return null;
                 converted.Add(name, value);
             }
             rows.Add(row with { Values = converted.ToImmutable() });
@@ -624,14 +624,14 @@ public sealed partial class PublishedFormView
         var nextCursor = page.NextCursor;
         // The next request keeps the original query and adds the cursor and snapshot revision. The
         // seen-cursor set grows with each page.
-        dataset.Continuation = nextCursor is null ? null
+        dataset = dataset with { Continuation = nextCursor is null ? null
             : new(
                 request with
                 {
                     Cursor = nextCursor,
                     SnapshotRevision = page.SnapshotRevision,
                 },
-                seenCursors.Add(nextCursor));
+                seenCursors.Add(nextCursor)) };
         return dataset;
     }
 }

@@ -278,7 +278,7 @@ public sealed partial class PublishedFormView
             // marks an edited draft stale.
             InvalidateEditDraft(binding is null
                 ? PublishedFormEditConflict.Refreshed
-                : PublishedFormEditConflict.ParentChanged);
+                : PublishedFormEditConflict.SelectionUpdated);
             state = state with
             {
                 Generation = state.Generation + 1,
@@ -352,7 +352,7 @@ public sealed partial class PublishedFormView
             {
                 Status = diagnostic is null ? PublishedFormViewStatus.Ready
                     : diagnostic.RequiresRefresh ? PublishedFormViewStatus.RequiresRefresh
-                    : PublishedFormViewStatus.Error,
+                    : PublishedFormViewStatus.ReadFailed,
                 Diagnostic = diagnostic,
                 Datasets = loaded ?? state.Datasets,
                 Selections = selected ?? state.Selections,

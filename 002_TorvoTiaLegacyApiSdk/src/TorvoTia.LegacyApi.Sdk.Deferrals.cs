@@ -10,6 +10,15 @@ public delegate Task<QueryPage> PublishedFormViewReader(
 /// </summary>
 public sealed class SavedFilterQueryException : InvalidOperationException
 {
+    internal SavedFilterQueryException(SavedFilterCatalogDiagnostic diagnostic)
+        : base($"Saved filter rejected ({diagnostic.Issue}).")
+    {
+        Code = diagnostic.Issue.ToString();
+        Diagnostic = diagnostic;
+        AffectedAttributes = diagnostic.Validation?.Expressions
+            .Where(item => item.Issue is not null).Select(item => item.Attribute).ToArray() ?? [];
+    }
+
     public string Code { get; }
     public SavedFilterCatalogDiagnostic? Diagnostic { get; }
     public IReadOnlyList<PublishedAttributeId> AffectedAttributes { get; }
