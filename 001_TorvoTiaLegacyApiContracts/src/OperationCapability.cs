@@ -36,7 +36,8 @@ public sealed record OperationCapability(
     /// </summary>
     internal static OperationCapability FromStatus(LegacyCapabilityStatus? status) => status switch
     {
-        LegacyCapabilityStatus.Native or LegacyCapabilityStatus.Adapter =>
+        LegacyCapabilityStatus.Native or LegacyCapabilityStatus.Adapter or LegacyCapabilityStatus.Available or
+            LegacyCapabilityStatus.EvaluatedQueryOnly or LegacyCapabilityStatus.Portable =>
             new(status.Value, "AVAILABLE", false),
         LegacyCapabilityStatus.MigrationRequired =>
             new(status.Value, "MIGRATION_REQUIRED", false),

@@ -815,14 +815,14 @@ public sealed class LegacyApiClient
         if (odata)
         {
             // Records reads count as supported only when the row is Portable. Portable reads then
-            // also require the record-ID status, an Active or Idle adapter, and Portable or
-            // Partial metadata.
+            // also require the record-ID status, an Available or EvaluatedQueryOnly adapter, and
+            // metadata of one of those two statuses.
             var recordsOperation = operations.GetValueOrDefault("getODataRecords");
             var supportsODataReads = recordsOperation?.Status == LegacyCapabilityStatus.Portable;
             if (supportsODataReads &&
                 (descriptor.QueryRecordIdsStatus is null ||
-                 descriptor.Status is not (LegacyCapabilityStatus.Native or LegacyCapabilityStatus.Adapter) ||
-                 descriptor.EffectiveMetadataStatus is not (LegacyCapabilityStatus.Portable or LegacyCapabilityStatus.Partial)))
+                 descriptor.Status is not (LegacyCapabilityStatus.Available or LegacyCapabilityStatus.EvaluatedQueryOnly) ||
+                 descriptor.EffectiveMetadataStatus is not (LegacyCapabilityStatus.Available or LegacyCapabilityStatus.EvaluatedQueryOnly)))
                 throw NativeReadPayload.InvalidResponse();
             // With reads supported, every base OData operation must be Portable; otherwise each
             // must match the null expectation.
@@ -866,9 +866,9 @@ public sealed class LegacyApiClient
             }
         }
         if (operations["queryClassRecords.filteredReverseLink"].Status is
-                not LegacyCapabilityStatus.Unsupported &&
+                not LegacyCapabilityStatus.Unavailable &&
             operations["queryClassRecords.reverseLink"].Status is
-                LegacyCapabilityStatus.Unsupported)
+                LegacyCapabilityStatus.Unavailable)
             throw NativeReadPayload.InvalidResponse();
     }
 
@@ -1505,13 +1505,13 @@ public sealed class LegacyApiClient
         // an invalid BI response.
         return type switch
         {
-            LegacyFieldType.Number => "Edm.Int64",
-            LegacyFieldType.WholeNumber => "Edm.Int32",
+            LegacyFieldType.Integer => "Edm.Int64",
+            LegacyFieldType.Reference => "Edm.Int32",
             LegacyFieldType.Decimal => "Edm.Decimal",
             LegacyFieldType.Boolean => "Edm.Boolean",
             LegacyFieldType.Date => "Edm.Date",
             LegacyFieldType.Time => "Edm.TimeOfDay",
-            LegacyFieldType.Text or LegacyFieldType.LongText => "Edm.String",
+            LegacyFieldType.Text or LegacyFieldType.DateTime => "Edm.String",
             _ => throw new InvalidOperationException("Unknown published field type.")
         };
     }
@@ -1549,9 +1549,9 @@ public sealed class LegacyApiClient
             return default;
         if (cell.ValueKind == JsonValueKind.String && cell.GetString() is { } text)
         {
-            // A Number arrives as a string and must round-trip exactly: "-12" passes, "+12" and
+            // An Integer arrives as a string and must round-trip exactly: "-12" passes, "+12" and
             // "012" do not.
-            if (field.Type == LegacyFieldType.Number &&
+            if (field.Type == LegacyFieldType.Integer &&
                 long.TryParse(text, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out var number) &&
                 text == number.ToString(CultureInfo.InvariantCulture))
                 return LegacyValue.FromInteger(number);
@@ -1562,8 +1562,8 @@ public sealed class LegacyApiClient
                 NativeReadPayload.IsInvariantTemporal(field.Type, text))
                 return LegacyValue.FromText(text);
         }
-        // Whole numbers arrive as JSON numbers and must be nonzero and fit in 32 bits.
-        if (field.Type == LegacyFieldType.WholeNumber && cell.ValueKind == JsonValueKind.Number &&
+        // References arrive as JSON numbers and must be nonzero and fit in 32 bits.
+        if (field.Type == LegacyFieldType.Reference && cell.ValueKind == JsonValueKind.Number &&
             cell.TryGetInt32(out var whole) && whole != 0)
             return LegacyValue.FromInteger(whole);
         if (field.Type == LegacyFieldType.Boolean &&

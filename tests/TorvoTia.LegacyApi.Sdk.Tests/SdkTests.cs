@@ -1,0 +1,288 @@
+using System.Collections.Immutable;
+using System.Globalization;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Xml.Linq;
+using TorvoTia.LegacyApi.Contracts;
+
+namespace TorvoTia.LegacyApi.Sdk.Tests;
+
+/// <summary>
+/// Answers the SDK's requests the way the Host (004) answers them: the same routes, the Host's
+/// serializer options (ApiHost.cs ConfigureHttpJsonOptions), the Contracts types it writes, the
+/// ETag of RenderConditional, problem+json of ApiProblems and the OData bodies of ODataEndpoints.
+/// </summary>
+sealed class FakeHost : HttpMessageHandler
+{
+    internal const string Db = "main";
+    internal const int ClassId = 7;
+    internal static readonly JsonSerializerOptions HostJson = new(JsonSerializerDefaults.Web)
+    {
+        NumberHandling = JsonNumberHandling.Strict,
+        AllowDuplicateProperties = false,
+        PropertyNameCaseInsensitive = false,
+    };
+
+    internal static readonly ClassModel Customer = new(ClassId, "Customer", "rev1",
+    [
+        new ClassField("Name", LegacyFieldType.Text, false) { AttributeId = 701 },
+        new ClassField("Credit", LegacyFieldType.Integer, true) { AttributeId = 702 },
+        new ClassField("Active", LegacyFieldType.Boolean, false) { AttributeId = 703 },
+    ]);
+
+    internal static readonly AdapterDescriptor Descriptor = new(1, "1.0.0", Enum.GetValues<LegacyDatabaseVersion>()[0],
+        LegacyCapabilityStatus.Available)
+    {
+        QueryRecordIdsStatus = LegacyCapabilityStatus.Available,
+        ReadRecordStatus = LegacyCapabilityStatus.Available,
+        QueryTotalCountStatus = LegacyCapabilityStatus.Available,
+    };
+
+    internal static readonly (int Id, string Name, long? Credit, bool Active)[] Rows =
+        [(1, "Ada", 100, true), (2, "Bob", null, false), (3, "Cy", 300, true)];
+
+    internal readonly List<string> Requests = [];
+
+    internal static LegacyApiClient Client(out FakeHost host)
+    {
+        host = new FakeHost();
+        return new LegacyApiClient(new HttpClient(host) { BaseAddress = new Uri("http://localhost:5087/") });
+    }
+
+    internal static IReadOnlyDictionary<string, LegacyValue> Values((int Id, string Name, long? Credit, bool Active) row,
+        IReadOnlyList<string>? fields = null)
+    {
+        var all = new Dictionary<string, LegacyValue>
+        {
+            ["Name"] = LegacyValue.FromText(row.Name),
+            ["Credit"] = row.Credit is { } credit ? LegacyValue.FromInteger(credit) : default,
+            ["Active"] = LegacyValue.FromBoolean(row.Active),
+        };
+        return (fields ?? [.. all.Keys]).ToDictionary(name => name, name => all[name]);
+    }
+
+    protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
+    {
+        var path = request.RequestUri!.AbsolutePath;
+        var query = Uri.UnescapeDataString(request.RequestUri.Query);
+        Requests.Add(request.Method + " " + path + query);
+        string v1 = "/v1/databases/main/", model = "/v1/model/databases/main/classes";
+        string odata = v1 + "odata/classes/7/";
+        if (path == v1 + "capabilities")
+            return Json(Capabilities(query.Contains("odataClassId=7")));
+        if (path == model)
+            return Conditional(new ClassTree("rev1", [new ClassTreeNode(ClassId, "Customer", null)]), request);
+        if (path == model + "/7")
+            return Conditional(Customer, request);
+        if (path.StartsWith(model + "/", StringComparison.Ordinal))
+            return Problem(404, "CLASS_NOT_FOUND", "The class was not found.");
+        if (path == v1 + "classes/7/records/1")
+            return Conditional(new LegacyRecord(1, Values(Rows[0])), request);
+        if (path == v1 + "classes/7/records/1/related" && query == "?linkAttributeId=704")
+            return Conditional(new RelatedRecord(ClassId, new LegacyRecord(2, Values(Rows[1]))), request);
+        if (path == v1 + "classes/7/query" && request.Method == HttpMethod.Post)
+            return Json(Query(JsonSerializer.Deserialize<QueryRequest>(
+                await request.Content!.ReadAsStringAsync(token), HostJson)!));
+        if (path == odata)
+            return OData(new Dictionary<string, object?>
+            {
+                ["@odata.context"] = odata + "$metadata",
+                ["value"] = new[] { new { name = "Records", kind = "EntitySet", url = odata + "Records" } },
+            });
+        if (path == odata + "$metadata")
+            return new HttpResponseMessage(HttpStatusCode.OK)
+            {
+                Content = new StringContent(Metadata(), Encoding.UTF8, "application/xml"),
+            };
+        if (path == odata + "Records")
+            return OData(Records(odata, query));
+        return Problem(404, "ROUTE_NOT_FOUND", "The route was not found.");
+    }
+
+    /// <summary>ReadEndpoints.ReadCapabilities + DescribeOperations, and ODataEndpoints.DescribeProfile.</summary>
+    static DatabaseCapabilities Capabilities(bool odata)
+    {
+        var operations = OperationCapabilityCatalog.DescriptorOperations(Descriptor)
+            .ToDictionary(entry => entry.Key, entry => OperationCapability.FromStatus(entry.Value), StringComparer.Ordinal);
+        foreach (var (operation, _) in OperationCapabilityCatalog.TransportOperations(Descriptor))
+            operations.Add(operation, OperationCapability.FromStatus(null));
+        if (odata)
+            foreach (var operation in OperationCapabilityCatalog.ODataOperations)
+                operations.Add(operation, OperationCapability.FromStatus(LegacyCapabilityStatus.Portable));
+        return new DatabaseCapabilities(Db, Descriptor.DbVersion, Descriptor.AdapterVersion, 1, Descriptor.Status)
+        {
+            Operations = operations,
+            ODataClassId = odata ? ClassId : null,
+            QueryRecordIdsStatus = Descriptor.QueryRecordIdsStatus,
+            ReadRecordStatus = Descriptor.ReadRecordStatus,
+            QueryTotalCountStatus = Descriptor.QueryTotalCountStatus,
+        };
+    }
+
+    /// <summary>The adapter's cursor paging over Rows: cursor "c{offset}", one snapshot "snap1".</summary>
+    static QueryPage Query(QueryRequest request)
+    {
+        var offset = request.Cursor is { } cursor ? int.Parse(cursor[1..], CultureInfo.InvariantCulture) : 0;
+        var rows = Rows.Skip(offset).Take(request.PageSize).Select(row =>
+            new QueryRow(Values(row, request.Fields)) { Id = request.IncludeRecordIds ? row.Id : null }).ToList();
+        var next = offset + rows.Count < Rows.Length ? "c" + (offset + rows.Count) : null;
+        return new QueryPage("snap1", next, rows) { TotalCount = request.IncludeTotalCount ? Rows.Length : null };
+    }
+
+    /// <summary>ODataEndpoints: pages of 2 records keyed by Attr property names, with RecordId.</summary>
+    static Dictionary<string, object?> Records(string odata, string query)
+    {
+        var offset = query.StartsWith("?$skiptoken=t", StringComparison.Ordinal) ? int.Parse(query[13..]) : 0;
+        var body = new Dictionary<string, object?> { ["@odata.context"] = odata + "$metadata#Records" };
+        if (query.Contains("$count=true")) body["@odata.count"] = Rows.Length.ToString(CultureInfo.InvariantCulture);
+        body["value"] = Rows.Skip(offset).Take(2).Select(row => new Dictionary<string, object?>
+        {
+            ["RecordId"] = row.Id, ["AttrP701"] = row.Name,
+            ["AttrP702"] = row.Credit?.ToString(CultureInfo.InvariantCulture), ["AttrP703"] = row.Active,
+        }).ToList();
+        if (offset + 2 < Rows.Length) body["@odata.nextLink"] = odata + "Records?$skiptoken=t" + (offset + 2);
+        return body;
+    }
+
+    /// <summary>ODataModel.Metadata for Customer.</summary>
+    static string Metadata()
+    {
+        XNamespace edmx = "http://docs.oasis-open.org/odata/ns/edmx", edm = "http://docs.oasis-open.org/odata/ns/edm";
+        (string Name, string Type, bool Nullable)[] properties =
+            [("AttrP701", "Edm.String", false), ("AttrP702", "Edm.Int64", true), ("AttrP703", "Edm.Boolean", false)];
+        return new XElement(edmx + "Edmx", new XAttribute(XNamespace.Xmlns + "edmx", edmx.NamespaceName),
+            new XAttribute("Version", "4.0"),
+            new XElement(edmx + "DataServices", new XElement(edm + "Schema", new XAttribute("Namespace", "TorvoTia.Legacy"),
+                new XElement(edm + "EntityType", new XAttribute("Name", "ClassP7"),
+                    new XElement(edm + "Key", new XElement(edm + "PropertyRef", new XAttribute("Name", "RecordId"))),
+                    new XElement(edm + "Property", new XAttribute("Name", "RecordId"), new XAttribute("Type", "Edm.Int32"),
+                        new XAttribute("Nullable", false)),
+                    properties.Select(property => new XElement(edm + "Property", new XAttribute("Name", property.Name),
+                        new XAttribute("Type", property.Type), new XAttribute("Nullable", property.Nullable)))),
+                new XElement(edm + "EntityContainer", new XAttribute("Name", "ReadService"),
+                    new XElement(edm + "EntitySet", new XAttribute("Name", "Records"),
+                        new XAttribute("EntityType", "TorvoTia.Legacy.ClassP7"))))))
+            .ToString(SaveOptions.DisableFormatting);
+    }
+
+    static HttpResponseMessage Json<T>(T value, string contentType = "application/json")
+    {
+        var response = new HttpResponseMessage(HttpStatusCode.OK)
+        {
+            Content = new ByteArrayContent(JsonSerializer.SerializeToUtf8Bytes(value, HostJson)),
+        };
+        response.Content.Headers.TryAddWithoutValidation("Content-Type", contentType);
+        response.Headers.Add("X-Trace-Id", "trace-1");
+        return response;
+    }
+
+    static HttpResponseMessage OData(Dictionary<string, object?> body)
+    {
+        var response = new HttpResponseMessage(HttpStatusCode.OK)
+        {
+            Content = new ByteArrayContent(JsonSerializer.SerializeToUtf8Bytes(body)),
+        };
+        response.Content.Headers.TryAddWithoutValidation("Content-Type",
+            "application/json;odata.metadata=minimal;IEEE754Compatible=true");
+        response.Headers.Add("X-Trace-Id", "trace-1");
+        return response;
+    }
+
+    /// <summary>ReadEndpoints.RenderConditional: strong ETag of the serialized bytes, 304 on If-None-Match.</summary>
+    static HttpResponseMessage Conditional<T>(T value, HttpRequestMessage request)
+    {
+        var content = JsonSerializer.SerializeToUtf8Bytes(value, HostJson);
+        var etag = "\"" + Convert.ToHexString(SHA256.HashData(content)) + "\"";
+        var response = request.Headers.IfNoneMatch.Any(tag => tag.Tag == etag)
+            ? new HttpResponseMessage(HttpStatusCode.NotModified) { Content = new ByteArrayContent([]) }
+            : Json(value);
+        response.Headers.TryAddWithoutValidation("ETag", etag);
+        return response;
+    }
+
+    /// <summary>ApiProblems.Create: problem details plus traceId, code, retryable, violations.</summary>
+    static HttpResponseMessage Problem(int status, string code, string title)
+    {
+        var body = new Dictionary<string, object?>
+        {
+            ["type"] = "about:blank", ["title"] = title, ["status"] = status, ["traceId"] = "trace-1",
+            ["code"] = code, ["retryable"] = false, ["violations"] = Array.Empty<FieldViolation>(),
+        };
+        var response = new HttpResponseMessage((HttpStatusCode)status)
+        {
+            Content = new ByteArrayContent(JsonSerializer.SerializeToUtf8Bytes(body, HostJson)),
+        };
+        response.Content.Headers.TryAddWithoutValidation("Content-Type", "application/problem+json");
+        return response;
+    }
+}
+
+public class SdkTests
+{
+    static readonly string Db = FakeHost.Db;
+
+    [Fact] // SDK-CAPS
+    public async Task Capabilities_and_the_OData_probe_decode_the_Host_reply()
+    {
+        var client = FakeHost.Client(out _);
+        var plain = await client.GetCapabilitiesAsync(Db);
+        Assert.Equal(LegacyCapabilityStatus.Available, plain.Value.Status);
+        Assert.Null(plain.Value.ODataClassId);
+        Assert.Equal("trace-1", plain.TraceId);
+        var probe = await client.GetODataCapabilitiesAsync(Db, FakeHost.ClassId);
+        Assert.Equal(FakeHost.ClassId, probe.Value.ODataClassId);
+        Assert.Equal(LegacyCapabilityStatus.Portable, probe.Value.Operations!["getODataRecords"].Status);
+    }
+
+    [Fact] // SDK-MODEL
+    public async Task Class_tree_and_class_read_and_revalidate_with_the_ETag()
+    {
+        var client = FakeHost.Client(out _);
+        var tree = await client.GetClassTreeAsync(Db);
+        Assert.Equal("Customer", Assert.Single(tree.Value.Classes).Name);
+        var model = await client.GetClassAsync(Db, FakeHost.ClassId);
+        Assert.Equal(["Name", "Credit", "Active"], model.Value.Fields.Select(field => field.Name));
+        var same = await client.RevalidateClassAsync(Db, FakeHost.ClassId, model.ETag!);
+        Assert.Equal((HttpStatusCode.NotModified, null, model.ETag), (same.StatusCode, same.Value, same.ETag));
+        var changed = await client.RevalidateClassTreeAsync(Db, "\"stale\"");
+        Assert.Equal(HttpStatusCode.OK, changed.StatusCode);
+        Assert.Equal(tree.ETag, changed.ETag);
+    }
+
+    [Fact]
+    public async Task An_unknown_class_gives_the_coded_failure()
+    {
+        var client = FakeHost.Client(out _);
+        var failure = await Assert.ThrowsAsync<LegacyApiRequestException>(() => client.GetClassAsync(Db, 99));
+        Assert.Equal((HttpStatusCode.NotFound, "CLASS_NOT_FOUND", "trace-1"),
+            (failure.StatusCode, failure.Code, failure.TraceId));
+    }
+
+    [Fact] // SDK-RECORD
+    public async Task Record_and_related_record_reads()
+    {
+        var client = FakeHost.Client(out _);
+        var record = await client.GetRecordAsync(Db, FakeHost.ClassId, 1);
+        Assert.Equal("Ada", record.Value.Values["Name"].GetString());
+        Assert.Equal(100, record.Value.Values["Credit"].GetInteger());
+        var related = await client.GetRelatedRecordAsync(Db, FakeHost.ClassId, 1, [704]);
+        Assert.Equal((2, true), (related.Value.Record.Id, related.Value.Record.Values["Credit"].IsNull));
+    }
+
+    [Fact] // SDK-QUERY
+    public async Task Query_pages_are_followed_to_the_end_on_one_snapshot()
+    {
+        var client = FakeHost.Client(out var host);
+        var query = new QueryRequest(2) { Fields = ["Name"], IncludeRecordIds = true };
+        var first = await client.QueryAsync(Db, FakeHost.ClassId, query);
+        Assert.Equal("c2", first.Value.NextCursor);
+        var ids = new List<int>();
+        await foreach (var page in client.QueryPagesAsync(Db, FakeHost.ClassId, query))
+            ids.AddRange(page.Value.Rows.Select(row => row.Id!.Value));
+        Assert.Equal([1, 2, 3], ids);
+        Assert.Equal(3, host.Requests.Count(request => request.StartsWith("POST", StringComparison.Ordinal)));
+    }
+}
