@@ -286,7 +286,7 @@ public sealed partial class BulkExportJob
         var initial = lifecycle.Apply(
             new(jobId, 0, "prepare", new JobAction.Enqueue(input)),
             clock.GetUtcNow().ToUniversalTime());
-        if (initial.Status != JobChangeStatus.Accepted)
+        if (initial.Status != JobChangeStatus.Applied)
             throw new InvalidOperationException("The validated export input could not be recorded.");
         return new(new(pin, format, outputFields, rows, clock, lifecycle), null);
     }
@@ -440,7 +440,7 @@ public sealed partial class BulkExportJob
             fence, receipt.Checkpoint, artifact?.Metadata, diagnostic?.Code));
         // The artifact and diagnostic are stored only when the finish is accepted, so Read never
         // exposes a result that the journal did not record.
-        if (applied.Status != JobChangeStatus.Accepted)
+        if (applied.Status != JobChangeStatus.Applied)
             return new(applied.Status, null, null);
         _artifact = artifact;
         _publicationDiagnostic = diagnostic;

@@ -108,7 +108,7 @@ internal sealed partial class NamedQueryResultState
         // Once a total is reported it must not change. On the final page it must equal the
         // accepted rows, and before that it must be at least that many. For example, 40 earlier
         // rows plus 10 new rows give 50, so a final page must report exactly 50.
-        if (page.HasExpectedTotalCount(expected.Request)
+        if (!page.HasExpectedTotalCount(expected.Request) || expected.Request.IncludeTotalCount
             && (page.TotalCount is not { } reportedTotal
                 || (TotalCount is { } previousTotal && previousTotal != reportedTotal)
                 || (transition.IsComplete ? reportedTotal != accepted : reportedTotal < accepted)))

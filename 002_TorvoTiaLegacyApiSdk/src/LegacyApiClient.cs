@@ -384,7 +384,7 @@ public sealed class LegacyApiClient
     private static JobReceipt AcceptedExportReceipt(
         JobChangeStatus status, JobReceipt? receipt)
     {
-        if (status != JobChangeStatus.Accepted || receipt is null)
+        if (status != JobChangeStatus.Applied || receipt is null)
             throw new InvalidOperationException(
                 $"The local export job rejected a transition ({status}).");
         return receipt;

@@ -285,4 +285,82 @@ public class SdkTests
         Assert.Equal([1, 2, 3], ids);
         Assert.Equal(3, host.Requests.Count(request => request.StartsWith("POST", StringComparison.Ordinal)));
     }
+
+    [Fact] // SDK-ODATA
+    public async Task OData_pages_are_followed_through_nextLink_and_read_as_typed_BI_records()
+    {
+        var client = FakeHost.Client(out _);
+        var service = await client.GetODataServiceAsync(Db, FakeHost.ClassId);
+        Assert.Equal("Records", service.Value.GetProperty("value")[0].GetProperty("name").GetString());
+        Assert.Contains("ClassP7", (await client.GetODataMetadataAsync(Db, FakeHost.ClassId)).Value);
+        var page = await client.GetODataRecordsAsync(Db, FakeHost.ClassId, null, null, null, true);
+        Assert.Equal(3, page.Value.TotalCount);
+        var ids = page.Value.Records.Select(row => row.GetProperty("RecordId").GetInt32()).ToList();
+        var next = await client.ContinueODataRecordsAsync(Db, FakeHost.ClassId, page.Value.NextLink!);
+        ids.AddRange(next.Value.Records.Select(row => row.GetProperty("RecordId").GetInt32()));
+        Assert.Equal([1, 2, 3], ids);
+        Assert.Null(next.Value.NextLink);
+
+        var window = Assert.IsType<ODataBiWindow>(await client.ReadBiPagesAsync(Db, FakeHost.ClassId, maxPages: 1));
+        Assert.NotNull(window.NextLink);
+        var rest = await window.Continuation(client, Db, FakeHost.ClassId);
+        var records = window.Records.Concat(rest.Records).ToList();
+        Assert.Equal(["Ada", "Bob", "Cy"], records.Select(record => record.Values["Name"].GetString()));
+        Assert.Equal([100L, null, 300L], records.Select(record => record.Values["Credit"].GetInteger()));
+        Assert.Null(rest.NextLink);
+    }
+
+    internal static readonly SavedFilterPublication Publication =
+        new("ctx1", new PublishedModelRevision("rev1", [FakeHost.Customer])) { Database = FakeHost.Db };
+
+    [Fact] // SDK-NAMED
+    public async Task A_named_query_is_bound_and_read_page_by_page()
+    {
+        var client = FakeHost.Client(out _);
+        var definition = new NamedQueryDefinition("credit-list", 1, "rev1", FakeHost.ClassId,
+            new QueryRequest(2) { Fields = ["Name", "Credit"] }, [],
+            [new NamedQueryResultColumn("Name", LegacyFieldType.Text, false),
+             new NamedQueryResultColumn("Credit", LegacyFieldType.Integer, true)]);
+        var load = NamedQueryCatalog.Load(Publication, [definition]);
+        Assert.Null(load.Diagnostic);
+        var result = await client.ExecuteNamedQueryAsync(Db, load.Catalog, Publication, "credit-list", 1, []);
+        Assert.True(result.IsComplete);
+        Assert.Equal(["Ada", "Bob", "Cy"], result.Rows.Select(row => row.Values["Name"].GetString()));
+        var pages = new List<NamedQueryReadPage>();
+        await foreach (var page in client.ReadNamedQueryPagesAsync(Db, load.Catalog, Publication, "credit-list", 1, []))
+            pages.Add(page);
+        Assert.Equal([2, 1], pages.Select(page => page.Rows.Count));
+        Assert.Equal([false, true], pages.Select(page => page.IsComplete));
+        var unknown = Assert.Throws<NamedQueryBindingException>(() =>
+            client.ReadNamedQueryPagesAsync(Db, load.Catalog, Publication, "credit-list", 2, []));
+        Assert.Equal(NamedQueryIssue.UnknownVersion, unknown.Diagnostic.Issue);
+    }
+
+    [Fact] // SDK-EXPORT
+    public async Task Exports_write_CSV_JSONL_and_XLSX_whose_rows_match_the_data()
+    {
+        var client = FakeHost.Client(out _);
+        var query = new QueryRequest(2) { Fields = ["Name", "Credit"], IncludeTotalCount = true };
+        var csv = await client.ExportQueryAsync(Db, FakeHost.ClassId, query, Publication, BulkExportFormat.Csv);
+        var csvText = Encoding.UTF8.GetString(csv.Content.AsSpan());
+        var lines = csvText.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line => line.TrimEnd('\r')).ToArray();
+        Assert.Equal(4, lines.Length);
+        Assert.Contains("Ada", lines[1]);
+        Assert.Contains("300", lines[3]);
+        var jsonl = await client.ExportQueryAsync(Db, FakeHost.ClassId, query, Publication, BulkExportFormat.Jsonl);
+        Assert.Equal(3, Encoding.UTF8.GetString(jsonl.Content.AsSpan()).Split('\n', StringSplitOptions.RemoveEmptyEntries).Length);
+
+        var directory = Directory.CreateTempSubdirectory("sdk-export-");
+        try
+        {
+            var path = Path.Combine(directory.FullName, "customers.xlsx");
+            var scope = await client.ExportQueryToXlsxAsync(Db, FakeHost.ClassId, query, Publication, path);
+            Assert.Equal(3, scope.TotalRows);
+            using var zip = System.IO.Compression.ZipFile.OpenRead(path);
+            var sheet = string.Concat(zip.Entries.Where(entry => entry.FullName.StartsWith("xl/", StringComparison.Ordinal))
+                .Select(entry => new StreamReader(entry.Open()).ReadToEnd()));
+            Assert.All(["Ada", "Bob", "Cy", "300"], value => Assert.Contains(value, sheet));
+        }
+        finally { directory.Delete(true); }
+    }
 }
