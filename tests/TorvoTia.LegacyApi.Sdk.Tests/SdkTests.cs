@@ -45,6 +45,7 @@ sealed class FakeHost : HttpMessageHandler
         [(1, "Ada", 100, true), (2, "Bob", null, false), (3, "Cy", 300, true)];
 
     internal readonly List<string> Requests = [];
+    internal readonly List<string> Bodies = [];
 
     internal static LegacyApiClient Client(out FakeHost host)
     {
@@ -84,8 +85,10 @@ sealed class FakeHost : HttpMessageHandler
         if (path == v1 + "classes/7/records/1/related" && query == "?linkAttributeId=704")
             return Conditional(new RelatedRecord(ClassId, new LegacyRecord(2, Values(Rows[1]))), request);
         if (path == v1 + "classes/7/query" && request.Method == HttpMethod.Post)
-            return Json(Query(JsonSerializer.Deserialize<QueryRequest>(
-                await request.Content!.ReadAsStringAsync(token), HostJson)!));
+        {
+            Bodies.Add(await request.Content!.ReadAsStringAsync(token));
+            return Json(Query(JsonSerializer.Deserialize<QueryRequest>(Bodies[^1], HostJson)!));
+        }
         if (path == odata)
             return OData(new Dictionary<string, object?>
             {
@@ -126,11 +129,20 @@ sealed class FakeHost : HttpMessageHandler
     static QueryPage Query(QueryRequest request)
     {
         var offset = request.Cursor is { } cursor ? int.Parse(cursor[1..], CultureInfo.InvariantCulture) : 0;
-        var rows = Rows.Skip(offset).Take(request.PageSize).Select(row =>
+        var rows = Rows.Where(row => Matches(request.Where, row)).Skip(offset).Take(request.PageSize).Select(row =>
             new QueryRow(Values(row, request.Fields)) { Id = request.IncludeRecordIds ? row.Id : null }).ToList();
         var next = offset + rows.Count < Rows.Length ? "c" + (offset + rows.Count) : null;
         return new QueryPage("snap1", next, rows) { TotalCount = request.IncludeTotalCount ? Rows.Length : null };
     }
+
+    /// <summary>The adapter's filter, for the leaves the tests use: eq on Active (attribute 703), and "and".</summary>
+    static bool Matches(QueryCondition? condition, (int Id, string Name, long? Credit, bool Active) row) => condition switch
+    {
+        null => true,
+        { Op: "and" } => condition.Terms!.All(term => Matches(term, row)),
+        { Op: "eq", Attribute: "703" } => condition.Literal!.Value.GetBoolean() == row.Active,
+        _ => throw new NotSupportedException(condition.Op),
+    };
 
     /// <summary>ODataEndpoints: pages of 2 records keyed by Attr property names, with RecordId.</summary>
     static Dictionary<string, object?> Records(string odata, string query)
@@ -360,6 +372,121 @@ public class SdkTests
             var sheet = string.Concat(zip.Entries.Where(entry => entry.FullName.StartsWith("xl/", StringComparison.Ordinal))
                 .Select(entry => new StreamReader(entry.Open()).ReadToEnd()));
             Assert.All(["Ada", "Bob", "Cy", "300"], value => Assert.Contains(value, sheet));
+        }
+        finally { directory.Delete(true); }
+    }
+
+    internal const string FormCatalogJson = """
+        {"schemaVersion":1,"modelRevision":"rev1","forms":[{"id":"customers","revision":"r1","classId":7,
+         "components":[
+          {"id":"main","kind":"panel","parentId":null,"order":0,"isContainer":true},
+          {"id":"pages","kind":"tabs","parentId":"main","order":0,"isContainer":true},
+          {"id":"list","kind":"tabPage","parentId":"pages","order":0,"isContainer":true},
+          {"id":"notes","kind":"tabPage","parentId":"pages","order":1,"isContainer":true},
+          {"id":"grid","kind":"grid","parentId":"list","order":0,"bindings":[{"slot":"rows","classId":7}]},
+          {"id":"name","kind":"textBox","parentId":"list","order":1,
+           "bindings":[{"slot":"value","classId":7,"attributeId":701,"fieldType":"text"}]}]}]}
+        """;
+
+    [Fact] // SDK-FORM
+    public async Task A_form_view_reads_its_root_dataset_pages_tabs_and_reviews_an_edit_draft_locally()
+    {
+        var client = FakeHost.Client(out _);
+        var snapshot = JsonSerializer.Deserialize<PublishedFormCatalogSnapshot>(FormCatalogJson, PublishedFormCatalog.JsonFormat);
+        var load = PublishedFormCatalog.Load(Publication, snapshot!, null!, null!);
+        Assert.Empty(load.Diagnostics);
+        var revision = new PublishedFormSessionRevision("ctx1", "rev1", "customers", "r1");
+        var opening = new PublishedFormViewOpening(revision, load.Catalog, Publication,
+            new PublishedMasterDetailBindings("ctx1", "rev1", "customers", "r1", []))
+        { PageSize = 2, TabPages = ["list", "notes"] };
+        var open = await client.OpenFormViewAsync(opening);
+        Assert.Null(open.Diagnostic);
+        var view = open.View;
+        var grid = new FormBindingSlot("grid", "rows");
+        Assert.Equal(["Ada", "Bob"], view.Snapshot.Datasets[grid].Rows.Select(row => row.Values["Name"].GetString()));
+        var next = await view.LoadNextPageAsync(grid, Publication);
+        Assert.Null(next.Diagnostic);
+        Assert.Equal([1, 2, 3], next.Snapshot.Datasets[grid].Rows.Select(row => row.Id!.Value));
+        Assert.False(next.Snapshot.Datasets[grid].HasMore);
+        var filtered = await view.ApplySavedFilterAsync(grid, Filters(), ActiveFilter, Publication);
+        Assert.Null(filtered.Diagnostic);
+        Assert.Equal([1, 3], filtered.Snapshot.Datasets[grid].Rows.Select(row => row.Id!.Value));
+
+        var selected = await view.SelectAsync(grid, 1, Publication);
+        Assert.Equal(1, selected.Snapshot.Selections[grid]);
+        var begun = view.BeginEditDraft(grid, 1, view.Snapshot.Generation);
+        Assert.Null(begun.Diagnostic);
+        var edited = view.EditDraftField(begun.Draft, new PublishedAttributeId(FakeHost.ClassId, 701),
+            LegacyValue.FromText("Ada Lovelace"));
+        Assert.Null(edited.Diagnostic);
+        Assert.Single(edited.Draft.Changes);
+        Assert.Null(view.ReviewEditDraft(edited.Draft).Diagnostic);
+        // Hiding the tab that shows the grid marks the draft stale.
+        Assert.Null(view.SelectTab("notes").Diagnostic);
+        Assert.Equal(PublishedFormEditIssue.DraftStale, view.ReviewEditDraft(view.Snapshot.EditDraft!).Diagnostic!.Issue);
+    }
+
+    static readonly SavedFilterRevision ActiveFilter = new("ctx1", "rev1", "active", "f1");
+
+    static SavedFilterCatalog Filters()
+    {
+        var load = SavedFilterCatalog.Load(Publication, [new PublishedSavedFilter(ActiveFilter, FakeHost.ClassId,
+            new QueryCondition("eq", "703") { Literal = JsonSerializer.SerializeToElement(true) })]);
+        Assert.Null(load.Diagnostic);
+        return load.Catalog!;
+    }
+
+    [Fact] // SDK-QUERY, saved-filter overload
+    public async Task A_saved_filter_query_sends_the_saved_condition_under_its_model_revision()
+    {
+        var client = FakeHost.Client(out var host);
+        var page = await client.QueryAsync(Db, FakeHost.ClassId, new QueryRequest(10) { Fields = ["Name"] },
+            Filters(), Publication, ActiveFilter);
+        Assert.Equal(["Ada", "Cy"], page.Value.Rows.Select(row => row.Values["Name"].GetString()));
+        var sent = JsonSerializer.Deserialize<QueryRequest>(host.Bodies.Single(), FakeHost.HostJson)!;
+        Assert.Equal("rev1", sent.ModelRevision);
+        var unknown = Assert.Throws<SavedFilterQueryException>(() => { _ = client.QueryAsync(Db, FakeHost.ClassId,
+            new QueryRequest(10), Filters(), Publication, ActiveFilter with { FilterId = "missing" }); });
+        Assert.NotNull(unknown.Diagnostic);
+    }
+
+    [Fact] // SDK-FILES
+    public void Checkpoint_and_directory_snapshot_files_are_created_reopened_and_replaced()
+    {
+        var directory = Directory.CreateTempSubdirectory("sdk-files-");
+        try
+        {
+            var path = Path.Combine(directory.FullName, "filters.checkpoint");
+            var created = SavedFilterCheckpointFile.CreateNew(path, Publication, Filters());
+            Assert.Null(created.Diagnostic);
+            Assert.Equal(SavedFilterFileIssue.AlreadyExists,
+                SavedFilterCheckpointFile.CreateNew(path, Publication, Filters()).Diagnostic!.Issue);
+            var opened = SavedFilterCheckpointFile.Open(path, Publication, created.Digest);
+            Assert.NotNull(opened.Catalog!.Find(ActiveFilter));
+            var replacement = opened.Catalog.Replace(Publication, ActiveFilter, "f2",
+                new QueryCondition("eq", "703") { Literal = JsonSerializer.SerializeToElement(false) });
+            Assert.Null(replacement.Diagnostic);
+            var replaced = SavedFilterCheckpointFile.Replace(path, Publication, opened.Catalog, created.Digest!);
+            Assert.Null(replaced.Diagnostic);
+            Assert.Equal(SavedFilterFileIssue.StaleCheckpoint, SavedFilterCheckpointFile.Replace(
+                path, Publication, opened.Catalog, created.Digest!).Diagnostic!.Issue);
+            Assert.NotNull(SavedFilterCheckpointFile.Open(path, Publication, replaced.Digest).Catalog!
+                .Find(ActiveFilter with { FilterRevision = "f2" }));
+
+            var pin = new AdminDirectoryPin(new AdminDirectoryContext(Db, FakeHost.Descriptor.DbVersion, "1.0.0",
+                "site", "all"), "dir-1");
+            AdminDirectoryIdentity ada = new(AdminDirectoryKind.User, "ada"), admins = new(AdminDirectoryKind.Group, "admins");
+            var snapshot = new AdminDirectorySnapshot(pin,
+                [new(ada, "Ada", "active"), new(admins, "Admins", "active")], [new(admins, ada)]);
+            var encoded = AdminDirectorySnapshotFile.Encode(snapshot, pin);
+            Assert.Null(encoded.Diagnostic);
+            var snapshotPath = Path.Combine(directory.FullName, "directory.json");
+            File.WriteAllBytes(snapshotPath, encoded.Bytes!);
+            var view = AdminDirectorySnapshotFile.Open(snapshotPath, pin, encoded.Digest);
+            Assert.Null(view.Diagnostic);
+            Assert.Equal("Ada", Assert.Single(view.View!.MembersOf(new(pin, admins)).Value!.Items).DisplayName);
+            Assert.Equal(AdminDirectoryFileIssue.DigestMismatch,
+                AdminDirectorySnapshotFile.Open(snapshotPath, pin, new string('0', 64)).Diagnostic!.Issue);
         }
         finally { directory.Delete(true); }
     }
