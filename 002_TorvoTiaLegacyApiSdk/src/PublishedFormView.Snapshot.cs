@@ -50,7 +50,7 @@ public sealed partial class PublishedFormView
             bindings.FormId != revision.FormId ||
             bindings.FormRevision != revision.FormRevision)
         {
-            return new(null, BindingError(new(MasterDetailIssue.FormMismatch, null)));
+            return new(null, BindingError(new(MasterDetailIssue.PublicationMismatch, null)));
         }
         var index = PublishedModelCompatibilityAnalyzer.IndexModel(
             model,
@@ -84,7 +84,7 @@ public sealed partial class PublishedFormView
             // Each detail may have only one master, which keeps the links a forest.
             if (!incoming.TryAdd(edge.Detail, edge))
                 return new(null, BindingError(new(
-                    MasterDetailIssue.Cycle,
+                    MasterDetailIssue.AmbiguousBinding,
                     edge.Detail)));
             if (!slots.TryGetValue(edge.Master, out var masterClass) ||
                 !index.Classes.TryGetValue(masterClass, out var masterSchema))
