@@ -37,8 +37,7 @@ public sealed record OperationCapability(
     /// </summary>
     internal static OperationCapability FromStatus(LegacyCapabilityStatus? status) => status switch
     {
-        LegacyCapabilityStatus.Native or LegacyCapabilityStatus.Adapter or LegacyCapabilityStatus.Available or
-            LegacyCapabilityStatus.EvaluatedQueryOnly or LegacyCapabilityStatus.Portable =>
+        LegacyCapabilityStatus.Available or LegacyCapabilityStatus.EvaluatedQueryOnly =>
             new(status.Value, "AVAILABLE", false),
         LegacyCapabilityStatus.MigrationRequired =>
             new(status.Value, "MIGRATION_REQUIRED", false),
@@ -125,10 +124,10 @@ internal static class OperationCapabilityCatalog
         // operations get null.
         var legacyMetadata = descriptor.EffectiveMetadataStatus switch
         {
-            LegacyCapabilityStatus.Native => descriptor.ReadRecordStatus,
-            LegacyCapabilityStatus.Adapter
+            LegacyCapabilityStatus.Available => descriptor.ReadRecordStatus,
+            LegacyCapabilityStatus.EvaluatedQueryOnly
                 when descriptor.ReadRecordStatus is not null =>
-                LegacyCapabilityStatus.Adapter,
+                LegacyCapabilityStatus.EvaluatedQueryOnly,
             _ => null,
         };
         // Both reverse-link operations share this status and stay null unless the descriptor can
@@ -139,9 +138,9 @@ internal static class OperationCapabilityCatalog
         return new(StringComparer.Ordinal)
         {
             [RelatedRecord] = legacyMetadata,
-            [Projection] = descriptor.Status is LegacyCapabilityStatus.Native or
-                LegacyCapabilityStatus.Adapter ?
-                descriptor.QueryNativeProjectionStatus ?? LegacyCapabilityStatus.Adapter : null,
+            [Projection] = descriptor.Status is LegacyCapabilityStatus.Available or
+                LegacyCapabilityStatus.EvaluatedQueryOnly ?
+                descriptor.QueryNativeProjectionStatus ?? LegacyCapabilityStatus.EvaluatedQueryOnly : null,
             [RelativeDay] = descriptor.QueryTemporalComparisonStatus,
             [ReverseLink] = readableReverseLink,
             [FilteredReverseLink] = readableReverseLink,
