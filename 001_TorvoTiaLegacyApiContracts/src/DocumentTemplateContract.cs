@@ -76,26 +76,7 @@ public enum ErpDocumentReadIssue
     ParentMismatch,
     DuplicateLine,
     DuplicateLineKey,
-    TraversalComplete,
-
-    EmptyContinuation,
-
-    IncompletePage,
-
-    InvalidCompletion,
-
-    InvalidSnapshot,
-
-    PageTooLarge,
-
-    PlanMismatch,
-
-    ReaderComplete,
-
-    RepeatedCursor,
-
-    SnapshotMismatch
-
+    TraversalComplete
 }
 
 public enum ErpFulfilmentIssue
@@ -207,9 +188,7 @@ public enum ErpSettlementStatus
     Partial,
     Settled,
     Credit,
-    UnresolvedOverpayment,
-    Complete,
-    Unapplied
+    UnresolvedOverpayment
 }
 
 /// <summary>
@@ -310,8 +289,6 @@ public enum ErpPostingIssue
     ReversalEffectMismatch,
     ContradictoryBalance,
 
-    DuplicateObservationCoverage,
-
     InvalidDocumentReceiptChain
 
 }
@@ -333,6 +310,5 @@ public enum ErpPostingReceiptOutcome
     Unknown = 0,
     Completed = 1,
     Failed = 2,
-    RolledBack = 3,
-    Reversed = 4
+    RolledBack = 3
 }

@@ -617,13 +617,13 @@ public sealed class NativeReadExchange(INativeWorkerSessions sessions)
                 return new(NativeWorkerProtocol.Reply.Success(
                     request,
                     descriptor,
-                    record: null,
-                    dbRevision: revision,
+                    value: null,
+                    revision: revision,
                     targetFingerprint: targetFingerprint,
-                    expiresAt: expiresAt), native);
+                    registrationExpiresAt: expiresAt), native);
             }
             // readClass depends on metadata status alone, while queries need the overall status.
-            // Both Available and Degraded serve data.
+            // Both Available and EvaluatedQueryOnly serve data.
             if (!IsUsableForData(descriptor))
             {
                 return new(NativeWorkerProtocol.Reply.Error(
@@ -690,7 +690,7 @@ public sealed class NativeReadExchange(INativeWorkerSessions sessions)
             var status = request.Operation == "readClass"
                 ? descriptor.EffectiveMetadataStatus
                 : descriptor.Status;
-            return status is LegacyCapabilityStatus.Available or LegacyCapabilityStatus.Degraded;
+            return status is LegacyCapabilityStatus.Available or LegacyCapabilityStatus.EvaluatedQueryOnly;
         }
     }
 
