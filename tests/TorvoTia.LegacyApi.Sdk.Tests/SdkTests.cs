@@ -13,7 +13,9 @@ namespace TorvoTia.LegacyApi.Sdk.Tests;
 /// <summary>
 /// Answers the SDK's requests the way the Host (004) answers them: the same routes, the Host's
 /// serializer options (ApiHost.cs ConfigureHttpJsonOptions), the Contracts types it writes, the
-/// ETag of RenderConditional, problem+json of ApiProblems and the OData bodies of ODataEndpoints.
+/// ETag of RenderConditional, problem+json of ApiProblems and the OData bodies of ODataEndpoints
+/// and ODataModel in the form the SDK reads (OData 4.0 "@odata.*" annotations, links as absolute
+/// paths, a RecordId per row, the OData profile rows "portable").
 /// </summary>
 sealed class FakeHost : HttpMessageHandler
 {
