@@ -325,7 +325,7 @@ public sealed class LegacyApiClient
         var jobId = Guid.NewGuid();
         var preparation = BulkExportJob.Prepare(
             jobId, pin, publication, ids, format, snapshot,
-            cancellationToken: cancellationToken);
+            cancellation: cancellationToken);
         var job = preparation.Job ?? throw new BulkExportQueryException(
             preparation.Diagnostic!);
         // Start is sent against the revision just read from the job; each later call passes the
@@ -384,7 +384,7 @@ public sealed class LegacyApiClient
     private static JobReceipt AcceptedExportReceipt(
         JobChangeStatus status, JobReceipt? receipt)
     {
-        if (status != JobChangeStatus.Accepted || receipt is null)
+        if (status != JobChangeStatus.Applied || receipt is null)
             throw new InvalidOperationException(
                 $"The local export job rejected a transition ({status}).");
         return receipt;
@@ -638,8 +638,8 @@ public sealed class LegacyApiClient
                     null, response.StatusCode);
             // If the server does not resend an ETag, the caller's tag stays current.
             return new LegacyApiConditionalReadResult<T>(
-                LegacyApiConditionalReadStatus.NotModified, null,
-                response.Headers.ETag?.ToString() ?? etag, ReadTraceId(response));
+                HttpStatusCode.NotModified, null,
+                ReadTraceId(response), response.Headers.ETag?.ToString() ?? etag);
         }
         if (response.StatusCode != HttpStatusCode.OK)
             throw await ReadFailureAsync(response, cancellationToken).ConfigureAwait(false);
@@ -650,8 +650,8 @@ public sealed class LegacyApiClient
             var traceId = ReadTraceId(response);
             cancellationToken.ThrowIfCancellationRequested();
             return new LegacyApiConditionalReadResult<T>(
-                LegacyApiConditionalReadStatus.Modified, value,
-                response.Headers.ETag?.ToString(), traceId);
+                HttpStatusCode.OK, value,
+                traceId, response.Headers.ETag?.ToString());
         }
         catch (Exception exception) when (
             exception is JsonException or LegacyAdapterException or InvalidOperationException)
@@ -815,14 +815,14 @@ public sealed class LegacyApiClient
         if (odata)
         {
             // Records reads count as supported only when the row is Portable. Portable reads then
-            // also require the record-ID status, an Active or Idle adapter, and Portable or
-            // Partial metadata.
+            // also require the record-ID status, an Available or EvaluatedQueryOnly adapter, and
+            // metadata of one of those two statuses.
             var recordsOperation = operations.GetValueOrDefault("getODataRecords");
             var supportsODataReads = recordsOperation?.Status == LegacyCapabilityStatus.Portable;
             if (supportsODataReads &&
                 (descriptor.QueryRecordIdsStatus is null ||
-                 descriptor.Status is not (AdapterStatus.Active or AdapterStatus.Idle) ||
-                 descriptor.EffectiveMetadataStatus is not (LegacyCapabilityStatus.Portable or LegacyCapabilityStatus.Partial)))
+                 descriptor.Status is not (LegacyCapabilityStatus.Available or LegacyCapabilityStatus.EvaluatedQueryOnly) ||
+                 descriptor.EffectiveMetadataStatus is not (LegacyCapabilityStatus.Available or LegacyCapabilityStatus.EvaluatedQueryOnly)))
                 throw NativeReadPayload.InvalidResponse();
             // With reads supported, every base OData operation must be Portable; otherwise each
             // must match the null expectation.
@@ -866,9 +866,9 @@ public sealed class LegacyApiClient
             }
         }
         if (operations["queryClassRecords.filteredReverseLink"].Status is
-                not LegacyCapabilityStatus.Unsupported &&
+                not LegacyCapabilityStatus.Unavailable &&
             operations["queryClassRecords.reverseLink"].Status is
-                LegacyCapabilityStatus.Unsupported)
+                LegacyCapabilityStatus.Unavailable)
             throw NativeReadPayload.InvalidResponse();
     }
 
@@ -1041,7 +1041,7 @@ public sealed class LegacyApiClient
         ArgumentNullException.ThrowIfNull(publication);
         if (catalog.Database != database)
             throw new NamedQueryBindingException(new NamedQueryDiagnostic(
-                NamedQueryIssue.DatabaseMismatch));
+                NamedQueryIssue.ModelContextMismatch));
         var binding = catalog.Bind(queryId, version, publication, arguments);
         if (binding.Diagnostic is { } diagnostic)
             throw new NamedQueryBindingException(diagnostic);
@@ -1060,7 +1060,7 @@ public sealed class LegacyApiClient
         // A cursor on an empty page is rejected, since following it would make no progress.
         if (read.Value.NextCursor is not null && read.Value.Rows.Count == 0)
             throw new NamedQueryResultException(new NamedQueryResultDiagnostic(
-                NamedQueryPageIssue.InvalidResponse, "Rows"), read.TraceId);
+                NamedQueryPageIssue.IncompatibleResult, "Rows"), read.TraceId);
         return read;
     }
 
@@ -1505,13 +1505,13 @@ public sealed class LegacyApiClient
         // an invalid BI response.
         return type switch
         {
-            LegacyFieldType.Number => "Edm.Int64",
-            LegacyFieldType.WholeNumber => "Edm.Int32",
+            LegacyFieldType.Integer => "Edm.Int64",
+            LegacyFieldType.Reference => "Edm.Int32",
             LegacyFieldType.Decimal => "Edm.Decimal",
             LegacyFieldType.Boolean => "Edm.Boolean",
             LegacyFieldType.Date => "Edm.Date",
             LegacyFieldType.Time => "Edm.TimeOfDay",
-            LegacyFieldType.Text or LegacyFieldType.LongText => "Edm.String",
+            LegacyFieldType.Text or LegacyFieldType.DateTime => "Edm.String",
             _ => throw new InvalidOperationException("Unknown published field type.")
         };
     }
@@ -1549,9 +1549,9 @@ public sealed class LegacyApiClient
             return default;
         if (cell.ValueKind == JsonValueKind.String && cell.GetString() is { } text)
         {
-            // A Number arrives as a string and must round-trip exactly: "-12" passes, "+12" and
+            // An Integer arrives as a string and must round-trip exactly: "-12" passes, "+12" and
             // "012" do not.
-            if (field.Type == LegacyFieldType.Number &&
+            if (field.Type == LegacyFieldType.Integer &&
                 long.TryParse(text, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out var number) &&
                 text == number.ToString(CultureInfo.InvariantCulture))
                 return LegacyValue.FromInteger(number);
@@ -1562,8 +1562,8 @@ public sealed class LegacyApiClient
                 NativeReadPayload.IsInvariantTemporal(field.Type, text))
                 return LegacyValue.FromText(text);
         }
-        // Whole numbers arrive as JSON numbers and must be nonzero and fit in 32 bits.
-        if (field.Type == LegacyFieldType.WholeNumber && cell.ValueKind == JsonValueKind.Number &&
+        // References arrive as JSON numbers and must be nonzero and fit in 32 bits.
+        if (field.Type == LegacyFieldType.Reference && cell.ValueKind == JsonValueKind.Number &&
             cell.TryGetInt32(out var whole) && whole != 0)
             return LegacyValue.FromInteger(whole);
         if (field.Type == LegacyFieldType.Boolean &&
