@@ -8,6 +8,8 @@ public sealed partial class NativeReadAbiSession
 {
     /// <summary>The largest reply accepted from the application, 4 MiB.</summary>
     private const uint ReplyLimit = 4 * 1024 * 1024;
+    /// <summary>The application's answer for a class id it does not have.</summary>
+    private const int ClassNotFoundStatus = 2;
 
     /// <param name="ownsContext">True when the worker attached the application's provider observer
     /// to this context at registration, which the observed read paths require.</param>
@@ -28,7 +30,8 @@ public sealed partial class NativeReadAbiSession
     /// Calls the application's exchange on the owner thread, one call at a time. The reply buffer
     /// stays the application's and is copied before the call returns to managed code. From the
     /// guarded ABI on, the context is a GuardedCall whose CanContinue reports cancellation and
-    /// lifetime to the application while it works.
+    /// lifetime to the application while it works. Status 0 is success, 2 an unknown class and
+    /// ProviderSessionLostStatus a lost provider session; any other status is a native failure.
     /// </summary>
     private unsafe JsonElement Invoke(
         Operation operation,
@@ -80,7 +83,8 @@ public sealed partial class NativeReadAbiSession
             Volatile.Write(ref nativeSessionLost, true);
             throw new LegacyAdapterException(LegacyAdapterFailure.SessionUnavailable);
         }
-        if (status != 0) throw new LegacyAdapterException(LegacyAdapterFailure.NativeFailure);
+        if (status != 0)
+            throw new LegacyAdapterException(status == ClassNotFoundStatus ? LegacyAdapterFailure.ClassNotFound : LegacyAdapterFailure.NativeFailure);
         if (expectedGeneration is { } expected && expected != observed)
             throw new LegacyAdapterException(LegacyAdapterFailure.SessionExpired);
         if (reply is null || replyLength is 0 or > ReplyLimit) throw NativeReadPayload.InvalidResponse();

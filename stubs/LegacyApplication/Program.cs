@@ -77,7 +77,7 @@ internal static unsafe class LegacyApplication
 
     /// <summary>
     /// The exchange callback: operation 1 Describe, 2 ReadClass, 3 Query, 4 InspectTarget,
-    /// 5 ReadClassTree. The reply stays valid until the next call. Generation is always 1: this
+    /// 5 ReadClassTree; status 2 answers a class id the data file lacks. The reply stays valid until the next call. Generation is always 1: this
     /// application never reconnects.
     /// </summary>
     [UnmanagedCallersOnly(CallConvs = [typeof(CallConvCdecl)])]
@@ -104,6 +104,10 @@ internal static unsafe class LegacyApplication
             *replyLength = (uint)reply.Length;
             *generation = 1;
             return 0;
+        }
+        catch (KeyNotFoundException)
+        {
+            return 2;
         }
         catch (Exception error)
         {
