@@ -22,7 +22,6 @@ public enum LegacyAdapterFailure
     InvalidQueryFilter,
     RecordNotFound,
     ModelRevisionMismatch,
-    AdapterIncompatible,
     AdapterIntegrityInvalid,
     AdapterWithdrawn,
     BoundedRequestRejected,
@@ -30,22 +29,15 @@ public enum LegacyAdapterFailure
     Conflict,
     ContractBlocked,
     ContractMismatch,
-    CursorInvalid,
     CursorUnsupported,
     DatabaseRevisionMismatch,
     DatabaseUnavailable,
     DatabaseVersionMismatch,
     DatabaseVersionUnsupported,
-    DbVersionUnsupported,
     IdentityNotEstablished,
     IncompatibleTransport,
     IncompatibleVersion,
-    InvalidFilter,
-    InvalidOrdering,
-    InvalidProjection,
-    InvalidQuery,
     InvalidRequest,
-    InvalidResponse,
     InvalidSource,
     NativeFailure,
     NativeSchemaUnrecognized,
@@ -77,7 +69,16 @@ public enum LegacyAdapterFailure
     Unsupported,
     UnsupportedCapability,
     UnsupportedRequest,
-    WorkerBusy
+    WorkerBusy,
+    // The same failures under the names other parts use for them.
+    AdapterIncompatible = IncompatibleAdapter,
+    CursorInvalid = InvalidCursor,
+    DbVersionUnsupported = DatabaseVersionUnsupported,
+    InvalidFilter = InvalidQueryFilter,
+    InvalidQuery = InvalidQueryFilter,
+    InvalidOrdering = InvalidQueryOrdering,
+    InvalidProjection = InvalidQueryProjection,
+    InvalidResponse = InvalidAdapterResponse
 }
 
 /// <summary>

@@ -121,6 +121,9 @@ public sealed class LiveReadTests(LiveHost live) : IClassFixture<LiveHost>
     {
         var unknown = await Client.GetAsync("/v1/model/databases/demo/classes/999");
         Assert.Equal("CLASS_NOT_FOUND", JsonDocument.Parse(await unknown.Content.ReadAsStringAsync()).RootElement.GetProperty("code").GetString());
+        var misordered = await Client.PostAsJsonAsync("/v1/databases/demo/classes/101/query",
+            new { pageSize = 2, orderBy = new[] { new { field = "Nope", direction = "asc" } } });
+        Assert.Equal("INVALID_QUERY_ORDERING", JsonDocument.Parse(await misordered.Content.ReadAsStringAsync()).RootElement.GetProperty("code").GetString());
         using var anonymous = new HttpClient { BaseAddress = live.Address };
         var refused = await anonymous.GetAsync("/v1/model/databases/demo/classes/101");
         Assert.Equal("IDENTITY_NOT_ESTABLISHED", JsonDocument.Parse(await refused.Content.ReadAsStringAsync()).RootElement.GetProperty("code").GetString());
