@@ -2,5 +2,6 @@ namespace TorvoTia.LegacyApi.Contracts;
 
 public enum WordTableRowEmptyPolicy
 {
-    PreservePrototype
+    PreservePrototype,
+    RemovePrototype
 }
