@@ -129,3 +129,15 @@ public sealed class LiveReadTests(LiveHost live) : IClassFixture<LiveHost>
         Assert.Equal("IDENTITY_NOT_ESTABLISHED", JsonDocument.Parse(await refused.Content.ReadAsStringAsync()).RootElement.GetProperty("code").GetString());
     }
 }
+
+public sealed class SignOutTests(LiveHost live) : IClassFixture<LiveHost>
+{
+    [Fact] // HOST-SESSION: sign-out ends the published session
+    public async Task Reads_are_refused_after_sign_out()
+    {
+        Assert.True((await live.Client.GetAsync("/v1/model/databases/demo/classes/101")).IsSuccessStatusCode);
+        (await live.Client.PostAsync("/v1/session/sign-out", null)).EnsureSuccessStatusCode();
+        var refused = await live.Client.GetAsync("/v1/model/databases/demo/classes/101");
+        Assert.Equal("IDENTITY_NOT_ESTABLISHED", JsonDocument.Parse(await refused.Content.ReadAsStringAsync()).RootElement.GetProperty("code").GetString());
+    }
+}
