@@ -51,6 +51,6 @@ public enum LegacyCapabilityStatus
     [JsonStringEnumMemberName("write-only")] WriteOnly = 31,
     // A native status is available as the database serves it; an adapter status is evaluated by the
     // adapter. The descriptor carries them as "native" and "adapter".
-    Available = Native,
-    EvaluatedQueryOnly = Adapter
+    [JsonStringEnumMemberName("native")] Available = Native,
+    [JsonStringEnumMemberName("adapter")] EvaluatedQueryOnly = Adapter
 }

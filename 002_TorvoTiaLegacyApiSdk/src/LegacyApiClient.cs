@@ -794,14 +794,14 @@ public sealed class LegacyApiClient
                 !capability.Matches(status) &&
                 (!optionalTransportGate || !capability.Matches(null)))
                 throw NativeReadPayload.InvalidResponse();
-            // The raw JSON is checked as well, so the wire spelling must be the lowercase enum
+            // The raw JSON is checked as well, so the wire spelling must be the status's JSON
             // name, such as "portable", or "migration-required" for MigrationRequired. A retry
             // hint, when present, must be a JSON number.
             var operationProperty = json.GetProperty(operation);
             var statusProperty = operationProperty.GetProperty("status");
             var expectedStatus = capability.Status == LegacyCapabilityStatus.MigrationRequired
                 ? "migration-required"
-                : capability.Status.ToString().ToLowerInvariant();
+                : JsonSerializer.SerializeToElement(capability.Status, Json).GetString();
             if (statusProperty.ValueKind != JsonValueKind.String ||
                 !statusProperty.ValueEquals(expectedStatus) ||
                 operationProperty.TryGetProperty("retryAfterSeconds", out var retryAfter) &&

@@ -16,9 +16,9 @@ while (next) {
   const response = await fetch(next, { headers });
   const body = await response.json();
   if (!response.ok) throw new Error(`${response.status} ${body.code}`);
-  if (body["odata.count"] !== undefined) console.log(`count: ${body["odata.count"]}`);
+  if (body["@odata.count"] !== undefined) console.log(`count: ${body["@odata.count"]}`);
   for (const record of body.value) console.log(JSON.stringify(record));
   rows += body.value.length;
-  next = body["odata.nextLink"];
+  next = body["@odata.nextLink"] && baseUrl + body["@odata.nextLink"];
 }
 console.log(`rows: ${rows}`);

@@ -178,10 +178,13 @@ internal static class ODataEndpoints
             // from.
             string base64Name = published.Properties[^1].Field.Name;
             order[^1] = new QueryOrder(base64Name, "asc");
+            // A requested term on that same property already fixes it, so the key is not repeated.
+            order = order.DistinctBy(term => term.Field, StringComparer.Ordinal).ToArray();
             // The page size never exceeds PageSize even though $top accepts up to 1000. For
             // example, $top=200 yields 50 rows and $top=10 yields 10.
             // A count is produced only when asked for, or when probing, and only when the
-            // capability is advertised at this protocol. Only the first page carries it.
+            // capability is advertised at this protocol. A continuation asks for it again, since the
+            // adapter's cursor is bound to the request it was issued for.
             bool countRequested = probe || options.IncludeCount;
             bool countSupported = capabilities.QueryTotalCountStatus is not null
                 && protocol >= Native.NativePipeProtocol.QueryTotalCountVersion;
@@ -191,7 +194,8 @@ internal static class ODataEndpoints
                 OrderBy = order,
                 Where = filter,
                 Fields = fields.Select(property => property.Field.Name).ToArray(),
-                IncludeTotalCount = countRequested && countSupported && resumed is null,
+                IncludeTotalCount = countRequested && countSupported,
+                IncludeRecordIds = true,
             };
             async ValueTask<QueryPage> QueryAsync(QueryRequest request)
             {
@@ -259,7 +263,7 @@ internal static class ODataEndpoints
                 bool orderingVerified = capabilities.QueryOrderingStatus is not null
                     && protocol >= Native.NativePipeProtocol.QueryOrderingVersion
                     && published.Properties.Any(property => property.CanOrder);
-                return DescribeProfile(capabilities, classId, LegacyCapabilityStatus.Supported,
+                return DescribeProfile(capabilities, classId, LegacyCapabilityStatus.Portable,
                     probes, orderingVerified, count != null, filtersVerified);
             }
             // The next link continues only while rows of $top remain.
@@ -272,7 +276,7 @@ internal static class ODataEndpoints
             var records = new List<Dictionary<string, object?>>(page.Rows.Count);
             foreach (var row in page.Rows)
             {
-                var record = new Dictionary<string, object?>(StringComparer.Ordinal);
+                var record = new Dictionary<string, object?>(StringComparer.Ordinal) { [ODataModel.Key] = row.Id };
                 foreach (var property in fields)
                 {
                     record[property.Name] = property.Encode(row.Values[property.Field.Name]);
@@ -281,18 +285,18 @@ internal static class ODataEndpoints
             }
             var body = new Dictionary<string, object?>
             {
-                ["odata.metadata"] = Links.ODataMetadata(context, database, classId),
+                ["@odata.context"] = Links.ODataMetadata(context, database, classId) + "#" + ODataModel.EntitySet,
             };
             if (count.HasValue)
             {
                 // The media type declares IEEE754Compatible=true, so the 64-bit count is written
                 // as a string.
-                body["odata.count"] = count.Value.ToString(CultureInfo.InvariantCulture);
+                body["@odata.count"] = count.Value.ToString(CultureInfo.InvariantCulture);
             }
             body["value"] = records;
             if (next != null)
             {
-                body["odata.nextLink"] = Links.ODataRecords(context, database, classId, next);
+                body["@odata.nextLink"] = Links.ODataRecords(context, database, classId, next);
             }
             return Json(body);
         }, probe);
@@ -316,17 +320,25 @@ internal static class ODataEndpoints
         }
         if (probes.Options)
         {
-            // Ordering and count get the status only when verified. Otherwise they are recorded
-            // with a null status.
+            // Ordering and count get the descriptor's own status only when verified. Otherwise
+            // they are recorded with a null status.
             operations.Add("getODataRecords.ordering", OperationCapability.FromStatus(
-                orderingVerified ? status : null));
+                orderingVerified ? capabilities.QueryOrderingStatus : null));
             operations.Add("getODataRecords.totalCount", OperationCapability.FromStatus(
-                countVerified ? status : null));
+                countVerified ? capabilities.QueryTotalCountStatus : null));
         }
+        // So does each leaf filter family.
         foreach (var (family, _) in probes.LeafFilters)
         {
             operations.Add(family, OperationCapability.FromStatus(
-                filtersVerified?.Contains(family) == true ? status : null));
+                filtersVerified?.Contains(family) == true ? family switch
+                {
+                    OperationCapabilityCatalog.ODataFilterEquality => capabilities.QueryEqualityStatus,
+                    OperationCapabilityCatalog.ODataFilterRange => capabilities.QueryRangeStatus,
+                    OperationCapabilityCatalog.ODataFilterNull => capabilities.QueryNullFilterStatus,
+                    OperationCapabilityCatalog.ODataFilterStartsWith => capabilities.QueryStartsWithStatus,
+                    _ => capabilities.QueryContainsStatus,
+                } : null));
         }
         if (probes.FilterTree)
         {

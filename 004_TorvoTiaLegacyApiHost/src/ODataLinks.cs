@@ -1,18 +1,18 @@
 namespace TorvoTia.LegacyApi.Host;
 
 /// <summary>
-/// Absolute links to the OData routes of one class, built from their route names.
+/// Absolute paths of the OData routes of one class, built from their route names.
 /// </summary>
 internal static class Links
 {
     internal static string ODataMetadata(HttpContext context, string database, int classId) =>
-        Generator(context).GetUriByName(context, "getODataMetadata", new { db = database, id = classId })!;
+        Generator(context).GetPathByName(context, "getODataMetadata", new { db = database, id = classId })!;
 
     /// <summary>
     /// The token is URL-safe Base64, so it is appended as it is.
     /// </summary>
     internal static string ODataRecords(HttpContext context, string database, int classId, string skipToken) =>
-        Generator(context).GetUriByName(context, "getODataRecords", new { db = database, id = classId })
+        Generator(context).GetPathByName(context, "getODataRecords", new { db = database, id = classId })
             + "?$skiptoken=" + skipToken;
 
     private static LinkGenerator Generator(HttpContext context) =>

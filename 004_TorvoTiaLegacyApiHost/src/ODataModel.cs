@@ -76,8 +76,8 @@ internal sealed record ODataModel(
     /// </summary>
     internal static Dictionary<string, object?> Service(ODataModel model, string metadata) => new()
     {
-        ["odata.metadata"] = metadata,
-        ["value"] = new[] { new Dictionary<string, object?> { ["name"] = EntitySet, ["kind"] = "EntitySet", ["url"] = EntitySet } },
+        ["@odata.context"] = metadata,
+        ["value"] = new[] { new Dictionary<string, object?> { ["name"] = EntitySet, ["kind"] = "EntitySet", ["url"] = metadata[..^"$metadata".Length] + EntitySet } },
     };
 
     internal byte[] Metadata()
@@ -133,18 +133,18 @@ internal sealed record ODataModel(
             }
 
             // Integers are written as strings, so 64-bit values keep full precision in clients
-            // that read JSON numbers as doubles. Existence values must fit Edm.Int32 and must not
+            // that read JSON numbers as doubles. Reference values must fit Edm.Int32 and must not
             // be zero.
             return Field.Type switch
             {
-                LegacyFieldType.String when value.GetString() is { } text => text,
+                LegacyFieldType.Text when value.GetString() is { } text => text,
                 LegacyFieldType.Integer when value.GetInteger() is { } integer => integer.ToString(CultureInfo.InvariantCulture),
                 LegacyFieldType.Decimal when value.GetString() is { } decimalText &&
                     NativeReadPayload.IsInvariantDecimal(decimalText) => decimalText,
-                LegacyFieldType.Existence when value.GetInteger() is { } integer &&
+                LegacyFieldType.Reference when value.GetInteger() is { } integer &&
                     integer is >= int.MinValue and <= int.MaxValue && integer != 0 => value.GetInteger()!.Value,
                 LegacyFieldType.Boolean when value.GetBoolean() is { } boolean => boolean,
-                LegacyFieldType.Date or LegacyFieldType.Time or LegacyFieldType.Timestamp
+                LegacyFieldType.Date or LegacyFieldType.Time or LegacyFieldType.DateTime
                     when value.GetString() is { } temporal &&
                     NativeReadPayload.IsInvariantTemporal(Field.Type, temporal) => temporal,
                 _ => throw NativeReadPayload.InvalidResponse()
@@ -174,9 +174,9 @@ internal sealed record ODataModel(
 
     private static string EdmType(LegacyFieldType type) => type switch
     {
-        LegacyFieldType.String or LegacyFieldType.Timestamp => "Edm.String",
+        LegacyFieldType.Text or LegacyFieldType.DateTime => "Edm.String",
         LegacyFieldType.Integer => "Edm.Int64",
-        LegacyFieldType.Existence => "Edm.Int32",
+        LegacyFieldType.Reference => "Edm.Int32",
         LegacyFieldType.Decimal => "Edm.Decimal",
         LegacyFieldType.Boolean => "Edm.Boolean",
         LegacyFieldType.Date => "Edm.Date",
