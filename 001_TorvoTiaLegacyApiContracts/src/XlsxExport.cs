@@ -1958,7 +1958,7 @@ public static partial class XlsxExport
     /// Bijective base 26: 1 gives "A", 26 gives "Z", 27 gives "AA", and 16,384 gives "XFD". Three
     /// characters reach 18,278 ("ZZZ"), which covers MaxColumns.
     /// </summary>
-    private static string ColumnLetters(int column)
+    internal static string ColumnLetters(int column)
     {
         Span<char> buffer = stackalloc char[3];
         var end = buffer.Length;

@@ -275,7 +275,7 @@ public static partial class XlsxTemplateFill
             data.Add(row = new XElement(Spreadsheet + "row", new XAttribute("r", rowNumber)));
         }
         row.SetAttributeValue("r", rowNumber);
-        var reference = ColumnLetters(column) + rowNumber.ToString(CultureInfo.InvariantCulture);
+        var reference = XlsxExport.ColumnLetters(column) + rowNumber.ToString(CultureInfo.InvariantCulture);
         previous = 0;
         foreach (var candidate in row.Elements(Spreadsheet + "c").ToArray())
         {
@@ -306,15 +306,6 @@ public static partial class XlsxTemplateFill
 
     private static int ParseNumber(string text) =>
         int.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out var value) ? value : -1;
-
-    /// <summary>1 gives "A", 27 gives "AA".</summary>
-    private static string ColumnLetters(int column)
-    {
-        var letters = "";
-        for (; column > 0; column = (column - 1) / 26)
-            letters = (char)('A' + (column - 1) % 26) + letters;
-        return letters;
-    }
 
     private static XlsxTemplateFillResult Fail(XlsxTemplateDiagnostic diagnostic) => new(null, diagnostic);
 
