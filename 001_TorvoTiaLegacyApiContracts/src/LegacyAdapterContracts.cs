@@ -98,10 +98,6 @@ public enum LegacyFieldType
     [JsonStringEnumMemberName("reference")] Reference,
     [JsonStringEnumMemberName("currency")] Currency,
     [JsonStringEnumMemberName("double")] Double,
-    [JsonStringEnumMemberName("existence")] Existence,
-    [JsonStringEnumMemberName("longText")] LongText,
     [JsonStringEnumMemberName("number")] Number,
-    [JsonStringEnumMemberName("string")] String,
-    [JsonStringEnumMemberName("timestamp")] Timestamp,
-    [JsonStringEnumMemberName("wholeNumber")] WholeNumber
+    [JsonStringEnumMemberName("timestamp")] Timestamp
 }
