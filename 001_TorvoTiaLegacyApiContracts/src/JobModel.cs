@@ -30,10 +30,7 @@ public enum JobChangeStatus
     LeaseLost,
     DuplicateOutcome,
     InvalidEvidence,
-    CapacityExceeded,
-
-    Accepted
-
+    CapacityExceeded
 }
 
 /// <summary>
