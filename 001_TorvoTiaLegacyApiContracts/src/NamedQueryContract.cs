@@ -38,8 +38,7 @@ public enum NamedQueryIssue
     NullOperand,
     InvalidOperand,
     StaleBaseVersion,
-    VersionNotIncreasing,
-    DatabaseMismatch
+    VersionNotIncreasing
 }
 
 /// <summary>
@@ -54,6 +53,5 @@ public enum NamedQueryPageIssue
     InvalidCursor,
     ContinuationMismatch,
     IncompatibleResult,
-    ExecutionComplete,
-    InvalidResponse
+    ExecutionComplete
 }
