@@ -73,7 +73,7 @@ internal static class OperationCapabilityCatalog
     internal const string ODataService = "getODataService";
     internal const string ODataMetadata = "getODataMetadata";
     internal const string ODataRecords = "getODataRecords";
-    internal const string ODataRecordsOrdering = "getODataRecords.ordering";
+    internal const string ODataOrdering = "getODataRecords.ordering";
     internal const string ODataRecordsFilter = "getODataRecords.filter";
     internal const string ODataFilterEquality = "getODataRecords.filterEquality";
     internal const string ODataFilterRange = "getODataRecords.filterRange";
@@ -81,7 +81,7 @@ internal static class OperationCapabilityCatalog
     internal const string ODataFilterTree = "getODataRecords.filterTree";
     internal const string ODataFilterStartsWith = "getODataRecords.filterStartsWith";
     internal const string ODataFilterContains = "getODataRecords.filterContains";
-    internal const string ODataRecordsTotalCount = "getODataRecords.totalCount";
+    internal const string ODataTotalCount = "getODataRecords.totalCount";
     internal const string RelatedRecord = "getRelatedRecord";
     internal const string Projection = "queryClassRecords.projection";
     internal const string RelativeDay = "queryClassRecords.relativeDay";
