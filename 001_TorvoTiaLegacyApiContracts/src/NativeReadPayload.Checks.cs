@@ -6,12 +6,6 @@ namespace TorvoTia.LegacyApi.Contracts;
 public static partial class NativeReadPayload
 {
     /// <summary>
-    /// A wire protocol version that no reader here knows is reported as an incompatible adapter.
-    /// </summary>
-    public static LegacyAdapterException UnsupportedProtocol() =>
-        new(LegacyAdapterFailure.AdapterIncompatible);
-
-    /// <summary>
     /// No default passes. A default must have the form a record read gives the field, so a null
     /// default needs a nullable field.
     /// </summary>
