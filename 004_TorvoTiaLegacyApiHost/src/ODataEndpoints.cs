@@ -116,7 +116,7 @@ internal static class ODataEndpoints
             if (resource is Resource.Service or Resource.Metadata)
             {
                 return resource == Resource.Service
-                    ? Json(ODataModel.Service(published, Links.ODataMetadata(context, database, classId)))
+                    ? Json(ODataModel.Service(Links.ODataMetadata(context, database, classId)))
                     : Results.Bytes(published.Metadata(), XmlType);
             }
             // A missing $select means every published property. The result keeps published order,

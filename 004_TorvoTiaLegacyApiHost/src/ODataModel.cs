@@ -74,7 +74,7 @@ internal sealed record ODataModel(
     /// <summary>
     /// The service document: its metadata link and the one entity set.
     /// </summary>
-    internal static Dictionary<string, object?> Service(ODataModel model, string metadata) => new()
+    internal static Dictionary<string, object?> Service(string metadata) => new()
     {
         ["@odata.context"] = metadata,
         ["value"] = new[] { new Dictionary<string, object?> { ["name"] = EntitySet, ["kind"] = "EntitySet", ["url"] = metadata[..^"$metadata".Length] + EntitySet } },
