@@ -123,9 +123,9 @@ public static class ApiHost
         builder.Services.AddSingleton<ODataContinuation>();
         // The host's own session source: VerifiedNativeSessionPublisher publishes verified handles
         // into it and NamedPipeAdapterProvider looks them up. A caller's session key is its
-        // ClaimTypes.Sid claim, or else its name.
+        // ClaimTypes.Sid claim, which the sign-in sets.
         builder.Services.AddSingleton<INativeSessionSource>(services => new NativeSessionHandoff(
-            caller => caller.FindFirst(System.Security.Claims.ClaimTypes.Sid)?.Value ?? caller.Identity?.Name,
+            caller => caller.FindFirst(System.Security.Claims.ClaimTypes.Sid)?.Value,
             services.GetService<TimeProvider>()));
         builder.Services.AddScoped<ILegasyAdapterProvider>(services => new NamedPipeAdapterProvider(
             services.GetRequiredService<NativeAdapterBindings>(),
