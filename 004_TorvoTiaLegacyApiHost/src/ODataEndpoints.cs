@@ -119,8 +119,6 @@ internal static class ODataEndpoints
                     ? Json(ODataModel.Service(Links.ODataMetadata(context, database, classId)))
                     : Results.Bytes(published.Metadata(), XmlType);
             }
-            // A missing $select means every published property. The result keeps published order,
-            // not request order.
             // A $skiptoken stands alone and carries the request it continues: the selected and
             // ordered properties, the filter, the adapter's cursor and snapshot, and what is left of
             // $top. It is bound to the database, class, session and publication.
@@ -135,6 +133,8 @@ internal static class ODataEndpoints
             {
                 options = options with { Select = resumed.Select, Order = resumed.OrderBy, IncludeCount = resumed.TotalCount != null };
             }
+            // A missing $select means every published property. The result keeps published order,
+            // not request order.
             string[] select = options.Select ?? published.Properties.Select(property => property.Name).ToArray();
             var fields = published.Properties.Where(property => select.Contains(property.Name, StringComparer.Ordinal)).ToArray();
             // Duplicates were rejected while parsing. Any length difference therefore means a name
@@ -180,8 +180,6 @@ internal static class ODataEndpoints
             order[^1] = new QueryOrder(base64Name, "asc");
             // A requested term on that same property already fixes it, so the key is not repeated.
             order = order.DistinctBy(term => term.Field, StringComparer.Ordinal).ToArray();
-            // The page size never exceeds PageSize even though $top accepts up to 1000. For
-            // example, $top=200 yields 50 rows and $top=10 yields 10.
             // A count is produced only when asked for, or when probing, and only when the
             // capability is advertised at this protocol. A continuation asks for it again, since the
             // adapter's cursor is bound to the request it was issued for.
@@ -189,6 +187,8 @@ internal static class ODataEndpoints
             bool countSupported = capabilities.QueryTotalCountStatus is not null
                 && protocol >= Native.NativePipeProtocol.QueryTotalCountVersion;
             int? top = resumed != null ? resumed.Remaining : options.Top;
+            // The page size never exceeds PageSize even though $top accepts up to 1000. For
+            // example, $top=200 yields 50 rows and $top=10 yields 10.
             var request = new QueryRequest(Math.Min(top ?? PageSize, PageSize), resumed?.Cursor, resumed?.SnapshotRevision)
             {
                 OrderBy = order,
