@@ -20,10 +20,7 @@ internal static class SignInStandIn
 
     internal static void AddServices(IServiceCollection services) =>
         services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme).AddCookie(options =>
-        {
-            options.ExpireTimeSpan = SessionLifetime;
-            options.Events.OnRedirectToLogin = context => { context.Response.StatusCode = StatusCodes.Status401Unauthorized; return Task.CompletedTask; };
-        });
+            options.ExpireTimeSpan = SessionLifetime);
 
     internal static void Map(WebApplication app)
     {
