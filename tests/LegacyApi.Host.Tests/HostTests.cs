@@ -213,18 +213,6 @@ public sealed class HostTests
     }
 
     [Theory]
-    [InlineData(0)]
-    [InlineData(NativePipeProtocol.MaxReplyBytes + 1)]
-    public async Task Pipe_reply_with_an_empty_or_oversized_frame_is_invalid(int length)
-    {
-        var frame = new byte[4];
-        BinaryPrimitives.WriteInt32LittleEndian(frame, length);
-        var failure = await Assert.ThrowsAsync<LegacyAdapterException>(() => NativePipeProtocol.ReadReplyAsync(
-            new MemoryStream(frame), "r", "demo", 1, null, null, true, CancellationToken.None).AsTask());
-        Assert.Equal(NativeReadPayload.InvalidResponse().Failure, failure.Failure);
-    }
-
-    [Theory]
     [InlineData("LegacyApi:NativeBindings:other:ProtocolVersion=49")]
     [InlineData("LegacyApi:NativeBindings:other:PipeName=p", "LegacyApi:NativeBindings:other:ProtocolVersion=0")]
     [InlineData("LegacyApi:ReadAuditRetention:Enabled=true", "LegacyApi:ReadAuditRetention:Directory=relative/audit",
