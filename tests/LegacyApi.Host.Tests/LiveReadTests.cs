@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
-using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Configuration;
@@ -26,13 +25,7 @@ public sealed class LiveHost : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        var data = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sample-data.json")))!;
-        data["pipeName"] = pipeName;
-        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "data.json");
-        File.WriteAllText(path, data.ToJsonString());
-        application = Process.Start(new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "LegacyApplication.dll"), path])
-            { RedirectStandardOutput = true })!;
-        Handle = (await application.StandardOutput.ReadLineAsync())!;
+        (application, Handle) = await StandInApplication.StartAsync(pipeName);
         host = ApiHost.Create([], builder =>
         {
             builder.WebHost.UseUrls("http://127.0.0.1:0");
