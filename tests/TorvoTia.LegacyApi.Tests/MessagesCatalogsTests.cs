@@ -319,16 +319,10 @@ public class MessagesCatalogsTests
 
         var stale = ParityStageReadiness.Review(Registry(ActiveRevision, "read-record"), Operations, Plan("old"), new Approvals());
         Assert.Contains("REGISTRY_REVISION_MISMATCH", stale.RequiredCombinations[0].Blockers.Select(blocker => blocker.Code));
+        Assert.Equal(["'query-records' names operation 'queryRecords', which is not registered."],
+            ParityStageReadiness.Review(Registry(ActiveRevision, "read-record"), ["getRecord"], Plan(), new Approvals()).Errors);
         Assert.Equal(["Invalid registry JSON at $.revision."],
             ParityStageReadiness.Review(new MemoryStream("{\"revision\":1}"u8.ToArray()), Operations, Plan()).Errors);
-    }
-
-    [Fact]
-    public void ParityValidatorChecksRegisteredOperations()
-    {
-        var result = ParityRegistryValidator.Validate(Registry(ActiveRevision, "read-record"), ["getRecord"]);
-        Assert.Equal(["'query-records' names operation 'queryRecords', which is not registered."], result.Errors);
-        Assert.Equal(ActiveRevision, ParityRegistryValidator.Read(Registry(ActiveRevision)).Revision);
     }
 
     [Fact] // C-PARITYREV
