@@ -453,7 +453,7 @@ public class SdkTests
     }
 
     [Fact] // SDK-FILES
-    public void Checkpoint_and_directory_snapshot_files_are_created_reopened_and_replaced()
+    public void A_filter_checkpoint_file_is_created_reopened_and_replaced()
     {
         var directory = Directory.CreateTempSubdirectory("sdk-files-");
         try
@@ -474,7 +474,16 @@ public class SdkTests
                 path, Publication, opened.Catalog, created.Digest!).Diagnostic!.Issue);
             Assert.NotNull(SavedFilterCheckpointFile.Open(path, Publication, replaced.Digest).Catalog!
                 .Find(ActiveFilter with { FilterRevision = "f2" }));
+        }
+        finally { directory.Delete(true); }
+    }
 
+    [Fact] // SDK-FILES
+    public void A_directory_snapshot_file_is_encoded_and_opened_against_its_digest()
+    {
+        var directory = Directory.CreateTempSubdirectory("sdk-files-");
+        try
+        {
             var pin = new AdminDirectoryPin(new AdminDirectoryContext(Db, FakeHost.Descriptor.DbVersion, "1.0.0",
                 "site", "all"), "dir-1");
             AdminDirectoryIdentity ada = new(AdminDirectoryKind.User, "ada"), admins = new(AdminDirectoryKind.Group, "admins");
