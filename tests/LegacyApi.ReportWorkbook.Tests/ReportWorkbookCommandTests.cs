@@ -6,6 +6,7 @@ using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using TorvoTia.LegacyApi.Contracts;
 using TorvoTia.LegacyApi.ReportWorkbook;
+using static XlsxWorkbook;
 
 namespace LegacyApi.ReportWorkbook.Tests;
 
@@ -124,8 +125,8 @@ public sealed class ReportWorkbookCommandTests : IDisposable
         File.WriteAllBytes(input, FormulaWorkbook());
         var expectations = new object[]
         {
-            new { sheetName = "Data", cell = "C1", type = "decimal", value = "7" },
-            new { sheetName = "Data", cell = "D1", type = "text", value = "x2" },
+            new { sheetName = "Orders", cell = "C1", type = "decimal", value = "7" },
+            new { sheetName = "Orders", cell = "D1", type = "text", value = "x2" },
         };
         object Profile(bool requirePdf) => new
         {
@@ -167,7 +168,7 @@ public sealed class ReportWorkbookCommandTests : IDisposable
         {
             profile = "xlsx-recalculation-v1", trustedInputSha256 = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(input))),
             engineName = "LibreOffice Calc", engineVersion = "7.4", requirePdf = false,
-            expectedFormulas = new[] { new { sheetName = "Data", cell = "C1", type = "decimal", value = "7" } },
+            expectedFormulas = new[] { new { sheetName = "Orders", cell = "C1", type = "decimal", value = "7" } },
         });
         var run = Run(new LocalCalcRuntime(new(null, null, null)), "recalculate", input, profile, Path.Combine(directory, "out.xlsx"));
         Assert.Equal(1, run.Exit);
@@ -177,28 +178,9 @@ public sealed class ReportWorkbookCommandTests : IDisposable
         Assert.Contains("pdfEvidenceRequired", run.Errors);
     }
 
-    /// <summary>Data!A1 = 2, B1 = 3.5, C1 = A1*B1 and D1 = "x"&amp;A1, both with stale cached results.</summary>
-    private static byte[] FormulaWorkbook()
-    {
-        using var stream = new MemoryStream();
-        using (var zip = new ZipArchive(stream, ZipArchiveMode.Create, true))
-        {
-            void Part(string name, string xml)
-            {
-                using var writer = new StreamWriter(zip.CreateEntry(name).Open(), new UTF8Encoding(false));
-                writer.Write(xml);
-            }
-            const string main = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
-            const string relationships = "http://schemas.openxmlformats.org/package/2006/relationships";
-            const string office = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
-            Part("[Content_Types].xml", """<Types xmlns="http://schemas.openxmlformats.org/package/2006/content-types"><Default Extension="rels" ContentType="application/vnd.openxmlformats-package.relationships+xml"/><Default Extension="xml" ContentType="application/xml"/><Override PartName="/xl/workbook.xml" ContentType="application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml"/><Override PartName="/xl/worksheets/sheet1.xml" ContentType="application/vnd.openxmlformats-officedocument.spreadsheetml.worksheet+xml"/></Types>""");
-            Part("_rels/.rels", $"""<Relationships xmlns="{relationships}"><Relationship Id="rId1" Type="{office}/officeDocument" Target="xl/workbook.xml"/></Relationships>""");
-            Part("xl/workbook.xml", $"""<workbook xmlns="{main}" xmlns:r="{office}"><sheets><sheet name="Data" sheetId="1" r:id="rId1"/></sheets></workbook>""");
-            Part("xl/_rels/workbook.xml.rels", $"""<Relationships xmlns="{relationships}"><Relationship Id="rId1" Type="{office}/worksheet" Target="worksheets/sheet1.xml"/></Relationships>""");
-            Part("xl/worksheets/sheet1.xml", $"""<worksheet xmlns="{main}"><sheetData><row r="1"><c r="A1"><v>2</v></c><c r="B1"><v>3.5</v></c><c r="C1"><f>A1*B1</f><v>0</v></c><c r="D1" t="str"><f>"x"&amp;A1</f><v>old</v></c></row></sheetData></worksheet>""");
-        }
-        return stream.ToArray();
-    }
+    /// <summary>Orders!A1 = 2, B1 = 3.5, C1 = A1*B1 and D1 = "x"&amp;A1, both with stale cached results.</summary>
+    private static byte[] FormulaWorkbook() => Workbook(("A1", "<v>2</v>", null), ("B1", "<v>3.5</v>", null),
+        ("C1", "<f>A1*B1</f><v>0</v>", null), ("D1", "<f>\"x\"&amp;A1</f><v>old</v>", "str"));
 
     /// <summary>The real soffice program on PATH (the engine's own file, not a link to it), or null.</summary>
     private static string? FindEngine()
