@@ -253,7 +253,7 @@ internal sealed class NativeReadSessionAdapter : ILegasyAdapter
     }
 
     /// <summary>
-    /// Only ByteIdentical and Compatible are readable. Otherwise a reporting caller gets false (a
+    /// Only Available and EvaluatedQueryOnly are readable. Otherwise a reporting caller gets false (a
     /// null result) and any other caller gets UnknownObservedState.
     /// </summary>
     private static bool CanRead(LegacyCapabilityStatus status, bool reportBlocked) =>
