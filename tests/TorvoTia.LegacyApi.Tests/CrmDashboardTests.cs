@@ -2,6 +2,7 @@ using System.Collections.Immutable;
 using System.IO.Compression;
 using System.Text.Json;
 using TorvoTia.LegacyApi.Contracts;
+using static PackageParts;
 
 namespace TorvoTia.LegacyApi.Tests;
 
@@ -502,13 +503,6 @@ public class DashboardTests
         Assert.Equal(DashboardPivotIssue.DuplicateIntersection, planner.ReadPivot(twice.Scope, twice, Layout).Diagnostic!.Issue);
     }
 
-    static string Sheet(byte[] xlsx)
-    {
-        using var archive = new ZipArchive(new MemoryStream(xlsx));
-        using var reader = new StreamReader(archive.GetEntry("xl/worksheets/sheet1.xml")!.Open());
-        return reader.ReadToEnd();
-    }
-
     [Fact] // C-PIVOTXLSX
     public void Pivot_exports_to_a_workbook_holding_the_pivot_cells()
     {
@@ -518,7 +512,7 @@ public class DashboardTests
 
         Assert.Null(export.PivotDiagnostic);
         Assert.Null(export.WorkbookDiagnostic);
-        var sheet = Sheet(export.Xlsx!);
+        var sheet = ReadPart(export.Xlsx!);
         Assert.Contains("West", sheet);
         Assert.Contains("150.00", sheet);
         Assert.Contains("amount", sheet);
@@ -534,7 +528,7 @@ public class DashboardTests
         var export = planner.ExportElementXlsx(result.Scope, result, "c1");
 
         Assert.Null(export.Diagnostic);
-        var sheet = Sheet(export.Xlsx!);
+        var sheet = ReadPart(export.Xlsx!);
         Assert.Contains("East", sheet);
         Assert.Contains("5.50", sheet);
         Assert.Equal(DashboardElementXlsxIssue.InvalidChartBinding,

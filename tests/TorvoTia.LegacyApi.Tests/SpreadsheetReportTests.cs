@@ -3,6 +3,7 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
 using TorvoTia.LegacyApi.Contracts;
+using static PackageParts;
 using static XlsxWorkbook;
 
 namespace TorvoTia.LegacyApi.Tests;
@@ -25,13 +26,6 @@ public sealed class SpreadsheetReportTests
 
     private static XlsxImportRequest ImportRequest(string sheet) => new("ctx", "r1", 10, sheet, [new(1, 1), new(2, 2)]);
 
-    private static string SheetXml(byte[] workbook, string part = "xl/worksheets/sheet1.xml")
-    {
-        using var zip = new ZipArchive(new MemoryStream(workbook));
-        using var reader = new StreamReader(zip.GetEntry(part)!.Open());
-        return reader.ReadToEnd();
-    }
-
     // ---- XLSX export and import ----
 
     [Fact] // C-XLSXOUT
@@ -40,7 +34,7 @@ public sealed class SpreadsheetReportTests
         var result = XlsxExport.Write(new XlsxExportRequest("ctx", "r1", 10, "Orders", [new(1), new(2, "Quantity")]), Publication, Orders);
 
         Assert.Null(result.Diagnostic);
-        var sheet = SheetXml(result.Xlsx!);
+        var sheet = ReadPart(result.Xlsx!);
         Assert.Contains("Number", sheet);
         Assert.Contains("Quantity", sheet);
         Assert.Contains("A-2", sheet);
@@ -115,7 +109,7 @@ public sealed class SpreadsheetReportTests
         var read = XlsxImportPreview.Read(result.Xlsx!, ImportRequest("Orders"), Publication);
         Assert.Empty(read.Diagnostics);
         Assert.Equal([("A-1", 3L), ("A-2", 5L)], read.Rows.Select(row => (row.Values["Number"].GetString(), row.Values["Qty"].GetInteger()!.Value)));
-        Assert.Contains("<f>SUM(B2:B9)</f>", SheetXml(result.Xlsx!));
+        Assert.Contains("<f>SUM(B2:B9)</f>", ReadPart(result.Xlsx!));
     }
 
     [Fact]
@@ -252,7 +246,7 @@ public sealed class SpreadsheetReportTests
         var captured = ReportArtifact.Capture(plan, exported);
 
         Assert.Null(captured.Diagnostic);
-        Assert.Contains("A-2", SheetXml([.. captured.Artifact!.Content]));
+        Assert.Contains("A-2", ReadPart([.. captured.Artifact!.Content]));
         var store = new ReportArtifactStore();
         var now = DateTimeOffset.UtcNow;
         Assert.Equal(ReportArtifactSaveOutcome.Saved, store.Save(captured.Artifact, now.AddHours(1), now));
@@ -322,7 +316,7 @@ public sealed class SpreadsheetReportTests
         Assert.Contains("A-2", jsonl);
         var xlsx = Export(BulkExportFormat.Xlsx, rows).Artifact!;
         Assert.Equal(xlsx.Metadata.Sha256, Convert.ToHexStringLower(SHA256.HashData(xlsx.Content.AsSpan())));
-        Assert.Contains("A-2", SheetXml([.. xlsx.Content]));
+        Assert.Contains("A-2", ReadPart([.. xlsx.Content]));
     }
 
     [Fact]

@@ -3,6 +3,7 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
 using TorvoTia.LegacyApi.Contracts;
+using static PackageParts;
 using static WordTemplate;
 
 namespace TorvoTia.LegacyApi.Tests;
@@ -136,12 +137,5 @@ public sealed class WordTests
             new DocumentTemplateDescriptor("retired", "1", 10, "sales", "letter", "word", sha,
                 LegacyCapabilityStatus.Unavailable, DocumentTemplateContextSupport.None)
         ]);
-    }
-
-    private static string ReadPart(byte[] docx, string name)
-    {
-        using var archive = new ZipArchive(new MemoryStream(docx));
-        using var reader = new StreamReader(archive.GetEntry(name)!.Open());
-        return reader.ReadToEnd();
     }
 }
