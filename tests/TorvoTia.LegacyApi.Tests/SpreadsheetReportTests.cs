@@ -3,6 +3,8 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
 using TorvoTia.LegacyApi.Contracts;
+using static PackageParts;
+using static XlsxWorkbook;
 
 namespace TorvoTia.LegacyApi.Tests;
 
@@ -24,13 +26,6 @@ public sealed class SpreadsheetReportTests
 
     private static XlsxImportRequest ImportRequest(string sheet) => new("ctx", "r1", 10, sheet, [new(1, 1), new(2, 2)]);
 
-    private static string SheetXml(byte[] workbook, string part = "xl/worksheets/sheet1.xml")
-    {
-        using var zip = new ZipArchive(new MemoryStream(workbook));
-        using var reader = new StreamReader(zip.GetEntry(part)!.Open());
-        return reader.ReadToEnd();
-    }
-
     // ---- XLSX export and import ----
 
     [Fact] // C-XLSXOUT
@@ -39,7 +34,7 @@ public sealed class SpreadsheetReportTests
         var result = XlsxExport.Write(new XlsxExportRequest("ctx", "r1", 10, "Orders", [new(1), new(2, "Quantity")]), Publication, Orders);
 
         Assert.Null(result.Diagnostic);
-        var sheet = SheetXml(result.Xlsx!);
+        var sheet = ReadPart(result.Xlsx!);
         Assert.Contains("Number", sheet);
         Assert.Contains("Quantity", sheet);
         Assert.Contains("A-2", sheet);
@@ -98,33 +93,6 @@ public sealed class SpreadsheetReportTests
 
     // ---- template fill and recalculation review ----
 
-    /// <summary>
-    /// A one-sheet workbook "Orders" with the given cells (reference, inner XML, optional type).
-    /// </summary>
-    private static byte[] Workbook(params (string Cell, string Xml, string? Type)[] cells)
-    {
-        const string main = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
-        const string relationships = "http://schemas.openxmlformats.org/package/2006/relationships";
-        const string office = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
-        var rows = cells.GroupBy(cell => int.Parse(cell.Cell[1..])).OrderBy(row => row.Key).Select(row =>
-            $"<row r=\"{row.Key}\">" + string.Concat(row.Select(cell =>
-                $"<c r=\"{cell.Cell}\"{(cell.Type is null ? "" : $" t=\"{cell.Type}\"")}>{cell.Xml}</c>")) + "</row>");
-        using var stream = new MemoryStream();
-        using (var zip = new ZipArchive(stream, ZipArchiveMode.Create, true))
-        {
-            void Part(string name, string xml)
-            {
-                using var writer = new StreamWriter(zip.CreateEntry(name).Open(), new UTF8Encoding(false));
-                writer.Write(xml);
-            }
-            Part("_rels/.rels", $"""<Relationships xmlns="{relationships}"><Relationship Id="rId1" Type="{office}/officeDocument" Target="xl/workbook.xml"/></Relationships>""");
-            Part("xl/workbook.xml", $"""<workbook xmlns="{main}" xmlns:r="{office}"><sheets><sheet name="Orders" sheetId="1" r:id="rId1"/></sheets></workbook>""");
-            Part("xl/_rels/workbook.xml.rels", $"""<Relationships xmlns="{relationships}"><Relationship Id="rId1" Type="{office}/worksheet" Target="worksheets/sheet1.xml"/></Relationships>""");
-            Part("xl/worksheets/sheet1.xml", $"""<worksheet xmlns="{main}"><sheetData>{string.Concat(rows)}</sheetData></worksheet>""");
-        }
-        return stream.ToArray();
-    }
-
     private static readonly byte[] Template = Workbook(
         ("A1", "<is><t>Number</t></is>", "inlineStr"), ("B1", "<is><t>Qty</t></is>", "inlineStr"), ("D1", "<f>SUM(B2:B9)</f><v>0</v>", null));
 
@@ -141,7 +109,7 @@ public sealed class SpreadsheetReportTests
         var read = XlsxImportPreview.Read(result.Xlsx!, ImportRequest("Orders"), Publication);
         Assert.Empty(read.Diagnostics);
         Assert.Equal([("A-1", 3L), ("A-2", 5L)], read.Rows.Select(row => (row.Values["Number"].GetString(), row.Values["Qty"].GetInteger()!.Value)));
-        Assert.Contains("<f>SUM(B2:B9)</f>", SheetXml(result.Xlsx!));
+        Assert.Contains("<f>SUM(B2:B9)</f>", ReadPart(result.Xlsx!));
     }
 
     [Fact]
@@ -278,7 +246,7 @@ public sealed class SpreadsheetReportTests
         var captured = ReportArtifact.Capture(plan, exported);
 
         Assert.Null(captured.Diagnostic);
-        Assert.Contains("A-2", SheetXml([.. captured.Artifact!.Content]));
+        Assert.Contains("A-2", ReadPart([.. captured.Artifact!.Content]));
         var store = new ReportArtifactStore();
         var now = DateTimeOffset.UtcNow;
         Assert.Equal(ReportArtifactSaveOutcome.Saved, store.Save(captured.Artifact, now.AddHours(1), now));
@@ -348,7 +316,7 @@ public sealed class SpreadsheetReportTests
         Assert.Contains("A-2", jsonl);
         var xlsx = Export(BulkExportFormat.Xlsx, rows).Artifact!;
         Assert.Equal(xlsx.Metadata.Sha256, Convert.ToHexStringLower(SHA256.HashData(xlsx.Content.AsSpan())));
-        Assert.Contains("A-2", SheetXml([.. xlsx.Content]));
+        Assert.Contains("A-2", ReadPart([.. xlsx.Content]));
     }
 
     [Fact]
