@@ -494,7 +494,7 @@ public static class AnalyticalQueryEvaluator
                    || node.Op == "eq" && field.Type == LegacyFieldType.Reference
                    || node.IsRange && field.Type is not LegacyFieldType.Integer
                        and not LegacyFieldType.Decimal and not LegacyFieldType.Date
-                       and not LegacyFieldType.Timestamp and not LegacyFieldType.Time)
+                       and not LegacyFieldType.DateTime and not LegacyFieldType.Time)
                     throw new Rejection(AnalyticalQueryIssue.InvalidQuery, path);
                 // Each typed comparison consumes exactly one binding at its own path. Its argument
                 // must have the field's type, be non-null, keep text to 512 characters without

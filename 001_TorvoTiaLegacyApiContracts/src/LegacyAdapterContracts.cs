@@ -95,9 +95,5 @@ public enum LegacyFieldType
     [JsonStringEnumMemberName("date")] Date,
     [JsonStringEnumMemberName("time")] Time,
     [JsonStringEnumMemberName("dateTime")] DateTime,
-    [JsonStringEnumMemberName("reference")] Reference,
-    [JsonStringEnumMemberName("currency")] Currency,
-    [JsonStringEnumMemberName("double")] Double,
-    [JsonStringEnumMemberName("number")] Number,
-    [JsonStringEnumMemberName("timestamp")] Timestamp
+    [JsonStringEnumMemberName("reference")] Reference
 }

@@ -332,9 +332,8 @@ public sealed class SavedFilter
         {
             "eq" => type != LegacyFieldType.Reference,
             "refEq" => type == LegacyFieldType.Reference,
-            _ when node.IsRange => type is LegacyFieldType.Integer or LegacyFieldType.Double or
-                LegacyFieldType.Currency or
-                LegacyFieldType.Date or LegacyFieldType.Timestamp,
+            _ when node.IsRange => type is LegacyFieldType.Integer or LegacyFieldType.Decimal or
+                LegacyFieldType.Date or LegacyFieldType.DateTime,
             _ => type == LegacyFieldType.Text,
         };
     }

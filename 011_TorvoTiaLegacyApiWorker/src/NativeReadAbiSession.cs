@@ -480,7 +480,7 @@ public sealed partial class NativeReadAbiSession : INativeReadSession
     {
         var field = publication.Fields.SingleOrDefault(field => field.Name == term.Field);
         if (field?.AttributeId is not { } attributeId ||
-            field.Type is not (LegacyFieldType.Integer or LegacyFieldType.Number) ||
+            field.Type is not LegacyFieldType.Integer ||
             publication.Fields.Count(candidate => candidate.AttributeId == attributeId) != 1)
         {
             throw new LegacyAdapterException(LegacyAdapterFailure.InvalidProjection);

@@ -149,11 +149,11 @@ public sealed class FiltersTests
         Assert.Equal(SavedFilterTransferIssue.ModelRevisionMismatch, elsewhere.Diagnostic.Issue);
     }
 
-    private static NamedQueryDefinition BigOrders(int version = 1) => new(
+    private static NamedQueryDefinition BigOrders(int version = 1, LegacyFieldType qtyType = LegacyFieldType.Integer) => new(
         "big-orders", version, "m1", 10,
         new QueryRequest(PageSize: 2) { Fields = ["Title", "Qty"], Where = new QueryCondition("gte", "4") },
-        [new NamedQueryParameter("minQty", LegacyFieldType.Integer, [""])],
-        [new("Title", LegacyFieldType.Text, false), new("Qty", LegacyFieldType.Integer, false)]);
+        [new NamedQueryParameter("minQty", qtyType, [""])],
+        [new("Title", LegacyFieldType.Text, false), new("Qty", qtyType, false)]);
 
     private static QueryRow Row(string title, LegacyValue qty) =>
         new(Values(("Title", LegacyValue.FromText(title)), ("Qty", qty)));
@@ -175,6 +175,17 @@ public sealed class FiltersTests
         var last = first.AppendPage(first.NextPage, new QueryPage("snap", null, [Row("C", LegacyValue.FromInteger(5))])).Result!;
         Assert.True(last.IsComplete);
         Assert.Equal(3, last.Rows.Count);
+    }
+
+    [Fact]
+    public void NamedQuery_binds_a_decimal_range_argument_into_its_first_page()
+    {
+        var publication = Publication(order: Order(LegacyFieldType.Decimal));
+        var catalog = NamedQueryCatalog.Load(publication, [BigOrders(qtyType: LegacyFieldType.Decimal)]).Catalog;
+        var binding = catalog.Bind("big-orders", 1, publication,
+            [new NamedQueryArgument("minQty", LegacyFieldType.Decimal, LegacyValue.FromDecimal(2.5m))]);
+
+        Assert.Equal("2.5", binding.PlanFirstPage().Request.Where!.Literal!.Value.GetString());
     }
 
     [Fact]
@@ -355,8 +366,11 @@ public sealed class FiltersTests
     }
 
     private static AnalyticalQueryEvaluation Analyze(params LegacyRecord[] rows) =>
+        Analyze(LegacyFieldType.Integer, LegacyValue.FromInteger(5), rows);
+
+    private static AnalyticalQueryEvaluation Analyze(LegacyFieldType qtyType, LegacyValue minQty, params LegacyRecord[] rows) =>
         AnalyticalQueryEvaluator.Evaluate(
-            Publication(),
+            Publication(order: Order(qtyType)),
             new AnalyticalRowProjection(new AnalyticalQueryScope("ctx", "m1", 10), rows),
             new AnalyticalQuery(10)
             {
@@ -365,7 +379,7 @@ public sealed class FiltersTests
                 Where = new QueryCondition("gte", "4"),
                 Operands = new Dictionary<string, string> { [""] = "minQty" },
             },
-            [new NamedQueryArgument("minQty", LegacyFieldType.Integer, LegacyValue.FromInteger(5))],
+            [new NamedQueryArgument("minQty", qtyType, minQty)],
             new AnalyticalQueryBudget(6, 100, 100, TimeSpan.FromSeconds(5)));
 
     private static LegacyRecord Sale(int id, string title, LegacyValue qty, string amount) =>
@@ -386,5 +400,16 @@ public sealed class FiltersTests
         Assert.Equal(["3.75"], row.Aggregates);
         Assert.Equal(AnalyticalQueryIssue.InvalidRow,
             Analyze(Sale(1, "A", LegacyValue.FromText("seven"), "1.50")).Diagnostic.Issue);
+    }
+
+    [Fact]
+    public void AnalyticalQuery_range_filter_on_a_DateTime_field_keeps_the_rows_inside_the_range()
+    {
+        var evaluation = Analyze(LegacyFieldType.DateTime, LegacyValue.FromText("2026-03-01T00:00:00.000"),
+            Sale(1, "A", LegacyValue.FromText("2026-02-28T23:59:59.999"), "1.50"),
+            Sale(2, "B", LegacyValue.FromText("2026-03-01T00:00:00.000"), "9.00"),
+            Sale(3, "C", LegacyValue.FromText("2026-04-10T08:30:00.000"), "2.25"));
+
+        Assert.Equal(["B", "C"], evaluation.Result.Rows.Select(row => row.Values["Title"].GetString()));
     }
 }
