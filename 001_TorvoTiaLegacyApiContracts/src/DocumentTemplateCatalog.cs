@@ -456,10 +456,12 @@ public sealed partial class DocumentTemplateCatalog
     }
 
     /// <summary>
-    /// Null and every status other than Declared or Verified count as unavailable.
+    /// Declared, Verified and the statuses a valid descriptor carries (Available, EvaluatedQueryOnly)
+    /// count as available; null and every other status count as unavailable.
     /// </summary>
     private static bool Available(LegacyCapabilityStatus? status)
-        => status is LegacyCapabilityStatus.Declared or LegacyCapabilityStatus.Verified;
+        => status is LegacyCapabilityStatus.Declared or LegacyCapabilityStatus.Verified
+            or LegacyCapabilityStatus.Available or LegacyCapabilityStatus.EvaluatedQueryOnly;
 
     /// <summary>
     /// On top of the token rules, an embedded NUL character is rejected.

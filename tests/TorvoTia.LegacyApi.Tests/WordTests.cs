@@ -94,6 +94,27 @@ public sealed class WordTests
     }
 
     [Fact]
+    public void CatalogPreparesFilterAndOrderingWithNativeDescriptor()
+    {
+        var native = new AdapterDescriptor(1, "1.0", LegacyDatabaseVersion.V11, LegacyCapabilityStatus.Available)
+        {
+            QueryOrderingStatus = LegacyCapabilityStatus.Available,
+            QueryConditionTreeStatus = LegacyCapabilityStatus.Available,
+            QueryEqualityStatus = LegacyCapabilityStatus.Available
+        };
+        var load = DocumentTemplateCatalog.Load(Snapshot(BuildDocx(),
+            DocumentTemplateContextSupport.Filter | DocumentTemplateContextSupport.Ordering), Publication, native);
+        Assert.Null(load.Diagnostic);
+
+        var preparation = load.Catalog.Prepare(Source, Selector(), new DocumentTemplateRunContext(5, [5],
+            new QueryCondition("eq", "1", "Acme Ltd"), [new QueryOrder("Number", "desc")]));
+
+        Assert.Null(preparation.Diagnostic);
+        Assert.Equal("Acme Ltd", preparation.Plan.Context.Filter!.Value);
+        Assert.Equal("Number", Assert.Single(preparation.Plan.Context.OrderBy!).Field);
+    }
+
+    [Fact]
     public void CatalogRejectsUnknownUnavailableAndForeignInputs()
     {
         var template = BuildDocx();
@@ -127,13 +148,14 @@ public sealed class WordTests
 
     private static DocumentTemplateSelector Selector() => new(10, "sales", "letter", "word", "order-letter", "1");
 
-    private static DocumentTemplateSnapshot Snapshot(byte[] template)
+    private static DocumentTemplateSnapshot Snapshot(byte[] template,
+        DocumentTemplateContextSupport support = DocumentTemplateContextSupport.None)
     {
         var sha = Convert.ToHexStringLower(SHA256.HashData(template));
         return new DocumentTemplateSnapshot(Source,
         [
             new DocumentTemplateDescriptor("order-letter", "1", 10, "sales", "letter", "word", sha,
-                LegacyCapabilityStatus.Verified, DocumentTemplateContextSupport.None),
+                LegacyCapabilityStatus.Verified, support),
             new DocumentTemplateDescriptor("retired", "1", 10, "sales", "letter", "word", sha,
                 LegacyCapabilityStatus.Unavailable, DocumentTemplateContextSupport.None)
         ]);
