@@ -62,7 +62,6 @@ public enum LegacyAdapterFailure
     SessionUnavailable,
     StaleContinuation,
     StaleCursor,
-    TransactionWideRequestUnavailable,
     TransportUnavailable,
     Unavailable,
     UnknownObservedState,

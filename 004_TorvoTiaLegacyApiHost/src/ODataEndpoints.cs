@@ -188,8 +188,9 @@ internal static class ODataEndpoints
                 && protocol >= Native.NativePipeProtocol.QueryTotalCountVersion;
             int? top = resumed != null ? resumed.Remaining : options.Top;
             // The page size never exceeds PageSize even though $top accepts up to 1000. For
-            // example, $top=200 yields 50 rows and $top=10 yields 10.
-            var request = new QueryRequest(Math.Min(top ?? PageSize, PageSize), resumed?.Cursor, resumed?.SnapshotRevision)
+            // example, $top=200 yields 50 rows and $top=10 yields 10. $top=0 still reads one row,
+            // for the count, and returns none.
+            var request = new QueryRequest(Math.Clamp(top ?? PageSize, 1, PageSize), resumed?.Cursor, resumed?.SnapshotRevision)
             {
                 OrderBy = order,
                 Where = filter,
@@ -274,7 +275,7 @@ internal static class ODataEndpoints
                     fields.Select(property => property.Name).ToArray(), options.Order, count,
                     (resumed?.RowsRead ?? 0) + page.Rows.Count, filter));
             var records = new List<Dictionary<string, object?>>(page.Rows.Count);
-            foreach (var row in page.Rows)
+            foreach (var row in page.Rows.Take(top ?? PageSize))
             {
                 var record = new Dictionary<string, object?>(StringComparer.Ordinal) { [ODataModel.Key] = row.Id };
                 foreach (var property in fields)

@@ -589,7 +589,7 @@ public sealed partial class NativeReadAbiSession : INativeReadSession
                         field.Name == candidates[0].FieldName &&
                         field.Type == LegacyFieldType.Reference))
                 {
-                    throw new LegacyAdapterException(LegacyAdapterFailure.Unavailable);
+                    throw new LegacyAdapterException(LegacyAdapterFailure.RecordNotFound);
                 }
 
                 var reference = candidates[0];
@@ -603,7 +603,7 @@ public sealed partial class NativeReadAbiSession : INativeReadSession
                     PublishedReadSupport.All);
                 var nextId = source_record.Values[reference.FieldName].GetInteger();
                 if (nextId is null)
-                    throw new LegacyAdapterException(LegacyAdapterFailure.Unavailable);
+                    throw new LegacyAdapterException(LegacyAdapterFailure.RecordNotFound);
                 classId = reference.TargetClassId;
                 // A referenced id outside the int range throws OverflowException here instead of
                 // wrapping.
@@ -686,7 +686,7 @@ public sealed partial class NativeReadAbiSession : INativeReadSession
         // No row means the record is absent. More than one row, or a row with another id, is a
         // malformed response.
         if (page.Rows.Count == 0)
-            throw new LegacyAdapterException(LegacyAdapterFailure.Unavailable);
+            throw new LegacyAdapterException(LegacyAdapterFailure.RecordNotFound);
         if (page.Rows is not [{ Id: var rowId, Values: var values }] || rowId != recordId)
             throw NativeReadPayload.InvalidResponse();
         return new LegacyRecord(recordId, values);

@@ -153,7 +153,7 @@ internal sealed class NativeReadSessionAdapter : ILegasyAdapter
         // throws otherwise.
         if (page is null) return (descriptor, null);
         if (page.Rows.Count == 0)
-            throw new LegacyAdapterException(LegacyAdapterFailure.TransactionWideRequestUnavailable);
+            throw new LegacyAdapterException(LegacyAdapterFailure.RecordNotFound);
         return (descriptor, new LegacyRecord(recordId, page.Rows[0].Values));
     }
 

@@ -48,6 +48,15 @@ public sealed class LiveODataTests(LiveHost live) : IClassFixture<LiveHost>
         Assert.False(second.TryGetProperty("@odata.nextLink", out _));
     }
 
+    [Fact] // HOST-ODATA: $top=0
+    public async Task Top_zero_answers_no_rows_with_the_count()
+    {
+        var none = await GetAsync(Root + "101/Records?$top=0&$count=true");
+        Assert.Equal("3", none.GetProperty("@odata.count").GetString());
+        Assert.Equal(0, none.GetProperty("value").GetArrayLength());
+        Assert.False(none.TryGetProperty("@odata.nextLink", out _));
+    }
+
     [Fact] // SDK-CAPS, SDK-MODEL, SDK-RECORD, SDK-QUERY, SDK-ODATA
     public async Task Sdk_reads_the_live_host()
     {

@@ -22,6 +22,7 @@ public sealed class LiveHost : IAsyncLifetime
     public string Handle { get; private set; } = null!;
     public Uri Address { get; private set; } = null!;
     public HttpClient Client { get; private set; } = null!;
+    public CookieContainer Cookies { get; } = new();
 
     public async Task InitializeAsync()
     {
@@ -41,7 +42,7 @@ public sealed class LiveHost : IAsyncLifetime
         });
         await host.StartAsync();
         Address = new Uri(host.Urls.First());
-        Client = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }) { BaseAddress = Address };
+        Client = new HttpClient(new HttpClientHandler { CookieContainer = Cookies }) { BaseAddress = Address };
         (await Client.PostAsJsonAsync("/v1/session/sign-in", new { database = "demo", user = "alice", handle = Handle })).EnsureSuccessStatusCode();
     }
 
@@ -94,6 +95,16 @@ public sealed class LiveReadTests(LiveHost live) : IClassFixture<LiveHost>
         Assert.Equal("Cobalt", related.GetProperty("record").GetProperty("values").GetProperty("Name").GetString());
     }
 
+    [Fact] // HOST-RECORD, WRK: an absent record, and a link attribute that is no reference
+    public async Task Unknown_record_and_a_non_reference_link_answer_record_not_found()
+    {
+        var absent = await Client.GetAsync("/v1/databases/demo/classes/102/records/999");
+        Assert.Equal(HttpStatusCode.NotFound, absent.StatusCode);
+        Assert.Equal("RECORD_NOT_FOUND", JsonDocument.Parse(await absent.Content.ReadAsStringAsync()).RootElement.GetProperty("code").GetString());
+        var textLink = await Client.GetAsync("/v1/databases/demo/classes/101/records/1/related?linkAttributeId=1011");
+        Assert.Equal("RECORD_NOT_FOUND", JsonDocument.Parse(await textLink.Content.ReadAsStringAsync()).RootElement.GetProperty("code").GetString());
+    }
+
     [Fact] // HOST-QUERY
     public async Task Query_pages_through_the_cursor()
     {
@@ -129,8 +140,14 @@ public sealed class SignOutTests(LiveHost live) : IClassFixture<LiveHost>
     public async Task Reads_are_refused_after_sign_out()
     {
         Assert.True((await live.Client.GetAsync("/v1/model/databases/demo/classes/101")).IsSuccessStatusCode);
+        var cookie = live.Cookies.GetCookieHeader(live.Address);
         (await live.Client.PostAsync("/v1/session/sign-out", null)).EnsureSuccessStatusCode();
         var refused = await live.Client.GetAsync("/v1/model/databases/demo/classes/101");
         Assert.Equal("IDENTITY_NOT_ESTABLISHED", JsonDocument.Parse(await refused.Content.ReadAsStringAsync()).RootElement.GetProperty("code").GetString());
+        // The cookie replayed after sign-out is signed in, but its session is gone.
+        using var replay = new HttpClient(new HttpClientHandler { UseCookies = false }) { BaseAddress = live.Address };
+        replay.DefaultRequestHeaders.Add("Cookie", cookie);
+        var replayed = await replay.GetAsync("/v1/model/databases/demo/classes/101");
+        Assert.Equal("IDENTITY_NOT_ESTABLISHED", JsonDocument.Parse(await replayed.Content.ReadAsStringAsync()).RootElement.GetProperty("code").GetString());
     }
 }

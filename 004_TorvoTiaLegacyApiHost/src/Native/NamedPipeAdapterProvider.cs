@@ -148,10 +148,10 @@ namespace TorvoTia.LegacyApi.Host.Native
 
         private async ValueTask<NativePipeConnection> ResolveConnectionAsync(NativeAdapterBindings.Binding binding, string database, ClaimsPrincipal caller, CancellationToken cancellationToken)
         {
-            var target = sessions ?? throw new LegacyAdapterException(LegacyAdapterFailure.Unavailable);
+            var target = sessions ?? throw new LegacyAdapterException(LegacyAdapterFailure.IdentityNotEstablished);
             cancellationToken.ThrowIfCancellationRequested();
             // An unauthenticated caller gets the same failure as a missing session source.
-            if (!caller.Identities.Any(identity => identity.IsAuthenticated)) throw new LegacyAdapterException(LegacyAdapterFailure.Unavailable);
+            if (!caller.Identities.Any(identity => identity.IsAuthenticated)) throw new LegacyAdapterException(LegacyAdapterFailure.IdentityNotEstablished);
             // Host shutdown as well as caller cancellation stops the session lookup.
             using var lookup = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, hostStopping);
             try
@@ -163,7 +163,7 @@ namespace TorvoTia.LegacyApi.Host.Native
                 {
                     session = await lifetimeSource.FindSessionAsync(database, caller, lookup.Token);
                     if (session is null || !NativeSessionReference.IsWorkerHandle(session.Handle))
-                        throw new LegacyAdapterException(LegacyAdapterFailure.Unavailable);
+                        throw new LegacyAdapterException(LegacyAdapterFailure.IdentityNotEstablished);
                     handle = session.Handle;
                 }
                 else
@@ -171,7 +171,7 @@ namespace TorvoTia.LegacyApi.Host.Native
                     // From protocol 11 on, a plain handle source is refused because it gives no
                     // session lifetime to bind reads to.
                     if (binding.ProtocolVersion >= 11)
-                        throw new LegacyAdapterException(LegacyAdapterFailure.Unavailable);
+                        throw new LegacyAdapterException(LegacyAdapterFailure.IdentityNotEstablished);
                     handle = await target.FindHandleAsync(database, caller, lookup.Token);
                 }
                 // Delayed or uncooperative lookups may finish after the token has
@@ -182,11 +182,11 @@ namespace TorvoTia.LegacyApi.Host.Native
                 // the session's end.
                 if (binding.ProtocolVersion >= 11
                     && !session!.SessionEndedToken.CanBeCanceled)
-                    throw new LegacyAdapterException(LegacyAdapterFailure.Unavailable);
+                    throw new LegacyAdapterException(LegacyAdapterFailure.IdentityNotEstablished);
                 // Accepts handles of 1 to 4096 characters that are not all whitespace.
                 if (handle is null || handle.Length == 0 || handle.Length > 4096
                     || string.IsNullOrWhiteSpace(handle))
-                    throw new LegacyAdapterException(LegacyAdapterFailure.Unavailable);
+                    throw new LegacyAdapterException(LegacyAdapterFailure.IdentityNotEstablished);
                 return new NativePipeConnection(
                     binding,
                     database,
