@@ -24,6 +24,7 @@ public static class AdministrativePackagePlanReview
             !OpaqueQueryToken.IsValid(baseline.PublicationScope) ||
             !OpaqueQueryToken.IsValid(baseline.SnapshotRevision) ||
             !OpaqueQueryToken.IsValid(target.ModelRevision) ||
+            target.ModelVersion is null ||
             !OpaqueQueryToken.IsValid(plan.ActorReference) ||
             !OpaqueQueryToken.IsValid(operation.OperationId) ||
             operation.PublicationScope != baseline.PublicationScope ||
