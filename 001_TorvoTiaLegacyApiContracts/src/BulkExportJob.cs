@@ -709,10 +709,11 @@ public sealed partial class BulkExportJob
             receipt.ProcessedRows == _rows.Length &&
             receipt.FailureCode == "XLSX_EXPORT_REJECTED")
             (_, _publicationDiagnostic) = Render(cancellation);
-        // A failed or cancelled receipt is accepted only when the rebuilt diagnostic has the
-        // recorded failure code.
-        return _publicationDiagnostic is not null &&
-            _publicationDiagnostic.Code == receipt.FailureCode;
+        // A failed receipt is accepted only when the rebuilt diagnostic has the recorded failure
+        // code. A cancelled receipt without a rebuilt diagnostic is a plain cancellation.
+        return _publicationDiagnostic is null
+            ? receipt.State == JobState.Canceled
+            : _publicationDiagnostic.Code == receipt.FailureCode;
     }
 
     private static BulkExportCheckpointCapture CheckpointLimit() => new(
