@@ -57,6 +57,7 @@ public sealed class BulkImportPreflight
             for (int offset = completed; offset < through; offset++)
             {
                 int coordinate = source.Coordinate(offset);
+                var actual = source.Read(offset);
                 // Accepted rows are consumed in order, and each only at the offset matching its
                 // one-based Position. Any other offset must be matched by the next rejection, so
                 // the two lists interleave exactly as Advance produced them.
@@ -70,7 +71,8 @@ public sealed class BulkImportPreflight
                         if (supplied.SourceRow != coordinate || supplied.Cells.IsDefault ||
                             supplied.Cells.Length != columns.Length ||
                             supplied.Cells.Where((cell, slot) =>
-                                cell?.AttributeId != columns[slot].Field.AttributeId).Any()) return null;
+                                cell?.AttributeId != columns[slot].Field.AttributeId).Any() ||
+                            !actual.Diagnostics.IsEmpty || !supplied.Cells.SequenceEqual(actual.Cells)) return null;
                         acceptedRows.Add(supplied);
                         acceptedInPage++;
                         continue;
@@ -86,6 +88,7 @@ public sealed class BulkImportPreflight
                     suppliedRejection.Error?.RowNumber != oneBasedPosition ||
                     suppliedRejection.Diagnostics.IsDefaultOrEmpty ||
                     suppliedRejection.Diagnostics.Any(issue => issue is null || issue.SourceRow != coordinate) ||
+                    !suppliedRejection.Diagnostics.SequenceEqual(actual.Diagnostics) ||
                     suppliedRejection.Error != RejectedRow(
                         oneBasedPosition,
                         new(coordinate, ImmutableArray<BulkImportCell>.Empty, suppliedRejection.Diagnostics)
