@@ -16,6 +16,7 @@ public sealed record ExchangeBatchScope(
         OpaqueQueryToken.IsValid(NodeId) &&
         OpaqueQueryToken.IsValid(ProfileId) &&
         OpaqueQueryToken.IsValid(ProfileRevision) &&
+        OpaqueQueryToken.IsValid(MappingRevision) &&
         (ReverseMappingRevision is null ||
          OpaqueQueryToken.IsValid(ReverseMappingRevision));
     /// <summary>
