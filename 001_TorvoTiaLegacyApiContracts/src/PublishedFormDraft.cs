@@ -356,7 +356,7 @@ public sealed class PublishedFormDraft
         {
             // Each source must be a distinct node of the copied subtree.
             if (source is null || !subtree.Contains(source) || map.ContainsKey(source)) return new(null, FormDraftEditIssue.CopyIdentityMapMismatch);
-            if (string.IsNullOrWhiteSpace(target) || !HasValidUnicode(target)) return new(null, FormDraftEditIssue.InvalidCopyIdentity);
+            if (string.IsNullOrWhiteSpace(target) || !HasValidUnicode(target) || !InstalledFormComponentRegistry.ValidToken(target)) return new(null, FormDraftEditIssue.InvalidCopyIdentity);
             if (!assigned.Add(target)) return new(null, FormDraftEditIssue.DuplicateCopyIdentity);
             map.Add(source, target);
         }
