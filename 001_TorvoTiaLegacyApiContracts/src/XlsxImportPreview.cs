@@ -64,11 +64,11 @@ public static partial class XlsxImportPreview
             || (long)headerRows + totalsRows + insertRow > bounds.LastRow - bounds.FirstRow + 1)
             throw new PreviewException(XlsxImportIssue.InvalidTable);
         // For example, ref A1:D10 with the default one header row and no totals gives body rows 2
-        // to 10. An active insert row moves the start to 3.
+        // to 10. An active insert row moves the end to 9.
         return bounds with
         {
-            FirstRow = bounds.FirstRow + headerRows + insertRow,
-            LastRow = bounds.LastRow - totalsRows,
+            FirstRow = bounds.FirstRow + headerRows,
+            LastRow = bounds.LastRow - totalsRows - insertRow,
         };
     }
     private readonly record struct WorksheetBounds(
