@@ -165,7 +165,9 @@ internal sealed class NativePipeConnection(
         catch (OperationCanceledException)
         {
             outcome = "canceled";
-            throw;
+            VerifyExchange();
+            outcome = ReadMetrics.ExchangeFailure(LegacyAdapterFailure.AdapterWithdrawn);
+            throw new LegacyAdapterException(LegacyAdapterFailure.AdapterWithdrawn);
         }
         finally
         {
