@@ -113,7 +113,8 @@ public sealed class NativeWorkerSessions : INativeWorkerSessions
         }
 
         // Keep it tied to the native library and not to whichever worker admitted the first stream.
-        var flow = ExecutionContext.IsFlowSuppressed() ? default : ExecutionContext.SuppressFlow();
+        var restoreFlow = !ExecutionContext.IsFlowSuppressed();
+        var flow = restoreFlow ? ExecutionContext.SuppressFlow() : default;
         try
         {
             cleanupTimer = clock.CreateTimer(
@@ -130,7 +131,7 @@ public sealed class NativeWorkerSessions : INativeWorkerSessions
         }
         finally
         {
-            flow.Dispose();
+            if (restoreFlow) flow.Dispose();
         }
     }
 
