@@ -66,6 +66,19 @@ public sealed class SpreadsheetReportTests
         Assert.Equal([2, 3], read.Rows.Select(row => row.Row));
         Assert.Equal(["A-1", "A-2"], read.Rows.Select(row => row.Values["Number"].GetString()));
         Assert.Equal(5L, read.Rows[1].Values["Qty"].GetInteger());
+
+        // An insert row is the blank entry row at the bottom of the table, so the first data row stays.
+        var xml = ReadPart(workbook, "xl/tables/table1.xml").Replace("ref=\"A1:B3\"", "ref=\"A1:B4\" insertRow=\"1\"");
+        using var package = new MemoryStream();
+        package.Write(workbook);
+        using (var zip = new ZipArchive(package, ZipArchiveMode.Update, true))
+        {
+            zip.GetEntry("xl/tables/table1.xml")!.Delete();
+            using var writer = new StreamWriter(zip.CreateEntry("xl/tables/table1.xml").Open());
+            writer.Write(xml);
+        }
+        var withInsertRow = XlsxImportPreview.Read(package.ToArray(), ImportRequest("Orders") with { TableName = "OrderTable" }, Publication);
+        Assert.Equal([2, 3], withInsertRow.Rows.Select(row => row.Row));
     }
 
     [Fact]
@@ -317,6 +330,15 @@ public sealed class SpreadsheetReportTests
         var xlsx = Export(BulkExportFormat.Xlsx, rows).Artifact!;
         Assert.Equal(xlsx.Metadata.Sha256, Convert.ToHexStringLower(SHA256.HashData(xlsx.Content.AsSpan())));
         Assert.Contains("A-2", ReadPart([.. xlsx.Content]));
+
+        // A job cancelled through Control reopens from its checkpoint.
+        var jobId = Guid.NewGuid();
+        var snapshot = new BulkExportSnapshot(ExportScope, new QueryPage("snap1", null, rows));
+        var job = BulkExportJob.Prepare(jobId, ExportScope, Publication, [1, 2], BulkExportFormat.Csv, snapshot).Job!;
+        job.Control(new JobChange(jobId, job.Read().Receipt.Revision, "cancel", new JobAction.Cancel()));
+        var capture = job.CaptureCheckpoint();
+        var reopened = BulkExportJob.Reopen(jobId, capture.Head, capture.Bytes, ExportScope, Publication, [1, 2], BulkExportFormat.Csv, snapshot);
+        Assert.Equal(JobState.Canceled, reopened.Job!.Read().Receipt.State);
     }
 
     [Fact]
