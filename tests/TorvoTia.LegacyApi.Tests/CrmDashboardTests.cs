@@ -6,7 +6,7 @@ using static PackageParts;
 
 namespace TorvoTia.LegacyApi.Tests;
 
-/// <summary>Issue 12: the CRM timeline, duplicate, escalation, merge, queue and timing jobs.</summary>
+/// <summary>The CRM timeline, duplicate, escalation, merge, queue and timing jobs.</summary>
 public class CrmTests
 {
     static readonly DateTimeOffset T0 = new(2026, 3, 2, 8, 0, 0, TimeSpan.Zero);
@@ -254,7 +254,7 @@ public class CrmTests
     }
 }
 
-/// <summary>Issue 12: the dashboard catalog, draft, interaction, drill, pivot, export, tooltip and measure jobs.</summary>
+/// <summary>The dashboard catalog, draft, interaction, drill, pivot, export, tooltip and measure jobs.</summary>
 public class DashboardTests
 {
     static readonly DashboardMeasureDefinition Total = new("total", "v1", "crm", "m1", 10, "sum", 3, LegacyFieldType.Decimal,

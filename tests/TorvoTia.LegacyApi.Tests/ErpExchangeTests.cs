@@ -4,7 +4,7 @@ using static ExchangeOrders;
 
 namespace TorvoTia.LegacyApi.Tests;
 
-/// <summary>ERP, exchange and change-feed jobs of the Contracts library (issue 11).</summary>
+/// <summary>ERP, exchange and change-feed jobs of the Contracts library.</summary>
 public sealed class ErpExchangeTests
 {
     private static ExchangeReconciliationSnapshot Snapshot(ExchangePublicationPin pin, params ExchangeSourceDocument[] documents) =>

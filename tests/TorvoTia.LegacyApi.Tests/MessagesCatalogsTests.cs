@@ -7,7 +7,7 @@ using TorvoTia.LegacyApi.Contracts.Parity;
 
 namespace TorvoTia.LegacyApi.Tests;
 
-/// <summary>Messages, campaigns, reviews, parity and catalogs (issue 10).</summary>
+/// <summary>Messages, campaigns, reviews, parity and catalogs.</summary>
 public class MessagesCatalogsTests
 {
     static readonly DateTimeOffset T0 = new(2026, 12, 1, 10, 0, 0, TimeSpan.Zero);

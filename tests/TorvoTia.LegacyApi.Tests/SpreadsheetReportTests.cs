@@ -8,7 +8,7 @@ using static XlsxWorkbook;
 
 namespace TorvoTia.LegacyApi.Tests;
 
-/// <summary>Spreadsheet, report and bulk import/export jobs of the Contracts library (issue 7).</summary>
+/// <summary>Spreadsheet, report and bulk import/export jobs of the Contracts library.</summary>
 public sealed class SpreadsheetReportTests
 {
     // Class 10 "Order" in model context "ctx" at revision "r1": attribute 1 "Number" (text),
