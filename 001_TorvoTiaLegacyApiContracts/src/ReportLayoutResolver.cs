@@ -11,14 +11,14 @@ internal sealed class ReportLayoutResolver
     internal const int MaximumDepth = 16;
     private readonly string modelContext;
     private readonly string modelRevision;
-    private readonly Func<string, string, (ResolvedReportRevision Report, string Digest)?> findReport;
+    private readonly Func<string, string, (ResolvedReportRevision Report, string Path)?> findReport;
     private readonly Dictionary<(string Id, string Revision), Node> resolved = [];
     /// <summary>
     /// Holds only the keys on the chain now being resolved; a target found here would form a loop.
     /// </summary>
     private readonly HashSet<(string Id, string Revision)> active = [];
 
-    public ReportLayoutResolver(string modelContext, string modelRevision, Func<string, string, (ResolvedReportRevision Report, string Digest)?> findReport)
+    public ReportLayoutResolver(string modelContext, string modelRevision, Func<string, string, (ResolvedReportRevision Report, string Path)?> findReport)
     {
         this.modelContext = modelContext;
         this.modelRevision = modelRevision;
@@ -75,8 +75,8 @@ internal sealed class ReportLayoutResolver
                 }
             }
 
-            var key2 = new ReportRunRevision(modelContext, modelRevision, definition.Id, definition.Revision);
-            node = new Node(new ResolvedReportLayout(key2, report, placements.ToImmutable()), height);
+            var runRevision = new ReportRunRevision(modelContext, modelRevision, definition.Id, definition.Revision);
+            node = new Node(new ResolvedReportLayout(runRevision, report, placements.ToImmutable()), height);
             resolved.Add(key, node);
             return null;
         }
@@ -105,7 +105,7 @@ internal sealed class ReportLayoutResolver
         // child of height 5 reaches 16 and passes; height 6 reaches 17 and fails.
         if (depth == MaximumDepth || (resolved.TryGetValue(key, out var existing) && depth + 1 + existing.Height > MaximumDepth))
             return new ReportDefinitionDiagnostic(ReportDefinitionIssue.NestedReportDepthExceeded, path, target.ReportId);
-        return ResolveNode(resolvedTarget.Report, resolvedTarget.Digest, depth + 1, out child);
+        return ResolveNode(resolvedTarget.Report, resolvedTarget.Path, depth + 1, out child);
     }
 
     private sealed record Node(ResolvedReportLayout Layout, int Height);
