@@ -67,13 +67,13 @@ public static partial class RecordMutationReview
         if (current.Revision == original.Revision)
             return new RecordMutationConflictResult(null, new RecordMutationDiagnostic(
                 RecordMutationIssue.RecordRevisionUnchanged, "/current/revision"));
-        var (inputValues, inputValuesValid) = ExchangeFieldProjection.ReadRecordValues(
+        var (inputValues, _) = ExchangeFieldProjection.ReadRecordValues(
             original.Record,
             "/original/record/values");
         if (inputValues is null)
             return new RecordMutationConflictResult(null, new RecordMutationDiagnostic(
                 RecordMutationIssue.InvalidRead, "/original/record/values"));
-        var (freshValues, freshValuesValid) = ExchangeFieldProjection.ReadRecordValues(
+        var (freshValues, _) = ExchangeFieldProjection.ReadRecordValues(
             current.Record,
             "/current/record/values");
         if (freshValues is null)
