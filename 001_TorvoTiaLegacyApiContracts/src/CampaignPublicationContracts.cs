@@ -24,14 +24,13 @@ public sealed record CampaignPublicationPin(
 /// a recipient channel selector exactly resolved against the publication's
 /// supplied participant refs before the boundary reaches this contract
 /// (case/presence/compatibility authority belongs to the upstream channel
-/// identity contract per ADR-0007 §Normalization). Unresolved,
+/// identity contract). Unresolved,
 /// duplicate-after-normalisation, and otherwise ambiguous audience declarations
 /// reject closed before this seam is built — there is no declaration-order or
 /// first-match tie-break.
 /// </para>
 /// <para>
-/// <see cref="DestinationConflictPolicy"/> (control_prufung_poc_seams delta,
-/// ADR-0007 §11) is the closed-by-construction promotion of the old manifest
+/// <see cref="DestinationConflictPolicy"/> is the closed-by-construction promotion of the old manifest
 /// <c>unresolvedConflictPolicy</c> literal onto the modern side-effect seam:
 /// absent, the invariant's injective truth is that no channel's manifest
 /// original may also be that channel's destination — a colliding channel is a
@@ -63,8 +62,7 @@ public sealed record CampaignAudiencePublication(
 }
 
 /// <summary>
-/// The operator-declared unranked-destination-conflict policy
-/// (control_prufung_poc_seams delta, ADR-0007 §11).
+/// The operator-declared unranked-destination-conflict policy.
 /// </summary>
 /// <param name="PreferredRecipientKeys">
 /// The operator's ordered destination preference by recipient-key index:
