@@ -42,15 +42,15 @@ public static class CrmEscalationWorklist
         for (var index = 0; index < escalationPolicy.Levels.Length; index++)
         {
             var level = escalationPolicy.Levels[index];
-            var id = $"/escalationPolicy/levels/{index}";
+            var pointer = $"/escalationPolicy/levels/{index}";
             if (level is null || !OpaqueQueryToken.IsValid(level.LevelKey)
                 || level.DelayAfterSla is not { } delay || delay < TimeSpan.Zero
                 || level.Destination is not { } destination
                 || !OpaqueQueryToken.IsValid(destination.QueueKey)
                 || destination.AssigneeKey is not null && !OpaqueQueryToken.IsValid(destination.AssigneeKey))
-                return new CrmEscalationResult(null, new CrmTimingDiagnostic("INVALID_ESCALATION_LEVEL", id));
+                return new CrmEscalationResult(null, new CrmTimingDiagnostic("INVALID_ESCALATION_LEVEL", pointer));
             if (!levels.TryAdd(level.LevelKey, level))
-                return new CrmEscalationResult(null, new CrmTimingDiagnostic("AMBIGUOUS_ESCALATION_LEVEL", id));
+                return new CrmEscalationResult(null, new CrmTimingDiagnostic("AMBIGUOUS_ESCALATION_LEVEL", pointer));
         }
         if (cases.IsDefault)
             return new CrmEscalationResult(null, new CrmTimingDiagnostic("MISSING_ESCALATION_CASES", "/cases"));
@@ -125,14 +125,14 @@ public static class CrmEscalationWorklist
         for (var index = 0; index < acknowledgement.Entries.Length; index++)
         {
             var entry = acknowledgement.Entries[index];
-            var id = $"/acknowledgements/entries/{index}";
+            var pointer = $"/acknowledgements/entries/{index}";
             // Each entry must name a level in the policy and be no later than the window's
             // observation time.
             if (entry is null || !OpaqueQueryToken.IsValid(entry.LevelKey) || !levels.ContainsKey(entry.LevelKey)
                 || entry.AcknowledgedAt > acknowledgement.Window.ObservedAt)
-                return unavailable(sla, new("INVALID_ESCALATION_ACKNOWLEDGEMENT", id));
+                return unavailable(sla, new("INVALID_ESCALATION_ACKNOWLEDGEMENT", pointer));
             if (!acknowledged.TryAdd(entry.LevelKey, entry.AcknowledgedAt))
-                return unavailable(sla, new("AMBIGUOUS_ESCALATION_ACKNOWLEDGEMENT", id));
+                return unavailable(sla, new("AMBIGUOUS_ESCALATION_ACKNOWLEDGEMENT", pointer));
         }
 
         var items = new List<CrmEscalationWorkItem>();
@@ -142,7 +142,7 @@ public static class CrmEscalationWorklist
             // This is never null here, because every level without a delay was rejected while the
             // map was built.
             var delay = level.DelayAfterSla!.Value;
-            var hasAcknowledgement = acknowledged.TryGetValue(level.LevelKey, out var earlierAcknowledgedAt);
+            var hasAcknowledgement = acknowledged.TryGetValue(level.LevelKey, out var acknowledgedAt);
             // A level is due only once the case is overdue by at least that level's delay. An
             // acknowledgement for a level that is not yet due makes the whole case unavailable.
             if (sla.State == CrmSlaDeadlineState.Pending || sla.OverdueBy < delay)
@@ -155,24 +155,24 @@ public static class CrmEscalationWorklist
             // The trigger time is the SLA deadline moved forward by the level's delay on the
             // policy calendar, in the SLA's own basis. A non-null return is a diagnostic, not a
             // time.
-            var triggerAt = CrmTimingPreview.CalculateDeadline(sla.DueAt, new(sla.Basis, delay),
-                "/escalationPolicy/levels", policy.Calendar, calendarIssue, out var value);
-            if (triggerAt is not null)
-                return unavailable(sla, triggerAt);
+            var deadlineIssue = CrmTimingPreview.CalculateDeadline(sla.DueAt, new(sla.Basis, delay),
+                "/escalationPolicy/levels", policy.Calendar, calendarIssue, out var triggerAt);
+            if (deadlineIssue is not null)
+                return unavailable(sla, deadlineIssue);
             // An acknowledgement stamped before the trigger time cannot answer that level.
-            if (hasAcknowledgement && earlierAcknowledgedAt < value)
+            if (hasAcknowledgement && acknowledgedAt < triggerAt)
                 return unavailable(sla, new("ACKNOWLEDGEMENT_BEFORE_TRIGGER", "/acknowledgements/entries"));
             // A zero delay fires at the deadline itself and is reported as a deadline escalation.
             // Any positive delay counts as overdue.
             items.Add(new CrmEscalationWorkItem(
                 item.Input,
                 level.LevelKey,
-                value,
+                triggerAt,
                 delay == TimeSpan.Zero ? CrmEscalationReason.SlaDeadlineReached : CrmEscalationReason.SlaOverdueThresholdReached,
                 delay,
                 level.Destination,
                 hasAcknowledgement ? CrmEscalationAcknowledgementState.Acknowledged : CrmEscalationAcknowledgementState.Outstanding,
-                hasAcknowledgement ? earlierAcknowledgedAt : null));
+                hasAcknowledgement ? acknowledgedAt : null));
         }
         // Work items are published only after every level has passed. A case that turns
         // unavailable partway through leaves nothing in the worklist.
