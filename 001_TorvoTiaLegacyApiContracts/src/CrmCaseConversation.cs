@@ -51,15 +51,15 @@ public static class CrmCaseConversation
         for (int index = 0; index < threads.Length; index++)
         {
             CrmConversationThread? thread = threads[index];
-            string item = ItemPointer("/threads", index);
+            string threadPointer = ItemPointer("/threads", index);
             if (thread?.Reference is not { } threadReference || thread.Messages.IsDefault || !IsValidThread(threadReference))
-                return new(CrmConversationIssue.InvalidThread, item, null);
+                return new(CrmConversationIssue.InvalidThread, threadPointer, null);
             if (threadReference.Scope != scope)
-                return new(CrmConversationIssue.ScopeMismatch, item + "/reference/scope", null);
+                return new(CrmConversationIssue.ScopeMismatch, threadPointer + "/reference/scope", null);
             for (int messageIndex = 0; messageIndex < thread.Messages.Length; messageIndex++)
             {
                 CrmConversationMessageEvidence? evidence = thread.Messages[messageIndex];
-                string messagePointer = ItemPointer(item + "/messages", messageIndex);
+                string messagePointer = ItemPointer(threadPointer + "/messages", messageIndex);
                 if (evidence?.Event is not { } evidenceEvent || evidence.AttachmentKeys.IsDefault ||
                     !OpaqueQueryToken.IsValid(evidence.MessageId) || !CrmRecordTimeline.IsValidEvent(evidenceEvent))
                     return new(CrmConversationIssue.InvalidMessage, messagePointer, null);
@@ -139,20 +139,20 @@ public static class CrmCaseConversation
         for (int index = 0; index < attachments.Length; index++)
         {
             CrmConversationAttachmentBinding? binding = attachments[index];
-            string item = ItemPointer("/attachments", index);
+            string bindingPointer = ItemPointer("/attachments", index);
             if (binding?.Message is not { } message || binding.Attachment is not { } attachment ||
                 !IsValidMessageReference(message) || !OpaqueQueryToken.IsValid(attachment.Key) || !OpaqueQueryToken.IsValid(attachment.Revision))
-                return new(CrmConversationIssue.InvalidAttachment, item, null);
+                return new(CrmConversationIssue.InvalidAttachment, bindingPointer, null);
             if (message.Thread.Scope != scope)
-                return new(CrmConversationIssue.ScopeMismatch, item + "/message", null);
+                return new(CrmConversationIssue.ScopeMismatch, bindingPointer + "/message", null);
             if (!messages.TryGetValue(message, out BoundMessage? owner))
-                return new(CrmConversationIssue.MissingAttachmentMessage, item + "/message", null);
+                return new(CrmConversationIssue.MissingAttachmentMessage, bindingPointer + "/message", null);
             if (!owner.AttachmentKeys.Contains(attachment.Key))
-                return new(CrmConversationIssue.UndeclaredAttachment, item + "/attachment", null);
+                return new(CrmConversationIssue.UndeclaredAttachment, bindingPointer + "/attachment", null);
             // An identical repeated binding is accepted. Any difference in the attachment record,
             // such as its revision, is a conflict.
             if (!owner.Attachments.TryAdd(attachment.Key, attachment) && owner.Attachments[attachment.Key] != attachment)
-                return new(CrmConversationIssue.ConflictingAttachment, item + "/attachment/revision", null);
+                return new(CrmConversationIssue.ConflictingAttachment, bindingPointer + "/attachment/revision", null);
         }
         foreach (BoundMessage message in messages.Values)
         {
