@@ -118,8 +118,8 @@ public static class CampaignPreparation
         // history in time order.
         if (command.At < state.Transitions[^1].At) return Reject("LATE_PREPARATION_COMMAND", "/command/at");
 
-        var localStatus = state.Status;
-        if (localStatus == CampaignPreparationStatus.Cancelled)
+        var currentStatus = state.Status;
+        if (currentStatus == CampaignPreparationStatus.Cancelled)
             return Reject("PREPARATION_CANCELLED", "/state/status");
 
         // Evidence is accepted only for Preview and Resume, and PlannedFor only for Schedule.
@@ -132,12 +132,12 @@ public static class CampaignPreparation
         // since Cancelled was rejected above. Any other pairing yields null and is rejected.
         var nextStatus = command.Action switch
         {
-            CampaignPreparationAction.Preview => localStatus,
-            CampaignPreparationAction.Schedule when localStatus == CampaignPreparationStatus.Draft =>
+            CampaignPreparationAction.Preview => currentStatus,
+            CampaignPreparationAction.Schedule when currentStatus == CampaignPreparationStatus.Draft =>
                 CampaignPreparationStatus.Scheduled,
-            CampaignPreparationAction.Pause when localStatus == CampaignPreparationStatus.Scheduled =>
+            CampaignPreparationAction.Pause when currentStatus == CampaignPreparationStatus.Scheduled =>
                 CampaignPreparationStatus.Paused,
-            CampaignPreparationAction.Resume when localStatus == CampaignPreparationStatus.Paused =>
+            CampaignPreparationAction.Resume when currentStatus == CampaignPreparationStatus.Paused =>
                 CampaignPreparationStatus.Scheduled,
             CampaignPreparationAction.Cancel => CampaignPreparationStatus.Cancelled,
             _ => (CampaignPreparationStatus?)null
