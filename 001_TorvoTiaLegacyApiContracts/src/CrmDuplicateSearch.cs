@@ -32,18 +32,18 @@ public static class CrmDuplicateSearch
         CrmDuplicatePolicy policy,
         ImmutableArray<CrmDuplicateProjection> projections)
     {
-        if (scope is null || scope.ClassId == 0 || scope.Publication is not { } export
-            || !OpaqueQueryToken.IsValid(export.ModelContext) || !OpaqueQueryToken.IsValid(export.ModelRevision)
+        if (scope is null || scope.ClassId == 0 || scope.Publication is not { } publicationPin
+            || !OpaqueQueryToken.IsValid(publicationPin.ModelContext) || !OpaqueQueryToken.IsValid(publicationPin.ModelRevision)
             || !OpaqueQueryToken.IsValid(scope.RulesRevision) || !OpaqueQueryToken.IsValid(scope.SnapshotRevision))
         {
             return Reject(CrmDuplicateSearchIssue.InvalidScope);
         }
-        if (ExchangeFieldProjection.PublicationPin(publication) != export)
+        if (ExchangeFieldProjection.PublicationPin(publication) != publicationPin)
         {
             return Reject(CrmDuplicateSearchIssue.PublicationMismatch);
         }
 
-        if (policy is null || policy.Publication != export || policy.ClassId != scope.ClassId || policy.Revision != scope.RulesRevision)
+        if (policy is null || policy.Publication != publicationPin || policy.ClassId != scope.ClassId || policy.Revision != scope.RulesRevision)
         {
             return Reject(CrmDuplicateSearchIssue.PolicyMismatch);
         }
@@ -101,10 +101,10 @@ public static class CrmDuplicateSearch
         var records = new SortedDictionary<int, RecordEvidence>();
         // Sorting by record id lets the loop detect duplicate ids by comparing neighbours.
         CrmDuplicateProjection[] ordered = [.. projections.OrderBy(row => row.RecordId)];
-        for (var index2 = 0; index2 < ordered.Length; index2++)
+        for (var projectionIndex = 0; projectionIndex < ordered.Length; projectionIndex++)
         {
-            var projection = ordered[index2];
-            if (index2 + 1 < ordered.Length && projection.RecordId == ordered[index2 + 1].RecordId)
+            var projection = ordered[projectionIndex];
+            if (projectionIndex + 1 < ordered.Length && projection.RecordId == ordered[projectionIndex + 1].RecordId)
             {
                 return Reject(CrmDuplicateSearchIssue.AmbiguousRecordIdentity, projection.RecordId);
             }
