@@ -13,10 +13,9 @@ public static class AreaSetEditor
 {
     public static AreaSetDiagnostic Validate(PublishedFormCatalog? forms, PublishedMasterDetailBindings? publication, PublishedModelRevision? model, AreaSetKey? key, AreaSet? set)
     {
-        string? ignored;
         // The scope is checked against the publication first. The set itself is examined only once
         // the scope passes, so a scope problem hides any set problem.
-        return ValidateScope(forms, publication, model, key, out ignored) ?? ValidateSet(key, set);
+        return ValidateScope(forms, publication, model, key, out _) ?? ValidateSet(key, set);
     }
 
     public static AreaSelectionPlan Select(PublishedFormCatalog? forms, PublishedMasterDetailBindings? publication, PublishedModelRevision? model, AreaSet? set, MasterDetailSelection? master, AreaPolygonSelection? polygon, long selectionRevision)
