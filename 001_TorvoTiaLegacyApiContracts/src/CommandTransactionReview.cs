@@ -45,11 +45,11 @@ public static class CommandTransactionReview
             if (comparison is not null) return Invalid(comparison);
         }
 
-        bool firstCommits = first is not null && first.Outcome != CommandTransactionOutcome.Unknown;
-        bool repeatCommits = repeat is not null && repeat.Outcome != CommandTransactionOutcome.Unknown;
+        bool firstDecisive = first is not null && first.Outcome != CommandTransactionOutcome.Unknown;
+        bool repeatDecisive = repeat is not null && repeat.Outcome != CommandTransactionOutcome.Unknown;
         // The first decisive observation wins and the repeat is used only when the first is absent
         // or Unknown. Compare has already rejected any disagreement between the two.
-        Observation? proven = firstCommits ? first : repeatCommits ? repeat : null;
+        Observation? proven = firstDecisive ? first : repeatDecisive ? repeat : null;
         if (proven is null)
         {
             return new CommandTransactionReviewResult(
@@ -62,13 +62,13 @@ public static class CommandTransactionReview
         }
         return new CommandTransactionReviewResult(
             proven.Outcome,
-            proven.TransactionId ?? (repeatCommits ? repeat?.TransactionId : null),
+            proven.TransactionId ?? (repeatDecisive ? repeat?.TransactionId : null),
             proven.Outcome == CommandTransactionOutcome.Committed
                 ? proven.Steps
                 : ImmutableArray<CommandTransactionStepResult>.Empty,
             proven.FailurePointer,
             null,
-            firstCommits && repeatCommits && first!.TransactionId == repeat!.TransactionId);
+            firstDecisive && repeatDecisive && first!.TransactionId == repeat!.TransactionId);
     }
 
     private static (Observation? Observation, CommandTransactionDiagnostic? Diagnostic) Inspect(
