@@ -197,14 +197,14 @@ public sealed class CommittedChangeReplica
         // Kept in the same directory so the later Move is a rename within one volume.
         var name = Path.Combine(directory, ".committed-change-replica-" +
             Guid.NewGuid().ToString("N") + ".tmp");
-        var published = false;
+        var temporaryExists = false;
         try
         {
             using (var stream = new FileStream(
                 name, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
                 // True while a temporary file exists that the finally block must delete.
-                published = true;
+                temporaryExists = true;
                 stream.Write(Format);
                 stream.Write(replica.revision.ToByteArray());
                 JsonSerializer.Serialize(stream, state, Json);
@@ -215,12 +215,12 @@ public sealed class CommittedChangeReplica
             // temporary file is deleted.
             File.Move(name, Path.Combine(directory, CheckpointName), replace);
             // The temporary name no longer exists after the move, so nothing is left to delete.
-            published = false;
+            temporaryExists = false;
             return replica;
         }
         finally
         {
-            if (published)
+            if (temporaryExists)
                 File.Delete(name);
         }
     }
