@@ -188,23 +188,23 @@ public sealed class CommittedChangeReader
         var normalized = ImmutableArray.CreateBuilder<CommittedRecordChange>(page.Changes.Length);
         var cursor = page.FromPosition;
         for (var index = 0; index < page.Changes.Length; index++) {
-            var name = $"/page/changes/{index}";
+            var pointer = $"/page/changes/{index}";
             var change = page.Changes[index];
             if (change is not { Record.Id: not 0 } ||
                 !Enum.IsDefined(change.Kind) ||
                 CopyValues(change.Record.Values, fields) is not { } recordValues) {
-                return Reject("INVALID_COMMITTED_CHANGE", name);
+                return Reject("INVALID_COMMITTED_CHANGE", pointer);
             }
             // Each change must start where the previous one ended and end at a position never seen
             // before.
             if (!TryAdvancePosition(cursor, change.FromPosition, change.ToPosition, nextPositions)) {
-                return Reject("CHANGE_POSITION_MISMATCH", name);
+                return Reject("CHANGE_POSITION_MISMATCH", pointer);
             }
 
             if (change.Kind == CommittedRecordChangeKind.Delete) {
                 // A delete carries no cells and must remove an existing row.
                 if (recordValues.Count != 0 || !nextRows.Remove(change.Record.Id)) {
-                    return Reject("INVALID_COMMITTED_DELETION", name);
+                    return Reject("INVALID_COMMITTED_DELETION", pointer);
                 }
                 // This keeps the latest deletion position for the id, because a row can be
                 // recreated and deleted again.
@@ -221,7 +221,7 @@ public sealed class CommittedChangeReader
                 // A new or recreated row must carry every exchange field. Recreating a row clears
                 // its deletion marker.
                 if (recordValues.Count != fields.Count) {
-                    return Reject("INCOMPLETE_COMMITTED_RECORD", name);
+                    return Reject("INCOMPLETE_COMMITTED_RECORD", pointer);
                 }
                 nextRows.Add(change.Record.Id, change.Record with { Values = recordValues });
                 nextDeletions.Remove(change.Record.Id);
