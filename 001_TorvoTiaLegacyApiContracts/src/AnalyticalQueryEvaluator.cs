@@ -478,11 +478,11 @@ public static class AnalyticalQueryEvaluator
                     throw new Rejection(AnalyticalQueryIssue.InvalidQuery, path);
                 // A null test names its attribute directly. A comparison must name it through an
                 // operand slot and be a typed comparison.
-                if ((node.IsNullTest ? !node.TryGetAttributeId(out int nullAttribute)
-                    : !node.TryGetOperandSlotAttributeId(out nullAttribute)
+                if ((node.IsNullTest ? !node.TryGetAttributeId(out int attributeId)
+                    : !node.TryGetOperandSlotAttributeId(out attributeId)
                         || !node.IsTypedComparison))
                     throw new Rejection(AnalyticalQueryIssue.InvalidQuery, path);
-                if (!fieldsById.TryGetValue(nullAttribute, out ClassField? field))
+                if (!fieldsById.TryGetValue(attributeId, out ClassField? field))
                     throw new Rejection(
                         AnalyticalQueryIssue.FieldNotPublished, node.Attribute);
                 int slot = useField(field.Name);
