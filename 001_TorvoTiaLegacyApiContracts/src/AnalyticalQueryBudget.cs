@@ -10,7 +10,7 @@ public sealed record AnalyticalQueryBudget(
     /// All bounds are inclusive; elapsed time must be positive and at most thirty seconds.
     /// </summary>
     internal bool IsValid() =>
-        MaxDepth is >= 1 and <= 6 &&
+        MaxDepth is >= 1 and <= QueryCondition.MaxDepth &&
         MaxScannedRows is >= 1 and <= 100_000 &&
         MaxOutputRows is >= 1 and <= 5_000 &&
         MaxElapsed > TimeSpan.Zero &&

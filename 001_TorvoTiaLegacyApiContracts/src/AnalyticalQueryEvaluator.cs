@@ -363,7 +363,7 @@ public static class AnalyticalQueryEvaluator
                 || !QueryProjection.IsValid(query.GroupBy)
                 || query.GroupBy?.Count > 8 || !QueryOrdering.IsValid(query.OrderBy)
                 || query.Measures is { } measures && (
-                    measures.Count is < 1 or > 8 || Enumerable.Any(
+                    measures.Count is < 1 or > QueryAggregate.MaxTerms || Enumerable.Any(
                         measures, term => term is null || !term.IsValid())
                     || measures.Distinct().Count() != measures.Count))
                 throw new Rejection(AnalyticalQueryIssue.InvalidQuery);
@@ -445,7 +445,7 @@ public static class AnalyticalQueryEvaluator
                     throw new Rejection(AnalyticalQueryIssue.InvalidParameter);
             // At most 16 condition nodes in the whole tree. A group with more terms than nodes
             // left is rejected before its terms are bound.
-            int remaining = 16;
+            int remaining = QueryCondition.MaxNodes;
             HashSet<string> used = new(StringComparer.Ordinal);
             Func<Cell[], bool?>? predicate = query.Where is { } condition
                 ? Bind(condition, "", 1) : null;
