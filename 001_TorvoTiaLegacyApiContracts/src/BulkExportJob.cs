@@ -206,8 +206,8 @@ public sealed partial class BulkExportJob
 
         var outputFields = new ClassField[attributeIds.Length];
         var names = new Dictionary<string, int>(outputFields.Length, StringComparer.Ordinal);
-        // Despite its name, this total also collects cell text in the row loop below.
-        var headerCharacters = 0;
+        // Counts the header names here and every text cell in the row loop below.
+        var totalCharacters = 0;
         for (var index = 0; index < outputFields.Length; ++index)
         {
             if (!identifiers.TryGetValue(attributeIds[index], out var field) ||
@@ -216,7 +216,7 @@ public sealed partial class BulkExportJob
                 return Reject("INVALID_PROJECTED_FIELD", $"/attributeIds/{index}");
             outputFields[index] = field;
             names.Add(field.Name, index);
-            headerCharacters += field.Name.Length;
+            totalCharacters += field.Name.Length;
         }
 
         // The digest covers the request shape and then every selected row, one JSON line each,
@@ -251,7 +251,7 @@ public sealed partial class BulkExportJob
                     return Reject("AMBIGUOUS_PROJECTED_VALUE", CellPointer(rowIndex, fieldIndex));
                 if (value.GetString() is { } text)
                 {
-                    var textCode = CountText(text, ref headerCharacters);
+                    var textCode = CountText(text, ref totalCharacters);
                     if (textCode != null)
                         return Reject(textCode, CellPointer(rowIndex, fieldIndex));
                 }
@@ -527,21 +527,21 @@ public sealed partial class BulkExportJob
         }
         // GetBuffer avoids a copy. The length is at most MaxJournalBytes, so the cast fits.
         var journal = buffer.GetBuffer().AsSpan(0, (int)buffer.Length);
-        var publication = artifact is null
+        var artifactBytes = artifact is null
             ? ReadOnlySpan<byte>.Empty : artifact.Content.AsSpan();
-        if (publication.Length > MaxCheckpointBytes - CheckpointHeaderSize - journal.Length)
+        if (artifactBytes.Length > MaxCheckpointBytes - CheckpointHeaderSize - journal.Length)
             return CheckpointLimit();
 
         // Layout: "BEX1", then the journal length as a big-endian int32, the journal, and the
         // artifact bytes. A 1,000-byte journal with a 5,000-byte artifact gives 6,008 bytes, and
         // the artifact starts at offset 1,008.
         var checkpoint = new byte[CheckpointHeaderSize + journal.Length +
-            publication.Length];
+            artifactBytes.Length];
         CheckpointVersion.CopyTo(checkpoint);
         BinaryPrimitives.WriteInt32BigEndian(
             checkpoint.AsSpan(CheckpointVersion.Length), journal.Length);
         journal.CopyTo(checkpoint.AsSpan(CheckpointHeaderSize));
-        publication.CopyTo(
+        artifactBytes.CopyTo(
             checkpoint.AsSpan(CheckpointHeaderSize + journal.Length));
         // The head hashes only the journal. On reopen, the artifact bytes are checked against the
         // length and hash recorded in the journal's result. The head revision is the entry count.
@@ -633,7 +633,7 @@ public sealed partial class BulkExportJob
         JobReceipt receipt, ImmutableList<JobJournalEntry> entries,
         CancellationToken cancellation)
     {
-        var invalid = false;
+        var rowErrorsRecorded = false;
         foreach (var entry in entries)
         {
             cancellation.ThrowIfCancellationRequested();
@@ -648,7 +648,7 @@ public sealed partial class BulkExportJob
                 {
                     var from = advance.Outcome.From.Position;
                     var through = advance.Outcome.Through.Position;
-                    if (invalid || through - from > MaxRowsPerStep ||
+                    if (rowErrorsRecorded || through - from > MaxRowsPerStep ||
                         advance.Outcome.Through != CheckpointAt(receipt, through) ||
                         !advance.Outcome.RowErrors.SequenceEqual(
                             ValidateRows((int)from, (int)through,
@@ -656,7 +656,7 @@ public sealed partial class BulkExportJob
                         return false;
                     // This mirrors Advance: once a batch records errors, no later advance may
                     // follow.
-                    invalid = !advance.Outcome.RowErrors.IsEmpty;
+                    rowErrorsRecorded = !advance.Outcome.RowErrors.IsEmpty;
                     break;
                 }
                 case JobAction.Finish
