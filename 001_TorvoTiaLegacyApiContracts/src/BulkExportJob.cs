@@ -738,11 +738,10 @@ public sealed partial class BulkExportJob
                 code = "INVALID_PROJECTED_VALUE";
             else
             {
-                var typedValue = value;
                 // The spreadsheet check runs only on values that already match kind and
                 // nullability. Its issue code gets the "XLSX_" prefix.
                 if (_format == BulkExportFormat.Xlsx &&
-                    XlsxExport.CheckExactValue(field, typedValue) is { } issue)
+                    XlsxExport.CheckExactValue(field, value) is { } issue)
                     code = "XLSX_" + issue;
                 else
                     code = null;
