@@ -292,7 +292,7 @@ public sealed class BulkImportPreflight
     /// The cap equals MaxRows, and every reference must carry an evidence digest.
     /// </summary>
     static bool ValidReferences(ImmutableArray<BulkImportRowReference> rows) =>
-        !rows.IsDefaultOrEmpty && rows.Length <= 100_000 &&
+        !rows.IsDefaultOrEmpty && rows.Length <= MaxRows &&
         rows.All(row => row is not null && IsSha256(row.EvidenceSha256));
 
     /// <summary>
@@ -348,7 +348,7 @@ public sealed class BulkImportPreflight
                 // A workbook mapping must not also list named columns. It allows at most 256
                 // columns and must name the pin's model and class.
                 if (request is null || !mapping.Columns.IsDefaultOrEmpty ||
-                    (!request.Columns.IsDefault && request.Columns.Length > 256) ||
+                    (!request.Columns.IsDefault && request.Columns.Length > MaxColumns) ||
                     request.ModelContext != pin.ModelContext || request.ModelRevision != pin.ModelRevision ||
                     request.ClassId != pin.ClassId)
                     return new(null, new("INVALID_WORKBOOK_MAPPING", null, null, null, null));
