@@ -796,8 +796,8 @@ public sealed class BulkImportPreflight
             CheckCoverage(rows.Count + 1, columns.Length);
             // One trailing '\r' is dropped from each line, and a final newline adds no row. A
             // blank line inside the text fails to parse and is rejected as malformed.
-            int break_ = text.IndexOf('\n', start);
-            int end = break_ < 0 ? text.Length : break_;
+            int lineBreak = text.IndexOf('\n', start);
+            int end = lineBreak < 0 ? text.Length : lineBreak;
             int length = end - start;
             if (length > 0 && text[end - 1] == '\r') length--;
             if (length > MaxRecordCharacters) throw new SourceException(
