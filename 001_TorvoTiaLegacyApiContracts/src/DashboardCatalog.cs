@@ -408,9 +408,9 @@ public sealed class DashboardCatalog
         }
 
         var modelIssues = new List<PublishedModelCompatibilityIssue>();
-        var model_ = PublishedModelCompatibilityAnalyzer.IndexModel(model,
+        var modelIndex = PublishedModelCompatibilityAnalyzer.IndexModel(model,
             PublishedModelEvidenceSource.CurrentModel, modelIssues);
-        if (model_ is null)
+        if (modelIndex is null)
         {
             return new(null, new(DashboardCatalogIssue.InvalidPublication, "")
             {
@@ -420,11 +420,11 @@ public sealed class DashboardCatalog
 
         // The loop iterates a copy of the entries so it can write back into Classes. Each class
         // with References has them replaced by an ImmutableArray.
-        foreach (var (id, class_) in model_.Classes.ToArray())
+        foreach (var (id, classModel) in modelIndex.Classes.ToArray())
         {
-            if (class_.References is { } references)
+            if (classModel.References is { } references)
             {
-                model_.Classes[id] = class_ with
+                modelIndex.Classes[id] = classModel with
                 {
                     References = references.ToImmutableArray(),
                 };
@@ -442,7 +442,7 @@ public sealed class DashboardCatalog
         {
             var path = Item("/measures", index);
             var bound = DashboardMeasure.Bind(snapshot.Measures[index],
-                publication, model_);
+                publication, modelIndex);
             // The measure's own pointer is appended to its entry path, for example "/measures/2"
             // followed by the inner pointer.
             if (bound.Measure is not { } measure)
@@ -486,11 +486,11 @@ public sealed class DashboardCatalog
                     panel.Id));
             }
 
-            var viewDiagnostic = ResolvePanel(panel, path, palette, publication, model_,
+            var panelDiagnostic = ResolvePanel(panel, path, palette, publication, modelIndex,
                 publishedMeasures, out var resolved);
-            if (viewDiagnostic is not null)
+            if (panelDiagnostic is not null)
             {
-                return new(null, viewDiagnostic);
+                return new(null, panelDiagnostic);
             }
 
             revisions.Add(panelIdentity, resolved);
@@ -501,7 +501,7 @@ public sealed class DashboardCatalog
         // what keeps Export and OpenDraft usable afterwards.
         return new(new DashboardCatalog(snapshot.ModelContext, snapshot.ModelRevision,
             snapshot.Palette, document.Clone(), panels.MoveToImmutable(), revisions,
-            publication, model_, palette, publishedMeasures), null);
+            publication, modelIndex, palette, publishedMeasures), null);
     }
 
     /// <summary>
