@@ -308,12 +308,12 @@ public sealed class DashboardCatalog
             }
 
             // The class is inferred only when all attribute and measure bindings agree on one
-            // class. The (int?) cast lets ?? fall back to the measure's class when a binding has
-            // no attribute. Take(2) is enough to tell one class from several: bindings on classes
+            // class. ?? falls back to the measure's class when a binding has no attribute.
+            // Take(2) is enough to tell one class from several: bindings on classes
             // 7 and 7 give [7]; on 7 and 9 they give [7, 9] and fail; with no class-bearing
             // bindings the result is [] and also fails.
             int[] referenced = element.Bindings
-                .Select(binding => (int?)binding.Attribute?.ClassId ??
+                .Select(binding => binding.Attribute?.ClassId ??
                     binding.Measure?.Definition.ClassId)
                 .OfType<int>()
                 .Distinct()
