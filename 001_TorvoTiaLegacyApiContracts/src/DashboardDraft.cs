@@ -6,11 +6,10 @@ using System.Text.Json.Nodes;
 namespace TorvoTia.LegacyApi.Contracts;
 
 /// <summary>
-/// Capability for Presentation #9 Slice 5B and 5C.
 /// An immutable, nonsecret dashboard revision for sole-author edits.
 /// A failed edit leaves the receiver valid; a successful edit returns a new draft.
 /// Exports write only the complete revision and its context; they never publish,
-/// request access, or alter execution results. Slice 5C path move uses this same draft.
+/// request access, or alter execution results.
 /// </summary>
 public sealed class DashboardDraft
 {
@@ -570,7 +569,7 @@ public sealed class DashboardDraft
     /// Root and element fields remain the authored documents; bindings, filters,
     /// settings, and drill levels reflect this revision. The response shape is identical
     /// for a selected panel and an intent-draft portability package.
-    /// Slice 8A may call this as one committed transaction; it never suspends here.
+    /// It never suspends, so a caller may run it as one committed transaction.
     /// </summary>
     public JsonElement Export()
     {
