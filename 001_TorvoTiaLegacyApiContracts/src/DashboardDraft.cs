@@ -531,10 +531,10 @@ public sealed class DashboardDraft
         // Edges hold the resolved target element, so those pointing at it are refreshed to the
         // updated copy. Source references are left as they are.
         var updatedInteractionEdges = Panel.InteractionEdges.ToBuilder();
-        for (var index2 = 0; index2 < updatedInteractionEdges.Count; index2++)
+        for (var edgeIndex = 0; edgeIndex < updatedInteractionEdges.Count; edgeIndex++)
         {
-            if (updatedInteractionEdges[index2].Target.Id == updated.Id)
-                updatedInteractionEdges[index2] = updatedInteractionEdges[index2] with
+            if (updatedInteractionEdges[edgeIndex].Target.Id == updated.Id)
+                updatedInteractionEdges[edgeIndex] = updatedInteractionEdges[edgeIndex] with
                 {
                     Target = updated
                 };
