@@ -135,7 +135,7 @@ internal static class DashboardElementXlsxExport
 
     // Series without points produce a row only when no chart is bound.
     var rows = ReadRows(observed.Series, columnBySlot, columns.Count, chart == null);
-    var result2 = XlsxExport.WriteBoundSheet(
+    var workbook = XlsxExport.WriteBoundSheet(
       "Data",
       columns,
       rows,
@@ -143,9 +143,9 @@ internal static class DashboardElementXlsxExport
       maxDataRowsPerSheet,
       false);
 
-    return result2.Diagnostic is null
+    return workbook.Diagnostic is null
       ? new DashboardElementXlsxResult(
-        result2.Xlsx,
+        workbook.Xlsx,
         null)
       : new DashboardElementXlsxResult(
         null,
@@ -153,7 +153,7 @@ internal static class DashboardElementXlsxExport
           DashboardElementXlsxIssue.WorkbookRejected,
           "/result",
           null,
-          result2.Diagnostic));
+          workbook.Diagnostic));
   }
 
   private static DashboardElementXlsxDiagnostic? BindChart(
