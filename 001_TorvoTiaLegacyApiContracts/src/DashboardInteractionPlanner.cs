@@ -88,7 +88,7 @@ public sealed class DashboardInteractionPlanner
         DashboardResult result,
         string elementId,
         DashboardElementXlsxChart? chart,
-        int maxDataRowsPerSheet = 1048575)
+        int maxDataRowsPerSheet = XlsxExport.MaxDataRows)
         => DashboardElementXlsxExport.Write(this, expected, result, elementId, chart, maxDataRowsPerSheet);
 
     public DashboardDrillDownPlanning PlanDrillDown(DashboardResultScope current, DashboardDrillDownSelection selection)
