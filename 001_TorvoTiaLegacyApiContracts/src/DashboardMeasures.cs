@@ -22,7 +22,7 @@ public sealed class DashboardMeasure
 
     /// <summary>Binds a definition to a publication, or returns an exact diagnostic.</summary>
     public static DashboardMeasureBinding Bind(DashboardMeasureDefinition definition, SavedFilterPublication publication) =>
-        Bind(definition, publication, (PublishedModelCompatibilityAnalyzer.ModelIndex?)null);
+        Bind(definition, publication, null);
 
     internal static DashboardMeasureBinding Bind(
         DashboardMeasureDefinition definition,
