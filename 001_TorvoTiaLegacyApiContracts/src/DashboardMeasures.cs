@@ -141,7 +141,6 @@ public sealed class DashboardMeasure
 
         // Every observation is compared with the validated provider result, not with the previous
         // observation. The first disagreement is reported with its index.
-        var first = providerResult;
         for (var index = 0; index < observations.Count; index++)
         {
             var observation = observations[index];
@@ -163,7 +162,7 @@ public sealed class DashboardMeasure
                 return scopeDiagnostic with { ObservationIndex = index };
             }
 
-            if (result.SelectedRowCount != first.SelectedRowCount)
+            if (result.SelectedRowCount != providerResult.SelectedRowCount)
             {
                 return new DashboardMeasureDiagnostic(
                     DashboardMeasureIssue.RowCountMismatch,
@@ -173,7 +172,7 @@ public sealed class DashboardMeasure
 
             // ValidateInScope has already rejected a missing Value for both the provider result
             // and this observation, so both null-forgiving reads hold here.
-            if (!SameValue(first.Value!.Value, result.Value!.Value))
+            if (!SameValue(providerResult.Value!.Value, result.Value!.Value))
             {
                 return new DashboardMeasureDiagnostic(
                     DashboardMeasureIssue.ValueMismatch,
