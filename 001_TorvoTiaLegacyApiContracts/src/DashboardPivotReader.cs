@@ -135,13 +135,13 @@ internal static class DashboardPivotReader
 
     // Rows are already sorted by the dictionary. Each row's cells are re-keyed to the sorted
     // column positions.
-    var cells = cellsByRow.Select(row => new DashboardPivotRow(row.Key, row.Value.ToImmutableSortedDictionary(cell => columns[cell.Key], cell => cell.Value))).ToImmutableArray();
+    var pivotRows = cellsByRow.Select(row => new DashboardPivotRow(row.Key, row.Value.ToImmutableSortedDictionary(cell => columns[cell.Key], cell => cell.Value))).ToImmutableArray();
 
-    var rows = rowSlots.Select(DescribeAxisSlot).ToImmutableArray();
-    var columnsDescription = columnSlots.Select(DescribeAxisSlot).ToImmutableArray();
+    var rowAxisSlots = rowSlots.Select(DescribeAxisSlot).ToImmutableArray();
+    var columnAxisSlots = columnSlots.Select(DescribeAxisSlot).ToImmutableArray();
     var measures = measureSlots.Select(DescribeMeasureSlot).ToImmutableArray();
-    var table = new DashboardPivotTable(expected, element.Id, rows, columnsDescription,
-                                       measures, columnBuilder.MoveToImmutable(), cells);
+    var table = new DashboardPivotTable(expected, element.Id, rowAxisSlots, columnAxisSlots,
+                                       measures, columnBuilder.MoveToImmutable(), pivotRows);
     return new DashboardPivotRead(table, null);
   }
 
