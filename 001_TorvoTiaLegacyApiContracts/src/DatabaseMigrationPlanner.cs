@@ -16,10 +16,10 @@ public static class DatabaseMigrationPlanner
     {
         if (left is not { } leftId) return right is null ? 0 : -1;
         if (right is not { } rightId) return 1;
-        int value = leftId.Kind.CompareTo(rightId.Kind);
-        if (value == 0) value = leftId.ClassId.CompareTo(rightId.ClassId);
-        if (value == 0) value = leftId.RecordId.CompareTo(rightId.RecordId);
-        return value != 0 ? value : StringComparer.Ordinal.Compare(leftId.FileId, rightId.FileId);
+        int comparison = leftId.Kind.CompareTo(rightId.Kind);
+        if (comparison == 0) comparison = leftId.ClassId.CompareTo(rightId.ClassId);
+        if (comparison == 0) comparison = leftId.RecordId.CompareTo(rightId.RecordId);
+        return comparison != 0 ? comparison : StringComparer.Ordinal.Compare(leftId.FileId, rightId.FileId);
     });
 
     public static DatabaseMigrationPlanReview Review(
@@ -106,7 +106,7 @@ public static class DatabaseMigrationPlanner
         // or field list counts as zero.
         if (identities.Count > MaxDeclarationsPerList || links.Count > MaxDeclarationsPerList ||
             publication.Model?.Classes is { } schemaClasses && (schemaClasses.Count > MaxDeclarationsPerList ||
-                schemaClasses.Sum(model => (long?)model?.Fields?.Count ?? 0L) > MaxPublishedFields))
+                schemaClasses.Sum(schemaClass => (long?)schemaClass?.Fields?.Count ?? 0L) > MaxPublishedFields))
         {
             issues.Add(new(DatabaseMigrationIssueCode.DeclarationLimitExceeded, side));
             return null;
