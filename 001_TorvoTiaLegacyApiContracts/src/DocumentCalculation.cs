@@ -87,7 +87,7 @@ public static class ErpQuotationCalculation
             return Reject(ErpQuotationIssue.MissingEvidence, "/item");
         if (item.Scope != scope || item.Record.Id != scope.ItemId)
             return Reject(ErpQuotationIssue.ScopeMismatch, "/item");
-        if (!ReadField(values, priceName, out var amount) || !ExactDecimal.TryRead(amount, out var price) || price.Sign < 0)
+        if (!ReadField(values, priceName, out var priceValue) || !ExactDecimal.TryRead(priceValue, out var price) || price.Sign < 0)
             return Reject(ErpQuotationIssue.InvalidItem, "/item/price");
         if (!ReadField(values, unitName, out var unit) || !OpaqueQueryToken.IsValid(unit.GetString()))
             return Reject(ErpQuotationIssue.InvalidItem, "/item/unit");
@@ -111,14 +111,14 @@ public static class ErpQuotationCalculation
         // The product's scale is the sum of the operand scales, e.g. 12.50 × 1.5 gives coefficient
         // 18750 at scale 3, which is 18.750. Both operands are non-negative here, so the product
         // never is negative.
-        var document = price.Multiply(lineQuantity);
-        var documentRounded = document.Round(lineScale, rounding);
+        var subtotal = price.Multiply(lineQuantity);
+        var roundedTotal = subtotal.Round(lineScale, rounding);
         // For example, on hand 10, reserved 4 and quantity 8 give available 6 and shortage 2.
         // Over-reservation yields 0 available, not a negative amount.
         var available = onHand.Subtract(reserved).FloorAtZero();
         var shortage = lineQuantity.Subtract(available).FloorAtZero();
         return new ErpQuotationCalculationResult(new ErpQuotationResult(scope, policy, line,
-            new ErpQuotationPrice(amount, document.ToValue(), documentRounded.ToValue()),
+            new ErpQuotationPrice(priceValue, subtotal.ToValue(), roundedTotal.ToValue()),
             new ErpQuotationAvailability(stock.Quantity, stock.SourceKey, reservations.Quantity,
                 reservations.SourceKey, available.ToValue(), shortage.ToValue(), shortage.Sign == 0)), null);
     }
