@@ -266,11 +266,11 @@ public sealed class ErpDocumentReader
 			Link(line, profile.LineParentAttributeId, header.Id) is not { } parent)
 			return null;
 		ClassField? lineOrganization = null;
-		if (profile.LineOrganizationAttributeId is { } organizationId)
+		if (profile.LineOrganizationAttributeId is { } organizationAttributeId)
 		{
-			lineOrganization = Link(line, organizationId, profile.OrganizationClassId);
+			lineOrganization = Link(line, organizationAttributeId, profile.OrganizationClassId);
 			// The line's organization link must be a different attribute from its parent link.
-			if (lineOrganization is null || organizationId == profile.LineParentAttributeId)
+			if (lineOrganization is null || organizationAttributeId == profile.LineParentAttributeId)
 				return null;
 		}
 		// MoveToImmutable requires the count to equal the capacity, which holds because every term
@@ -336,17 +336,17 @@ public sealed class ErpDocumentReader
 			span = span[1..];
 		var point = span.IndexOf('.');
 		var integer = (point < 0 ? span : span[..point]).TrimStart('0');
-		var scale = point < 0 ? [] : span[(point + 1)..].TrimEnd('0');
+		var fraction = point < 0 ? [] : span[(point + 1)..].TrimEnd('0');
 		// Zero has no sign, so negative zero also maps to "0".
-		if (integer.IsEmpty && scale.IsEmpty)
+		if (integer.IsEmpty && fraction.IsEmpty)
 			return LegacyValue.FromText("0");
 		if (integer.IsEmpty)
 			integer = "0".AsSpan();
 		return LegacyValue.FromText(string.Concat(
 			negative ? "-".AsSpan() : "".AsSpan(),
 			integer,
-			scale.IsEmpty ? "".AsSpan() : ".".AsSpan(),
-			scale));
+			fraction.IsEmpty ? "".AsSpan() : ".".AsSpan(),
+			fraction));
 	}
 
 	private static ErpDocumentReadResult Reject(
