@@ -25,9 +25,9 @@ public static class ErpDocumentSettlement {
             return Reject(ErpSettlementIssue.InvalidAmount, "/cut/amountDue");
         }
 
-        if (publication is not { Model.Model: { } revision, Profile: { } profile }
+        if (publication is not { Model.Model: { } publishedModel, Profile: { } profile }
             || publication.Model.ModelContext != scope.ModelContext
-            || revision.ModelRevision != scope.ModelRevision
+            || publishedModel.ModelRevision != scope.ModelRevision
             || profile.Id != scope.ProfileId || profile.Revision != scope.ProfileRevision
             || profile.HeaderClassId != scope.HeaderClassId)
         {
@@ -37,7 +37,7 @@ public static class ErpDocumentSettlement {
         // The collected compatibility issues are not used; only a null index or a missing class
         // rejects.
         var model = PublishedModelCompatibilityAnalyzer.IndexModel(
-            revision, PublishedModelEvidenceSource.CurrentModel, new List<PublishedModelCompatibilityIssue>());
+            publishedModel, PublishedModelEvidenceSource.CurrentModel, new List<PublishedModelCompatibilityIssue>());
         if (model is null || !model.Classes.ContainsKey(scope.HeaderClassId)
             || !model.Classes.ContainsKey(profile.OrganizationClassId))
         {
@@ -217,9 +217,9 @@ public static class ErpDocumentSettlement {
         for (var index = 0; index < cut.Allocations.Length; index++) {
             var pin = cut.Allocations[index];
             var path = Indexed("/cut/allocations", index);
-            var payment = PaymentIdentity(pin.Receipt.Reference.Document);
-            var key = new AllocationKey(payment, pin.Id);
-            var paymentResult = payments[payment];
+            var paymentKey = PaymentIdentity(pin.Receipt.Reference.Document);
+            var key = new AllocationKey(paymentKey, pin.Id);
+            var payment = payments[paymentKey];
             var status = ErpSettlementAllocationStatus.Unconfirmed;
             ErpPostingReceiptOutcome? outcome = outcomes.TryGetValue(ReceiptIdentity(pin.Receipt), out var found)
                 ? found
@@ -238,12 +238,12 @@ public static class ErpDocumentSettlement {
                 else if (outcome == ErpPostingReceiptOutcome.Completed) {
                     if (pin.ReversesAllocationId is null) {
                         status = ErpSettlementAllocationStatus.Applied;
-                        paymentResult.Applied = paymentResult.Applied.Add(amount);
+                        payment.Applied = payment.Applied.Add(amount);
                     }
                     else {
                         // The first pass only admits a reversal whose target appears earlier in
                         // the cut, so the target's resolution is always already in the map.
-                        var target = applied[new AllocationKey(payment, pin.ReversesAllocationId)];
+                        var target = applied[new AllocationKey(paymentKey, pin.ReversesAllocationId)];
                         if (target.Status == ErpSettlementAllocationStatus.NotApplied) {
                             return Reject(
                                 ErpSettlementIssue.ContradictoryReversal,
@@ -263,7 +263,7 @@ public static class ErpDocumentSettlement {
                             }
                             target.Unreversed = remaining;
                             status = ErpSettlementAllocationStatus.Reversed;
-                            paymentResult.Applied = paymentResult.Applied.Subtract(amount);
+                            payment.Applied = payment.Applied.Subtract(amount);
                         }
                     }
                 }
@@ -274,7 +274,7 @@ public static class ErpDocumentSettlement {
             // The stored amount is the unreversed balance a later reversal draws on. Reversal
             // entries never become targets.
             applied.Add(key, new Resolution(status, amount));
-            paymentResult.Allocations.Add(new ErpSettlementAllocationResult(pin, status, outcome, wireAmount));
+            payment.Allocations.Add(new ErpSettlementAllocationResult(pin, status, outcome, wireAmount));
         }
 
         var credited = default(AnalyticalNumber);
