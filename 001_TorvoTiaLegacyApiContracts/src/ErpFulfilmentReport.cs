@@ -127,17 +127,17 @@ public static partial class ErpFulfilmentReport
                 LegacyRecord line = document.Lines[index];
                 string path = At(linesPath + "/lines", index);
                 // Never let distinct roles evaluate as a predecessor-null join.
-                long? lineOrder = header ? orderOnHeader : line.Values[binding.OriginalDocument.Name].GetInteger();
+                long? referencedOrderId = header ? orderOnHeader : line.Values[binding.OriginalDocument.Name].GetInteger();
                 // The order reference and the order-line reference must both be present. A line id
                 // may appear only once per line class across the order and all documents, so a
                 // repeated line is ambiguous and not counted twice.
-                if (!lineOrder.HasValue || !line.Values[binding.OriginalLine.Name].GetInteger().HasValue || !lineClasses.Add((lineClassId, line.Id))) return Reject(ErpFulfilmentIssue.AmbiguousLineage, path);
+                if (!referencedOrderId.HasValue || !line.Values[binding.OriginalLine.Name].GetInteger().HasValue || !lineClasses.Add((lineClassId, line.Id))) return Reject(ErpFulfilmentIssue.AmbiguousLineage, path);
                 lines.TryGetValue((int)line.Values[binding.OriginalLine.Name].GetInteger()!, out LineTotals? totals);
                 // Reject when membership and line match disagree: the line names this order but
                 // its order line is unknown, or it names another order yet its line id matches one
                 // of this order's lines. Only lines that agree on both are counted; the rest are
                 // skipped.
-                if (lineOrder != order.Header.Id != (totals is null)) return Reject(ErpFulfilmentIssue.AmbiguousLineage, path);
+                if (referencedOrderId != order.Header.Id != (totals is null)) return Reject(ErpFulfilmentIssue.AmbiguousLineage, path);
                 if (totals is null) continue;
                 matchedOrderLine = true;
                 if (!ReadQuantity(line, binding.Line.Quantity, out AnalyticalNumber quantity)) return Reject(ErpFulfilmentIssue.InvalidQuantity, path);
@@ -184,7 +184,7 @@ public static partial class ErpFulfilmentReport
     private static bool MatchesPublication(
         ErpDocumentReader reader, ErpFulfilmentDocumentProfile profile,
         DocumentBinding binding, ErpFulfilmentDocumentProfile orderProfile,
-        PublishedModelCompatibilityAnalyzer.ModelIndex originalModel,
+        PublishedModelCompatibilityAnalyzer.ModelIndex originalIndex,
         Dictionary<SavedFilterPublication, PublishedModelCompatibilityAnalyzer.ModelIndex> indexes,
         Dictionary<ErpFulfilmentDocumentProfile, ErpDocumentProfile> usedProfiles)
     {
@@ -196,7 +196,7 @@ public static partial class ErpFulfilmentReport
         }
         // The original model already produced this binding. Any other model must bind the same
         // roles to equal fields, or field names read later would not mean the same thing.
-        if (!ReferenceEquals(index, originalModel) && BindDocument(index, binding.Roles, orderProfile) != binding) return false;
+        if (!ReferenceEquals(index, originalIndex) && BindDocument(index, binding.Roles, orderProfile) != binding) return false;
         ErpDocumentProfile effective = publication.Profile;
         // All observations of one fulfilment profile must carry an equivalent document profile.
         // The first one seen sets the reference.
