@@ -31,8 +31,8 @@ public static class ErpPostingReconciliation
 
         // The published model and profile must be exactly the ones the selected document's scope
         // names.
-        if (publication is not { Model: { Model: { } model } model_pin, Profile: { } profile } ||
-            model_pin.ModelContext != scope.ModelContext ||
+        if (publication is not { Model: { Model: { } model } modelPublication, Profile: { } profile } ||
+            modelPublication.ModelContext != scope.ModelContext ||
             model.ModelRevision != scope.ModelRevision || profile.Id != scope.ProfileId ||
             profile.Revision != scope.ProfileRevision || profile.HeaderClassId != scope.HeaderClassId)
             return Reject(ErpPostingIssue.PublicationMismatch, "/publication");
@@ -44,24 +44,24 @@ public static class ErpPostingReconciliation
             return Reject(ErpPostingIssue.InvalidPublication, "/publication/model");
         if (declaration is null || declaration.Balances.IsDefaultOrEmpty)
             return Reject(ErpPostingIssue.IncompleteEvidence, "/declaration/balances");
-        if (CompareDocuments(document, declaration.Document) is { } declared_document)
-            return Reject(declared_document, "/declaration/document");
+        if (CompareDocuments(document, declaration.Document) is { } declarationDocumentIssue)
+            return Reject(declarationDocumentIssue, "/declaration/document");
         if (declaration.Balances.Length > MaxBalances)
             return Reject(ErpPostingIssue.InvalidDeclaration, "/declaration/balances");
         var keys = new Dictionary<BalanceIdentity, ErpPostingBalanceKey>(declaration.Balances.Length);
-        for (var cut = 0; cut < declaration.Balances.Length; cut++)
+        for (var balanceIndex = 0; balanceIndex < declaration.Balances.Length; balanceIndex++)
         {
-            var key = declaration.Balances[cut];
-            var doc = $"/declaration/balances/{cut}";
+            var key = declaration.Balances[balanceIndex];
+            var balancePath = $"/declaration/balances/{balanceIndex}";
             // A key is either a money balance, with no item fields and a currency, or an item
             // balance, with a nonzero class known to the model, a nonzero item and a unit but no
             // currency. Identities must be unique.
             if (key is null || !ValidId(key.ScopeKey) ||
                 !(key.ItemClassId is null && key.ItemId is null && key.Unit is null && ValidId(key.Currency) ||
-                  key.ItemClassId is { } item_class && item_class != 0 && key.ItemId is { } item_id && item_id != 0 &&
-                    index.Classes.ContainsKey(item_class) && ValidId(key.Unit) && key.Currency is null) ||
+                  key.ItemClassId is { } itemClassId && itemClassId != 0 && key.ItemId is { } itemId && itemId != 0 &&
+                    index.Classes.ContainsKey(itemClassId) && ValidId(key.Unit) && key.Currency is null) ||
                 !keys.TryAdd(Identity(key), key))
-                return Reject(ErpPostingIssue.InvalidDeclaration, doc);
+                return Reject(ErpPostingIssue.InvalidDeclaration, balancePath);
         }
         if (observations.IsDefaultOrEmpty) return Reject(ErpPostingIssue.IncompleteEvidence, "/observations");
         if (observations.Length > MaxObservations)
@@ -69,31 +69,31 @@ public static class ErpPostingReconciliation
 
         var matches = ImmutableArray.CreateBuilder<ErpPostingMatchedReceipt>(selection.Reversal is null ? 1 : 2);
         var seen = new Dictionary<string, (ErpPostingReceipt Receipt, Dictionary<BalanceIdentity, Amount> Values)>(StringComparer.Ordinal);
-        Dictionary<BalanceIdentity, Amount>? posted_values = null;
+        Dictionary<BalanceIdentity, Amount>? postedEffects = null;
         var revisions = new Dictionary<string, Dictionary<BalanceIdentity, Amount>>(StringComparer.Ordinal);
-        for (var index_number = 0; index_number < observations.Length; index_number++)
+        for (var observationIndex = 0; observationIndex < observations.Length; observationIndex++)
         {
-            var observation = observations[index_number];
-            var path = $"/observations/{index_number}";
+            var observation = observations[observationIndex];
+            var path = $"/observations/{observationIndex}";
             if (observation is not { Receipt: { Reference: { } reference } receipt } || reference.Order <= 0 ||
                 !ValidId(reference.ReceiptId) || !Enum.IsDefined(receipt.Kind) ||
                 !Enum.IsDefined(receipt.Outcome))
                 return Reject(ErpPostingIssue.InvalidReceipt, path + "/receipt");
-            if (CompareDocuments(document, reference.Document) is { } receipt_document)
-                return Reject(receipt_document, path + "/receipt/reference/document");
+            if (CompareDocuments(document, reference.Document) is { } receiptDocumentIssue)
+                return Reject(receiptDocumentIssue, path + "/receipt/reference/document");
             if (receipt.Outcome == ErpPostingReceiptOutcome.Unknown)
                 return Reject(ErpPostingIssue.IncompleteEvidence, path + "/receipt/outcome");
             if (receipt.Outcome != ErpPostingReceiptOutcome.Completed)
                 return Reject(ErpPostingIssue.ContradictoryReceipt, path + "/receipt/outcome");
-            if (ReadValues(receipt.Effects, keys, path + "/receipt/effects", out var observed_effects) is { } effect_failure)
-                return new ErpPostingReconciliationResult(ImmutableArray<ErpPostingMatchedReceipt>.Empty, effect_failure);
+            if (ReadValues(receipt.Effects, keys, path + "/receipt/effects", out var observedEffects) is { } effectsDiagnostic)
+                return new ErpPostingReconciliationResult(ImmutableArray<ErpPostingMatchedReceipt>.Empty, effectsDiagnostic);
             // A receipt id seen again is always rejected. It is reported as duplicate coverage if
             // identical and as contradictory otherwise. Indexing previous.Values is safe because
             // ReadValues only succeeds when every declared balance is present.
             if (seen.TryGetValue(reference.ReceiptId, out var previous))
             {
                 var same = previous.Receipt.Reference == reference && previous.Receipt.Kind == receipt.Kind &&
-                    previous.Receipt.Reverses == receipt.Reverses && observed_effects.All(pair =>
+                    previous.Receipt.Reverses == receipt.Reverses && observedEffects.All(pair =>
                         pair.Value.Number.CompareTo(previous.Values[pair.Key].Number) == 0);
                 return Reject(same ? ErpPostingIssue.DuplicateReceipt
                         : ErpPostingIssue.ContradictoryReceipt,
@@ -106,21 +106,21 @@ public static class ErpPostingReconciliation
             if (receipt.Kind == ErpPostingReceiptKind.Posting)
             {
                 if (receipt.Reverses is not null) return Reject(ErpPostingIssue.ContradictoryReceipt, path + "/receipt/reverses");
-                if (posted_values is not null) return Reject(ErpPostingIssue.DuplicateDocumentPosting, path + "/receipt/reference");
+                if (postedEffects is not null) return Reject(ErpPostingIssue.DuplicateDocumentPosting, path + "/receipt/reference");
                 pin = selection.Posting;
             }
             else
             {
-                if (receipt.Reverses is not { } target_reference) return Reject(ErpPostingIssue.InvalidReversalReference, path + "/receipt/reverses");
-                if (CompareDocuments(document, target_reference.Document) is { } target_document)
-                    return Reject(target_document, path + "/receipt/reverses/document");
+                if (receipt.Reverses is not { } targetReference) return Reject(ErpPostingIssue.InvalidReversalReference, path + "/receipt/reverses");
+                if (CompareDocuments(document, targetReference.Document) is { } targetDocumentIssue)
+                    return Reject(targetDocumentIssue, path + "/receipt/reverses/document");
                 // The reversal must reference the selected posting itself, and that posting must
                 // precede it.
-                if (target_reference != original || target_reference.Order >= reference.Order)
+                if (targetReference != original || targetReference.Order >= reference.Order)
                     return Reject(ErpPostingIssue.InvalidReversalReference, path + "/receipt/reverses");
                 // A reversal reached before its posting is a broken chain if the posting appears
                 // later in the list. Otherwise the posting evidence is missing.
-                if (posted_values is null)
+                if (postedEffects is null)
                     return Reject(observations.Any(item => item?.Receipt?.Reference == original)
                         ? ErpPostingIssue.InvalidDocumentReceiptChain : ErpPostingIssue.IncompleteEvidence,
                         path + "/receipt/reverses");
@@ -132,45 +132,45 @@ public static class ErpPostingReconciliation
             if (reference.Order != pin.Receipt.Order)
                 return Reject(ErpPostingIssue.ReceiptOrderMismatch, path + "/receipt/reference/order");
 
-            if (ReadSnapshot(observation.Before, pin, pin.BeforeRevision, keys, path + "/before", out var before) is { } before_failure)
-                return new ErpPostingReconciliationResult(ImmutableArray<ErpPostingMatchedReceipt>.Empty, before_failure);
-            if (ReadSnapshot(observation.After, pin, pin.AfterRevision, keys, path + "/after", out var after) is { } after_failure)
-                return new ErpPostingReconciliationResult(ImmutableArray<ErpPostingMatchedReceipt>.Empty, after_failure);
+            if (ReadSnapshot(observation.Before, pin, pin.BeforeRevision, keys, path + "/before", out var before) is { } beforeDiagnostic)
+                return new ErpPostingReconciliationResult(ImmutableArray<ErpPostingMatchedReceipt>.Empty, beforeDiagnostic);
+            if (ReadSnapshot(observation.After, pin, pin.AfterRevision, keys, path + "/after", out var after) is { } afterDiagnostic)
+                return new ErpPostingReconciliationResult(ImmutableArray<ErpPostingMatchedReceipt>.Empty, afterDiagnostic);
             // Receipts that name the same revision must report identical balances for it. For
             // example, a reversal whose before revision equals the posting's after revision is
             // checked against that snapshot.
-            revisions.TryGetValue(pin.BeforeRevision, out var previous_before);
-            revisions.TryGetValue(pin.AfterRevision, out var previous_after);
+            revisions.TryGetValue(pin.BeforeRevision, out var previousBefore);
+            revisions.TryGetValue(pin.AfterRevision, out var previousAfter);
             // One effect is added per declared balance. Duplicate identities were rejected, so the
             // declaration length equals keys.Count as MoveToImmutable requires.
             var effects = ImmutableArray.CreateBuilder<ErpPostingMatchedEffect>(keys.Count);
             foreach (var key in declaration.Balances)
             {
                 var identity = Identity(key);
-                var effect = observed_effects[identity];
-                var before_value = before[identity];
-                var after_value = after[identity];
-                if (previous_before is not null && previous_before[identity].Number.CompareTo(before_value.Number) != 0)
-                    return Reject(ErpPostingIssue.ContradictoryBalance, ValuePath(path + "/before/balances", before_value));
-                if (previous_after is not null && previous_after[identity].Number.CompareTo(after_value.Number) != 0)
-                    return Reject(ErpPostingIssue.ContradictoryBalance, ValuePath(path + "/after/balances", after_value));
+                var effect = observedEffects[identity];
+                var beforeValue = before[identity];
+                var afterValue = after[identity];
+                if (previousBefore is not null && previousBefore[identity].Number.CompareTo(beforeValue.Number) != 0)
+                    return Reject(ErpPostingIssue.ContradictoryBalance, ValuePath(path + "/before/balances", beforeValue));
+                if (previousAfter is not null && previousAfter[identity].Number.CompareTo(afterValue.Number) != 0)
+                    return Reject(ErpPostingIssue.ContradictoryBalance, ValuePath(path + "/after/balances", afterValue));
                 // Each balance must move by exactly the receipt's effect. For example, a before
                 // value of 10 and an after value of 7 require an effect of -3.
-                var delta = after_value.Number.Subtract(before_value.Number);
+                var delta = afterValue.Number.Subtract(beforeValue.Number);
                 if (delta.CompareTo(effect.Number) != 0)
-                    return Reject(ErpPostingIssue.BalanceMismatch, ValuePath(path + "/after/balances", after_value));
-                if (posted_values is not null &&
-                    !posted_values[identity].Number.Add(effect.Number).Coefficient.IsZero)
+                    return Reject(ErpPostingIssue.BalanceMismatch, ValuePath(path + "/after/balances", afterValue));
+                if (postedEffects is not null &&
+                    !postedEffects[identity].Number.Add(effect.Number).Coefficient.IsZero)
                     return Reject(ErpPostingIssue.ReversalEffectMismatch,
                         ValuePath(path + "/receipt/effects", effect));
-                effects.Add(new ErpPostingMatchedEffect(key, effect.Observed, before_value.Observed, after_value.Observed));
+                effects.Add(new ErpPostingMatchedEffect(key, effect.Observed, beforeValue.Observed, afterValue.Observed));
             }
-            if (receipt.Kind == ErpPostingReceiptKind.Posting) posted_values = observed_effects;
+            if (receipt.Kind == ErpPostingReceiptKind.Posting) postedEffects = observedEffects;
             // TryAdd keeps the first snapshot stored for a revision. Later receipts are compared
             // against it rather than replacing it.
             revisions.TryAdd(pin.BeforeRevision, before);
             revisions.TryAdd(pin.AfterRevision, after);
-            seen.Add(reference.ReceiptId, (receipt, observed_effects));
+            seen.Add(reference.ReceiptId, (receipt, observedEffects));
             matches.Add(new ErpPostingMatchedReceipt(reference, receipt.Kind, receipt.Reverses, pin.BeforeRevision,
                 pin.AfterRevision, effects.MoveToImmutable()));
         }
@@ -189,8 +189,8 @@ public static class ErpPostingReconciliation
         values = [];
         if (snapshot is not { IsComplete: true, Receipt: { } receipt })
             return new ErpPostingDiagnostic(ErpPostingIssue.IncompleteEvidence, path);
-        if (CompareDocuments(pin.Receipt.Document, receipt.Document) is { } document)
-            return new ErpPostingDiagnostic(document, path + "/receipt/document");
+        if (CompareDocuments(pin.Receipt.Document, receipt.Document) is { } documentIssue)
+            return new ErpPostingDiagnostic(documentIssue, path + "/receipt/document");
         if (receipt != pin.Receipt)
             return new ErpPostingDiagnostic(ErpPostingIssue.ReceiptMismatch, path + "/receipt");
         if (snapshot.Revision != revision)
@@ -205,22 +205,22 @@ public static class ErpPostingReconciliation
         values = new Dictionary<BalanceIdentity, Amount>(keys.Count);
         if (rows.IsDefaultOrEmpty) return new ErpPostingDiagnostic(ErpPostingIssue.IncompleteEvidence, path);
         if (rows.Length > MaxBalances) return new ErpPostingDiagnostic(ErpPostingIssue.InvalidReceipt, path);
-        for (var cut = 0; cut < rows.Length; cut++)
+        for (var rowIndex = 0; rowIndex < rows.Length; rowIndex++)
         {
-            var row = rows[cut];
-            var doc = $"{path}/{cut}";
+            var row = rows[rowIndex];
+            var rowPath = $"{path}/{rowIndex}";
             if (row is not { Key: { } key } || !ValidId(key.ScopeKey) ||
                 !keys.TryGetValue(Identity(key), out var expected))
-                return new ErpPostingDiagnostic(ErpPostingIssue.UndeclaredBalance, doc + "/key");
+                return new ErpPostingDiagnostic(ErpPostingIssue.UndeclaredBalance, rowPath + "/key");
             // The identity omits unit and currency, so they are compared with the declared key
             // separately.
-            if (key.Unit != expected.Unit) return new ErpPostingDiagnostic(ErpPostingIssue.UnitMismatch, doc + "/key/unit");
-            if (key.Currency != expected.Currency) return new ErpPostingDiagnostic(ErpPostingIssue.CurrencyMismatch, doc + "/key/currency");
-            if (row.Value.IsNull) return new ErpPostingDiagnostic(ErpPostingIssue.IncompleteEvidence, doc + "/value");
+            if (key.Unit != expected.Unit) return new ErpPostingDiagnostic(ErpPostingIssue.UnitMismatch, rowPath + "/key/unit");
+            if (key.Currency != expected.Currency) return new ErpPostingDiagnostic(ErpPostingIssue.CurrencyMismatch, rowPath + "/key/currency");
+            if (row.Value.IsNull) return new ErpPostingDiagnostic(ErpPostingIssue.IncompleteEvidence, rowPath + "/value");
             if (!AnalyticalNumber.TryParse(row.Value.GetString(), out var number))
-                return new ErpPostingDiagnostic(ErpPostingIssue.InvalidDecimal, doc + "/value");
-            if (!values.TryAdd(Identity(key), new Amount(row.Value, number, cut)))
-                return new ErpPostingDiagnostic(ErpPostingIssue.DuplicateBalance, doc + "/key");
+                return new ErpPostingDiagnostic(ErpPostingIssue.InvalidDecimal, rowPath + "/value");
+            if (!values.TryAdd(Identity(key), new Amount(row.Value, number, rowIndex)))
+                return new ErpPostingDiagnostic(ErpPostingIssue.DuplicateBalance, rowPath + "/key");
         }
         // Every row's identity is declared and duplicates are rejected, so equal counts mean every
         // declared balance was reported.
