@@ -133,7 +133,7 @@ public static class ErpQuotationDocumentCalculation
                 return Reject(ErpQuotationDocumentIssue.CurrencyMismatch, pointer + "/line/currency");
             }
 
-            var linePolicyCalculation = ErpQuotationCalculation.Calculate(
+            var lineCalculation = ErpQuotationCalculation.Calculate(
                 publication,
                 lineScope,
                 line,
@@ -141,58 +141,58 @@ public static class ErpQuotationDocumentCalculation
                 evidence.Item,
                 evidence.Stock,
                 evidence.Reservations);
-            var entry = linePolicyCalculation.Quote;
+            var lineQuote = lineCalculation.Quote;
             // A failed line is wrapped as InvalidLine and keeps its own diagnostic.
-            if (entry is null)
+            if (lineQuote is null)
             {
                 return new ErpQuotationDocumentCalculationResult(
                     null,
                     new ErpQuotationDocumentDiagnostic(
                         ErpQuotationDocumentIssue.InvalidLine,
                         pointer,
-                        linePolicyCalculation.Diagnostic));
+                        lineCalculation.Diagnostic));
             }
 
-            var policyIdentity = entry.Policy;
+            var linePolicy = lineQuote.Policy;
             // Lines may share a policy id only if they carry the same policy. A different policy
             // under an id that was already seen makes that line invalid.
-            if (policies.TryGetValue(policyIdentity.Identity.Id, out var previous) && previous != policyIdentity)
+            if (policies.TryGetValue(linePolicy.Identity.Id, out var previous) && previous != linePolicy)
             {
                 return Reject(ErpQuotationDocumentIssue.InvalidLine, pointer + "/policies/0");
             }
 
-            policies.TryAdd(policyIdentity.Identity.Id, policyIdentity);
+            policies.TryAdd(linePolicy.Identity.Id, linePolicy);
             // Lines are summed as rounded and then only padded. A line with more decimals than the
             // document scale could not be shown at that scale.
-            if (sumRoundedLines && policyIdentity.LineScale > documentPolicy.DocumentScale)
+            if (sumRoundedLines && linePolicy.LineScale > documentPolicy.DocumentScale)
             {
                 return Reject(ErpQuotationDocumentIssue.InvalidPolicy, "/policies/0/documentScale");
             }
 
-            var lineExact = AnalyticalNumber.ParseCalculated(entry.Price.ExactSubtotal.GetString());
-            var lineRounded = AnalyticalNumber.ParseCalculated(entry.Price.RoundedTotal.GetString());
+            var lineExact = AnalyticalNumber.ParseCalculated(lineQuote.Price.ExactSubtotal.GetString());
+            var lineRounded = AnalyticalNumber.ParseCalculated(lineQuote.Price.RoundedTotal.GetString());
             exactTotal = exactTotal.Add(lineExact);
             roundedTotal = roundedTotal.Add(lineRounded);
             builder.Add(new ErpQuotationDocumentLineResult(
                 evidence.LineId,
-                entry,
+                lineQuote,
                 ToValue(lineRounded.Subtract(lineExact))));
         }
 
         // This is the total the document value is taken from, so it also sets the rounding
         // adjustment.
         var intermediate = sumRoundedLines ? roundedTotal : exactTotal;
-        var documented = sumRoundedLines
+        var documentAmount = sumRoundedLines
             ? roundedTotal.PadToScale(documentPolicy.DocumentScale!.Value)
             : exactTotal.Round(documentPolicy.DocumentScale!.Value, documentPolicy.Rounding!.Value);
         var reconciliation = new ErpQuotationDocumentReconciliation(
             ToValue(exactTotal),
             ToValue(roundedTotal),
             ToValue(roundedTotal.Subtract(exactTotal)),
-            ToValue(documented.Subtract(intermediate)),
-            ToValue(documented),
-            ToValue(documented.Subtract(exactTotal)),
-            ToValue(documented.Subtract(roundedTotal)));
+            ToValue(documentAmount.Subtract(intermediate)),
+            ToValue(documentAmount),
+            ToValue(documentAmount.Subtract(exactTotal)),
+            ToValue(documentAmount.Subtract(roundedTotal)));
         return new ErpQuotationDocumentCalculationResult(new ErpQuotationDocumentResult(
             scope,
             documentPolicy,
