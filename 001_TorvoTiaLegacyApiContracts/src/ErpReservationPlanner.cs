@@ -88,10 +88,10 @@ public static class ErpReservationPlanner
             return Reject(ErpReservationIssue.IncompleteEvidence, "/currentReservations");
         if (current.Reservations.Length > MaxCurrentReservations)
             return Reject(ErpReservationIssue.EvidenceLimitExceeded, "/currentReservations/reservations");
-        if (CheckBinding(request, stock.Scope, stock.Unit, "/stock") is { } stockScope)
-            return new ErpReservationPlanningResult(null, stockScope);
-        if (CheckBinding(request, current.Scope, current.Unit, "/currentReservations") is { } currentScope)
-            return new ErpReservationPlanningResult(null, currentScope);
+        if (CheckBinding(request, stock.Scope, stock.Unit, "/stock") is { } stockDiagnostic)
+            return new ErpReservationPlanningResult(null, stockDiagnostic);
+        if (CheckBinding(request, current.Scope, current.Unit, "/currentReservations") is { } currentDiagnostic)
+            return new ErpReservationPlanningResult(null, currentDiagnostic);
         if (!OpaqueQueryToken.IsValid(stock.SourceKey))
             return Reject(ErpReservationIssue.InvalidEvidence, "/stock/sourceKey");
         if (!OpaqueQueryToken.IsValid(current.SourceKey))
@@ -106,19 +106,19 @@ public static class ErpReservationPlanner
         var reserved = default(AnalyticalNumber);
         for (var i = 0; i < current.Reservations.Length; i++)
         {
-            var r = current.Reservations[i];
-            var p = "/currentReservations/reservations/" + i.ToString(CultureInfo.InvariantCulture);
-            if (r is null || !OpaqueQueryToken.IsValid(r.ReservationId))
-                return Reject(ErpReservationIssue.InvalidEvidence, p);
-            if (CheckBinding(request, r.Scope, r.Unit, p) is { } rs)
-                return new ErpReservationPlanningResult(null, rs);
-            if (!AnalyticalNumber.TryParse(r.Quantity.GetString(), out var q) || q.Coefficient.Sign < 0)
-                return Reject(ErpReservationIssue.InvalidQuantity, p + "/quantity");
+            var reservation = current.Reservations[i];
+            var pointer = "/currentReservations/reservations/" + i.ToString(CultureInfo.InvariantCulture);
+            if (reservation is null || !OpaqueQueryToken.IsValid(reservation.ReservationId))
+                return Reject(ErpReservationIssue.InvalidEvidence, pointer);
+            if (CheckBinding(request, reservation.Scope, reservation.Unit, pointer) is { } reservationDiagnostic)
+                return new ErpReservationPlanningResult(null, reservationDiagnostic);
+            if (!AnalyticalNumber.TryParse(reservation.Quantity.GetString(), out var quantity) || quantity.Coefficient.Sign < 0)
+                return Reject(ErpReservationIssue.InvalidQuantity, pointer + "/quantity");
             // Reservation ids must be unique in the evidence. A repeat rejects the request instead
             // of merging balances.
-            if (!balances.TryAdd(r.ReservationId, q))
-                return Reject(ErpReservationIssue.DuplicateReservation, p + "/reservationId");
-            reserved = reserved.Add(q);
+            if (!balances.TryAdd(reservation.ReservationId, quantity))
+                return Reject(ErpReservationIssue.DuplicateReservation, pointer + "/reservationId");
+            reserved = reserved.Add(quantity);
         }
         var reservedBefore = reserved;
         var availableBefore = Available(onHand, reserved);
@@ -130,35 +130,35 @@ public static class ErpReservationPlanner
         for (var i = 0; i < request.OrderedDemands.Length; i++)
         {
             var demand = request.OrderedDemands[i];
-            var p = "/request/orderedDemands/" + i.ToString(CultureInfo.InvariantCulture);
+            var pointer = "/request/orderedDemands/" + i.ToString(CultureInfo.InvariantCulture);
             if (demand is null || !OpaqueQueryToken.IsValid(demand.DemandReference))
-                return Reject(ErpReservationIssue.InvalidRequest, p);
-            if (CheckBinding(request, demand.Scope, demand.Unit, p) is { } ds)
-                return new ErpReservationPlanningResult(null, ds);
+                return Reject(ErpReservationIssue.InvalidRequest, pointer);
+            if (CheckBinding(request, demand.Scope, demand.Unit, pointer) is { } demandDiagnostic)
+                return new ErpReservationPlanningResult(null, demandDiagnostic);
             if (!ValidAction(demand))
-                return Reject(ErpReservationIssue.InvalidRequest, p + "/action");
+                return Reject(ErpReservationIssue.InvalidRequest, pointer + "/action");
             // Demands must be strictly positive, while existing reservations may be zero.
-            if (!AnalyticalNumber.TryParse(demand.Quantity.GetString(), out var q) || q.Coefficient.Sign <= 0)
-                return Reject(ErpReservationIssue.InvalidQuantity, p + "/quantity");
+            if (!AnalyticalNumber.TryParse(demand.Quantity.GetString(), out var quantity) || quantity.Coefficient.Sign <= 0)
+                return Reject(ErpReservationIssue.InvalidQuantity, pointer + "/quantity");
             // A repeated DemandReference must match the first one in action, reservation id and
             // quantity (compared with CompareTo, not as text). If it matches, it is reported with
             // a zero amount and not settled again. Any difference rejects the whole request.
             if (seen.TryGetValue(demand.DemandReference, out var prior))
             {
-                if (prior.Action != demand.Action || prior.Id != demand.ReservationId || prior.Qty.CompareTo(q) != 0)
-                    return Reject(ErpReservationIssue.ContradictoryDemand, p + "/demandReference");
+                if (prior.Action != demand.Action || prior.Id != demand.ReservationId || prior.Qty.CompareTo(quantity) != 0)
+                    return Reject(ErpReservationIssue.ContradictoryDemand, pointer + "/demandReference");
                 builder.Add(new ErpReservationDecision(
                     demand, ToValue(default), ErpReservationReason.DuplicateDemand));
                 continue;
             }
-            seen.Add(demand.DemandReference, (demand.Action, demand.ReservationId, q));
+            seen.Add(demand.DemandReference, (demand.Action, demand.ReservationId, quantity));
             if (demand.Action == ErpReservationAction.Reserve)
             {
                 // Availability is recomputed from the running reserved total. Earlier reserves use
                 // up capacity and earlier releases add it back. With onHand 10, reserved 8 and
                 // AllowPartial, reserve 5 gets 2 (partial). Then release 3 and reserve 3 gets 3
                 // (full).
-                var (amount, reason) = Allocate(q, Available(onHand, reserved), policy.Allocation);
+                var (amount, reason) = Allocate(quantity, Available(onHand, reserved), policy.Allocation);
                 reserved = reserved.Add(amount);
                 builder.Add(new ErpReservationDecision(demand, ToValue(amount), reason));
             }
@@ -170,7 +170,7 @@ public static class ErpReservationPlanner
                 // Only balances loaded from current evidence can be released. Reserves made
                 // earlier in this plan get no entry, so releasing them reports
                 // ReservationNotFound.
-                var (amount, reason) = Release(q, id, balances);
+                var (amount, reason) = Release(quantity, id, balances);
                 reserved = reserved.Subtract(amount);
                 builder.Add(new ErpReservationDecision(demand, ToValue(amount), reason));
             }
@@ -184,14 +184,14 @@ public static class ErpReservationPlanner
     private static ErpReservationDiagnostic? CheckBinding(
         ErpReservationRequest request, ErpReservationScope? supplied, string? unit, string pointer)
     {
-        var s = request.Scope;
+        var scope = request.Scope;
         // Checks run in a fixed order: identity mismatch first, then stale revisions, then unit.
         // The first failing check decides the reported issue.
-        if (supplied is null || supplied.ModelContext != s.ModelContext ||
-            supplied.ItemClassId != s.ItemClassId || supplied.ItemId != s.ItemId ||
-            supplied.StockScopeKey != s.StockScopeKey)
+        if (supplied is null || supplied.ModelContext != scope.ModelContext ||
+            supplied.ItemClassId != scope.ItemClassId || supplied.ItemId != scope.ItemId ||
+            supplied.StockScopeKey != scope.StockScopeKey)
             return new ErpReservationDiagnostic(ErpReservationIssue.ScopeMismatch, pointer + "/scope");
-        if (supplied.ModelRevision != s.ModelRevision || supplied.SnapshotRevision != s.SnapshotRevision)
+        if (supplied.ModelRevision != scope.ModelRevision || supplied.SnapshotRevision != scope.SnapshotRevision)
             return new ErpReservationDiagnostic(ErpReservationIssue.StaleEvidence, pointer + "/scope");
         if (unit != request.Unit)
             return new ErpReservationDiagnostic(ErpReservationIssue.UnitMismatch, pointer + "/unit");
@@ -234,10 +234,10 @@ public static class ErpReservationPlanner
 
     private static AnalyticalNumber Available(AnalyticalNumber onHand, AnalyticalNumber reserved)
     {
-        var a = onHand.Subtract(reserved);
+        var available = onHand.Subtract(reserved);
         // Availability is floored at zero when evidence already reserves more than is on hand.
         // With onHand 5 and reserved 7, it is 0. The reserved total itself is not clamped.
-        return a.Coefficient.Sign < 0 ? default : a;
+        return available.Coefficient.Sign < 0 ? default : available;
     }
 
     /// <summary>
