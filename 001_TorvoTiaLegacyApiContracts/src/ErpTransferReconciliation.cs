@@ -77,16 +77,16 @@ namespace TorvoTia.LegacyApi.Contracts
 
             // The issue leg is read before the receipt leg, so an issue-side problem is reported
             // first.
-            var outgoingResult = ReadLeg(movement.Document, movement.IssuePin, sourceWarehouse, ErpTransferDirection.Issue, lines, issue, "/issue", out var outgoing);
-            if (outgoingResult is { })
+            var outgoingError = ReadLeg(movement.Document, movement.IssuePin, sourceWarehouse, ErpTransferDirection.Issue, lines, issue, "/issue", out var outgoing);
+            if (outgoingError is { })
             {
-                return new ErpTransferResult(null, outgoingResult);
+                return new ErpTransferResult(null, outgoingError);
             }
 
-            var incomingResult = ReadLeg(movement.Document, movement.ReceiptPin, destinationWarehouse, ErpTransferDirection.Receive, lines, receipt, "/receipt", out var incoming);
-            if (incomingResult is { })
+            var incomingError = ReadLeg(movement.Document, movement.ReceiptPin, destinationWarehouse, ErpTransferDirection.Receive, lines, receipt, "/receipt", out var incoming);
+            if (incomingError is { })
             {
-                return new ErpTransferResult(null, incomingResult);
+                return new ErpTransferResult(null, incomingError);
             }
 
             // The capacity equals the line count because duplicate line ids were rejected, which
@@ -323,7 +323,7 @@ namespace TorvoTia.LegacyApi.Contracts
                 // no lines.
                 if (!stocks.Contains(key))
                 {
-                    var expected = stocks.MaxBy(key => (key.Item.Record == item.Record, key.Item.Unit == item.Unit, key.Item.Lot == item.Lot, key.Item.Serial == item.Serial));
+                    var expected = stocks.MaxBy(candidate => (candidate.Item.Record == item.Record, candidate.Item.Unit == item.Unit, candidate.Item.Lot == item.Lot, candidate.Item.Serial == item.Serial));
                     return CheckStock(key, expected!, rowPath + "/stock");
                 }
                 // On-hand is only parsed, never sign-checked, so a negative balance is accepted.
