@@ -42,7 +42,7 @@ public static class EventSubscriptionReplay
             publication);
         if (pin is null || scope.Publication != pin ||
             ChangeFeedReconciliation.FindPublishedClass(
-                publication, scope) is not { } clazz)
+                publication, scope) is not { } publishedClass)
             return Reject(
                 "EVENT_PUBLICATION_MISMATCH",
                 "/publication");
@@ -57,7 +57,7 @@ public static class EventSubscriptionReplay
             return Reject(
                 "EVENT_FILTER_REVISION_MISMATCH",
                 "/filter");
-        var fields = clazz.Fields.ToImmutableDictionary(
+        var fields = publishedClass.Fields.ToImmutableDictionary(
             field => field.Name, StringComparer.Ordinal);
         var validation = SavedFilter.Capture(
             publication, scope.ClassId, filter.Condition).Validation;
