@@ -76,11 +76,11 @@ public sealed class ExchangeBatchCheckpoint
                 "/batch/identity"));
         if(observation is not null)
         {
-            var merged=MergeObservation(identity,observation,rows);
+            var mergeConflict=MergeObservation(identity,observation,rows);
             // A conflict returns this checkpoint unchanged, so the partly merged rows are
             // discarded.
-            if(merged is not null)
-                return new(ExchangeBatchDisposition.Conflict,this,null,merged);
+            if(mergeConflict is not null)
+                return new(ExchangeBatchDisposition.Conflict,this,null,mergeConflict);
         }
         var receipt=new ExchangeBatchReceipt(identity,ImmutableArray.CreateRange(rows.Values));
         // Unchanged evidence returns the earlier receipt. It counts as Replay only when the
@@ -142,21 +142,21 @@ public sealed class ExchangeBatchCheckpoint
                 return new("TRANSFER_EVIDENCE_CONFLICT","/observation/outcomes");
             // Transferred is sticky: once recorded, any later non-failing outcome leaves it as
             // Transferred.
-            var transferred=row.Outcome==ExchangeTransferOutcome.Transferred?row.Outcome:
+            var mergedOutcome=row.Outcome==ExchangeTransferOutcome.Transferred?row.Outcome:
                 outcome.Outcome;
             // A missing acknowledgement id keeps the one already recorded.
             var acknowledgement=outcome.AcknowledgementId is null?row.Acknowledgement:
                 new ExchangeTransferAcknowledgement(batch,row.Item,outcome.AcknowledgementId);
-            items[key]=row with {Outcome=transferred,Acknowledgement=acknowledgement};
+            items[key]=row with {Outcome=mergedOutcome,Acknowledgement=acknowledgement};
         }
-        var source=batch.Scope;
+        var scope=batch.Scope;
         // Echoes are checked against the scope as seen from the other side, with source and
         // destination swapped and the two mapping revisions exchanged. With no reverse revision
         // this is null, so every echo is rejected.
-        var reverse=source.ReverseMappingRevision is null?null:source with
+        var reverse=scope.ReverseMappingRevision is null?null:scope with
         {
-            Source=source.Destination,Destination=source.Source,
-            MappingRevision=source.ReverseMappingRevision,ReverseMappingRevision=source.MappingRevision
+            Source=scope.Destination,Destination=scope.Source,
+            MappingRevision=scope.ReverseMappingRevision,ReverseMappingRevision=scope.MappingRevision
         };
         foreach(var acknowledgement in observation.ReverseAcknowledgements)
         {
