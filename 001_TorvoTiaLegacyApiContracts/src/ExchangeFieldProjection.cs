@@ -208,8 +208,8 @@ public static partial class ExchangeFieldProjection
             return (null, headerDiagnostic);
         }
 
-        var supported = new HashSet<PublishedAttributeId>();
-        var scoped = new HashSet<PublishedAttributeId>();
+        var sourceParents = new HashSet<PublishedAttributeId>();
+        var destinationParents = new HashSet<PublishedAttributeId>();
         var lines = ImmutableArray.CreateBuilder<BoundLines>(mapping.Lines.Length);
         for (var i = 0; i < mapping.Lines.Length; i++)
         {
@@ -228,7 +228,7 @@ public static partial class ExchangeFieldProjection
                 return (null, new ExchangeProjectionDiagnostic("INVALID_LINE_SCOPE", path));
             }
 
-            if (!supported.Add(sourceParent) || !scoped.Add(destinationParent))
+            if (!sourceParents.Add(sourceParent) || !destinationParents.Add(destinationParent))
             {
                 return (null, new ExchangeProjectionDiagnostic("AMBIGUOUS_LINE_SCOPE", path));
             }
