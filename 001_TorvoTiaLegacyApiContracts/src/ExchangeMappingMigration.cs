@@ -20,20 +20,20 @@ internal static class ExchangeMappingMigration
         OneMapping(previous.Header, "/mapping/header", default, default);
         for (var index = 0; index < previous.Lines.Length; index++)
         {
-            var value = previous.Lines[index];
+            var line = previous.Lines[index];
             var path = $"/mapping/lines/{index}";
             // Line links are checked against the header's classes and count as broken when that
             // class is gone.
             var sourceLink = source.Classes.ContainsKey(old.SourceClassId) &&
-                ExchangeFieldProjection.HasParentLink(source, value.SourceParent, old.SourceClassId);
+                ExchangeFieldProjection.HasParentLink(source, line.SourceParent, old.SourceClassId);
             var destinationLink = destination.Classes.ContainsKey(old.DestinationClassId) &&
-                ExchangeFieldProjection.HasParentLink(destination, value.DestinationParent, old.DestinationClassId);
+                ExchangeFieldProjection.HasParentLink(destination, line.DestinationParent, old.DestinationClassId);
             checks.Add(new(path, sourceLink && destinationLink ? null : "LINE_PARENT_CHANGED"));
             // A parent attribute is passed only when its link broke, so only keys containing it
             // are flagged.
-            OneMapping(value.Row, path + "/row",
-                sourceLink ? null : value.SourceParent.AttributeId,
-                destinationLink ? null : value.DestinationParent.AttributeId);
+            OneMapping(line.Row, path + "/row",
+                sourceLink ? null : line.SourceParent.AttributeId,
+                destinationLink ? null : line.DestinationParent.AttributeId);
         }
         return checks.ToImmutable();
 
@@ -88,20 +88,20 @@ internal static class ExchangeMappingMigration
         ExchangeFieldProjection.PublicationIndexes indexes)
     {
         var (source, destination) = indexes;
-        ClassField? current, target;
+        ClassField? currentFrom, currentTo;
         // Only the first failing check is reported, so a changed type hides a narrowed domain.
-        if (!source.Fields.TryGetValue(new(sourceClass.Id, before.SourceId), out current) ||
-            !destination.Fields.TryGetValue(new(destinationClass.Id, before.DestinationId), out target))
+        if (!source.Fields.TryGetValue(new(sourceClass.Id, before.SourceId), out currentFrom) ||
+            !destination.Fields.TryGetValue(new(destinationClass.Id, before.DestinationId), out currentTo))
             return "PUBLISHED_FIELD_UNAVAILABLE";
-        if (before.From.Type != current.Type || before.To.Type != target.Type) return "FIELD_TYPE_CHANGED";
-        if (!ExchangeFieldProjection.FitsField(before.From, current) ||
-            !ExchangeFieldProjection.FitsField(before.To, target)) return "FIELD_DOMAIN_NARROWED";
-        if (!ExchangeFieldProjection.FitsField(current, target)) return "INCOMPATIBLE_FIELD";
+        if (before.From.Type != currentFrom.Type || before.To.Type != currentTo.Type) return "FIELD_TYPE_CHANGED";
+        if (!ExchangeFieldProjection.FitsField(before.From, currentFrom) ||
+            !ExchangeFieldProjection.FitsField(before.To, currentTo)) return "FIELD_DOMAIN_NARROWED";
+        if (!ExchangeFieldProjection.FitsField(currentFrom, currentTo)) return "INCOMPATIBLE_FIELD";
         // A stored reference fits only if both fields still target it and both publications still
         // have that class.
         if (before.ReferenceTarget is int reference &&
-            (ExchangeFieldProjection.ReferenceTarget(sourceClass, current) != reference ||
-             ExchangeFieldProjection.ReferenceTarget(destinationClass, target) != reference ||
+            (ExchangeFieldProjection.ReferenceTarget(sourceClass, currentFrom) != reference ||
+             ExchangeFieldProjection.ReferenceTarget(destinationClass, currentTo) != reference ||
              !source.Classes.ContainsKey(reference) || !destination.Classes.ContainsKey(reference)))
             return "REFERENCE_DOMAIN_CHANGED";
         return null;
