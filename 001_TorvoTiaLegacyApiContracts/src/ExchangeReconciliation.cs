@@ -310,12 +310,12 @@ public static class ExchangeReconciliation
                 var scope = new ExchangeReconciliationLineScope(line.SourceParent, line.DestinationParent);
                 foreach (var lineKey in OrderedKeys(sourceLines, destinationLines))
                 {
-                    var lineDocumentKey = DescribeKey(line.Row, lineFields[lineIndex], lineKey);
+                    var describedLineKey = DescribeKey(line.Row, lineFields[lineIndex], lineKey);
                     AddDifference(
                         differences,
                         documentKey,
                         scope,
-                        lineDocumentKey,
+                        describedLineKey,
                         lineFields[lineIndex],
                         sourceLines?.GetValueOrDefault(lineKey),
                         destinationLines?.GetValueOrDefault(lineKey));
@@ -452,7 +452,7 @@ public static class ExchangeReconciliation
         LegacyRecord? record,
         bool fromSource,
         string path,
-        string? parent = null,
+        string? parentField = null,
         int parentId = default)
     {
         if (record is null || record.Values is null)
@@ -466,10 +466,10 @@ public static class ExchangeReconciliation
             // failure counts as incomplete input.
             return (null, new(error!.Code == "AMBIGUOUS_RECORD_FIELD" ? ExchangeReconciliationIssue.AmbiguousIdentity : ExchangeReconciliationIssue.IncompleteInput, error.Code, error.Pointer));
         }
-        if (parent is not null)
+        if (parentField is not null)
         {
-            var parentPath = FieldPath(path, parent);
-            if (!values.TryGetValue(parent, out var parentValue))
+            var parentPath = FieldPath(path, parentField);
+            if (!values.TryGetValue(parentField, out var parentValue))
             {
                 return (null, new(ExchangeReconciliationIssue.IncompleteInput, "MISSING_FIELD_VALUE", parentPath));
             }
