@@ -15,16 +15,16 @@ public sealed class PublishedFormulaCatalog
  /// <returns>The computed result.</returns>
  public static FormulaCatalogOpenResult Open(SavedFilterPublication? model,FormulaCatalogPublication? publication)
  {
-  var s=publication?.Scope; if(s is null||s.Publication is not {} pin||s.AdapterContractVersion<=0||publication.Items.IsDefault||!Enum.IsDefined(s.DbVersion)||!OpaqueQueryToken.IsValid(s.AdapterVersion)||!OpaqueQueryToken.IsValid(s.CatalogRevision)) return new(null,new(FormulaCatalogIssue.InvalidPublication,null,null,null));
+  var scope=publication?.Scope; if(scope is null||scope.Publication is not {} pin||scope.AdapterContractVersion<=0||publication.Items.IsDefault||!Enum.IsDefined(scope.DbVersion)||!OpaqueQueryToken.IsValid(scope.AdapterVersion)||!OpaqueQueryToken.IsValid(scope.CatalogRevision)) return new(null,new(FormulaCatalogIssue.InvalidPublication,null,null,null));
   // The publication pin must equal the pin derived from the model it is opened against.
-  var pin2=ExchangeFieldProjection.PublicationPin(model); if(pin2 is null||pin!=pin2) return new(null,new(FormulaCatalogIssue.PublicationMismatch,null,null,null));
+  var modelPin=ExchangeFieldProjection.PublicationPin(model); if(modelPin is null||pin!=modelPin) return new(null,new(FormulaCatalogIssue.PublicationMismatch,null,null,null));
   var index=PublishedModelCompatibilityAnalyzer.IndexModel(model?.Model,PublishedModelEvidenceSource.CurrentModel,[]); if(index is null) return new(null,new(FormulaCatalogIssue.InvalidModel,null,null,null));
   var copied=new Dictionary<string,PublishedFormulaDeclaration?>(StringComparer.Ordinal);
   // One null or malformed id rejects the whole publication. A repeated id is stored as null rather
   // than keeping either copy, and Resolve later reports it as AmbiguousItem. A third copy keeps it
   // null.
   foreach(var raw in publication.Items) { if(raw is null||!OpaqueQueryToken.IsValid(raw.Id)) return new(null,new(FormulaCatalogIssue.InvalidDeclaration,raw?.Id,null,null)); if(!copied.TryAdd(raw.Id,raw)) copied[raw.Id]=null; }
-  return new(new(s,copied,index),null);
+  return new(new(scope,copied,index),null);
  }
  /// <summary>Performs list IDs for the verification flow.</summary>
  /// <param name="expectedScope">Expected scope input.</param>
@@ -45,7 +45,7 @@ public sealed class PublishedFormulaCatalog
   // requiring id recorded.
   var first=Read(expectedScope,itemId); if(first.Declaration is null) return new(null,first.Diagnostic,ImmutableArray<string>.Empty);
   var path=new List<TraversalFrame>(); var active=new Dictionary<string,int>(StringComparer.Ordinal); var complete=new HashSet<string>(StringComparer.Ordinal); var plan=ImmutableArray.CreateBuilder<string>();
-  if(Push(first.Declaration,path,active) is {} diag0) return new(null,diag0,ImmutableArray<string>.Empty);
+  if(Push(first.Declaration,path,active) is {} rootDiagnostic) return new(null,rootDiagnostic,ImmutableArray<string>.Empty);
   while(path.Count>0)
   {
    // A frame is finished once every dependency has been visited. Popping it there appends it to
@@ -59,7 +59,7 @@ public sealed class PublishedFormulaCatalog
    if(active.TryGetValue(dependency,out var startIndex)) { var cycleDiag=new FormulaCatalogDiagnostic(FormulaCatalogIssue.DependencyCycle,dependency,frame.Id,null); return new(null,cycleDiag,[..path.Skip(startIndex).Select(step=>step.Id),dependency]); }
    var result=Resolve(dependency,frame.Id);
    if(result.Declaration is null) return new(null,result.Diagnostic,ImmutableArray<string>.Empty);
-   if(Push(result.Declaration,path,active) is {} diag) return new(null,diag,ImmutableArray<string>.Empty);
+   if(Push(result.Declaration,path,active) is {} dependencyDiagnostic) return new(null,dependencyDiagnostic,ImmutableArray<string>.Empty);
   }
   return new(new(Scope,plan.ToImmutable()),null,ImmutableArray<string>.Empty);
  }
@@ -75,13 +75,13 @@ public sealed class PublishedFormulaCatalog
  /// <summary>
  /// Parameter names must be unique under ordinal comparison.
  /// </summary>
- bool ValidSignature(PublishedFormulaSignature? s){if(s is null||s.Parameters.IsDefault||!ValidType(s.Result))return false;var names=new HashSet<string>(StringComparer.Ordinal);return s.Parameters.All(p=>p is not null&&OpaqueQueryToken.IsValid(p.Name)&&names.Add(p.Name)&&ValidType(p.ValueType));}
+ bool ValidSignature(PublishedFormulaSignature? signature){if(signature is null||signature.Parameters.IsDefault||!ValidType(signature.Result))return false;var names=new HashSet<string>(StringComparer.Ordinal);return signature.Parameters.All(p=>p is not null&&OpaqueQueryToken.IsValid(p.Name)&&names.Add(p.Name)&&ValidType(p.ValueType));}
  /// <summary>
  /// A Reference type must name a class present in the model, and other types must carry no class.
  /// Only Decimal may set precision and scale, and precision may not be below scale. For example,
  /// 5,2 is accepted and 2,5 is rejected.
  /// </summary>
- bool ValidType(PublishedFormulaValueType? t)=>t is not null&&Enum.IsDefined(t.Type)&&!(t.Type==LegacyFieldType.Reference?!t.ReferenceClassId.HasValue||!model.Classes.ContainsKey(t.ReferenceClassId.Value):t.ReferenceClassId is not null)&&(t.Type==LegacyFieldType.Decimal?t.Precision is null or > 0&&t.Scale is null or >= 0&&!(t.Precision.HasValue&&t.Scale.HasValue&&t.Precision.Value<t.Scale.Value):t.Precision is null&&t.Scale is null);
+ bool ValidType(PublishedFormulaValueType? type)=>type is not null&&Enum.IsDefined(type.Type)&&!(type.Type==LegacyFieldType.Reference?!type.ReferenceClassId.HasValue||!model.Classes.ContainsKey(type.ReferenceClassId.Value):type.ReferenceClassId is not null)&&(type.Type==LegacyFieldType.Decimal?type.Precision is null or > 0&&type.Scale is null or >= 0&&!(type.Precision.HasValue&&type.Scale.HasValue&&type.Precision.Value<type.Scale.Value):type.Precision is null&&type.Scale is null);
  /// <summary>
  /// Dependencies are sorted ordinally so the plan order does not depend on declaration order. Push
  /// must reject default arrays before this runs, because ordering a default ImmutableArray throws.
