@@ -49,26 +49,26 @@ public static class CrmStatusReview
         if (model.Fields.Where(item => item.AttributeId == declaration.StatusAttributeId).Take(2).ToArray() is [{ } field]) { }
         else return Invalid("INVALID_STATUS_ATTRIBUTE", "/declaration/statusAttributeId");
         var statuses = new Dictionary<LegacyValue, CrmStatusDefinition>(); var transitions = new HashSet<CrmStatusTransition>();
-        var bound = BindDeclaration(declaration, field, statuses, transitions);
-        if (bound is not null) return new(CrmStatusReviewDisposition.InvalidEvidence, null, bound);
+        var declarationDiagnostic = BindDeclaration(declaration, field, statuses, transitions);
+        if (declarationDiagnostic is not null) return new(CrmStatusReviewDisposition.InvalidEvidence, null, declarationDiagnostic);
         if (!TryReadStatus(values, field, out var recordStatus)) return Invalid("INVALID_CURRENT_STATUS", "/current/record/values");
         // The expected value's type is checked before equality. A wrong-typed expectation is a
         // malformed request, while a wrong-typed proposal below is only unsupported.
         if (!ExchangeFieldProjection.MatchesField(field, expected)) return Invalid("INVALID_EXPECTED_STATUS", "/request/expectedStatus");
         if (!recordStatus.Equals(expected)) return Reject(CrmStatusReviewDisposition.Stale, "CURRENT_STATUS_MISMATCH", "/request/expectedStatus");
-        if (!statuses.TryGetValue(recordStatus, out var current_)) return Reject(CrmStatusReviewDisposition.Unsupported, "CURRENT_STATUS_NOT_DECLARED", "/current/record/values");
+        if (!statuses.TryGetValue(recordStatus, out var currentDefinition)) return Reject(CrmStatusReviewDisposition.Unsupported, "CURRENT_STATUS_NOT_DECLARED", "/current/record/values");
         if (!ExchangeFieldProjection.MatchesField(field, proposed)) return Reject(CrmStatusReviewDisposition.Unsupported, "PROPOSED_STATUS_TYPE_MISMATCH", "/request/proposedStatus");
-        if (!statuses.TryGetValue(proposed, out var proposed_)) return Reject(CrmStatusReviewDisposition.Unsupported, "PROPOSED_STATUS_NOT_DECLARED", "/request/proposedStatus");
+        if (!statuses.TryGetValue(proposed, out var proposedDefinition)) return Reject(CrmStatusReviewDisposition.Unsupported, "PROPOSED_STATUS_NOT_DECLARED", "/request/proposedStatus");
         // Staying on the current status is allowed without a self-transition. Transitions are
         // matched by definition keys, not raw values.
-        var noChange = recordStatus.Equals(proposed); var allowed = noChange || transitions.Contains(new(current_.Key, proposed_.Key));
+        var noChange = recordStatus.Equals(proposed); var allowed = noChange || transitions.Contains(new(currentDefinition.Key, proposedDefinition.Key));
         if (!allowed) return Reject(CrmStatusReviewDisposition.Unsupported, "STATUS_TRANSITION_NOT_DECLARED", "/request/proposedStatus");
         var diagnostics = ImmutableArray.CreateBuilder<CrmStatusReviewDiagnostic>();
         // Optional evidence only adds diagnostics. It never changes the disposition.
-        var queue = evidence?.Queue is { } q ? ReconcileQueue(publication!, pin!, field, recordStatus, q, diagnostics) : null;
-        var sla = evidence?.Sla is { } timing ? ReconcileSla(current!, declaration, current_, timing, diagnostics) : null;
+        var queue = evidence?.Queue is { } queueEvidence ? ReconcileQueue(publication!, pin!, field, recordStatus, queueEvidence, diagnostics) : null;
+        var sla = evidence?.Sla is { } timing ? ReconcileSla(current!, declaration, currentDefinition, timing, diagnostics) : null;
         var attachments = evidence?.Attachments is { } files ? ReconcileAttachments(pin!, files, diagnostics) : null;
-        var report = new CrmStatusReviewReport(request!, current_, proposed_, queue, sla, attachments, diagnostics.ToImmutable());
+        var report = new CrmStatusReviewReport(request!, currentDefinition, proposedDefinition, queue, sla, attachments, diagnostics.ToImmutable());
         return new(noChange ? CrmStatusReviewDisposition.Unchanged : CrmStatusReviewDisposition.Allowed, report, null);
     }
 
@@ -82,7 +82,7 @@ public static class CrmStatusReview
         {
             // Each status needs a unique ordinal key and a unique value. The diagnostic points at
             // the first failing index.
-            if (declaration.Statuses[index] is not { } value || !OpaqueQueryToken.IsValid(value.Key) || value.TimingState is { } state && !Enum.IsDefined(state) || !ExchangeFieldProjection.MatchesField(field, value.Value) || !keys.Add(value.Key) || !statuses.TryAdd(value.Value, value)) return new("INVALID_STATUS_DEFINITION", $"/declaration/statuses/{index}");
+            if (declaration.Statuses[index] is not { } definition || !OpaqueQueryToken.IsValid(definition.Key) || definition.TimingState is { } state && !Enum.IsDefined(state) || !ExchangeFieldProjection.MatchesField(field, definition.Value) || !keys.Add(definition.Key) || !statuses.TryAdd(definition.Value, definition)) return new("INVALID_STATUS_DEFINITION", $"/declaration/statuses/{index}");
         }
         // Both ends of a transition must name declared keys, and an equal transition declared
         // twice is rejected.
