@@ -85,9 +85,9 @@ public static class MasterDetailRefreshPlanner
         for (var i = 0; i < chain.Length; i++)
         {
             var key = chain[i];
-            if (!slots.TryGetValue(key.Binding, out var value) || !index.Classes.ContainsKey(value.ClassId))
+            if (!slots.TryGetValue(key.Binding, out var slot) || !index.Classes.ContainsKey(slot.ClassId))
                 return Failed(new MasterDetailDiagnostic(MasterDetailIssue.BindingNotPublished, key.Binding));
-            if (value.ClassId != key.ClassId)
+            if (slot.ClassId != key.ClassId)
                 return Failed(new MasterDetailDiagnostic(MasterDetailIssue.InvalidSelection, key.Binding));
             var edge = edges.GetValueOrDefault(key.Binding);
             if (i == 0)
@@ -146,17 +146,17 @@ public static class MasterDetailRefreshPlanner
         }
 
         MasterDetailDiagnostic? ValidateRelationship(
-            PublishedModelCompatibilityAnalyzer.ModelIndex model,
+            PublishedModelCompatibilityAnalyzer.ModelIndex modelIndex,
             PublishedMasterDetailBinding edge,
             out (int MasterClassId, int DetailClassId) link)
         {
             link = default;
-            if (!slots.TryGetValue(edge.Master, out var master) || !model.Classes.TryGetValue(master.ClassId, out var masterClass))
+            if (!slots.TryGetValue(edge.Master, out var master) || !modelIndex.Classes.TryGetValue(master.ClassId, out var masterClass))
                 return new MasterDetailDiagnostic(MasterDetailIssue.BindingNotPublished, edge.Master, edge.LinkAttributeId);
-            if (!slots.TryGetValue(edge.Detail, out var detail) || !model.Classes.TryGetValue(detail.ClassId, out var detailClass))
+            if (!slots.TryGetValue(edge.Detail, out var detail) || !modelIndex.Classes.TryGetValue(detail.ClassId, out var detailClass))
                 return new MasterDetailDiagnostic(MasterDetailIssue.BindingNotPublished, edge.Detail, edge.LinkAttributeId);
             // The master class is passed as target and the detail class as source.
-            var failure = MasterDetailRefreshPlanner.ValidateRelationship(model, edge, masterClass, detailClass);
+            var failure = MasterDetailRefreshPlanner.ValidateRelationship(modelIndex, edge, masterClass, detailClass);
             if (failure is not null)
                 return failure;
             link = (masterClass.Id, detailClass.Id);
