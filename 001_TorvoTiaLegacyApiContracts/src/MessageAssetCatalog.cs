@@ -63,19 +63,19 @@ public sealed class MessageAssetCatalog
             return new(null, new("MODEL_SCOPE_MISMATCH", "/model"));
         }
 
-        var index2 = PublishedModelCompatibilityAnalyzer.IndexModel(
+        var modelIndex = PublishedModelCompatibilityAnalyzer.IndexModel(
             model,
             PublishedModelEvidenceSource.CurrentModel,
             []);
-        if (index2 is null)
+        if (modelIndex is null)
         {
             return new(null, new("INVALID_MODEL_PUBLICATION", "/model"));
         }
         // Each class definition is rebuilt with new arrays, so the index kept by the catalog does
         // not share array instances with the definitions IndexModel returned.
-        foreach (var (id, definition) in index2.Classes.ToArray())
+        foreach (var (id, definition) in modelIndex.Classes.ToArray())
         {
-            index2.Classes[id] = definition with
+            modelIndex.Classes[id] = definition with
             {
                 Fields = definition.Fields.ToArray(),
                 References = definition.References?.ToArray(),
@@ -89,7 +89,7 @@ public sealed class MessageAssetCatalog
         }
 
         return new(
-            new MessageAssetCatalog(audience, index2, channels.ToImmutable()),
+            new MessageAssetCatalog(audience, modelIndex, channels.ToImmutable()),
             null);
     }
 
@@ -156,12 +156,12 @@ public sealed class MessageAssetCatalog
             // request. It then returns that revision with applied = false instead of a conflict.
             if (expectedRevision != history[^1].Revision)
             {
-                var requiredRevision = history[expectedRevision + 1];
+                var nextRevision = history[expectedRevision + 1];
                 // An update that changes nothing, or that fails validation, has nothing to compare
                 // against, so on a stale revision it is always reported as STALE_CATALOG_REVISION.
                 return proposed is not null && proposed != baseline
-                    && IsReplay(requiredRevision, proposed, update)
-                    ? new(requiredRevision, false, null)
+                    && IsReplay(nextRevision, proposed, update)
+                    ? new(nextRevision, false, null)
                     : new(null, false,
                         new CampaignAudiencePreviewDiagnostic(
                             "STALE_CATALOG_REVISION",
@@ -298,7 +298,7 @@ public sealed class MessageAssetCatalog
         proposed = null;
         // Order matters here. Templates are validated against the merged channels and assets, so a
         // single update can add a template together with the channel and assets it pins.
-        var channels = Merge(
+        var channelDiagnostic = Merge(
             baseline.Channels,
             update.Channels,
             channel => channel.Version,
@@ -306,11 +306,11 @@ public sealed class MessageAssetCatalog
             (left, right) => left == right,
             "/update/channels",
             out var mergedChannels);
-        if (channels is not null)
+        if (channelDiagnostic is not null)
         {
-            return channels;
+            return channelDiagnostic;
         }
-        var assets = Merge(
+        var assetDiagnostic = Merge(
             baseline.PreparationAssets,
             update.PreparationAssets,
             asset => asset.Pin.Id,
@@ -318,11 +318,11 @@ public sealed class MessageAssetCatalog
             SameAsset,
             "/update/preparationAssets",
             out var mergedAssets);
-        if (assets is not null)
+        if (assetDiagnostic is not null)
         {
-            return assets;
+            return assetDiagnostic;
         }
-        var templates = Merge(
+        var templateDiagnostic = Merge(
             baseline.Templates,
             update.Templates,
             template => template.Declaration.Version,
@@ -334,9 +334,9 @@ public sealed class MessageAssetCatalog
             SameTemplate,
             "/update/templates",
             out var mergedTemplates);
-        if (templates is not null)
+        if (templateDiagnostic is not null)
         {
-            return templates;
+            return templateDiagnostic;
         }
         // Merge hands back the previous dictionary instance whenever nothing new was added. If all
         // three are unchanged, the update is a no-op: the baseline is returned and no revision is
@@ -405,15 +405,15 @@ public sealed class MessageAssetCatalog
                 "CHANNEL",
                 valuePath + "/channel");
         }
-        var template = MessageAssetPreview.ValidateTemplate(declaration, model, valuePath);
-        if (template is not null)
+        var templateDiagnostic = MessageAssetPreview.ValidateTemplate(declaration, model, valuePath);
+        if (templateDiagnostic is not null)
         {
-            return template;
+            return templateDiagnostic;
         }
-        var sample = ValidateSampleParts(declaration, valuePath);
-        if (sample is not null)
+        var sampleDiagnostic = ValidateSampleParts(declaration, valuePath);
+        if (sampleDiagnostic is not null)
         {
-            return sample;
+            return sampleDiagnostic;
         }
         var seenPins = new HashSet<(MessagePreparationAssetKind, string)>();
         for (var index = 0; index < entry.Pins.Length; index++)
