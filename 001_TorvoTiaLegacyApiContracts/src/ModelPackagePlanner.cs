@@ -282,8 +282,8 @@ public static partial class ModelPackagePlanner
     public static ModelPackageImport ImportPackage(string json,
         IReadOnlyList<ModelPackageMemberContent> members)
     {
-        var manifest = ImportManifest(json);
-        if (manifest.Manifest is not { } model) return new(null, manifest.Issue);
+        var imported = ImportManifest(json);
+        if (imported.Manifest is not { } manifest) return new(null, imported.Issue);
         members ??= [];
         var evidence = new ModelPackageMemberEvidence[members.Count];
         for (var index = 0; index < evidence.Length; index++)
@@ -296,7 +296,7 @@ public static partial class ModelPackagePlanner
                     item.MemberId, ModelPackageMemberEvidenceKind.SuppliedContent,
                     new ReadOnlyMemory<byte>(item.Content.ToArray()));
         }
-        return new(new ModelPackageInput(model, Array.AsReadOnly(evidence)), null);
+        return new(new ModelPackageInput(manifest, Array.AsReadOnly(evidence)), null);
     }
 
     public static ModelPackageManifestImport ImportManifest(string json)
@@ -553,8 +553,8 @@ public static partial class ModelPackagePlanner
             else if (target!.ModelVersion < minimum)
                 issues.Add(new(ModelPackageIssueCode.ModelVersionTooLow, id, ExpectedVersion: minimum, ActualVersion: target.ModelVersion));
             CheckDependencies(id, manifest.Dependencies, selected, baseline, edges, issues);
-            var checked_ = CheckMembers(id, manifest.Members, input.Evidence, issues);
-            steps.Add(id, new(release, Array.AsReadOnly(checked_.ToArray())));
+            var checkedMembers = CheckMembers(id, manifest.Members, input.Evidence, issues);
+            steps.Add(id, new(release, Array.AsReadOnly(checkedMembers.ToArray())));
         }
         // Installed releases that stay in place must still have their own dependencies met once
         // the selection replaces others.
@@ -760,8 +760,8 @@ public static partial class ModelPackagePlanner
         {
             if (!IsSha256(member.Sha256)) { issues.Add(new(ModelPackageIssueCode.InvalidDeclaredDigest, releaseId, id)); continue; }
             if (!supplied.TryGetValue(id, out var item)) { issues.Add(new(ModelPackageIssueCode.MissingMemberEvidence, releaseId, id)); continue; }
-            var digest = ReadDigest(item, out var computed);
-            if (digest is not null) issues.Add(new(digest.Value, releaseId, id));
+            var digestIssue = ReadDigest(item, out var computed);
+            if (digestIssue is not null) issues.Add(new(digestIssue.Value, releaseId, id));
             else if (!string.Equals(member.Sha256, computed, StringComparison.OrdinalIgnoreCase))
                 issues.Add(new(ModelPackageIssueCode.DigestMismatch, releaseId, id));
             else result.Add(new(id, member.Sha256.ToLowerInvariant(), item.Kind));
