@@ -35,7 +35,7 @@ internal sealed class InstalledFormComponentRegistry
         // Any mismatch with the live model or adapter discards the whole snapshot, so a registry
         // never mixes catalogues from different revisions or adapters. A default Components array
         // is rejected because enumerating it would throw.
-        if (snapshot.SchemaVersion != 1
+        if (snapshot.SchemaVersion != InstalledFormComponentRegistrySnapshot.CurrentSchemaVersion
             || string.IsNullOrWhiteSpace(modelContext)
             || snapshot.ModelContext != modelContext
             || snapshot.ModelRevision != modelRevision

@@ -182,7 +182,7 @@ public static partial class ModelPackagePlanner
         if (manifest is null || !IsRelease(release) || !IsManifestIdentifier(release.Id))
             return new(null, null, new(ModelPackageIssueCode.InvalidPackageIdentity, release?.Id));
         var id = release.Id;
-        if (manifest.SchemaVersion != 1) return Reject(ModelPackageIssueCode.UnsupportedManifestVersion);
+        if (manifest.SchemaVersion != ModelPackageManifest.CurrentSchemaVersion) return Reject(ModelPackageIssueCode.UnsupportedManifestVersion);
         var minimum = manifest.MinimumModelVersion;
         if (!IsReleaseVersion(minimum)) return Reject(ModelPackageIssueCode.InvalidMinimumModelVersion);
         if (manifest.Dependencies is not { } dependencies)
@@ -311,7 +311,7 @@ public static partial class ModelPackagePlanner
             return Rejected(ModelPackageIssueCode.InvalidManifestJson);
         }
         if (document is null) return Rejected(ModelPackageIssueCode.InvalidManifestJson);
-        if (document.SchemaVersion != 1) return Rejected(ModelPackageIssueCode.UnsupportedManifestVersion);
+        if (document.SchemaVersion != ModelPackageManifest.CurrentSchemaVersion) return Rejected(ModelPackageIssueCode.UnsupportedManifestVersion);
         var release = ReadRelease(document.Release);
         if (release is null) return Rejected(ModelPackageIssueCode.InvalidPackageIdentity);
         if (!TryReadReleaseVersion(document.MinimumModelVersion, out var minimum))
@@ -539,7 +539,7 @@ public static partial class ModelPackagePlanner
             // The node is added before the schema check so every selected id is a graph key.
             // Dependents of a rejected package can still index it in SortDependencies.
             prerequisites.Add(id, edges);
-            if (manifest.SchemaVersion != 1)
+            if (manifest.SchemaVersion != ModelPackageManifest.CurrentSchemaVersion)
             {
                 issues.Add(new(ModelPackageIssueCode.UnsupportedManifestVersion, id));
                 continue;
@@ -650,7 +650,7 @@ public static partial class ModelPackagePlanner
                     ActualVersion: retained.Release.Version));
                 continue;
             }
-            if (retained.SchemaVersion != 1)
+            if (retained.SchemaVersion != ModelPackageManifest.CurrentSchemaVersion)
             {
                 issues.Add(new(
                     ModelPackageIssueCode.UnsupportedManifestVersion, id));

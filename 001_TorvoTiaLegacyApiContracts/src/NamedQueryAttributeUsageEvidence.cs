@@ -114,7 +114,7 @@ public sealed class NamedQueryAttributeUsageEvidence
     public PublishedAttributeUsage Find(PublishedAttributeId attribute) =>
         PublishedAttributeUsageLookup.Find(
             new PublishedArtifactDependencySnapshot(
-                1,
+                PublishedArtifactDependencySnapshot.CurrentSchemaVersion,
                 model,
                 Revision.ModelRevision,
                 IsInventoryComplete: true,
