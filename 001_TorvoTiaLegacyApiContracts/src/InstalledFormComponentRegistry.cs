@@ -40,7 +40,7 @@ internal sealed class InstalledFormComponentRegistry
             || snapshot.ModelContext != modelContext
             || snapshot.ModelRevision != modelRevision
             || adapter is null
-            || adapter.ContractVersion != 1
+            || adapter.ContractVersion != ILegasyAdapter.CurrentContractVersion
             || !Enum.IsDefined(adapter.DbVersion)
             || !ValidToken(adapter.AdapterVersion)
             || !adapter.HasValidCapabilities()

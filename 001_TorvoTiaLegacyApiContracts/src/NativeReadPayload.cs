@@ -106,7 +106,7 @@ public static partial class NativeReadPayload
         var wire = Read<WireDescriptor>(value);
         // The contract version is checked first, so a different contract is reported as an
         // incompatible adapter rather than an invalid response.
-        if (wire.ContractVersion != 1)
+        if (wire.ContractVersion != ILegasyAdapter.CurrentContractVersion)
         {
             throw new LegacyAdapterException(
                 LegacyAdapterFailure.IncompatibleAdapter);

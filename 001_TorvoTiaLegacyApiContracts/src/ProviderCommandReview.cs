@@ -159,7 +159,7 @@ public static class ProviderCommandReview
                OpaqueQueryToken.IsValid(profile.ProfileKey) &&
                OpaqueQueryToken.IsValid(profile.ProfileRevision) &&
                OpaqueQueryToken.IsValid(profile.ProviderVersion) &&
-               profile.AdapterContractVersion == 1 &&
+               profile.AdapterContractVersion == ILegasyAdapter.CurrentContractVersion &&
                OpaqueQueryToken.IsValid(profile.AdapterVersion) &&
                OpaqueQueryToken.IsValid(profile.OperationId) &&
                OpaqueQueryToken.IsValid(command.ExternalKey) &&
