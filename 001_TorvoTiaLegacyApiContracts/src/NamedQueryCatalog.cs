@@ -151,11 +151,11 @@ public sealed partial class NamedQueryCatalog
         foreach (var prior in versions)
         {
             var priorRelease = releases[(id, prior.Version)];
-            var revisionGap = ValidateRelease(
+            var priorDiagnostic = ValidateRelease(
                 publication, index, priorRelease);
-            if (revisionGap is not null)
+            if (priorDiagnostic is not null)
             {
-                return new(null, revisionGap);
+                return new(null, priorDiagnostic);
             }
         }
 
@@ -206,10 +206,10 @@ public sealed partial class NamedQueryCatalog
 
         // A stored release is checked again against the current publication on every bind. Filter
         // or field changes are reported before any argument is read.
-        var invalid = ValidateRelease(publication, index, release);
-        if (invalid is not null)
+        var releaseDiagnostic = ValidateRelease(publication, index, release);
+        if (releaseDiagnostic is not null)
         {
-            return new(invalid.Issue, invalid.Subject, invalid.FilterValidation);
+            return new(releaseDiagnostic.Issue, releaseDiagnostic.Subject, releaseDiagnostic.FilterValidation);
         }
 
         var parameters = release.Definition.Parameters;
@@ -528,14 +528,14 @@ public sealed partial class NamedQueryCatalog
 
         var used = new Dictionary<string, FieldBinding>(StringComparer.Ordinal);
         var outputs = new HashSet<string>(StringComparer.Ordinal);
-        for (var index2 = 0; index2 < keyCount; index2++)
+        for (var columnIndex = 0; columnIndex < keyCount; columnIndex++)
         {
-            var column = columns[index2];
+            var column = columns[columnIndex];
             if (column?.Field is null
                 || column.Aggregate is not null
                 || !outputs.Add(column.Field)
                 || keys is not null && !string.Equals(
-                    column.Field, keys[index2], StringComparison.Ordinal))
+                    column.Field, keys[columnIndex], StringComparison.Ordinal))
             {
                 return new(NamedQueryIssue.InvalidResultColumns, definition.Id);
             }
@@ -553,10 +553,10 @@ public sealed partial class NamedQueryCatalog
 
         if (aggregates is not null)
         {
-            for (var index2 = 0; index2 < aggregates.Count; index2++)
+            for (var aggregateIndex = 0; aggregateIndex < aggregates.Count; aggregateIndex++)
             {
-                var aggregate = aggregates[index2];
-                var column = columns[keyCount + index2];
+                var aggregate = aggregates[aggregateIndex];
+                var column = columns[keyCount + aggregateIndex];
                 if (!BindField(aggregate.Field, out var field))
                 {
                     return new(NamedQueryIssue.FieldNotPublished, aggregate.Field);
