@@ -335,18 +335,18 @@ public static partial class NativeReadPayload
         var wire = Read<WireExtension[]>(value);
         return
         [
-            ..wire.Select(@extension =>
+            ..wire.Select(extension =>
             {
-                if (@extension is null)
+                if (extension is null)
                 {
                     throw InvalidResponse();
                 }
                 return new ClassModelExtension(
-                        @extension.Kind,
-                        @extension.Version,
-                        @extension.Payload)
+                        extension.Kind,
+                        extension.Version,
+                        extension.Payload)
                 {
-                    AttributeId = ReadOptionalInt32(@extension.AttributeId),
+                    AttributeId = ReadOptionalInt32(extension.AttributeId),
                 };
             }),
         ];
