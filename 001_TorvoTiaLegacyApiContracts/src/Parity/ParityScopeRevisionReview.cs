@@ -100,7 +100,7 @@ public static class ParityScopeRevisionReview
         var oldRows = (before?.Requirements ?? []).ToDictionary(Key); var newRows = (after?.Requirements ?? []).ToDictionary(Key);
         // A removed obligation is still tested against the active inventory. Unchanged obligations
         // are kept only when their function's scope changed.
-        var rows = oldRows.Keys.Union(newRows.Keys).OrderBy(key => key.ProfileId, StringComparer.Ordinal).ThenBy(key => key.FunctionId, StringComparer.Ordinal).ThenBy(key => key.Version).Select(key => { var old = oldRows.GetValueOrDefault(key); var cursor = newRows.GetValueOrDefault(key); return new ParityStageObligationImpact(old, cursor, active.ContainsObligation(old ?? cursor!), changedScope.Contains(key.FunctionId)); }).Where(row => row.Previous != row.Active || row.FunctionScopeChanged).ToArray();
+        var rows = oldRows.Keys.Union(newRows.Keys).OrderBy(key => key.ProfileId, StringComparer.Ordinal).ThenBy(key => key.FunctionId, StringComparer.Ordinal).ThenBy(key => key.Version).Select(key => { var old = oldRows.GetValueOrDefault(key); var current = newRows.GetValueOrDefault(key); return new ParityStageObligationImpact(old, current, active.ContainsObligation(old ?? current!), changedScope.Contains(key.FunctionId)); }).Where(row => row.Previous != row.Active || row.FunctionScopeChanged).ToArray();
         return new(stage, before is not null, after is not null, Array.AsReadOnly(rows)); }
     internal static (string ProfileId, string FunctionId, LegacyDatabaseVersion Version) Key(ParityStageRequirement row) => (row.ProfileId, row.FunctionId, row.TargetVersion);
     /// <summary>
