@@ -30,12 +30,12 @@ public static class ParityStageReadiness
 
         // Buffer the whole source so the registry can be read twice (parse, then validate) without
         // needing a seekable input. The caller's stream stays open.
-        using var bounded = new MemoryStream();
-        source.CopyTo(bounded);
-        bounded.Position = 0;
+        using var buffered = new MemoryStream();
+        source.CopyTo(buffered);
+        buffered.Position = 0;
 
         ParityRegistry registry;
-        try { registry = ParityRegistryValidator.Read(bounded); }
+        try { registry = ParityRegistryValidator.Read(buffered); }
         catch (JsonException jsonException)
         {
             // Unparseable JSON yields no revision, coverage or checks; only the error is returned,
@@ -47,8 +47,8 @@ public static class ParityStageReadiness
 
         // Rewind so validation reads the same bytes from the start instead of the end left by
         // Read.
-        bounded.Position = 0;
-        var validation = ParityRegistryValidator.Validate(bounded, operationIds, approvals);
+        buffered.Position = 0;
+        var validation = ParityRegistryValidator.Validate(buffered, operationIds, approvals);
         // Exact, case-sensitive match. Any other specification hash ends the review with only the
         // validation errors.
         if (registry.SpecificationSha256 != Parity.ParityRegistry.ApprovedSpecificationSha256)
@@ -67,7 +67,7 @@ public static class ParityStageReadiness
             .ToArray();
         // Coverage rows carrying RequiredFunctions are what count as profile scope approval for
         // that profile and version.
-        var blockedCoverage = coverage
+        var approvedCoverage = coverage
             .Where(static row => row.RequiredFunctions is not null)
             .Select(static row => (row.ProfileId, row.TargetVersion))
             .ToHashSet();
@@ -108,7 +108,7 @@ public static class ParityStageReadiness
             var row = versionByKey.GetValueOrDefault((requirement.FunctionId, requirement.TargetVersion));
             // A missing or duplicated profile id gives null, reported as OUTSIDE_PROFILE_SCOPE.
             var profile = profilesById[requirement.ProfileId].Take(2).ToArray() is [var onlyProfile] ? onlyProfile : null;
-            var profileApproved = blockedCoverage.Contains((requirement.ProfileId, requirement.TargetVersion));
+            var profileApproved = approvedCoverage.Contains((requirement.ProfileId, requirement.TargetVersion));
             stageChecks.Add(ReviewRequirement(requirement, row, profile, profileApproved, matchesRevision));
         }
 
