@@ -191,6 +191,6 @@ public static class ProviderCommandReview
     /// </summary>
     private static ProviderCommandReviewResult Refuse(
         ExchangeReconciliationIssue issue, string code, string pointer) =>
-        new((ProviderCommandReviewReceipt?)null,
+        new(null,
             new ExchangeReconciliationDiagnostic(issue, code, pointer));
 }
