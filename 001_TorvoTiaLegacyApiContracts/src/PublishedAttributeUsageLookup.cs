@@ -25,7 +25,7 @@ public static class PublishedAttributeUsageLookup
             PublishedModelEvidenceSource.CurrentModel,
             compatibilityIssues);
 
-        if (snapshot.SchemaVersion != 1)
+        if (snapshot.SchemaVersion != PublishedArtifactDependencySnapshot.CurrentSchemaVersion)
         {
             issues.Add(new(PublishedAttributeUsageIssueCode.UnsupportedSnapshotVersion));
         }

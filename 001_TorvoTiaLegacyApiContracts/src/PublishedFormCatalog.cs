@@ -496,7 +496,7 @@ public sealed class PublishedFormCatalog
                 null));
         }
         // Only schema version 1 is accepted.
-        if (snapshot.SchemaVersion != 1)
+        if (snapshot.SchemaVersion != PublishedFormCatalogSnapshot.CurrentSchemaVersion)
         {
             diagnostics.Add(new PublishedFormDiagnostic(
                 PublishedFormIssue.UnsupportedSchemaVersion,

@@ -387,7 +387,7 @@ public static class PublishedModelCompatibilityAnalyzer
 
         var before = issues.Count;
         // Only schema version 1 is accepted.
-        if (map.SchemaVersion != 1)
+        if (map.SchemaVersion != PublishedOperationDependencyMap.CurrentSchemaVersion)
         {
             AddDependencyIssue(PublishedModelCompatibilityIssueCode.UnsupportedDependencyMapVersion);
         }
