@@ -52,7 +52,7 @@ internal static class PublishedSessionFields
             return Reject(PublishedSessionFieldIssue.CurrentContextMismatch, "/currentPublication/modelContext");
         // The intent must name 1 to 256 fields and a defined access value. These rejections pass
         // false, so they are reported as not requiring a refresh.
-        if (intent is not { Fields.IsDefaultOrEmpty: false, Fields.Length: <=256 } || !Enum.IsDefined(intent.Access))
+        if (intent is not { Fields.IsDefaultOrEmpty: false, Fields.Length: <= PublishedSessionFieldIntent.MaxFields } || !Enum.IsDefined(intent.Access))
             return Reject(PublishedSessionFieldIssue.InvalidIntent, "/intent", false);
         if (readOnly && intent.Access == PublishedSessionFieldAccess.Save)
             return Reject(PublishedSessionFieldIssue.ReportSaveNotSupported, "/intent/access", false);
