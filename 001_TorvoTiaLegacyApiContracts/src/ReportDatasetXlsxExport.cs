@@ -236,8 +236,8 @@ public static class ReportDatasetXlsxExport
             // These bounds match Excel's 16,384-column limit and stay one row under its
             // 1,048,576-row limit. The check runs after the name is reserved so the diagnostic can
             // name the sheet.
-            if (snapshot.Rows.Length > 1_048_575
-                || dataset.AttributeIds.Length > 16_384)
+            if (snapshot.Rows.Length > XlsxExport.MaxDataRows
+                || dataset.AttributeIds.Length > XlsxExport.MaxColumns)
             {
                 return Reject(
                     ReportDatasetXlsxIssue.WorkbookRejected,
@@ -260,7 +260,7 @@ public static class ReportDatasetXlsxExport
         var exported = XlsxExport.WriteWorkbook(
             selections,
             plan.Publication,
-            1_048_575);
+            XlsxExport.MaxDataRows);
         var workbookDiagnostic = exported.Diagnostic;
         if (workbookDiagnostic is null)
         {
