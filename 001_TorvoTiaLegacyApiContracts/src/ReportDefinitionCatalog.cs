@@ -460,7 +460,7 @@ public sealed class ReportDefinitionCatalog
         // Supported or Emulated. The adapter version obeys the same token rules as engines and
         // formats.
         if (adapter is null ||
-            adapter.ContractVersion != 1 ||
+            adapter.ContractVersion != ILegasyAdapter.CurrentContractVersion ||
             !IsRunToken(adapter.AdapterVersion) ||
             !Enum.IsDefined(adapter.DbVersion) ||
             !adapter.HasValidCapabilities() ||
