@@ -160,9 +160,9 @@ public sealed class PublishedFormCatalog
     /// </summary>
     internal JsonElement? FindForm(string formId, string formRevision) =>
         formId is not null &&
-        forms.TryGetValue(formId, out var article) &&
-        article.Revision == formRevision
-            ? article.Form
+        forms.TryGetValue(formId, out var entry) &&
+        entry.Revision == formRevision
+            ? entry.Form
             : null;
 
     public FormDraftPublishResult Publish(
@@ -480,7 +480,7 @@ public sealed class PublishedFormCatalog
                     }).ToArray()
             };
         }
-        var loadedModel = model?.ModelRevision;
+        var loadedModelRevision = model?.ModelRevision;
         var index = PublishedModelCompatibilityAnalyzer.IndexModel(
             model,
             PublishedModelEvidenceSource.CurrentModel,
@@ -516,8 +516,8 @@ public sealed class PublishedFormCatalog
                 null,
                 null));
         }
-        else if (!string.IsNullOrWhiteSpace(loadedModel) &&
-                 snapshot.ModelRevision != loadedModel)
+        else if (!string.IsNullOrWhiteSpace(loadedModelRevision) &&
+                 snapshot.ModelRevision != loadedModelRevision)
         {
             diagnostics.Add(new PublishedFormDiagnostic(
                 PublishedFormIssue.ModelRevisionMismatch,
@@ -879,12 +879,12 @@ public sealed class PublishedFormCatalog
                 binding.ClassId,
                 binding.AttributeId,
                 model,
-                out var field);
+                out var fieldType);
             if (bindingDiagnostic is not null)
             {
                 diagnostics.Add(bindingDiagnostic);
             }
-            else if (field is { } type && type != binding.FieldType)
+            else if (fieldType is { } type && type != binding.FieldType)
             {
                 diagnostics.Add(new(
                     PublishedFormIssue.BindingTypeMismatch,
