@@ -476,7 +476,7 @@ public sealed class PublishedFormCatalog
                     ? item
                     : item with
                     {
-                        References = item.References?.ToArray() as IReadOnlyList<ClassReference>
+                        References = item.References?.ToArray()
                     }).ToArray()
             };
         }
