@@ -481,7 +481,7 @@ public sealed class PublishedFormDraft
                     VisitExtensions(property.Extensions, propertyPath);
                 }
             if (component.Bindings is not null)
-                for (var binding = 0; binding < component.Bindings.Count; binding++) VisitExtensions(component.Bindings[binding].Extensions, $"{path}/bindings/{binding}");
+                for (var bindingIndex = 0; bindingIndex < component.Bindings.Count; bindingIndex++) VisitExtensions(component.Bindings[bindingIndex].Extensions, $"{path}/bindings/{bindingIndex}");
         }
         return matches.Distinct().ToArray().AsReadOnly();
 
