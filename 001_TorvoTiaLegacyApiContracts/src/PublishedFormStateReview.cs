@@ -123,15 +123,15 @@ public static class PublishedFormStateReview
             !OpaqueQueryToken.IsValid(read.Revision))
             return new PublishedFormStateRead(null, PublishedFormStateIssue.InvalidRecord);
         // A definition was found through registry?.Find, so the registry is not null here.
-        var exchange = registry!.Adapter;
+        var adapter = registry!.Adapter;
         // The record must have been read under the same model publication, class and adapter,
         // contract and database versions that the form was published against.
         if (scope.Publication != new ExchangePublicationPin(declaration.Form.ModelContext,
                 declaration.Form.ModelRevision) ||
             scope.ClassId != attribute.ClassId ||
-            scope.AdapterVersion != exchange.AdapterVersion ||
-            scope.AdapterContractVersion != exchange.ContractVersion ||
-            scope.DbVersion != exchange.DbVersion)
+            scope.AdapterVersion != adapter.AdapterVersion ||
+            scope.AdapterContractVersion != adapter.ContractVersion ||
+            scope.DbVersion != adapter.DbVersion)
             return new PublishedFormStateRead(null, PublishedFormStateIssue.PublicationMismatch);
         var values = ExchangeFieldProjection.ReadRecordValues(read.Record, "/record/values");
         if (values.Values is null || !values.Values.TryGetValue(field.Name, out var value) ||
