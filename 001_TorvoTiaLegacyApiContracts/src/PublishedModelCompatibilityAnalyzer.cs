@@ -49,7 +49,7 @@ public static class PublishedModelCompatibilityAnalyzer
             // Both models were indexed without adding an issue, so any issue counted here came
             // from the dependency map. A changed field with no dependents is reported as None only
             // when the map was also clean.
-            var exactModel = issues.Count == 0;
+            var evidenceComplete = issues.Count == 0;
 
             foreach (var classId in previousModel.Classes.Keys.Union(currentModel.Classes.Keys))
             {
@@ -130,7 +130,7 @@ public static class PublishedModelCompatibilityAnalyzer
                 // dependent list falls back to None or UnavailableBecauseModelOrDependencyInvalid.
                 var impact = operations.Count > 0
                     ? PublishedOperationImpact.Affected
-                    : exactModel
+                    : evidenceComplete
                         ? PublishedOperationImpact.None
                         : PublishedOperationImpact.UnavailableBecauseModelOrDependencyInvalid;
                 attributeChanges.Add(new PublishedAttributeChange(
