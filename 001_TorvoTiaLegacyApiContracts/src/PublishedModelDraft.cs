@@ -343,8 +343,8 @@ public sealed class PublishedModelDraft
 
         var baseClass = originalClasses[classIndex];
         // The field must still be in the draft as well as in the base.
-        var baseField = Classes[classIndex].Fields.FirstOrDefault(candidate => candidate.AttributeId == attributeId);
-        if (baseField is null || !baseClass.Fields.Any(candidate => candidate.AttributeId == attributeId))
+        var draftField = Classes[classIndex].Fields.FirstOrDefault(candidate => candidate.AttributeId == attributeId);
+        if (draftField is null || !baseClass.Fields.Any(candidate => candidate.AttributeId == attributeId))
             return new ModelDraftFieldRemovalPreflight(target, DraftRevision, ModelDraftIssue.AttributeNotPublished);
         if (evidence is not null && CheckBasePublication(evidence.ModelContext, evidence.Model) is { } basePublicationIssue)
             return new ModelDraftFieldRemovalPreflight(target, DraftRevision, basePublicationIssue);
@@ -358,7 +358,7 @@ public sealed class PublishedModelDraft
         return new ModelDraftFieldRemovalPreflight(
             target,
             DraftRevision,
-            baseField.ReadOnlyInSchema == true ? ModelDraftIssue.FieldReadOnly : null,
+            draftField.ReadOnlyInSchema == true ? ModelDraftIssue.FieldReadOnly : null,
             usage,
             dependencies);
     }
@@ -1133,7 +1133,7 @@ public sealed class PublishedModelDraft
         // The revision is derived from the parent revision, the mapping and the imported classes,
         // using the first 16 bytes of a SHA-256 hash of their JSON as a Guid. Importing identical
         // content onto the same draft revision therefore always yields the same DraftRevision.
-        var operationId = new Guid(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(new
+        var draftRevision = new Guid(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(new
             {
                 Parent = DraftRevision,
                 Mapping = transferMapping,
@@ -1145,7 +1145,7 @@ public sealed class PublishedModelDraft
                 BaseModelRevision,
                 originalClasses,
                 Classes.AddRange(transferredClasses),
-                operationId),
+                draftRevision),
             transferMapping);
     }
 
@@ -1271,16 +1271,16 @@ public sealed class PublishedModelDraft
         var sortedLinks = (source.ReverseReferences ?? []).OrderBy(link => link.SourceClassId).ThenBy(link => link.AttributeId);
         foreach (var link in sortedLinks)
         {
-            var target = new PublishedAttributeId(link.SourceClassId, link.AttributeId);
+            var forwardAttribute = new PublishedAttributeId(link.SourceClassId, link.AttributeId);
             if (!classIds.TryGetValue(link.SourceClassId, out var localSourceId))
-                return (null, new ModelDraftTransferIssue(ModelDraftIssue.ReferenceTargetNotPublished, target.ClassId, target.AttributeId));
+                return (null, new ModelDraftTransferIssue(ModelDraftIssue.ReferenceTargetNotPublished, forwardAttribute.ClassId, forwardAttribute.AttributeId));
             // A reverse reference is imported only when the source holds the matching forward
             // reference and that reference points at this class.
-            if (!links.TryGetValue(target, out var referencedClass) || referencedClass != source.Id)
-                return (null, new ModelDraftTransferIssue(ModelDraftIssue.InvalidReferenceTarget, target.ClassId, target.AttributeId));
-            var localAttributeId = attributeIds[target];
+            if (!links.TryGetValue(forwardAttribute, out var referencedClass) || referencedClass != source.Id)
+                return (null, new ModelDraftTransferIssue(ModelDraftIssue.InvalidReferenceTarget, forwardAttribute.ClassId, forwardAttribute.AttributeId));
+            var localAttributeId = attributeIds[forwardAttribute];
             if (!sourceAttributes.Add(localAttributeId))
-                return (null, new ModelDraftTransferIssue(ModelDraftIssue.AttributeIdCollision, target.ClassId, target.AttributeId));
+                return (null, new ModelDraftTransferIssue(ModelDraftIssue.AttributeIdCollision, forwardAttribute.ClassId, forwardAttribute.AttributeId));
             reverseReferences.Add(new ClassReverseReference(localAttributeId, localSourceId));
         }
         var model = source with
