@@ -300,8 +300,7 @@ public sealed class PublishedModelDraft
                 var reference = references[index];
                 if (reference.AttributeId == attributeId && reference.FieldName == field.Name)
                 {
-                    var immutable = ImmutableArray.ToImmutableArray(references);
-                    references = immutable.SetItem(index, reference with { FieldName = name });
+                    references = ImmutableArray.ToImmutableArray(references).SetItem(index, reference with { FieldName = name });
                     break;
                 }
             }
@@ -434,8 +433,7 @@ public sealed class PublishedModelDraft
                 Compatibility = compatibility
             };
 
-        var publication = new SavedFilterPublication(ModelContext, proposedRevision);
-        return new ModelDraftPublishResult(publication)
+        return new ModelDraftPublishResult(new SavedFilterPublication(ModelContext, proposedRevision))
         {
             PreviousPublication = new SavedFilterPublication(ModelContext, baseRevision),
             Compatibility = compatibility
