@@ -47,7 +47,7 @@ public static partial class RecordMutationReview
             return (null, new RecordMutationDiagnostic(
                 RecordMutationIssue.InvalidDeclaration, "/declaration/operations"));
 
-        var operations = new HashSet<RecordMutationKind>();
+        var declaredKinds = new HashSet<RecordMutationKind>();
         RecordMutationOperation? operation = null;
         var operationIndex = 0;
         for (var index = 0; index < declaration.Operations.Length; index++)
@@ -56,7 +56,7 @@ public static partial class RecordMutationReview
             // Each kind may be declared once. The whole list is validated even after a match, so a
             // bad later entry still fails the call.
             if (candidate is null || !Enum.IsDefined(candidate.Kind)
-                || !Enum.IsDefined(candidate.Status) || !operations.Add(candidate.Kind))
+                || !Enum.IsDefined(candidate.Status) || !declaredKinds.Add(candidate.Kind))
                 return (null, new RecordMutationDiagnostic(
                     RecordMutationIssue.InvalidDeclaration,
                     FormattableString.Invariant($"/declaration/operations/{index}")));

@@ -53,8 +53,8 @@ public static partial class RecordMutationReview
                 RecordMutationIssue.InvalidRead, "/current"));
 
         var recordId = intent.Target.RecordId.Value;
-        if (CheckRead(original, intent.Scope, recordId, "/original") is { } inputIssue)
-            return new RecordMutationConflictResult(null, inputIssue);
+        if (CheckRead(original, intent.Scope, recordId, "/original") is { } originalIssue)
+            return new RecordMutationConflictResult(null, originalIssue);
         if (CheckRead(current, intent.Scope, recordId, "/current") is { } freshIssue)
             return new RecordMutationConflictResult(null, freshIssue);
         // The original read must be the revision the patch was based on. Otherwise the three-way
@@ -67,10 +67,10 @@ public static partial class RecordMutationReview
         if (current.Revision == original.Revision)
             return new RecordMutationConflictResult(null, new RecordMutationDiagnostic(
                 RecordMutationIssue.RecordRevisionUnchanged, "/current/revision"));
-        var (inputValues, _) = ExchangeFieldProjection.ReadRecordValues(
+        var (originalValues, _) = ExchangeFieldProjection.ReadRecordValues(
             original.Record,
             "/original/record/values");
-        if (inputValues is null)
+        if (originalValues is null)
             return new RecordMutationConflictResult(null, new RecordMutationDiagnostic(
                 RecordMutationIssue.InvalidRead, "/original/record/values"));
         var (freshValues, _) = ExchangeFieldProjection.ReadRecordValues(
@@ -101,7 +101,7 @@ public static partial class RecordMutationReview
             // without a comparison entry. They are not rejected.
             if (bound.Published.TryGetValue(input.Attribute, out var field)
                 && !IsReadOnly(field)
-                && inputValues.TryGetValue(field.Name, out var originalValue)
+                && originalValues.TryGetValue(field.Name, out var originalValue)
                 && freshValues.TryGetValue(field.Name, out var currentValue))
             {
                 if (!ExchangeFieldProjection.MatchesField(field, originalValue))
