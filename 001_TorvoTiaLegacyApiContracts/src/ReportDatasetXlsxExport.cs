@@ -76,10 +76,10 @@ public static class ReportDatasetXlsxExport
             return Reject(ReportDatasetXlsxIssue.MissingSnapshot, "/snapshot");
         }
 
-        var selection = ValidateSelection(plan, dataset, snapshot, "/datasetId", "/snapshot");
-        if (selection is not null)
+        var selectionDiagnostic = ValidateSelection(plan, dataset, snapshot, "/datasetId", "/snapshot");
+        if (selectionDiagnostic is not null)
         {
-            return new ReportDatasetXlsxResult(null, selection);
+            return new ReportDatasetXlsxResult(null, selectionDiagnostic);
         }
         // A single-dataset write always uses this fixed sheet name and returns no sheet mapping.
         const string sheetName = "Data";
@@ -191,7 +191,7 @@ public static class ReportDatasetXlsxExport
         // Excel treats sheet names as case-insensitive, so reservation and pointer lookup both
         // ignore case.
         var reservedSheetNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var attributes = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
+        var nextSheetSuffix = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
         var sheetPointers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         DateTimeOffset? snapshotAt = null;
 
@@ -208,10 +208,10 @@ public static class ReportDatasetXlsxExport
 
             var (snapshot, path) = supplied;
             var dataset = datasets[datasetId];
-            var selection = ValidateSelection(plan, dataset, snapshot, selectionPointer, path);
-            if (selection is not null)
+            var selectionDiagnostic = ValidateSelection(plan, dataset, snapshot, selectionPointer, path);
+            if (selectionDiagnostic is not null)
             {
-                return new ReportDatasetXlsxResult(null, selection);
+                return new ReportDatasetXlsxResult(null, selectionDiagnostic);
             }
 
             // Snapshots without a time neither set nor conflict with the workbook time. The first
@@ -232,7 +232,7 @@ public static class ReportDatasetXlsxExport
             var sheetName = XlsxExport.ReserveSheetName(
                 datasetId,
                 reservedSheetNames,
-                attributes);
+                nextSheetSuffix);
             // These bounds match Excel's 16,384-column limit and stay one row under its
             // 1,048,576-row limit. The check runs after the name is reserved so the diagnostic can
             // name the sheet.
