@@ -272,15 +272,15 @@ public sealed class ReportDefinitionCatalog
                     input?.ParameterName);
             }
             var attributePath = itemPath + "/attributeId";
-            var resolution = ResolveProjectedField(
+            var projectionError = ResolveProjectedField(
                 model,
                 projection,
                 input.AttributeId,
                 attributePath,
                 out _,
                 out var attribute);
-            if (resolution is not null)
-                return resolution;
+            if (projectionError is not null)
+                return projectionError;
             var valueType = parameter.ValueType;
             // && binds tighter than ||, so there are three separate failures. The first is a
             // different base type. The second is a nullable attribute feeding a non-nullable
@@ -701,7 +701,7 @@ public sealed class ReportDefinitionCatalog
     {
         layout = null;
         validator = null;
-        var content = ValidateReportContent(
+        var contentError = ValidateReportContent(
             definition,
             "",
             publication,
@@ -710,8 +710,8 @@ public sealed class ReportDefinitionCatalog
             bandKinds,
             formulaCatalogs,
             out var entry);
-        if (content is not null)
-            return content;
+        if (contentError is not null)
+            return contentError;
         validator = entry!.Layout;
         return ResolveDraftLayout(entry.Report, out layout);
     }
@@ -722,15 +722,15 @@ public sealed class ReportDefinitionCatalog
         string? expectedDraftRevision,
         string? newReportRevision)
     {
-        var basis = ValidatePublicationBase(
+        var baseError = ValidatePublicationBase(
             draft,
             expectedBaseReportRevision,
             expectedDraftRevision,
             out _);
         // draft is non-null here because ValidatePublicationBase returned no diagnostic.
-        return basis is null
+        return baseError is null
             ? AppendRevision(draft!.Report.Definition, newReportRevision)
-            : new ReportDraftPublishResult(null, basis);
+            : new ReportDraftPublishResult(null, baseError);
     }
 
     public ReportDraftPublishResult Rollback(
@@ -740,13 +740,13 @@ public sealed class ReportDefinitionCatalog
         string? sourceReportRevision,
         string? newReportRevision)
     {
-        var basis = ValidatePublicationBase(
+        var baseError = ValidatePublicationBase(
             baseDraft,
             expectedBaseReportRevision,
             expectedDraftRevision,
             out var currentEntry);
-        if (basis is not null)
-            return new ReportDraftPublishResult(null, basis);
+        if (baseError is not null)
+            return new ReportDraftPublishResult(null, baseError);
 
         // The source revision is looked up under the base report's id, so a rollback can only
         // restore a revision of the same report.
@@ -1416,9 +1416,9 @@ public sealed class ReportDefinitionCatalog
             // through the entry already registered in datasets. A later `with` copy keeps the same
             // instance.
             var fields = new HashSet<int>();
-            var fieldBounds = new DatasetFields(dataset.ClassId, fields);
+            var projection = new DatasetFields(dataset.ClassId, fields);
             // A repeated dataset id is reported before the class and attributes are checked.
-            if (!datasets.TryAdd(dataset.Id, fieldBounds))
+            if (!datasets.TryAdd(dataset.Id, projection))
             {
                 return new ReportDefinitionDiagnostic(ReportDefinitionIssue.DuplicateDataset, itemPath + "/id", dataset.Id);
             }
@@ -1465,7 +1465,7 @@ public sealed class ReportDefinitionCatalog
                 dataset,
                 itemPath + "/groupByAttributeIds",
                 model,
-                fieldBounds,
+                projection,
                 groupingFieldBuilder);
             if (groupingError is not null)
                 return groupingError;
@@ -1476,7 +1476,7 @@ public sealed class ReportDefinitionCatalog
                     dataset,
                     itemPath + "/calculatedFields",
                     model,
-                    fieldBounds,
+                    projection,
                     formulaCatalogs,
                     calculatedFieldBuilder,
                     out var calculated);
@@ -1485,7 +1485,7 @@ public sealed class ReportDefinitionCatalog
                 // DatasetFields is immutable, so the entry is replaced by a copy carrying the
                 // calculated fields. Bindings find calculated fields only through this map, under
                 // the dataset id.
-                datasets[dataset.Id] = fieldBounds with
+                datasets[dataset.Id] = projection with
                 {
                     CalculatedFields = calculated
                 };
@@ -1724,14 +1724,14 @@ public sealed class ReportDefinitionCatalog
     {
         validated = dataset;
         filterExpressions = [];
-        var value = dataset.Filter;
+        var condition = dataset.Filter;
         // A dataset without a filter passes with no filter expressions.
-        if (value is null)
+        if (condition is null)
             return null;
         var capture = SavedFilter.CaptureTemplate(
             publication,
             dataset.ClassId,
-            value,
+            condition,
             ImmutableDictionary<string, LegacyFieldType>.Empty,
             false,
             model);
@@ -1852,15 +1852,15 @@ public sealed class ReportDefinitionCatalog
             {
                 var itemPath = ItemPath(path, index);
                 var band = bands[index];
-                var validated = ValidateBand(
+                var bandError = ValidateBand(
                     band,
                     itemPath,
                     band?.Id is { } id && !bandIds.Add(id),
                     elementIds,
                     bindings,
                     out var storedBand);
-                if (validated is not null)
-                    return validated;
+                if (bandError is not null)
+                    return bandError;
                 storedBands.Add(storedBand!);
             }
             stored = storedBands.MoveToImmutable();
@@ -1904,15 +1904,15 @@ public sealed class ReportDefinitionCatalog
             {
                 var elementPath = ItemPath(path + "/elements", elementIndex);
                 var element = band.Elements[elementIndex];
-                var validated = ValidateElement(
+                var elementError = ValidateElement(
                     band.Id,
                     element!,
                     elementPath,
                     element?.Id is { } id && !elementIds.Add(id),
                     resolved,
                     out var storedElement);
-                if (validated is not null)
-                    return validated;
+                if (elementError is not null)
+                    return elementError;
                 storedElements.Add(storedElement!);
             }
             stored = band with { Elements = storedElements.MoveToImmutable() };
@@ -2095,11 +2095,11 @@ public sealed class ReportDefinitionCatalog
                         dataset,
                         fieldBinding.AttributeId.Value,
                         itemPath + "/attributeId",
-                        out var field,
-                        out var definition);
+                        out var attributeId,
+                        out var field);
                     if (projectionError is not null)
                         return projectionError;
-                    if (!declaration.Types.Contains(definition.Type))
+                    if (!declaration.Types.Contains(field.Type))
                     {
                         return new ReportDefinitionDiagnostic(ReportDefinitionIssue.BindingTypeMismatch, itemPath, binding.Slot);
                     }
@@ -2107,8 +2107,8 @@ public sealed class ReportDefinitionCatalog
                         bandId,
                         element.Id,
                         binding,
-                        field,
-                        definition));
+                        attributeId,
+                        field));
                 }
                 else if (binding is
                     {
