@@ -183,7 +183,7 @@ public static class PublishedAttributeUsageLookup
         foreach (var owner in artifacts.Order(ArtifactOrder))
         {
             // An artifact listed more than once in the inventory gets no traversal edges.
-            // References to it are reported as DuplicateDependencyReference instead.
+            // References to it are reported as AmbiguousArtifactReference instead.
             if (duplicateArtifacts.Contains(owner))
             {
                 continue;
