@@ -549,11 +549,11 @@ public sealed class PublishedModelDraft
             return new ModelDraftReconciliationReviewResult(null,
                 new ModelDraftReconciliationDiagnostic(ModelDraftIssue.DraftRevisionMismatch));
         var captured = CaptureReconciliationPublication(currentPublication);
-        if (captured.Proposed is null)
+        if (captured.Current is null)
             return new ModelDraftReconciliationReviewResult(null, captured.Diagnostic!);
         // ReconciliationComparison takes (draft, publication), so inside it "proposed" is this
         // draft and "current" is the newly opened publication.
-        var comparison = new ReconciliationComparison(this, captured.Proposed);
+        var comparison = new ReconciliationComparison(this, captured.Current);
         var classes = comparison.Build();
         // Validation runs here only when nothing is left to resolve or remove. Otherwise the
         // merged classes still hold provisional published values and would be checked again in
@@ -564,7 +564,7 @@ public sealed class PublishedModelDraft
             return new ModelDraftReconciliationReviewResult(null, diagnostic);
         return new ModelDraftReconciliationReviewResult(new ModelDraftReconciliationReview(
             this,
-            captured.Proposed,
+            captured.Current,
             ImmutableArray.ToImmutableArray(comparison.Conflicts)));
     }
 
@@ -594,12 +594,12 @@ public sealed class PublishedModelDraft
             return new ModelDraftReconciliationResult(null,
                 new ModelDraftReconciliationDiagnostic(ModelDraftIssue.ReconciliationReviewMismatch));
         var captured = CaptureReconciliationPublication(currentPublication);
-        if (captured.Proposed is null)
+        if (captured.Current is null)
             return new ModelDraftReconciliationResult(null, captured.Diagnostic!);
         // The publication passed now must be the same revision and projection that was reviewed,
         // so the choices apply to the conflicts they were made for.
-        if (captured.Proposed.BaseModelRevision != review.CurrentModelRevision ||
-            !PublishedModelCompatibilityAnalyzer.MatchesProjection(review.Current.Classes, captured.Proposed.Classes))
+        if (captured.Current.BaseModelRevision != review.CurrentModelRevision ||
+            !PublishedModelCompatibilityAnalyzer.MatchesProjection(review.Current.Classes, captured.Current.Classes))
         {
             return new ModelDraftReconciliationResult(null,
                 new ModelDraftReconciliationDiagnostic(ModelDraftIssue.ReconciliationReviewMismatch));
@@ -630,11 +630,11 @@ public sealed class PublishedModelDraft
                         conflict.Location));
         }
 
-        var comparison = new ReconciliationComparison(this, captured.Proposed, decisions);
+        var comparison = new ReconciliationComparison(this, captured.Current, decisions);
         var classes = comparison.Build();
         if (comparison.Diagnostic is { } diagnostic)
             return new ModelDraftReconciliationResult(null, diagnostic);
-        var draft = captured.Proposed;
+        var draft = captured.Current;
         // Each queued removal is run through PreflightFieldRemoval and RemoveField on the draft
         // opened from the new publication. Each step sees the removals before it, so dependencies
         // and compatibility are judged against what is actually published now. The first refusal
@@ -663,7 +663,7 @@ public sealed class PublishedModelDraft
         return comparison.Diagnostic is { } invariantDiagnostic
             ? new ModelDraftReconciliationResult(null, invariantDiagnostic)
             : new ModelDraftReconciliationResult(
-                new PublishedModelDraft(ModelContext, captured.Proposed.BaseModelRevision, captured.Proposed.Classes, classes));
+                new PublishedModelDraft(ModelContext, captured.Current.BaseModelRevision, captured.Current.Classes, classes));
     }
 
     /// <summary>
@@ -671,7 +671,7 @@ public sealed class PublishedModelDraft
     /// the same context, with a different revision. It then opens the new publication through Open,
     /// which revalidates every class.
     /// </summary>
-    private (PublishedModelDraft? Proposed, ModelDraftReconciliationDiagnostic? Diagnostic)
+    private (PublishedModelDraft? Current, ModelDraftReconciliationDiagnostic? Diagnostic)
         CaptureReconciliationPublication(ModelDraftPublishResult? result)
     {
         if (result is null || result.Issue is not null || result.Publication is null || result.PreviousPublication is null)
