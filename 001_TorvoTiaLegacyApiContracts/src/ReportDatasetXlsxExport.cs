@@ -83,8 +83,7 @@ public static class ReportDatasetXlsxExport
         }
         // A single-dataset write always uses this fixed sheet name and returns no sheet mapping.
         const string sheetName = "Data";
-        var request = CreateRequest(plan, dataset, sheetName);
-        var exported = XlsxExport.Write(request, plan.Publication, snapshot.Rows);
+        var exported = XlsxExport.Write(CreateRequest(plan, dataset, sheetName), plan.Publication, snapshot.Rows);
         var workbookDiagnostic = exported.Diagnostic;
         if (workbookDiagnostic is null)
         {
