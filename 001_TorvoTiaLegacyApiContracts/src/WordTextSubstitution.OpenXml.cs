@@ -7,31 +7,31 @@ namespace TorvoTia.LegacyApi.Contracts;
 public static partial class WordTextSubstitution
 {
     private static readonly XNamespace Drawing =
-        (XNamespace)"http://schemas.openxmlformats.org/drawingml/2006/main";
+        "http://schemas.openxmlformats.org/drawingml/2006/main";
 
     private static readonly XNamespace WordDrawing =
-        (XNamespace)"http://schemas.openxmlformats.org/drawingml/2006/wordprocessingDrawing";
+        "http://schemas.openxmlformats.org/drawingml/2006/wordprocessingDrawing";
 
     private static readonly XNamespace Picture =
-        (XNamespace)"http://schemas.openxmlformats.org/drawingml/2006/picture";
+        "http://schemas.openxmlformats.org/drawingml/2006/picture";
 
     private static readonly XNamespace W14 =
-        (XNamespace)"http://schemas.microsoft.com/office/word/2010/wordml";
+        "http://schemas.microsoft.com/office/word/2010/wordml";
 
     private static readonly XNamespace W15 =
-        (XNamespace)"http://schemas.microsoft.com/office/word/2012/wordml";
+        "http://schemas.microsoft.com/office/word/2012/wordml";
 
     private static readonly XNamespace W =
-        (XNamespace)"http://schemas.openxmlformats.org/wordprocessingml/2006/main";
+        "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
 
     private static readonly XNamespace OfficeRelationships =
-        (XNamespace)"http://schemas.openxmlformats.org/officeDocument/2006/relationships";
+        "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
 
     private static readonly XNamespace PackageRelationships =
-        (XNamespace)"http://schemas.openxmlformats.org/package/2006/relationships";
+        "http://schemas.openxmlformats.org/package/2006/relationships";
 
     private static readonly XNamespace PackageTypes =
-        (XNamespace)"http://schemas.openxmlformats.org/package/2006/content-types";
+        "http://schemas.openxmlformats.org/package/2006/content-types";
 
     private static readonly XName AlternateContent =
         XName.Get("AlternateContent", "http://schemas.openxmlformats.org/markup-compatibility/2006");
