@@ -204,18 +204,18 @@ public static partial class WordTextSubstitution
             // Each item gets its own copy of the prototype, and the detail control is found again
             // inside that copy.
             var row = new XElement(prototype);
-            var detailControlPrototype = detail is null
+            var rowDetailControl = detail is null
                 ? null
                 : TaggedControls(row, detail.PrototypeTag).Single();
             var detailTemplate = row;
-            var detailSourceGroup = detailControlPrototype?.Parent;
+            var rowDetailTable = rowDetailControl?.Parent;
             var currentBindings = bindings;
             var diagnostic = FillRow(
                 detailTemplate,
-                detailSourceGroup,
+                rowDetailTable,
                 currentBindings,
                 repeat.Items[index], index) ??
-                FillRowPicture(detailTemplate, detailSourceGroup,
+                FillRowPicture(detailTemplate, rowDetailTable,
                     repeat.Picture,
                     repeat.Picture is null
                         ? null : repeat.ItemImages[index],
@@ -225,7 +225,7 @@ public static partial class WordTextSubstitution
 
             if (detail is not null &&
                 ExpandDetail(
-                    detailControlPrototype!, detailPrototype!, detailBindings!,
+                    rowDetailControl!, detailPrototype!, detailBindings!,
                     detail, index, pictureEdits, warnings
                 ) is { } detailExpandError)
             {
@@ -400,12 +400,12 @@ public static partial class WordTextSubstitution
         ImmutableArray<WordSubstitutionWarning>.Builder? warnings,
         out RowBindings bindings)
     {
-        var fieldTags = new Dictionary<string, int>(StringComparer.Ordinal);
+        var byMergeField = new Dictionary<string, int>(StringComparer.Ordinal);
         var definitionError = PrepareBindings(
-            definitions, values: null, out var byTag, out var byMergeField, null,
-            fieldTags, null);
+            definitions, values: null, out var byTag, out var replacements, null,
+            byMergeField, null);
         bindings = new(
-            definitions, byTag, fieldTags, byMergeField, optionalBlock,
+            definitions, byTag, byMergeField, replacements, optionalBlock,
             warnings is not null && !definitions.IsDefaultOrEmpty
                 ? new TextWarnings(definitions, warnings) : null);
         if (definitionError is not null)
@@ -445,20 +445,20 @@ public static partial class WordTextSubstitution
         // comparer the caller used.
         var itemValues = new Dictionary<string, LegacyValue>(
             item, StringComparer.Ordinal);
-        XElement? hiddenOptionalBlock = null;
-        var hidden = false;
+        XElement? blockControl = null;
+        var visible = false;
         var optionalBlock = bindings.OptionalBlock;
         if (optionalBlock is not null)
         {
             // A missing key leaves the default value, and ResolveOptionalBlockVisibility decides
             // whether that is allowed.
             itemValues.TryGetValue(optionalBlock.ValueKey, out var value);
-            if (ResolveOptionalBlockVisibility(optionalBlock, value, out hidden)
+            if (ResolveOptionalBlockVisibility(optionalBlock, value, out visible)
                 is { } optionalError)
             {
                 return optionalError;
             }
-            hiddenOptionalBlock = RowControls(row, detailTable).Single(control =>
+            blockControl = RowControls(row, detailTable).Single(control =>
                 ControlTags(control).Contains(optionalBlock.Tag, StringComparer.Ordinal));
         }
 
@@ -481,10 +481,10 @@ public static partial class WordTextSubstitution
         }
         var textWarnings = bindings.Warnings;
         if (textWarnings is not null)
-            textWarnings.HiddenBlock = hidden ? null : hiddenOptionalBlock;
+            textWarnings.HiddenBlock = visible ? null : blockControl;
 
         if (CollectRowTextEdits(
-            row, detailTable, bindings, hiddenOptionalBlock) is { } collectionError)
+            row, detailTable, bindings, blockControl) is { } collectionError)
         {
             return bindings.WithField(collectionError);
         }
@@ -493,10 +493,10 @@ public static partial class WordTextSubstitution
         bindings.Warnings?.Append(itemIndex, childItemIndex);
         // The block is removed after the edits are applied. This way its tags are still found
         // during collection.
-        if (hiddenOptionalBlock is not null && !hidden)
+        if (blockControl is not null && !visible)
         {
-            var cell = hiddenOptionalBlock.Parent!;
-            hiddenOptionalBlock.Remove();
+            var cell = blockControl.Parent!;
+            blockControl.Remove();
             if (cell.Elements().All(element => element.Name == W + "tcPr"))
                 cell.Add(new XElement(W + "p"));
         }
