@@ -207,15 +207,13 @@ public static partial class WordTextSubstitution
             var rowDetailControl = detail is null
                 ? null
                 : TaggedControls(row, detail.PrototypeTag).Single();
-            var detailTemplate = row;
             var rowDetailTable = rowDetailControl?.Parent;
-            var currentBindings = bindings;
             var diagnostic = FillRow(
-                detailTemplate,
+                row,
                 rowDetailTable,
-                currentBindings,
+                bindings,
                 repeat.Items[index], index) ??
-                FillRowPicture(detailTemplate, rowDetailTable,
+                FillRowPicture(row, rowDetailTable,
                     repeat.Picture,
                     repeat.Picture is null
                         ? null : repeat.ItemImages[index],
