@@ -72,9 +72,9 @@ public static partial class WordTextSubstitution
 
         // The picture tag must not also be a content-control binding tag. The diagnostic carries
         // the index of the clashing binding.
-        if (picture != null && byTag.TryGetValue(picture.Tag, out var pictureActualIndex))
+        if (picture != null && byTag.TryGetValue(picture.Tag, out var clashingIndex))
         {
-            return new WordTextSubstitutionResult(null, new WordTextDiagnostic(WordTextIssue.InvalidPictureBinding, pictureActualIndex) { Field = picture.Tag });
+            return new WordTextSubstitutionResult(null, new WordTextDiagnostic(WordTextIssue.InvalidPictureBinding, clashingIndex) { Field = picture.Tag });
         }
 
         var showBlock = false;
@@ -200,9 +200,9 @@ public static partial class WordTextSubstitution
         }
 
         var prototype = (XElement?)null;
-        var end = (XElement?)null;
+        var detailMarker = (XElement?)null;
         var prototypeStoryIndex = -1;
-        if (repeat != null && FindPrototype(storyArray!.Select(story => story.Root), repeat, out prototype, out prototypeStoryIndex, out end) is { } prototypeDiagnostic)
+        if (repeat != null && FindPrototype(storyArray!.Select(story => story.Root), repeat, out prototype, out prototypeStoryIndex, out detailMarker) is { } prototypeDiagnostic)
         {
             return new WordTextSubstitutionResult(null, prototypeDiagnostic);
         }
@@ -223,12 +223,12 @@ public static partial class WordTextSubstitution
         foreach (var story in stories)
         {
             // The optional block limits edits only within the story that contains it.
-            var showStoryBlock = storyIndex == cutBlockIndex ? cutBlock : null;
+            var storyBlock = storyIndex == cutBlockIndex ? cutBlock : null;
             if (textWarnings != null)
             {
                 // HiddenBlock holds the block's parent only when that block is going to be
                 // removed. Otherwise it is null.
-                textWarnings.HiddenBlock = showBlock ? null : showStoryBlock?.Parent;
+                textWarnings.HiddenBlock = showBlock ? null : storyBlock?.Parent;
             }
 
             var controls = story.Root.Descendants(W + "sdt");
@@ -247,15 +247,15 @@ public static partial class WordTextSubstitution
             var textCheckpoint = textEdits.Count;
             var bookmarkCheckpoint = bookmarkEdits.Count;
             var mergeCheckpoint = mergeEdits.Count;
-            if (CollectTextEdits(controls, story.Root, byTag, replacements, found, textEdits, showStoryBlock?.Parent, textWarnings) is { } failure)
+            if (CollectTextEdits(controls, story.Root, byTag, replacements, found, textEdits, storyBlock?.Parent, textWarnings) is { } failure)
             {
                 return new WordTextSubstitutionResult(null, failure);
             }
-            if (byBookmark.Count != 0 && CollectBookmarkEdits(story.Root, byBookmark, replacements, found, bookmarkEdits, showStoryBlock, textWarnings) is { } bookmarkFailure)
+            if (byBookmark.Count != 0 && CollectBookmarkEdits(story.Root, byBookmark, replacements, found, bookmarkEdits, storyBlock, textWarnings) is { } bookmarkFailure)
             {
                 return new WordTextSubstitutionResult(null, bookmarkFailure);
             }
-            if (byMergeField.Count != 0 && CollectMergeFieldEdits(story.Root, byMergeField, replacements, found, mergeEdits, showStoryBlock, textWarnings, skippedPrototype) is { } mergeFailure)
+            if (byMergeField.Count != 0 && CollectMergeFieldEdits(story.Root, byMergeField, replacements, found, mergeEdits, storyBlock, textWarnings, skippedPrototype) is { } mergeFailure)
             {
                 return new WordTextSubstitutionResult(null, mergeFailure);
             }
@@ -282,7 +282,7 @@ public static partial class WordTextSubstitution
         {
             var (storyPart, storyDocument, storyRoot) = storyArray![prototypeStoryIndex];
             var storyPicture = repeat.Picture != null || repeat.Detail?.Picture != null ? ReadPictureRelationships(storyPart.FullName, entries, types, changed, picturePlan) : null;
-            if (ExpandPrototype(prototype!, end!, repeat, storyPicture, storyArray.Select(story => story.Root), warnings, out var changedStory) is { } rowDiagnostic)
+            if (ExpandPrototype(prototype!, detailMarker!, repeat, storyPicture, storyArray.Select(story => story.Root), warnings, out var changedStory) is { } rowDiagnostic)
             {
                 return new WordTextSubstitutionResult(null, rowDiagnostic);
             }
@@ -472,7 +472,7 @@ public static partial class WordTextSubstitution
             // The binding is marked found before the structure check, so a malformed control
             // reports UnsupportedControl rather than a missing control.
             found[index] = true;
-            if (control.Elements(W + "sdtPr").ToArray() is not [{ } properties] || !TryGetRuns(control, properties, root, optionalBlock, out var input, out var existing))
+            if (control.Elements(W + "sdtPr").ToArray() is not [{ } properties] || !TryGetRuns(control, properties, root, optionalBlock, out var container, out var runs))
             {
                 return new WordTextDiagnostic(WordTextIssue.UnsupportedControl, index);
             }
@@ -495,7 +495,7 @@ public static partial class WordTextSubstitution
                     return new WordTextDiagnostic(WordTextIssue.MultilineNotAllowed, index);
                 }
 
-                edits.Add(new TextEdit(properties, input, existing, replacement));
+                edits.Add(new TextEdit(properties, container, runs, replacement));
             }
         }
 
