@@ -26,8 +26,8 @@ public static partial class WordTextSubstitution
     {
         var markers = ReadBookmarkMarkers(story).ToArray();
         var starts = markers.Where(marker => marker.Element.Name == W + "bookmarkStart").ToArray();
-        // Groups the starts, not the ends, by id so that duplicate start ids can be counted.
-        var endsById = starts.ToLookup(marker => marker.Id);
+        // Groups the starts by id so that duplicate start ids can be counted.
+        var startsById = starts.ToLookup(marker => marker.Id);
         var ends = markers.Where(marker => marker.Element.Name == W + "bookmarkEnd").ToLookup(marker => marker.Id);
         // Furthest end position among bookmarks already visited, including ones not being filled.
         // A requested bookmark that starts before it is nested or overlapping.
@@ -64,7 +64,7 @@ public static partial class WordTextSubstitution
             // end, the start lies inside a field, or it falls before the furthest end seen so far,
             // which means it sits inside an earlier bookmark.
             if (start.Id is null ||
-                endsById[start.Id].Count() != 1 ||
+                startsById[start.Id].Count() != 1 ||
                 rangeEnds.Count() != 1 ||
                 start.InsideField ||
                 lastEnd > start.Position)
