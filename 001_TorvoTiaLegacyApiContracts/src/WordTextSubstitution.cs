@@ -630,8 +630,7 @@ public static partial class WordTextSubstitution
             }
 
             WriteText(runs[0], simple.Value);
-            var field = simple.Field;
-            field.ReplaceWith(runs.Cast<object>().ToArray());
+            simple.Field.ReplaceWith(runs.Cast<object>().ToArray());
         }
     }
 
