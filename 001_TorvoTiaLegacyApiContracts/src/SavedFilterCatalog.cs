@@ -13,7 +13,7 @@ public sealed partial class SavedFilterCatalog
     // Checkpoints use <= caps and self-delimiting frames. If Save succeeds but
     // Load rejects trailing, oversized, or unframed bytes, restart restores the
     // file's empty collection shape and permanently orphans accepted filter
-    // tokens. Do not relax the envelope contract independently. [LAW:single-enforcer]
+    // tokens. Do not relax the envelope contract independently.
     public const int MaxCheckpointBytes = 8 * 1024 * 1024;
     /// <summary>
     /// The cap applies both to the number of filters and to the total number of revisions across
@@ -112,7 +112,7 @@ public sealed partial class SavedFilterCatalog
             return new(null, new(
                 SavedFilterCatalogIssue.InvalidPublication, null));
         // Catalog load consumes exactly the same publication snapshot Definition
-        // captured; it never asks the adapter for another collection. [LAW:one-source-of-truth]
+        // captured; it never asks the adapter for another collection.
         if (definitions is null)
             return new(null, new(
                 SavedFilterCatalogIssue.InvalidDefinition, null));
@@ -135,11 +135,11 @@ public sealed partial class SavedFilterCatalog
             if (catalog.filters.ContainsKey(revisionIdentity.FilterId))
                 // A catalog is a deterministic map from filter version to
                 // complete query. Silently keeping either duplicate hides a
-                // broken producer behind an arbitrary opaque token. [LAW:no-silent-gaps]
+                // broken producer behind an arbitrary opaque token.
                 return new(null, new(
                     SavedFilterCatalogIssue.DuplicateFilterId, null));
             // Every source of truth is re-canonicalized against this snapshot;
-            // a stale derived JSON column never becomes an authority. [LAW:single-enforcer]
+            // a stale derived JSON column never becomes an authority.
             var (captured, capture) = CaptureDefinition(
                 publication,
                 revisionIdentity,
@@ -161,14 +161,14 @@ public sealed partial class SavedFilterCatalog
     // table, column, and alias it names. Pairing the freshness check with image
     // retrieval makes "reuse Find's result" the API rather than called
     // convention; catalog methods receive the full publication, never a
-    // model-only snapshot. [LAW:one-type-per-behavior]
+    // model-only snapshot.
     public SavedFilterReuse FindForReuse(
         SavedFilterPublication publication,
         SavedFilterRevision revision) => FindForReuse(publication, revision, null);
 
     // Service reuse also carries the class resolution it already did. Comparing
     // it first makes a well-formed token from another root a deterministic
-    // class mismatch instead of a broken drifted filter image. [LAW:one-type-per-behavior]
+    // class mismatch instead of a broken drifted filter image.
     internal SavedFilterReuse FindForReuse(
         SavedFilterPublication publication,
         SavedFilterRevision revision,
@@ -209,7 +209,7 @@ public sealed partial class SavedFilterCatalog
                 // "No prepared Filter" means this frozen token is unusable here.
                 // It is not advice to adapt or resave it from current schema
                 // because either copied bit could turn a missing or table-scoped
-                // field into a current-model field. [LAW:no-silent-gaps]
+                // field into a current-model field.
                 SavedFilterCatalogIssue.BrokenFilter, null, validation));
         // The class check is repeated against the live publication, which can differ from the one
         // used at capture.
@@ -222,7 +222,7 @@ public sealed partial class SavedFilterCatalog
     }
 
     // A per-frame filter selection is intentionally live rather than frozen for
-    // the lifetime of a saved view. [LAW:one-source-of-truth]
+    // the lifetime of a saved view.
     // Absent is an ordinary baseline selection, and a valid-looking identity
     // that no longer names anything is deliberately transparent.
     public PublishedSavedFilter? FindCurrent(string? filterId)
@@ -273,7 +273,7 @@ public sealed partial class SavedFilterCatalog
         // The read and precheck form a CAS, not a locked transaction: the lock
         // must not guard dictionary reads used by every frame and must not
         // surround the non-reentrant capture. The final lock renews the
-        // revision check. [LAW:atomic-transaction]
+        // revision check.
         PublishedSavedFilter current;
         lock (gate)
         {
@@ -308,7 +308,6 @@ public sealed partial class SavedFilterCatalog
             // Last stale check before advancing the root. Capture intentionally
             // ran outside this lock, while the catalog lock is also read by
             // every filtered frame and discovery path.
-            // [LAW:atomic-transaction] [LAW:no-silent-gaps]
             if (history.Current.Definition.Revision != expected)
                 return new(null, new(
                     SavedFilterCatalogIssue.StaleFilterRevision,
@@ -416,7 +415,7 @@ public sealed partial class SavedFilterCatalog
             return (null, new(
                 SavedFilterCatalogIssue.InvalidPublication, null));
         // The derived image is stored untouched. If it is unusable, Load
-        // aborts rather than keeping an unusable token. [LAW:fail-fast]
+        // aborts rather than keeping an unusable token.
         return (new(
                 new(revision, classId, capture.Filter.OriginalCondition),
                 capture.Filter),
@@ -426,7 +425,7 @@ public sealed partial class SavedFilterCatalog
     /// <summary>
     /// The tag is the first 4 of the 36 header bytes.
     /// </summary>
-    private static ReadOnlySpan<byte> CheckpointVersion => "SFC1"u8; // [LAW:one-source-of-truth] fixed 36-byte envelope
+    private static ReadOnlySpan<byte> CheckpointVersion => "SFC1"u8; // fixed 36-byte envelope
 
     public SavedFilterCheckpointCapture CaptureCheckpoint()
     {
@@ -437,7 +436,6 @@ public sealed partial class SavedFilterCatalog
         {
             // Count every immutable request before building documents or
             // transfer diagnostics from any sibling. LINQ hides that stage order.
-            // [LAW:dataflow-not-control-flow] [LAW:one-source-of-truth]
             if (filters.Count > MaxCheckpointRevisions ||
                 filters.Values.Sum(history => (long)history.Versions.Count) >
                     MaxCheckpointRevisions)
@@ -473,11 +471,10 @@ public sealed partial class SavedFilterCatalog
 
         // A fixed front header lets the restart path reject the commonest
         // partial write before decoding: the document itself has no
-        // self-certifying envelope. [LAW:one-source-of-truth]
+        // self-certifying envelope.
         using var buffer = new CheckpointBuffer();
         // Reserve the fixed header bytes; the JSON object starts right after
         // them and the header is filled in once serialization succeeded.
-        // [LAW:dataflow-not-control-flow]
         buffer.Position = 36;
         try
         {
