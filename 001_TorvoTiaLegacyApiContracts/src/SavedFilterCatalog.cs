@@ -140,13 +140,13 @@ public sealed partial class SavedFilterCatalog
                     SavedFilterCatalogIssue.DuplicateFilterId, null));
             // Every source of truth is re-canonicalized against this snapshot;
             // a stale derived JSON column never becomes an authority.
-            var (captured, capture) = CaptureDefinition(
+            var (captured, diagnostic) = CaptureDefinition(
                 publication,
                 revisionIdentity,
                 definition!.ClassId,
                 definition.Condition);
             if (captured is null)
-                return new(null, capture);
+                return new(null, diagnostic);
             catalog.filters.Add(
                 revisionIdentity.FilterId,
                 new(captured, null));
@@ -174,7 +174,7 @@ public sealed partial class SavedFilterCatalog
         SavedFilterRevision revision,
         int? classId)
     {
-        if (PublicationIdentity(publication) is not var (context, revision2))
+        if (PublicationIdentity(publication) is not var (context, _))
             return new(null, new(
                 SavedFilterCatalogIssue.InvalidPublication, null));
         // Only the context and database must match here. A later model revision is allowed, and
@@ -191,11 +191,11 @@ public sealed partial class SavedFilterCatalog
                     StringComparison.Ordinal)))
             return new(null, new(
                 SavedFilterCatalogIssue.ModelContextMismatch, null));
-        // A null version always comes with a non-null issue, so notFound can be cast.
-        var (version, notFound) = FindVersion(revision);
+        // A null version always comes with a non-null issue, so the cast below is safe.
+        var (version, issue) = FindVersion(revision);
         if (version is null)
             return new(null, new((SavedFilterCatalogIssue)
-                notFound!, null));
+                issue!, null));
         // A null classId skips the class comparison.
         if (classId is { } owner && owner != version.Definition.ClassId)
             return new(null, new(
@@ -296,13 +296,13 @@ public sealed partial class SavedFilterCatalog
         };
         // The class id is taken from the current version, so a replacement cannot move a filter to
         // another class.
-        var (captured, capture) = CaptureDefinition(
+        var (captured, diagnostic) = CaptureDefinition(
             publication,
             replacement,
             current.ClassId,
             condition);
         if (captured is null)
-            return new(null, capture);
+            return new(null, diagnostic);
         lock (gate)
         {
             // Last stale check before advancing the root. Capture intentionally
