@@ -475,7 +475,7 @@ public sealed partial class SavedFilterCatalog
         using var buffer = new CheckpointBuffer();
         // Reserve the fixed header bytes; the JSON object starts right after
         // them and the header is filled in once serialization succeeded.
-        buffer.Position = 36;
+        buffer.Position = HeaderSize;
         try
         {
             // Field names are bounded against the space left after the header
