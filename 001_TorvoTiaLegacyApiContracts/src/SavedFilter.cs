@@ -183,10 +183,8 @@ public sealed class SavedFilter
             var terms = node.Terms;
             if (terms != null)
             {
-                // The loop variable here is the term position, while the model index is used at
-                // the lookup below.
-                for (var index = 0; index < terms.Count; index++)
-                    Visit(terms[index], QueryCondition.TermPath(path, index));
+                for (var termIndex = 0; termIndex < terms.Count; termIndex++)
+                    Visit(terms[termIndex], QueryCondition.TermPath(path, termIndex));
                 return;
             }
             LegacyFieldType? operandType = null;
