@@ -61,7 +61,7 @@ public sealed class ReportDefinitionDraft
         // True when the parameter a binding names changes type, appears or disappears. A missing
         // side reads as a null type, so a removed parameter counts and an id absent from both
         // lists does not. Only these bindings need a rebinding, and only they may receive one.
-        bool Distinguishes(string?id)=>id!=null&&previous.GetValueOrDefault(id)?.Type!=replacements.GetValueOrDefault(id)?.Type;
+        bool IsAffected(string?id)=>id!=null&&previous.GetValueOrDefault(id)?.Type!=replacements.GetValueOrDefault(id)?.Type;
         ReportDraftEditResult Unrelated(int index)=>new(null,new(ReportDefinitionIssue.UnrelatedParameterRebinding,ReportDefinitionCatalog.ItemPath("/rebindings",index)+"/binding",rebindings[index].Binding.Slot));
 
         var rebindingCount=rebindings.IsDefault?0:rebindings.Length;
@@ -94,21 +94,21 @@ public sealed class ReportDefinitionDraft
                 for(var bindingIndex=0;bindingIndex<element.Bindings.Length;bindingIndex++)
                 {
                     var binding=element.Bindings[bindingIndex];
-                    var oldParameter=Distinguishes(binding.ParameterId);
+                    var oldParameterAffected=IsAffected(binding.ParameterId);
                     if(slots!=null&&slots.Remove(binding.Slot,out var rebindingIndex))
                     {
                         var replacement=rebindings[rebindingIndex].Binding;
                         // A rebinding of an existing slot is accepted only if the old or the new
                         // parameter is affected. Swapping a binding between two unchanged
                         // parameters is refused as unrelated.
-                        if(!oldParameter&&!Distinguishes(replacement.ParameterId))return Unrelated(rebindingIndex);
+                        if(!oldParameterAffected&&!IsAffected(replacement.ParameterId))return Unrelated(rebindingIndex);
                         repairedBindings![bindingIndex]=replacement;
-                    }else if(oldParameter)
+                    }else if(oldParameterAffected)
                     {
                         // Points at the first affected binding in band, element and binding order
                         // that got no rebinding.
-                        var binder=ReportDefinitionCatalog.ItemPath(ReportDefinitionCatalog.ItemPath(ReportDefinitionCatalog.ItemPath("/bands",bandIndex)+"/elements",elementIndex)+"/bindings",bindingIndex)+"/parameterId";
-                        return new(null,new(ReportDefinitionIssue.ParameterRebindingRequired,binder,binding.ParameterId));
+                        var parameterPath=ReportDefinitionCatalog.ItemPath(ReportDefinitionCatalog.ItemPath(ReportDefinitionCatalog.ItemPath("/bands",bandIndex)+"/elements",elementIndex)+"/bindings",bindingIndex)+"/parameterId";
+                        return new(null,new(ReportDefinitionIssue.ParameterRebindingRequired,parameterPath,binding.ParameterId));
                     }
                 }
                 if(slots!=null)
@@ -118,7 +118,7 @@ public sealed class ReportDefinitionDraft
                     foreach(var rebindingIndex in slots.Values.Order())
                     {
                         var replacement=rebindings[rebindingIndex].Binding;
-                        if(!Distinguishes(replacement.ParameterId))return Unrelated(rebindingIndex);
+                        if(!IsAffected(replacement.ParameterId))return Unrelated(rebindingIndex);
                         repairedBindings!.Add(replacement);
                     }
                     repairedElements??=band.Elements.ToBuilder();repairedElements[elementIndex]=element with{Bindings=repairedBindings!.ToImmutable()};
