@@ -700,11 +700,10 @@ public static partial class XlsxExport
 
     internal static XlsxExportIssue? CheckExactValue(ClassField field, LegacyValue value)
     {
-        var issue = EncodeCell(
+        return EncodeCell(
             new BoundColumn(field.AttributeId, field.Type, field.Nullable, field.Name, "", 0, true),
             value,
             out _);
-        return issue;
     }
 
     internal static XlsxExportIssue? EncodeTemplateValue(ClassField field, LegacyValue value, out EncodedCell? cell)
