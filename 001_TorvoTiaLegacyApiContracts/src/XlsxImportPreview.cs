@@ -35,11 +35,11 @@ public static partial class XlsxImportPreview
             throw new PreviewException(XlsxImportIssue.UnsupportedNamedRange);
         var match = NamedRangeReference().Match(reference);
         if (!match.Success) throw new PreviewException(XlsxImportIssue.UnsupportedNamedRange);
-        var grouping = match.Groups["quotedSheet"];
+        var quotedSheet = match.Groups["quotedSheet"];
         // A doubled quote inside a quoted sheet name is one quote, so 'Bob''s'!$A$1 names sheet
         // Bob's.
-        var sheet = grouping.Success
-            ? grouping.Value.Replace("''", "'", StringComparison.Ordinal)
+        var sheet = quotedSheet.Success
+            ? quotedSheet.Value.Replace("''", "'", StringComparison.Ordinal)
             : match.Groups["sheet"].Value;
         // Sheet names must be 1 to 31 characters, without []:*?/\ or control characters.
         if (sheet.Length > 31 || string.IsNullOrWhiteSpace(sheet)
@@ -215,8 +215,8 @@ public static partial class XlsxImportPreview
             || request.FirstDataRow is < 1 or > MaxRows
             || request.NamedRangeName is not null && request.TableName is not null)
             return Failure(new(XlsxImportIssue.InvalidRequest, request?.SheetName ?? ""));
-        if (BindColumns(request, publication, out var columns) is { } binding)
-            return Failure(binding);
+        if (BindColumns(request, publication, out var columns) is { } bindingError)
+            return Failure(bindingError);
         try
         {
             if (workbook.Length > MaxPackageBytes)
