@@ -2,7 +2,7 @@ namespace TorvoTia.LegacyApi.Contracts;
 
 /// <summary>
 /// A deterministic view/doctor diagnostic for a persisted saved-filter catalog.
-/// API 29 keeps the exact RFC 6901 pointer so operators and later repair tools can
+/// It keeps the exact RFC 6901 pointer so operators and later repair tools can
 /// explain which part of a preserved checkpoint needs attention.
 /// </summary>
 public sealed record SavedFilterCheckpointDiagnostic(
@@ -20,7 +20,7 @@ public sealed record SavedFilterCheckpointCapture(
 
 /// <summary>
 /// Either a fully decoded, byte-identical copy of the native source catalog or a
-/// failure diagnostic. There is no deterministic substitute catalog shape in API 29,
+/// failure diagnostic. There is no deterministic substitute catalog shape,
 /// so callers receive a null catalog for every non-success diagnostic.
 /// </summary>
 public sealed record SavedFilterCheckpointRestore(

@@ -11,7 +11,8 @@ public sealed record SavedFilterTransferDiagnostic(
 
 /// <summary>
 /// Export either carries portable text or a byte-free diagnostic. Success output is
-/// always an API 24 filter; no editor/Download Group variant is ever emitted.
+/// always a schema-versioned transfer document; no editor/Download Group variant is
+/// ever emitted.
 /// </summary>
 public sealed record SavedFilterExport(string? Json, SavedFilterTransferDiagnostic Diagnostic);
 
