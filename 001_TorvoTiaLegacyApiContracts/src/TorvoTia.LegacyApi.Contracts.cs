@@ -111,7 +111,7 @@ namespace TorvoTia.LegacyApi.Contracts
             // Copies the class list and each class's fields, so later changes to the caller's
             // arrays cannot alter the model this evidence holds. Null entries and entries without
             // fields are kept as they are.
-            PublishedModelRevision identity = model with
+            PublishedModelRevision copiedModel = model with
             {
                 Classes = model.Classes?.Select(
                         entry => entry is null || entry.Fields is null
@@ -124,7 +124,7 @@ namespace TorvoTia.LegacyApi.Contracts
             };
             return new SavedFilterAttributeUsageEvidence(
                 revision,
-                identity,
+                copiedModel,
                 filter.ClassId,
                 validation);
         }
