@@ -209,9 +209,9 @@ public static class AdminDirectorySnapshotFile
         for (var ordinal = 0; ordinal < items.Length; ordinal++)
         {
             current = Path.Combine(current, items[ordinal]);
-            var link = File.GetAttributes(current);
+            var attributes = File.GetAttributes(current);
             var expected = ordinal == items.Length - 1 ? default(FileAttributes) : FileAttributes.Directory;
-            if ((link & (FileAttributes.Directory | FileAttributes.Device |
+            if ((attributes & (FileAttributes.Directory | FileAttributes.Device |
                 FileAttributes.ReparsePoint | FileAttributes.Offline)) != expected)
             {
                 return null;
