@@ -330,12 +330,12 @@ public sealed class LegacyApiClient
             preparation.Diagnostic!);
         // Start is sent against the revision just read from the job; each later call passes the
         // revision from the previous accepted receipt.
-        var left = job.Control(new JobChange(
+        var started = job.Control(new JobChange(
             jobId,
             job.Read().Receipt.Revision,
             "start",
             new JobAction.Start(JobCheckpoint.Initial, DateTimeOffset.MaxValue)));
-        var active = AcceptedExportReceipt(left.Status, left.Receipt);
+        var active = AcceptedExportReceipt(started.Status, started.Receipt);
         // The fence from the start lease is passed to every Advance and to Complete.
         var fence = active.Lease.Fence;
         // Advances in batches of 1024 rows until every pinned row is processed; the first recorded
@@ -1726,13 +1726,13 @@ public sealed class LegacyApiClient
                 // Checked after the await as well, so a page read under a cancelled token is
                 // discarded.
                 cancellationToken.ThrowIfCancellationRequested();
-                var (raw, rowContext) = page.Value;
-                windowContext ??= rowContext;
+                var (raw, pageContext) = page.Value;
+                windowContext ??= pageContext;
                 // The new link must not repeat a link from this window or an earlier one in the
                 // chain, which would revisit pages.
                 link = raw.NextLink;
                 // A BI page never carries a total count.
-                if (windowContext != rowContext || raw.TotalCount is not null ||
+                if (windowContext != pageContext || raw.TotalCount is not null ||
                     link is not null && (seenLinks.Contains(link) || !links.Add(link)))
                     throw InvalidBiResponse(page.TraceId);
                 foreach (var row in raw.Records)
@@ -1867,7 +1867,7 @@ public sealed class LegacyApiClient
         var recordIds = request.IncludeRecordIds ? new HashSet<int>() : null;
         // For example, fields "Name" and "City" start the budget at 8.
         var retainedCharacters = projection.Sum(static name => name.Length);
-        var normalized = 0;
+        var rowsRead = 0;
         BulkExportScope? scope = null;
         await foreach (var item in QueryPagesAsync(database, classId, request, cancellationToken)
             .ConfigureAwait(false))
@@ -1885,7 +1885,7 @@ public sealed class LegacyApiClient
             // of 500, the counts 500 and 1000 pass while a cursor follows. The last page must
             // bring the count to exactly 1200, so reaching 1200 with a cursor still present, or
             // stopping at 1199, fails.
-            var pageRows = normalized + page.Rows.Count;
+            var pageRows = rowsRead + page.Rows.Count;
             if (page.TotalCount != scope.TotalRows ||
                 page.NextCursor is null ? pageRows != scope.TotalRows : pageRows >= scope.TotalRows)
                 throw new BulkExportQueryException(new BulkExportDiagnostic(
@@ -1897,7 +1897,7 @@ public sealed class LegacyApiClient
                 // across the whole snapshot, such as "/snapshot/rows/730/id".
                 if (recordIds is not null && !recordIds.Add(row.Id!.Value))
                     throw new BulkExportQueryException(new BulkExportDiagnostic(
-                        "DUPLICATE_RECORD_ID", $"/snapshot/rows/{normalized}/id", null));
+                        "DUPLICATE_RECORD_ID", $"/snapshot/rows/{rowsRead}/id", null));
                 for (var column = 0; column < projection.Count; column++)
                 {
                     var value = row.Values[projection[column]];
@@ -1906,9 +1906,9 @@ public sealed class LegacyApiClient
                     if (value.GetString() is { } text &&
                         BulkExportJob.CountText(text, ref retainedCharacters) is { } code)
                         throw new BulkExportQueryException(new BulkExportDiagnostic(
-                            code, BulkExportJob.CellPointer(normalized, column), null));
+                            code, BulkExportJob.CellPointer(rowsRead, column), null));
                 }
-                normalized++;
+                rowsRead++;
             }
             // The same scope instance accompanies every page.
             yield return (scope, page);
