@@ -148,8 +148,8 @@ public sealed partial class PublishedFormView
             // usage. Its catalog name must resolve to a model field with the same attribute id.
             var dataset = datasets[draft.Binding];
             if (attribute.ClassId != dataset.ClassId || !fields.Contains(attribute) ||
-                catalog.FindField(attribute) is not { } report ||
-                !dataset.Fields.TryGetValue(report.Name, out var field) ||
+                catalog.FindField(attribute) is not { } catalogField ||
+                !dataset.Fields.TryGetValue(catalogField.Name, out var field) ||
                 field.AttributeId != attribute.AttributeId)
             {
                 return new(draft, new(
@@ -160,7 +160,7 @@ public sealed partial class PublishedFormView
             }
             // The field is read-only if either the catalog or the model marks it read-only or
             // calculated.
-            if (report.ReadOnlyInSchema == true || report.IsCalculatedAttribute == true ||
+            if (catalogField.ReadOnlyInSchema == true || catalogField.IsCalculatedAttribute == true ||
                 field.ReadOnlyInSchema == true || field.IsCalculatedAttribute == true)
             {
                 return new(draft, new(
@@ -183,7 +183,7 @@ public sealed partial class PublishedFormView
             // The proposed value must fit both the model field and the catalog's view of it.
             if (value is { } proposedValue &&
                 (!ExchangeFieldProjection.MatchesField(field, proposedValue) ||
-                 !ExchangeFieldProjection.MatchesField(report, proposedValue)))
+                 !ExchangeFieldProjection.MatchesField(catalogField, proposedValue)))
             {
                 return new(draft, new(
                     PublishedFormEditIssue.InvalidFieldValue,
