@@ -181,7 +181,7 @@ public sealed partial class PublishedFormView
             component.IsContainer && tabs.Contains(component.Id)).ToArray();
         if (tabs.Count != containers.Length)
             return new(null, new(PublishedFormViewIssue.InvalidTab, null));
-        var componentIds = components.ToDictionary(
+        var parentById = components.ToDictionary(
             component => component.Id,
             component => component.ParentId,
             StringComparer.Ordinal);
@@ -194,7 +194,7 @@ public sealed partial class PublishedFormView
             while (parent is not null)
             {
                 if (tabs.Contains(parent)) containing.Add(parent);
-                parent = componentIds[parent];
+                parent = parentById[parent];
             }
             datasets[slot] = datasets[slot] with
             {
@@ -420,18 +420,18 @@ public sealed partial class PublishedFormView
                 filterBinding,
                 start.AppliedFilters);
         }
-        catch (LegacyApiRequestException request)
+        catch (LegacyApiRequestException exception)
         {
             return Finish(
                 start.Generation,
                 new(
-                    request.Code == "MODEL_REVISION_MISMATCH"
+                    exception.Code == "MODEL_REVISION_MISMATCH"
                         ? PublishedFormViewIssue.RevisionConflict
                         : PublishedFormViewIssue.ReadFailed,
                     reading)
                 {
-                    ApiCode = request.Code,
-                    TraceId = request.TraceId,
+                    ApiCode = exception.Code,
+                    TraceId = exception.TraceId,
                 },
                 filterBinding: filterBinding);
         }
