@@ -137,8 +137,7 @@ public sealed partial class PublishedFormView
         {
             try
             {
-                var filterClass = form.ClassId;
-                if (filterClass is not { } selectedClass ||
+                if (form.ClassId is not { } selectedClass ||
                     !roots.Any(slot => slots[slot] == selectedClass) ||
                     SavedFilter.Capture(
                         publication,
