@@ -93,7 +93,7 @@ public static class ApiHost
             builder.WebHost.PreferHostingUrls(false);
             builder.WebHost.ConfigureKestrel(options =>
             {
-                options.Configure((IConfiguration)new ConfigurationBuilder().Build());
+                options.Configure(new ConfigurationBuilder().Build());
                 options.ListenLocalhost(LocalPort);
             });
         }
