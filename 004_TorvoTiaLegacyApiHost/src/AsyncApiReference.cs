@@ -117,7 +117,7 @@ internal static class AsyncApiReference
         };
 
         var publication = new ExchangePublicationPin("example-model", "model-r1");
-        var change = new ChangeFeedScope(publication, 1);
+        var feedScope = new ChangeFeedScope(publication, 1);
         var values = new Dictionary<string, LegacyValue>(StringComparer.Ordinal)
         {
             ["amount"] = LegacyValue.FromDecimal(12.50m),
@@ -130,15 +130,15 @@ internal static class AsyncApiReference
         // quantity. This keeps it ordered and nonempty, as the scope description requires.
         var scope = new CommittedChangeScope(
             publication,
-            change.ClassId,
+            feedScope.ClassId,
             "snapshot-r1",
             "position-a",
             values.Keys.Order(StringComparer.Ordinal).ToArray().ToImmutableArray());
         // The snapshot record carries the full projection, which the snapshot description requires
         // before it can be opened.
-        var base32 = new LegacyRecord(2, values);
+        var baseRecord = new LegacyRecord(2, values);
         // This patch carries only amount, so every other field stays unchanged.
-        var delta = new LegacyRecord(base32.Id, ImmutableDictionary<string, LegacyValue>.Empty.Add("amount", values["amount"]));
+        var delta = new LegacyRecord(baseRecord.Id, ImmutableDictionary<string, LegacyValue>.Empty.Add("amount", values["amount"]));
         // The two changes link position-a to position-b and then position-b to position-c.
         // Together they form the contiguous page over (position-a, position-c].
         var upsert = new CommittedRecordChange(
@@ -150,20 +150,20 @@ internal static class AsyncApiReference
             "position-b",
             "position-c",
             CommittedRecordChangeKind.Delete,
-            new LegacyRecord(base32.Id, ImmutableDictionary<string, LegacyValue>.Empty));
+            new LegacyRecord(baseRecord.Id, ImmutableDictionary<string, LegacyValue>.Empty));
         var observation = new ChangeFeedObservation("position-b", "event-a", "content-a");
         var replayed = new CommittedEventObservation(
-            change,
+            feedScope,
             observation,
             "event-r1",
-            base32.Id,
+            baseRecord.Id,
             "position-a",
             values);
 
         AddExample(new CommittedChangeSnapshot(
             scope,
             true,
-            new[] { base32 }.ToImmutableArray()));
+            new[] { baseRecord }.ToImmutableArray()));
         // Passing an array fills the params parameter directly, so T is the element type and each
         // element becomes one example.
         AddExample(new[] { upsert, deletion });
@@ -175,7 +175,7 @@ internal static class AsyncApiReference
             new[] { upsert, deletion }.ToImmutableArray()));
         AddExample(new[] { observation });
         AddExample(new ChangeFeedBatch(
-            change,
+            feedScope,
             "window-a",
             "position-a",
             "position-b",
@@ -183,7 +183,7 @@ internal static class AsyncApiReference
             new[] { observation }.ToImmutableArray()));
         AddExample(new[] { replayed });
         AddExample(new CommittedEventReplayPage(
-            change,
+            feedScope,
             "position-a",
             "position-b",
             true,
