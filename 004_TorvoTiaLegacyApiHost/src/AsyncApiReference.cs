@@ -242,7 +242,7 @@ internal static class AsyncApiReference
                     schema["maxItems"] = 500;
                 }
 
-                properties.Add(property.Name, (JsonNode)schema);
+                properties.Add(property.Name, schema);
                 requiredProperties.Add((JsonNode?)JsonValue.Create(property.Name));
             }
             // Add throws on a repeated type name, so each contract type can be described only
