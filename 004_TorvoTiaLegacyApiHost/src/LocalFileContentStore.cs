@@ -510,7 +510,7 @@ internal sealed partial class LocalFileContentStore : IDisposable
     /// </summary>
     private static bool IsValidMetadata(FileUploadMetadata? metadata) =>
         metadata != null
-        && (long)metadata.Length is >= 0 and <= MaximumFileBytes
+        && metadata.Length is >= 0 and <= MaximumFileBytes
         && metadata.InitialReference != Guid.Empty
         && metadata.Sha256 is { Length: 64 }
         && metadata.Sha256.All(Uri.IsHexDigit)
