@@ -192,7 +192,7 @@ internal sealed partial class LocalFileContentStore
                 || version.PredecessorId != predecessor
                 || version.Content is not { } content
                 || content.FileId == Guid.Empty
-                || (long)content.Length is < 0 or > MaximumFileBytes
+                || content.Length is < 0 or > MaximumFileBytes
                 || !IsDigest(version.Content.Sha256)
                 || !IsMediaType(version.Content.MediaType))
             {
