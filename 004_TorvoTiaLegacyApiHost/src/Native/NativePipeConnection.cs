@@ -74,46 +74,46 @@ internal sealed class NativePipeConnection(
         VerifyLifetime();
         var version = binding.ProtocolVersion;
         // Record-scoped exchanges need protocol v34.
-        if (recordId is not null && version < 34)
+        if (recordId is not null && version < NativePipeProtocol.ReadRecordVersion)
             throw new LegacyAdapterException(LegacyAdapterFailure.AdapterIntegrityInvalid);
         // && binds tighter than ||, so each term stands alone. ReverseLink needs v40 on its own,
         // but v42 when combined with Where.
         if ((query?.ModelRevision is not null &&
-                 version < 49) ||
+                 version < NativePipeProtocol.QueryModelRevisionVersion) ||
              (query?.IncludeRecordIds == true &&
-                 version < 33) ||
+                 version < NativePipeProtocol.QueryRecordIdsVersion) ||
              (query?.GroupCountBy is not null &&
-                 version < 46) ||
+                 version < NativePipeProtocol.QueryGroupCountVersion) ||
              (query?.GroupAggregates is not null &&
-                 version < 47) ||
+                 version < NativePipeProtocol.QueryGroupAggregatesVersion) ||
              (query?.UsesGroupOrdering == true &&
-                 version < 48) ||
+                 version < NativePipeProtocol.QueryGroupOrderingVersion) ||
              (query?.Distinct == true &&
-                 version < 36) ||
+                 version < NativePipeProtocol.QueryDistinctVersion) ||
              (query?.IncludeTotalCount == true &&
-                 version < 37) ||
+                 version < NativePipeProtocol.QueryTotalCountVersion) ||
              query?.ReverseLink is not null &&
-                 version < 40 ||
+                 version < NativePipeProtocol.ReverseLinkVersion ||
             query is not null && query.ReverseLink is not null && query.Where is not null &&
-                version < 42)
+                version < NativePipeProtocol.FilteredReverseLinkVersion)
             throw new LegacyAdapterException(LegacyAdapterFailure.AdapterIntegrityInvalid);
-        if (query?.Fields is not null && version < 22)
+        if (query?.Fields is not null && version < NativePipeProtocol.QueryProjectionVersion)
             throw new LegacyAdapterException(LegacyAdapterFailure.AdapterIntegrityInvalid);
-        if (query?.OrderBy is not null && version < 23)
+        if (query?.OrderBy is not null && version < NativePipeProtocol.QueryOrderingVersion)
             throw new LegacyAdapterException(LegacyAdapterFailure.AdapterIntegrityInvalid);
         // The usage flags are checked before the operator and the first match wins. For example,
         // an "and" predicate that uses a range needs v29, not v27.
         if (query?.Where is { } predicate &&
             version < predicate.Op switch
             {
-                _ when predicate.UsesRelativeDay => 38,
-                _ when predicate.UsesReferenceEquality => 30,
-                _ when predicate.UsesRange => 29,
-                _ when predicate.UsesEquality => 28,
-                "and" or "or" or "not" => 27,
-                "isNull" or "isNotNull" => 26,
-                "contains" => 25,
-                _ => 24,
+                _ when predicate.UsesRelativeDay => NativePipeProtocol.QueryRelativeDayVersion,
+                _ when predicate.UsesReferenceEquality => NativePipeProtocol.QueryReferenceEqualityVersion,
+                _ when predicate.UsesRange => NativePipeProtocol.QueryRangeVersion,
+                _ when predicate.UsesEquality => NativePipeProtocol.QueryEqualityVersion,
+                "and" or "or" or "not" => NativePipeProtocol.QueryConditionTreeVersion,
+                "isNull" or "isNotNull" => NativePipeProtocol.QueryNullFilterVersion,
+                "contains" => NativePipeProtocol.QueryContainsVersion,
+                _ => NativePipeProtocol.QueryStartsWithVersion,
             })
             throw new LegacyAdapterException(LegacyAdapterFailure.AdapterIntegrityInvalid);
         // The timer belongs to this exchange and is disposed in the outer finally, even when the
@@ -131,7 +131,7 @@ internal sealed class NativePipeConnection(
         var requestId = Guid.NewGuid().ToString("N");
         var expectedRevision = binding.DbRevision;
         var targetFingerprint = binding.TargetFingerprint;
-        var identityAware = version >= 6;
+        var identityAware = version >= NativePipeProtocol.PinnedDescribeVersion;
         // Only the native exchanges that assert the caller's snapshot carry the
         // revision precondition below v6; describe is fresh by construction.
         var message = NativePipeProtocol.WriteRequest(version, requestId, traceId, operation,
