@@ -37,7 +37,7 @@ namespace TorvoTia.LegacyApi.Host.Native
         /// <summary>
         /// A database with no binding compares null against 8, which yields false.
         /// </summary>
-        internal bool SupportsCombinedRead(string database) => bindings.Find(database)?.ProtocolVersion >= 8;
+        internal bool SupportsCombinedRead(string database) => bindings.Find(database)?.ProtocolVersion >= NativePipeProtocol.CombinedReadVersion;
 
         internal async ValueTask<(RelatedRecord Record, NativeSessionReference Session)> ReadRelatedRecordAsync(
             string database,
@@ -49,7 +49,7 @@ namespace TorvoTia.LegacyApi.Host.Native
         {
             var binding = bindings.Find(database);
             // Related-record reads need protocol 41 or higher.
-            if (binding is null || binding.ProtocolVersion < 41) throw new LegacyAdapterException(LegacyAdapterFailure.Unsupported);
+            if (binding is null || binding.ProtocolVersion < NativePipeProtocol.RelatedRecordVersion) throw new LegacyAdapterException(LegacyAdapterFailure.Unsupported);
             var connection = await ResolveConnectionAsync(binding, database, caller, cancellationToken);
             return await connection.ExchangeAsync("readRelatedRecord", classId, query: null, cancellationToken, reply =>
             {
@@ -69,7 +69,7 @@ namespace TorvoTia.LegacyApi.Host.Native
         {
             var binding = bindings.Find(database);
             // Class-tree reads need protocol 12 or higher.
-            if (binding is null || binding.ProtocolVersion < 12) throw new LegacyAdapterException(LegacyAdapterFailure.Unsupported);
+            if (binding is null || binding.ProtocolVersion < NativePipeProtocol.ClassTreeVersion) throw new LegacyAdapterException(LegacyAdapterFailure.Unsupported);
             var connection = await ResolveConnectionAsync(binding, database, caller, cancellationToken);
             return await connection.ExchangeAsync("readClassTree", classId: null, query: null, cancellationToken, reply =>
             {
@@ -170,7 +170,7 @@ namespace TorvoTia.LegacyApi.Host.Native
                 {
                     // From protocol 11 on, a plain handle source is refused because it gives no
                     // session lifetime to bind reads to.
-                    if (binding.ProtocolVersion >= 11)
+                    if (binding.ProtocolVersion >= NativePipeProtocol.ReadExpiryVersion)
                         throw new LegacyAdapterException(LegacyAdapterFailure.IdentityNotEstablished);
                     handle = await target.FindHandleAsync(database, caller, lookup.Token);
                 }
@@ -180,7 +180,7 @@ namespace TorvoTia.LegacyApi.Host.Native
                 // A protocol of 11 or more only reaches this point through the lifetime branch, so
                 // session is set. Its end token must be cancellable so the connection can follow
                 // the session's end.
-                if (binding.ProtocolVersion >= 11
+                if (binding.ProtocolVersion >= NativePipeProtocol.ReadExpiryVersion
                     && !session!.SessionEndedToken.CanBeCanceled)
                     throw new LegacyAdapterException(LegacyAdapterFailure.IdentityNotEstablished);
                 // Accepts handles of 1 to 4096 characters that are not all whitespace.
