@@ -56,7 +56,7 @@ public sealed class VerifiedNativeSessionPublisher
         }
         // Protocol 11 and later require a cancellable session lifetime. Reject
         // an uncancellable lifetime here, before a connection subscribes to it.
-        if (binding.ProtocolVersion >= 11 && !sessionEnded.CanBeCanceled)
+        if (binding.ProtocolVersion >= NativePipeProtocol.ReadExpiryVersion && !sessionEnded.CanBeCanceled)
         {
             throw new ArgumentException(
                 "The native binding requires a cancellable session lifetime.",
