@@ -31,15 +31,15 @@ internal abstract record ODataFilter
     /// </summary>
     internal static bool IsSupported(QueryCondition filter, AdapterDescriptor descriptor, int protocol) =>
         filter.IsGroup
-            ? protocol >= 27 && descriptor.QueryConditionTreeStatus is not null &&
+            ? protocol >= Native.NativePipeProtocol.QueryConditionTreeVersion && descriptor.QueryConditionTreeStatus is not null &&
               filter.Terms.All(term => IsSupported(term, descriptor, protocol))
             : protocol >= (filter.Op switch
               {
-                  "startsWith" => 24,
-                  "contains" => 25,
-                  _ when filter.IsNullTest => 26,
-                  _ when filter.IsRange => 29,
-                  _ => 28
+                  "startsWith" => Native.NativePipeProtocol.QueryStartsWithVersion,
+                  "contains" => Native.NativePipeProtocol.QueryContainsVersion,
+                  _ when filter.IsNullTest => Native.NativePipeProtocol.QueryNullFilterVersion,
+                  _ when filter.IsRange => Native.NativePipeProtocol.QueryRangeVersion,
+                  _ => Native.NativePipeProtocol.QueryEqualityVersion
               }) && filter.IsSupported(descriptor);
 
     /// <summary>
