@@ -62,9 +62,9 @@ internal static class ODataEndpoints
             return Task.FromResult(optionProblem);
         }
         // Metadata is served as XML. The service document and records are served as JSON.
-        if (CheckFormat(context, resource == Resource.Metadata ? XmlType : JsonType) is { } format)
+        if (CheckFormat(context, resource == Resource.Metadata ? XmlType : JsonType) is { } formatProblem)
         {
-            return Task.FromResult(format);
+            return Task.FromResult(formatProblem);
         }
         return ReadResourceAsync(database, classId, context, provider, continuation, resource, options);
     }
@@ -176,8 +176,8 @@ internal static class ODataEndpoints
             // The last published property is always appended as an ascending final sort key. It
             // breaks ties between requested terms, so each row has a definite position to resume
             // from.
-            string base64Name = published.Properties[^1].Field.Name;
-            order[^1] = new QueryOrder(base64Name, "asc");
+            string tieBreakField = published.Properties[^1].Field.Name;
+            order[^1] = new QueryOrder(tieBreakField, "asc");
             // A requested term on that same property already fixes it, so the key is not repeated.
             order = order.DistinctBy(term => term.Field, StringComparer.Ordinal).ToArray();
             // A count is produced only when asked for, or when probing, and only when the
