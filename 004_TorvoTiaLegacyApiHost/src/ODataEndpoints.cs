@@ -366,7 +366,7 @@ internal static class ODataEndpoints
         options = new();
         var raw = context.Request.QueryString;
         // Over-long query strings are rejected before any option is decoded.
-        if (raw.Value?.Length > 7_000)
+        if (raw.Value?.Length > ODataContinuation.MaxQueryLength)
         {
             return InvalidOption(context, null, "The query string exceeds 7000 characters.",
                 "INVALID_ODATA_OPTION");
