@@ -5,7 +5,7 @@ using TorvoTia.LegacyApi.Contracts;
 
 namespace TorvoTia.LegacyApi.Host;
 
-/// <summary>OPS-02 provider-neutral export envelope.</summary>
+/// <summary>Provider-neutral read-audit export envelope.</summary>
 internal static class ReadAuditExportFormat
 {
     internal const string Format = "torvotia.legacyapi.read-audit-export";

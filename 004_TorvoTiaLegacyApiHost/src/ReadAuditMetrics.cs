@@ -2,7 +2,7 @@ using System.Diagnostics.Metrics;
 
 namespace TorvoTia.LegacyApi.Host;
 
-/// <summary>OPS-02 outcome metrics; labels remain bounded by construction.</summary>
+/// <summary>Read-audit outcome metrics; labels remain bounded by construction.</summary>
 internal sealed class ReadAuditMetrics
 {
     internal const string MeterName = "TorvoTia.LegacyApi.ReadAudit";

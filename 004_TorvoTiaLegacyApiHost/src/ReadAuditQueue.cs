@@ -2,7 +2,7 @@ using System.Threading.Channels;
 
 namespace TorvoTia.LegacyApi.Host;
 
-/// <summary>Bounded, fail-open queue shared by OPS-02 read-audit destinations.</summary>
+/// <summary>Bounded, fail-open queue shared by the read-audit destinations.</summary>
 internal sealed class ReadAuditQueue
 {
     private readonly Channel<ReadAuditEntry> pending;
