@@ -47,7 +47,7 @@ internal sealed partial class ReadAuditRetention(ReadAuditRetentionOptions optio
         // not re-requested.
         Task<bool> tick = timer.WaitForNextTickAsync().AsTask();
         var batch = new List<ReadAuditEntry>(256);
-        var ticksUntilSweep = 0;
+        var ticksSinceSweep = 0;
         if (!stoppingToken.IsCancellationRequested) Sweep(stoppingToken);
         Task<bool> submissions = Queue.Reader.WaitToReadAsync().AsTask();
 
@@ -61,9 +61,9 @@ internal sealed partial class ReadAuditRetention(ReadAuditRetentionOptions optio
                 ReportDrops();
                 // Sweeps on every 20th tick, so every 10 minutes at the 30-second interval, plus
                 // once at startup.
-                if (++ticksUntilSweep == TicksBetweenSweeps)
+                if (++ticksSinceSweep == TicksBetweenSweeps)
                 {
-                    ticksUntilSweep = 0;
+                    ticksSinceSweep = 0;
                     if (!stoppingToken.IsCancellationRequested) Sweep(stoppingToken);
                 }
                 tick = timer.WaitForNextTickAsync().AsTask();

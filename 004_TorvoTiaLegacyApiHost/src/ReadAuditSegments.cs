@@ -128,10 +128,10 @@ internal sealed class ReadAuditSegments
                     ReadAuditDirectory.Delete(file.SafeFileHandle);
                 }
             }
-            catch (Exception inspect) when (ReadAuditRetention.IsStorageFailure(inspect))
+            catch (Exception error) when (ReadAuditRetention.IsStorageFailure(error))
             {
                 failures++;
-                reportFailure?.Invoke(inspect);
+                reportFailure?.Invoke(error);
             }
         }
         return failures;
