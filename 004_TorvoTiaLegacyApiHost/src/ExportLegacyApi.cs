@@ -69,7 +69,7 @@ internal sealed partial class ReadAuditExport
 
                 var candidate = new ReadAuditExportManifest(
                     "torvotia.legacyapi.read-audit-export",
-                    1,
+                    ReadAuditExportFormat.Version,
                     exportId,
                     _clock.GetUtcNow().ToUniversalTime(),
                     snapshot.Scope,

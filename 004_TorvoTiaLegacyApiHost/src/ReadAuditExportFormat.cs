@@ -126,7 +126,7 @@ internal static class ReadAuditExportFormat
             || !IsDigest(selection)
             || manifest.RecordCount != chain.Count
             || manifest.RecordCount < manifest.Scope.SegmentCount
-            || manifest.RecordCount > manifest.Scope.SegmentCount * 256L
+            || manifest.RecordCount > manifest.Scope.SegmentCount * (long)ReadAuditSegments.BatchSize
             || manifest.ChainHead != chain.Head
             || !json.SequenceEqual(Bytes(checkpoint))
             || checkpoint.Signature is not { } signature

@@ -46,7 +46,7 @@ internal sealed partial class ReadAuditRetention(ReadAuditRetentionOptions optio
         // PeriodicTimer allows only one pending wait, so the tick task is kept across iterations,
         // not re-requested.
         Task<bool> tick = timer.WaitForNextTickAsync().AsTask();
-        var batch = new List<ReadAuditEntry>(256);
+        var batch = new List<ReadAuditEntry>(ReadAuditSegments.BatchSize);
         var ticksSinceSweep = 0;
         if (!stoppingToken.IsCancellationRequested) Sweep(stoppingToken);
         Task<bool> submissions = Queue.Reader.WaitToReadAsync().AsTask();
@@ -74,9 +74,9 @@ internal sealed partial class ReadAuditRetention(ReadAuditRetentionOptions optio
             {
                 // At most 256 entries per pass; any surplus stays queued and the next wait
                 // completes at once.
-                while (batch.Count < 256 && Queue.Reader.TryRead(out var entry))
+                while (batch.Count < ReadAuditSegments.BatchSize && Queue.Reader.TryRead(out var entry))
                     batch.Add(entry);
-                if (batch.Count == 256)
+                if (batch.Count == ReadAuditSegments.BatchSize)
                 {
                     Flush(batch);
                     ReportDrops();

@@ -27,7 +27,7 @@ internal sealed class ReadAuditSegments
     /// known offset from the end of the file.
     /// </summary>
     private static readonly int SealWidth = SealStart.Length + TimestampWidth +
-        SealDigest.Length + 64 + SealEnd.Length;
+        SealDigest.Length + DigestWidth + SealEnd.Length;
     private const int DigestWidth = 64;
     private readonly ReadAuditRetentionOptions options;
     private readonly TimeProvider clock;
