@@ -304,12 +304,12 @@ internal sealed class ReadAuditDirectory : IDisposable
         // FILE_RENAME_INFORMATION layout: the ReplaceIfExists byte at 0, a zero RootDirectory
         // handle at nint.Size, FileNameLength at 2 * nint.Size and the name right after. On 64-bit
         // with "a.zip" (10 bytes) the length goes at 16 and the name at 20, in a 34-byte buffer.
-        int nameOffset = 2 * nint.Size;
-        int info = nameOffset + 4;
-        byte[] buffer = new byte[info + 4 + encoded.Length];
+        int lengthOffset = 2 * nint.Size;
+        int nameOffset = lengthOffset + 4;
+        byte[] buffer = new byte[nameOffset + 4 + encoded.Length];
         buffer[0] = replaceExisting ? (byte)1 : (byte)0;
-        BinaryPrimitives.WriteInt32LittleEndian(buffer.AsSpan(nameOffset), encoded.Length);
-        encoded.CopyTo(buffer, info);
+        BinaryPrimitives.WriteInt32LittleEndian(buffer.AsSpan(lengthOffset), encoded.Length);
+        encoded.CopyTo(buffer, nameOffset);
         // The handle must have been opened with DELETE access, as CreatePendingPackage does.
         int status = NtSetInformationFile(file, out _, buffer, (uint)buffer.Length,
             RenameInformation);
