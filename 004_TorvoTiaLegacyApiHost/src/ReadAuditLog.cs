@@ -431,7 +431,7 @@ internal sealed class ReadAuditDirectory : IDisposable
             // Length is in bytes without the terminator. MaximumLength adds the two-byte
             // terminator written by StringToHGlobalUni. The checked cast throws OverflowException
             // for names longer than 32767 chars.
-            Marshal.StructureToPtr(new NativeString((ushort)length, (ushort)(length + 2), text), unicode, false);
+            Marshal.StructureToPtr(new NativeString(length, (ushort)(length + 2), text), unicode, false);
             SafeFileHandle directory = Handle;
             var attributes = new ObjectAttributes
             {
