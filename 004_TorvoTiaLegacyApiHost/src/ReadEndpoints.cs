@@ -564,11 +564,11 @@ internal static class ReadEndpoints
             // operation without an entry here throws.
             var introducedIn = operation switch
             {
-                "getRelatedRecord" => 41,
-                "queryClassRecords.projection" => 22,
-                "queryClassRecords.relativeDay" => 38,
-                "queryClassRecords.reverseLink" => 40,
-                "queryClassRecords.filteredReverseLink" => 42,
+                "getRelatedRecord" => NativePipeProtocol.RelatedRecordVersion,
+                "queryClassRecords.projection" => NativePipeProtocol.QueryProjectionVersion,
+                "queryClassRecords.relativeDay" => NativePipeProtocol.QueryRelativeDayVersion,
+                "queryClassRecords.reverseLink" => NativePipeProtocol.ReverseLinkVersion,
+                "queryClassRecords.filteredReverseLink" => NativePipeProtocol.FilteredReverseLinkVersion,
                 _ => throw new InvalidOperationException("Unknown read operation.")
             };
             // Add throws if a transport operation shares a name with a descriptor operation.
