@@ -184,7 +184,7 @@ namespace TorvoTia.LegacyApi.Host.Native
                     && !session!.SessionEndedToken.CanBeCanceled)
                     throw new LegacyAdapterException(LegacyAdapterFailure.IdentityNotEstablished);
                 // Accepts handles of 1 to 4096 characters that are not all whitespace.
-                if (handle is null || handle.Length == 0 || handle.Length > 4096
+                if (handle is null || handle.Length == 0 || handle.Length > NativePipeProtocol.MaxTokenLength
                     || string.IsNullOrWhiteSpace(handle))
                     throw new LegacyAdapterException(LegacyAdapterFailure.IdentityNotEstablished);
                 return new NativePipeConnection(
