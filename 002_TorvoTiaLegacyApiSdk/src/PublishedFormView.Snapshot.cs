@@ -307,7 +307,7 @@ public sealed partial class PublishedFormView
 
         // Field access is validated in batches of 256; for example, 600 fields make calls of 256,
         // 256 and 88. The first conflict ends the check.
-        foreach (var chunk in fields.Chunk(256))
+        foreach (var chunk in fields.Chunk(PublishedSessionFieldIntent.MaxFields))
         {
             var fieldValidation = catalog.ValidateSessionFields(
                 Revision,
