@@ -118,25 +118,25 @@ internal static class OrderExchangeCommand
                 $".order-exchange-{Guid.NewGuid():N}.tmp");
             // While this is true, the finally block deletes the temporary file, so a failed
             // serialization or move leaves no stray file behind.
-            var completed = false;
+            var ownsTemporary = false;
             try
             {
                 // CreateNew throws rather than overwrite if a temporary with the same name already
                 // exists.
                 using (var output = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                 {
-                    completed = true;
+                    ownsTemporary = true;
                     JsonSerializer.Serialize(output, result, OutputJson);
                 }
                 // File.Move without overwrite fails if the result path already exists, so each run
                 // must name a new file. The temporary sits in the same directory, so the move is a
                 // rename on one volume.
                 File.Move(temporary, destination);
-                completed = false;
+                ownsTemporary = false;
             }
             finally
             {
-                if (completed) File.Delete(temporary);
+                if (ownsTemporary) File.Delete(temporary);
             }
         }
         catch (Exception error) when (IsFileError(error))
