@@ -43,14 +43,14 @@ internal static class SubscriptionResumeCommand
         try
         {
             ReplayWindow? previous = null; JsonElement previousEvidence = default;
-            EventReplayReport? previousReport = null; var p = invocation.Previous;
-            if (p != null)
+            EventReplayReport? previousReport = null; var previousInput = invocation.Previous;
+            if (previousInput != null)
             {
                 // The saved review is pinned by the hash given on the command line, and the
                 // previous window is pinned by the hash stored inside that review, so neither
                 // earlier file can change without a mismatch.
-                var review = ReadPinned<SavedReview>(p.ReviewPath, p.ReviewSha256, "previousReview").Item1;
-                (previous, previousEvidence) = ReadPinned<ReplayWindow>(p.WindowPath, review.EvidenceSha256, "previousWindow");
+                var review = ReadPinned<SavedReview>(previousInput.ReviewPath, previousInput.ReviewSha256, "previousReview").Item1;
+                (previous, previousEvidence) = ReadPinned<ReplayWindow>(previousInput.WindowPath, review.EvidenceSha256, "previousWindow");
                 previousReport = Review(previous); if (!SameReport(previousReport, review.Review)) throw new ReviewError("SAVED_EVENT_REVIEW_MISMATCH", "/previousReview/review");
                 // Set only after the previous review has been verified, so an error reports a
                 // position only when a verified resume point exists.
@@ -63,8 +63,8 @@ internal static class SubscriptionResumeCommand
             // relies on VerifyPrefix having proven the earlier pages unchanged; with 5 earlier
             // decisions and 8 now, only the last 3 can be newly selected.
             var newSelected = report.Decisions.Skip(previousReport?.Decisions.Length ?? 0).Where(decision => decision.Selected).ToImmutableArray();
-            var review2 = new SavedReview(invocation.WindowSha256.ToLowerInvariant(), report, newSelected);
-            Save(invocation.Destination, review2);
+            var newReview = new SavedReview(invocation.WindowSha256.ToLowerInvariant(), report, newSelected);
+            Save(invocation.Destination, newReview);
             output.WriteLine($"Reviewed through '{report.LastSafePosition}'. Newly selected events: {newSelected.Length}.");
             return 0;
         }
@@ -133,8 +133,8 @@ internal static class SubscriptionResumeCommand
             // Parsed once into an element that is kept for the raw comparisons in VerifyPrefix;
             // the strict options reject duplicate or unknown properties, and a JSON null becomes a
             // read error.
-            var text = JsonSerializer.Deserialize<JsonElement>(bytes, Json);
-            return (JsonSerializer.Deserialize<T>(text, Json) ?? throw new JsonException("Expected a JSON object."), text);
+            var evidence = JsonSerializer.Deserialize<JsonElement>(bytes, Json);
+            return (JsonSerializer.Deserialize<T>(evidence, Json) ?? throw new JsonException("Expected a JSON object."), evidence);
         }
         catch (JsonException) { throw new ReviewError("INVALID_REPLAY_JSON", "/" + label); }
     }
@@ -147,14 +147,14 @@ internal static class SubscriptionResumeCommand
             // The temporary file sits in the destination's own directory so the move stays on one
             // volume.
             var temporary = Path.Combine(Path.GetDirectoryName(destination)!, $".subscription-review-{Guid.NewGuid():N}.tmp");
-            var committed = false;
+            var ownsTemporary = false;
             try
             {
                 using (var output = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                 {
                     // This flag is true while the temporary file exists and has not been moved, so
                     // any failure before the move deletes it.
-                    committed = true;
+                    ownsTemporary = true;
                     JsonSerializer.Serialize(output, review, Json);
                     // Data is flushed to disk before the move makes the file visible under its
                     // final name.
@@ -163,9 +163,9 @@ internal static class SubscriptionResumeCommand
                 // An existing destination is never replaced; the move fails instead and the
                 // temporary file is removed.
                 File.Move(temporary, destination, overwrite: false);
-                committed = false;
+                ownsTemporary = false;
             }
-            finally { if (committed) File.Delete(temporary); }
+            finally { if (ownsTemporary) File.Delete(temporary); }
         }
         catch (Exception error) when (IsFileError(error)) { throw new ReviewError("OUTPUT_WRITE_FAILED", "/destination"); }
     }
