@@ -49,12 +49,12 @@ internal static partial class ReportWorkbookCommand
 						XlsxRecalculationIssue.PdfEvidenceRequired));
 			}
 			var original = ReadReviewFile(args[1], "trusted-input", 8 * 1024 * 1024);
-			var request = XlsxRecalculationReview.ValidateCalculationInput(
+			var inputDiagnostic = XlsxRecalculationReview.ValidateCalculationInput(
 				profile,
 				original);
-			if (request is not null)
+			if (inputDiagnostic is not null)
 			{
-				return Fail(errors, "preflight", request);
+				return Fail(errors, "preflight", inputDiagnostic);
 			}
 			var destination = LocalPath(args[3], reading: false);
 			if (pdf)
@@ -294,14 +294,14 @@ internal static partial class ReportWorkbookCommand
 				null,
 				null);
 			// This first review has no PDF, so the workbook is checked before it is ever rendered.
-			var bounded = XlsxRecalculationReview.Review(
+			var workbookReview = XlsxRecalculationReview.Review(
 				request with { RequirePdf = false },
 				evidence,
 				original,
 				recalculated,
 				default);
-			var artifact = bounded.Artifact
-				?? throw new CalculationReviewFailure(bounded.Diagnostic!);
+			var artifact = workbookReview.Artifact
+				?? throw new CalculationReviewFailure(workbookReview.Diagnostic!);
 			if (!request.RequirePdf)
 			{
 				return artifact;
