@@ -47,8 +47,8 @@ public interface INativeReadSession
         }
 
         // The schema is read before the page so that the fingerprint and the type check describe
-        // the same view the page is read under. The read at 56 then confirms that view still
-        // holds.
+        // the same view the page is read under. The second schema read after the page then
+        // confirms that view still holds.
         var before = ReadClass(classId, cancellationToken);
         // Each native call is followed by a lifetime check, so its result is used only if the
         // session is still live.
