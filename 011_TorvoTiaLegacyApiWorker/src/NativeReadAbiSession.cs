@@ -242,7 +242,7 @@ public sealed partial class NativeReadAbiSession : INativeReadSession
         var fields = groupCountBy ?? request.Fields;
         // A native projection is used only for plain field lists. It is not used for grouping or
         // Distinct, and only when the caller allows NativeProjection.
-        var distinctFields = groupCountBy is null &&
+        var nativeProjectionFields = groupCountBy is null &&
             !request.Distinct &&
             readSupport.HasFlag(PublishedReadSupport.NativeProjection)
             ? fields
@@ -328,7 +328,7 @@ public sealed partial class NativeReadAbiSession : INativeReadSession
             request.IncludeTotalCount,
             preparedFilter,
             reversePublication,
-            distinctFields is not null,
+            nativeProjectionFields is not null,
             groupCountBy,
             request.GroupAggregates);
         NativePublishedPage.VerifyFieldTypes(publication.Model, readSupport);
@@ -337,7 +337,7 @@ public sealed partial class NativeReadAbiSession : INativeReadSession
         // filterAttribute.
         var filter = preparedFilter ?? (condition is not null &&
                 (reversePublication is not null ||
-                distinctFields is not null ||
+                nativeProjectionFields is not null ||
                 groupCountBy is not null ||
                 request.Distinct ||
                 condition.IsGroup ||
@@ -420,7 +420,7 @@ public sealed partial class NativeReadAbiSession : INativeReadSession
                 recordId,
                 request.Distinct ? fields ?? Array.Empty<string>() : null,
                 request.IncludeTotalCount,
-                distinctFields,
+                nativeProjectionFields,
                 groupCountBy,
                 groupAggregates),
                 cancellationToken, verifyLifetime, generation)
@@ -460,7 +460,7 @@ public sealed partial class NativeReadAbiSession : INativeReadSession
         }
         // The model is narrowed to the output fields only for Distinct, native-projection and
         // grouped results. Plain projections keep the full model and pass outputFields separately.
-        var projectedModel = (request.Distinct || distinctFields is not null || groupCountBy is not null) && outputFields is not null
+        var projectedModel = (request.Distinct || nativeProjectionFields is not null || groupCountBy is not null) && outputFields is not null
             ? publication.Model with
             {
                 Fields = publication.Model.Fields
@@ -593,7 +593,7 @@ public sealed partial class NativeReadAbiSession : INativeReadSession
                 }
 
                 var reference = candidates[0];
-                var source_record = ReadPublishedRecord(
+                var sourceRecord = ReadPublishedRecord(
                     recordId,
                     source.Model,
                     source.Digest,
@@ -601,7 +601,7 @@ public sealed partial class NativeReadAbiSession : INativeReadSession
                     verifyLifetime,
                     generation,
                     PublishedReadSupport.All);
-                var nextId = source_record.Values[reference.FieldName].GetInteger();
+                var nextId = sourceRecord.Values[reference.FieldName].GetInteger();
                 if (nextId is null)
                     throw new LegacyAdapterException(LegacyAdapterFailure.RecordNotFound);
                 classId = reference.TargetClassId;
@@ -620,7 +620,7 @@ public sealed partial class NativeReadAbiSession : INativeReadSession
                 generation,
                 PublishedReadSupport.All);
             // This request only supplies VerifyUnchanged with a request. It is never sent.
-            var snapshot = new QueryRequest(1);
+            var placeholderRequest = new QueryRequest(1);
             // Every class visited is read again after the final record, so a schema change
             // anywhere on the path rejects the result.
             foreach (var kvp in publications)
@@ -634,7 +634,7 @@ public sealed partial class NativeReadAbiSession : INativeReadSession
                 NativePublishedPage.VerifyUnchanged(
                     kvp.Value.Model,
                     current.Model,
-                    snapshot,
+                    placeholderRequest,
                     kvp.Value.Digest != current.Digest);
             }
             return new RelatedRecord(classId, record);
