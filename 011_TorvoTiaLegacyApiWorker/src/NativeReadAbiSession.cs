@@ -699,11 +699,10 @@ public sealed partial class NativeReadAbiSession : INativeReadSession
         Action? verifyLifetime,
         uint generation)
     {
-        var bytes = JsonSerializer.SerializeToUtf8Bytes(query, NativeWorkerProtocol.Json);
         return Invoke(
             Operation.Query,
             classId,
-            bytes,
+            JsonSerializer.SerializeToUtf8Bytes(query, NativeWorkerProtocol.Json),
             cancellationToken,
             out _,
             verifyLifetime,
