@@ -481,7 +481,7 @@ public sealed class NativeReadExchange(INativeWorkerSessions sessions)
                     return new(NativeWorkerProtocol.Reply.Error(
                         request, "ADAPTER_INCOMPATIBLE"));
                 }
-                if (expectedRevision is { } current && current != revision)
+                if (expectedRevision is { } expected && expected != revision)
                 {
                     return new(NativeWorkerProtocol.Reply.Error(
                         request, "DB_VERSION_UNSUPPORTED"));
