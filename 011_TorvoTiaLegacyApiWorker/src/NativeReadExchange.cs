@@ -245,17 +245,17 @@ public sealed class NativeReadExchange(INativeWorkerSessions sessions)
             return new(NativeWorkerProtocol.Reply.Error(request, "ADAPTER_INCOMPATIBLE"));
         }
         var version = request.ProtocolVersion;
-        if (request.Operation == "readClassTree" && version < 12)
+        if (request.Operation == "readClassTree" && version < NativeWorkerProtocol.ClassTreeVersion)
         {
             return new(NativeWorkerProtocol.Reply.Error(request, "ADAPTER_INCOMPATIBLE"));
         }
         if (request.Operation == "readRecord"
-            && version < 34)
+            && version < NativeWorkerProtocol.ReadRecordVersion)
         {
             return new(NativeWorkerProtocol.Reply.Error(request, "ADAPTER_INCOMPATIBLE"));
         }
         if (request.Operation == "readRelatedRecord"
-            && version < 41)
+            && version < NativeWorkerProtocol.RelatedRecordVersion)
         {
             return new(NativeWorkerProtocol.Reply.Error(request, "ADAPTER_INCOMPATIBLE"));
         }
@@ -295,47 +295,47 @@ public sealed class NativeReadExchange(INativeWorkerSessions sessions)
         // Feature floors come before the filter and projection validity checks. An older client
         // therefore gets ADAPTER_INCOMPATIBLE rather than a validation error for a feature it
         // could not have negotiated.
-        if (request.Query?.ModelRevision is not null && version < 49)
+        if (request.Query?.ModelRevision is not null && version < NativeWorkerProtocol.QueryModelRevisionVersion)
         {
             return new(NativeWorkerProtocol.Reply.Error(request, "ADAPTER_INCOMPATIBLE"));
         }
-        if (request.Query?.IncludeRecordIds is true && version < 33)
+        if (request.Query?.IncludeRecordIds is true && version < NativeWorkerProtocol.QueryRecordIdsVersion)
         {
             return new(NativeWorkerProtocol.Reply.Error(request, "ADAPTER_INCOMPATIBLE"));
         }
         if (request.Query?.GroupCountBy is not null
-            && version < 46)
+            && version < NativeWorkerProtocol.QueryGroupCountVersion)
         {
             return new(NativeWorkerProtocol.Reply.Error(request, "ADAPTER_INCOMPATIBLE"));
         }
         if (request.Query?.GroupAggregates is not null
-            && version < 47)
+            && version < NativeWorkerProtocol.QueryGroupAggregatesVersion)
         {
             return new(NativeWorkerProtocol.Reply.Error(request, "ADAPTER_INCOMPATIBLE"));
         }
         if (request.Query?.UsesGroupOrdering is true
-            && version < 48)
+            && version < NativeWorkerProtocol.QueryGroupOrderingVersion)
         {
             return new(NativeWorkerProtocol.Reply.Error(request, "ADAPTER_INCOMPATIBLE"));
         }
         if (request.Query?.Distinct is true
-            && version < 36)
+            && version < NativeWorkerProtocol.QueryDistinctVersion)
         {
             return new(NativeWorkerProtocol.Reply.Error(request, "ADAPTER_INCOMPATIBLE"));
         }
         if (request.Query?.IncludeTotalCount is true
-            && version < 37)
+            && version < NativeWorkerProtocol.QueryTotalCountVersion)
         {
             return new(NativeWorkerProtocol.Reply.Error(request, "ADAPTER_INCOMPATIBLE"));
         }
         if (request.Query?.ReverseLink is not null
-            && version < 40)
+            && version < NativeWorkerProtocol.ReverseLinkVersion)
         {
             return new(NativeWorkerProtocol.Reply.Error(request, "ADAPTER_INCOMPATIBLE"));
         }
         if (request.Query?.ReverseLink is not null
             && request.Query.Where is not null
-            && version < 42)
+            && version < NativeWorkerProtocol.FilteredReverseLinkVersion)
         {
             return new(NativeWorkerProtocol.Reply.Error(request, "ADAPTER_INCOMPATIBLE"));
         }
@@ -349,7 +349,7 @@ public sealed class NativeReadExchange(INativeWorkerSessions sessions)
         }
         if (request.Query?.Fields is { } requestedFields)
         {
-            if (version < 22)
+            if (version < NativeWorkerProtocol.QueryProjectionVersion)
             {
                 return new(NativeWorkerProtocol.Reply.Error(request, "ADAPTER_INCOMPATIBLE"));
             }
@@ -360,7 +360,7 @@ public sealed class NativeReadExchange(INativeWorkerSessions sessions)
         }
         if (request.Query?.OrderBy is not null)
         {
-            if (version < 23)
+            if (version < NativeWorkerProtocol.QueryOrderingVersion)
             {
                 return new(NativeWorkerProtocol.Reply.Error(request, "ADAPTER_INCOMPATIBLE"));
             }
@@ -375,14 +375,14 @@ public sealed class NativeReadExchange(INativeWorkerSessions sessions)
             // gate, and each accepted operator has its own version floor.
             var minimumFilterVersion = requestedFilter.Op switch
             {
-                _ when requestedFilter.UsesRelativeDay => 38,
-                _ when requestedFilter.UsesReferenceEquality => 30,
-                _ when requestedFilter.UsesRange => 29,
-                _ when requestedFilter.UsesEquality => 28,
-                "and" or "or" or "not" => 27,
-                "isNull" or "isNotNull" => 26,
-                "contains" => 25,
-                _ => 24,
+                _ when requestedFilter.UsesRelativeDay => NativeWorkerProtocol.QueryRelativeDayVersion,
+                _ when requestedFilter.UsesReferenceEquality => NativeWorkerProtocol.QueryReferenceEqualityVersion,
+                _ when requestedFilter.UsesRange => NativeWorkerProtocol.QueryRangeVersion,
+                _ when requestedFilter.UsesEquality => NativeWorkerProtocol.QueryEqualityVersion,
+                "and" or "or" or "not" => NativeWorkerProtocol.QueryConditionTreeVersion,
+                "isNull" or "isNotNull" => NativeWorkerProtocol.QueryNullFilterVersion,
+                "contains" => NativeWorkerProtocol.QueryContainsVersion,
+                _ => NativeWorkerProtocol.QueryStartsWithVersion,
             };
             if (version < minimumFilterVersion)
             {
@@ -391,14 +391,14 @@ public sealed class NativeReadExchange(INativeWorkerSessions sessions)
         }
         // Observed-session and target fencing are version-gated; a
         // present-but-unverifiable token always fails closed.
-        var requiresObservedSession = version >= 9;
-        var expectsTarget = version >= 4;
+        var requiresObservedSession = version >= NativeWorkerProtocol.ObservedSessionVersion;
+        var expectsTarget = version >= NativeWorkerProtocol.PinnedTargetVersion;
         var isDescribe = request.Operation == "describe";
         // Before version 6, describe carries no fences. At any version, a fence field sent where
         // it was not negotiated drops the request rather than being ignored.
-        var checksFences = !isDescribe || version >= 6;
+        var checksFences = !isDescribe || version >= NativeWorkerProtocol.PinnedDescribeVersion;
         uint? expectedRevision = null;
-        if (version >= 3 && checksFences)
+        if (version >= NativeWorkerProtocol.PinnedRevisionVersion && checksFences)
         {
             // The revision must be a JSON number that fits in a uint and that IsDatabaseRevision
             // accepts; a string such as "5" is refused.
@@ -428,7 +428,7 @@ public sealed class NativeReadExchange(INativeWorkerSessions sessions)
             return default;
         }
         string? expectedAdapter = null;
-        if (version >= 5 && checksFences)
+        if (version >= NativeWorkerProtocol.PinnedAdapterVersion && checksFences)
         {
             expectedAdapter = ReadExpectedAdapterVersion(request.ExpectedAdapterVersion);
             if (expectedAdapter is null)
@@ -473,7 +473,7 @@ public sealed class NativeReadExchange(INativeWorkerSessions sessions)
             // From version 2, only a native adapter can answer, since it alone exposes a revision.
             // A revision mismatch is DB_VERSION_UNSUPPORTED, while a target mismatch below is
             // session-unavailable.
-            if (version >= 2)
+            if (version >= NativeWorkerProtocol.ExactRevisionVersion)
             {
                 revision = native?.DatabaseRevision;
                 if (revision is null)
@@ -516,26 +516,26 @@ public sealed class NativeReadExchange(INativeWorkerSessions sessions)
             }
             // From version 7, the pinned session lets Unavailable report a retirement that
             // happened during the read.
-            if (version >= 7)
+            if (version >= NativeWorkerProtocol.RetirementVersion)
             {
                 pinnedSession = native;
             }
             var readSupport = version switch
             {
-                >= 43 =>
+                >= NativeWorkerProtocol.NativeProjectionVersion =>
                     PublishedReadSupport.All,
-                >= 40 =>
+                >= NativeWorkerProtocol.ReverseLinkVersion =>
                     PublishedReadSupport.TemporalFields
                     | PublishedReadSupport.TemporalComparisons
                     | PublishedReadSupport.ReferenceValues
                     | PublishedReadSupport.ReverseLinks,
-                >= 39 =>
+                >= NativeWorkerProtocol.ReferenceValuesVersion =>
                     PublishedReadSupport.TemporalFields
                     | PublishedReadSupport.TemporalComparisons
                     | PublishedReadSupport.ReferenceValues,
-                >= 32 =>
+                >= NativeWorkerProtocol.TemporalComparisonVersion =>
                     PublishedReadSupport.Temporal,
-                >= 31 =>
+                >= NativeWorkerProtocol.TemporalFieldsVersion =>
                     PublishedReadSupport.TemporalFields,
                 _ => PublishedReadSupport.None
             };
@@ -569,7 +569,7 @@ public sealed class NativeReadExchange(INativeWorkerSessions sessions)
             }
             // From version 8, readClass and query both go through the combined read; ClassId is
             // non-null by the shape check.
-            if (version >= 8 && !isDescribe)
+            if (version >= NativeWorkerProtocol.CombinedReadVersion && !isDescribe)
             {
                 var (combinedOwner, combined) = await native!.ReadCombinedAsync(
                     request.ClassId!.Value,
@@ -611,7 +611,7 @@ public sealed class NativeReadExchange(INativeWorkerSessions sessions)
             }
             if (isDescribe)
             {
-                var expiresAt = version < 10
+                var expiresAt = version < NativeWorkerProtocol.RegistrationExpiryVersion
                     ? (long?)null
                     : native!.ExpiresAt.ToUnixTimeSeconds();
                 return new(NativeWorkerProtocol.Reply.Success(
@@ -645,7 +645,7 @@ public sealed class NativeReadExchange(INativeWorkerSessions sessions)
                     // version before they are sent.
                     NativePublishedPage.VerifyFieldTypes(model, readSupport);
                 }
-                var expiresAt = version < 11
+                var expiresAt = version < NativeWorkerProtocol.ReadExpiryVersion
                     ? (long?)null
                     : native!.ExpiresAt.ToUnixTimeSeconds();
                 // The native session travels with the reply, so encoding can be cut short by its
@@ -674,7 +674,7 @@ public sealed class NativeReadExchange(INativeWorkerSessions sessions)
         NativeWorkerProtocol.Reply Unavailable() =>
             NativeWorkerProtocol.Reply.SessionUnavailable(
                 request,
-                replyCanAdvanceFence: version >= 7
+                replyCanAdvanceFence: version >= NativeWorkerProtocol.RetirementVersion
                     && (pinnedSession is { IsActive: false }
                         || sessions is NativeWorkerSessions workerSessions
                         && workerSessions.IsRetired(
