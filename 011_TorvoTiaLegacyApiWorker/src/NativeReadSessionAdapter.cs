@@ -329,12 +329,12 @@ internal sealed class NativeReadSessionAdapter : ILegasyAdapter
             try { Activity.Current = activity; completion.SetResult(Invoke()); }
             catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
             { completion.SetCanceled(cancellationToken); }
-            catch (Exception value) { completion.SetException(value); }
+            catch (Exception exception) { completion.SetException(exception); }
             finally { Activity.Current = previous; }
-        }, null); } catch (Exception value) {
+        }, null); } catch (Exception exception) {
             // Post itself failed; the failure is reported only if nothing else has completed the
             // wait.
-            if (Interlocked.Exchange(ref claimed, 1) == 0) completion.SetException(value);
+            if (Interlocked.Exchange(ref claimed, 1) == 0) completion.SetException(exception);
         }
         using CancellationTokenSource stopExpiryWatch = new();
         Task expiryWatch = ExpiryWatchAsync();
