@@ -90,34 +90,34 @@ public static partial class NativeReadWorkerAbi
             var db = ReadName(database, databaseLength, HandleLength);
             var pipe = ReadName(pipeName, pipeNameLength, 128);
             if (db is null || pipe is null) return (int)Result.InvalidArgument;
-            uint? major = null;
+            uint? databaseRevision = null;
             if (expectedVersion >= 4)
             {
                 if (!NativeReadAbiSession.IsDatabaseRevision(databaseVersion)) return (int)Result.UnsupportedDatabase;
-                major = databaseVersion;
+                databaseRevision = databaseVersion;
             }
             NativeReadSessionAdapter.VersionBinding? versions = null;
             if (expectedVersion >= 2)
             {
                 // From V4 on, the value is a revision and the major is its thousands part, so
                 // 15002 gives 15. V2 and V3 pass the major directly.
-                var source = major is null ? databaseVersion : databaseVersion / 1000;
-                if (!Enum.IsDefined((LegacyDatabaseVersion)(int)source)) return (int)Result.UnsupportedDatabase;
+                var databaseMajor = databaseRevision is null ? databaseVersion : databaseVersion / 1000;
+                if (!Enum.IsDefined((LegacyDatabaseVersion)(int)databaseMajor)) return (int)Result.UnsupportedDatabase;
                 // The adapter string may be up to 4 MiB. Invalid UTF-8 throws an
                 // ArgumentException, which the catch below turns into InvalidArgument.
                 if (adapterVersion is null || adapterVersionLength is 0 or > 4 * 1024 * 1024) return (int)Result.InvalidArgument;
                 var adapter = StrictUtf8.GetString(new ReadOnlySpan<byte>(adapterVersion, checked((int)adapterVersionLength)));
                 // Surrounding whitespace is rejected rather than trimmed.
                 if (string.IsNullOrWhiteSpace(adapter) || adapter.Trim() != adapter) return (int)Result.InvalidArgument;
-                versions = new((LegacyDatabaseVersion)(int)source, adapter);
+                versions = new((LegacyDatabaseVersion)(int)databaseMajor, adapter);
             }
             NativeReadAbiSession.NativeTarget? target = null;
             if (expectedVersion >= 3)
             {
-                var tableServer = ReadTargetName(server, serverLength);
-                var tableCatalog = ReadTargetName(catalog, catalogLength);
-                if (tableServer is null || tableCatalog is null) return (int)Result.InvalidArgument;
-                target = new(tableServer, tableCatalog, major);
+                var targetServer = ReadTargetName(server, serverLength);
+                var targetCatalog = ReadTargetName(catalog, catalogLength);
+                if (targetServer is null || targetCatalog is null) return (int)Result.InvalidArgument;
+                target = new(targetServer, targetCatalog, databaseRevision);
             }
             var owner = currentOwner;
             // Opening is refused while the thread's owner is registering.
