@@ -138,7 +138,7 @@ public static partial class NativeReadWorkerAbi
                 owner.Workers.Add(id, worker);
                 // Only V6 workers are listed here, so only they can be invalidated through
                 // InvalidateV2 from any thread.
-                if (worker.RequiredReadAbiVersion == 6) guardedWorkers[id] = worker;
+                if (worker.RequiredReadAbiVersion == NativeReadAbiSession.GuardedAbi) guardedWorkers[id] = worker;
                 currentOwner = owner;
                 *workerId = id;
                 return (int)Result.Ok;
@@ -212,7 +212,7 @@ public static partial class NativeReadWorkerAbi
             // The owner is disposed when this is its last worker, before the entry is removed
             // below.
             if (owner!.Workers.Count == 1) owner.Dispose();
-            if (worker.RequiredReadAbiVersion == 6) guardedWorkers.TryRemove(workerId, out _);
+            if (worker.RequiredReadAbiVersion == NativeReadAbiSession.GuardedAbi) guardedWorkers.TryRemove(workerId, out _);
             worker.Stopping.Dispose();
             worker.Registrations.Clear();
             owner.Workers.Remove(workerId);
