@@ -60,7 +60,7 @@ public sealed partial class DocumentTemplateCatalog
         // The adapter must use contract version 1, report a defined database version, valid
         // capabilities and available effective metadata, and match the adapter the source was
         // built against.
-        if (adapter is null || adapter.ContractVersion != 1 || !ValidIdentity(adapter.AdapterVersion) ||
+        if (adapter is null || adapter.ContractVersion != ILegasyAdapter.CurrentContractVersion || !ValidIdentity(adapter.AdapterVersion) ||
             !Enum.IsDefined(adapter.DbVersion) || !adapter.HasValidCapabilities() ||
             !Available(adapter.EffectiveMetadataStatus) || !MatchesAdapter(source, adapter))
             return new DocumentTemplateCatalogLoad(null,

@@ -728,7 +728,7 @@ public sealed class LegacyApiClient
         // The echoed database is compared ordinally, only adapter contract version 1 is accepted,
         // and DbVersion must be a defined enum member.
         if (!string.Equals(decoded.Database, database, StringComparison.Ordinal) ||
-            descriptor.ContractVersion != 1 ||
+            descriptor.ContractVersion != ILegasyAdapter.CurrentContractVersion ||
             string.IsNullOrWhiteSpace(descriptor.AdapterVersion) ||
             !Enum.IsDefined(descriptor.DbVersion) || !descriptor.HasValidCapabilities())
             throw NativeReadPayload.InvalidResponse();

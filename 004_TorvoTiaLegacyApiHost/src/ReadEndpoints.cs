@@ -505,7 +505,7 @@ internal static class ReadEndpoints
         // Only contract version 1 is accepted, and a blank adapter version is refused. This check
         // runs before the DbVersion check, so an incompatible descriptor never reports an
         // unrecognized schema.
-        if (descriptor.ContractVersion != 1 || string.IsNullOrWhiteSpace(descriptor.AdapterVersion) ||
+        if (descriptor.ContractVersion != ILegasyAdapter.CurrentContractVersion || string.IsNullOrWhiteSpace(descriptor.AdapterVersion) ||
             !descriptor.HasValidCapabilities())
             throw new LegacyAdapterException(LegacyAdapterFailure.AdapterIncompatible);
         // A numeric DbVersion outside the defined enum values means the native schema is unknown.

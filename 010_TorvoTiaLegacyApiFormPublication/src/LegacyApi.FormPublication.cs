@@ -45,7 +45,7 @@ internal static class FormPublicationCommand
             var edits = Read<EditRequest>(ReadFile(editsPath, "edits"), "edits", RequestJson);
             var publication = publicationFile.Publication;
             var adapter = publicationFile.Adapter;
-            if (adapter.ContractVersion != 1
+            if (adapter.ContractVersion != ILegasyAdapter.CurrentContractVersion
                 || !Enum.IsDefined(adapter.DbVersion)
                 || string.IsNullOrWhiteSpace(adapter.AdapterVersion)
                 || !adapter.HasValidCapabilities()

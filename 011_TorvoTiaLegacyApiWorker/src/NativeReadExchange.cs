@@ -597,7 +597,7 @@ public sealed class NativeReadExchange(INativeWorkerSessions sessions)
             var descriptor = isDescribe
                 ? await adapter.DescribeAsync(token)
                 : adapter.Descriptor;
-            if (descriptor.ContractVersion != 1
+            if (descriptor.ContractVersion != ILegasyAdapter.CurrentContractVersion
                 || string.IsNullOrWhiteSpace(descriptor.AdapterVersion)
                 || !descriptor.HasValidCapabilities())
             {
