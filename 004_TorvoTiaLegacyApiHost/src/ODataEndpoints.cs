@@ -260,6 +260,15 @@ internal static class ODataEndpoints
                         filtersVerified.Add(family);
                     }
                 }
+                // A condition tree is probed as the negation of the first supported leaf filter.
+                if (probes.FilterTree && await TryQueryProbeAsync(OperationCapabilityCatalog.ODataFilters
+                        .Select(filter => ODataFilter.Probe(published, filter.Name))
+                        .FirstOrDefault(leaf => leaf != null
+                            && ODataFilter.IsSupported(leaf, adapter.Descriptor, protocol.Value)) is { } leaf
+                        ? new QueryCondition("not") { Terms = [leaf] } : null))
+                {
+                    filtersVerified.Add(OperationCapabilityCatalog.ODataFilterTree);
+                }
                 // Ordering also needs at least one orderable property to count as verified.
                 bool orderingVerified = capabilities.QueryOrderingStatus is not null
                     && protocol >= Native.NativePipeProtocol.QueryOrderingVersion

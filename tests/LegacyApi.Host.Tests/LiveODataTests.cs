@@ -67,7 +67,8 @@ public sealed class LiveODataTests(LiveHost live) : IClassFixture<LiveHost>
         Assert.Equal(LegacyCapabilityStatus.Native,
             (await client.GetODataTextFilterCapabilitiesAsync("demo", 101)).Value.Operations!["getODataRecords.filterStartsWith"].Status);
         await client.GetODataFilterCapabilitiesAsync("demo", 101);
-        await client.GetODataFilterTreeCapabilityAsync("demo", 101);
+        Assert.Equal(LegacyCapabilityStatus.Portable,
+            (await client.GetODataFilterTreeCapabilityAsync("demo", 101)).Value.Operations!["getODataRecords.filterTree"].Status);
         Assert.Equal("Customers", (await client.GetClassAsync("demo", 101)).Value.Name);
         Assert.Equal(5001, (await client.GetRecordAsync("demo", 102, 10)).Value.Values["Number"].GetInteger());
         var names = new List<string?>();
